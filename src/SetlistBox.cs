@@ -1,3 +1,5 @@
+using System.Windows.Shapes;
+
 namespace VelteVo;
 
 /// <summary>

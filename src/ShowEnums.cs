@@ -2,8 +2,6 @@ namespace VelteVo
 {
     public enum ArrangementLoop { None, Single, Joined }
 
-    public enum BackgroundFit { Fill, Fit, Stretch }
-
     public enum MidiTriggerKind { NoteOn, ControlChange, ProgramChange }
 
     // The actions a paired controller can send.
