@@ -142,6 +142,9 @@ public sealed class MetronomePlugin
     /// <summary>Whether the chosen copy's metronome is on; null when no copy is chosen.</summary>
     public bool? FoundOn { get { lock (_gate) return ChosenLocked()?.On; } }
 
+    /// <summary>Whether a copy of the plug-in is chosen, so a count-in can click through it.</summary>
+    public bool IsFound => FoundOn is not null;
+
     /// <summary>Turn the metronome on or off on every active copy.</summary>
     public void SetOn(bool on)
     {

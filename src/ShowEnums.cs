@@ -13,7 +13,7 @@ namespace VelteVo
         /// </summary>
         Play, PlaySong, Stop, StopInPlace, Select, Queue, CancelQueue, LaunchQueued,
         ReleaseLoop, Mode, ResetTimer, Queuing, RestartAt, CueSection, QueueSection,
-        CancelSectionQueue, LaunchSection, PlaySection, CountIn
+        CancelSectionQueue, LaunchSection, PlaySection, CountIn, Metronome
     }
 
     // The stops of the guided tour.
