@@ -69,9 +69,6 @@ class VelteVo(object):
     def _open(self):
         sock = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
         try:
-            # Windows reports a gone peer as a reset on the next receive; the app turns that off too.
-            if hasattr(socket, "SIO_UDP_CONNRESET"):
-                sock.ioctl(socket.SIO_UDP_CONNRESET, False)
             sock.bind(("127.0.0.1", PORT))
             sock.setblocking(False)
         except OSError as e:
@@ -97,6 +94,7 @@ class VelteVo(object):
             except (BlockingIOError, InterruptedError):
                 return
             except ConnectionResetError:
+                # Windows reports a peer that went away as a reset on the next receive.
                 continue
             except OSError:
                 return
