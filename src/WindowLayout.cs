@@ -26,14 +26,11 @@ public sealed class WindowLayout : INotifyPropertyChanged
     public WindowLayout(Window window)
     {
         _window = window;
-        window.SourceInitialized += (_, _) =>
-        {
-            _starting = Bounds();
-            // A custom shape the user chose to keep opens as the window's frame.
-            if (Defaults.Bool(SaveCustomKey) && StoredCustom() is { } custom) Place(custom);
-        };
-        // A kept custom shape follows the window's last plain frame.
-        window.Closing += (_, e) => { if (!e.Cancel && Defaults.Bool(SaveCustomKey)) StoreCustom(); };
+        // Without "Save Custom Window Shape" the custom shape lasts only for this run.
+        if (!Defaults.Bool(SaveCustomKey)) ForgetCustom();
+        window.SourceInitialized += (_, _) => _starting = Bounds();
+        // A reshaped custom window is kept as the shape at close, as on leaving it.
+        window.Closing += (_, e) => { if (!e.Cancel && _isCustom) StoreCustom(); };
     }
 
     public bool IsFullScreen
@@ -86,39 +83,40 @@ public sealed class WindowLayout : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Keeping the custom shape on stores the window's plain frame as that shape now (and again at
-    /// every close); off forgets the stored shape.
+    /// Keeping the custom shape on stores the shape the window has now if it is in it; off
+    /// forgets the stored shape.
     /// </summary>
     public void SaveCustomShape(bool on)
     {
-        if (on) StoreCustom();
-        else foreach (var key in new[] { CustomX, CustomY, CustomW, CustomH }) Defaults.Remove(key);
+        if (!on) ForgetCustom();
+        else if (_isCustom) StoreCustom();
     }
 
     public void SetAlwaysOnTop(bool on) => _window.Topmost = on;
 
     /// <summary>
-    /// Switches between the custom shape and the frame before it. With no shape stored yet, the
-    /// window's present frame becomes the custom shape.
+    /// Switches between the custom shape and the frame before it. The first time, the window's
+    /// present frame becomes the custom shape; whatever the user makes of it while in it is
+    /// kept as the shape on leaving.
     /// </summary>
     public void ToggleCustom()
     {
         if (_isCustom)
         {
+            StoreCustom();
             _isCustom = false;
             if (_restore is { } back) { _restore = null; Place(back); }
             return;
         }
-        if (StoredCustom() is not { } custom)
-        {
-            StoreCustom();
-            return;
-        }
+        var custom = StoredCustom();
         LeaveSpecial();
         _restore = PlainBounds();
         _isCustom = true;
-        Place(custom);
-        FitToScreen();
+        if (custom is { } shape)
+        {
+            Place(shape);
+            FitToScreen();
+        }
     }
 
     /// <summary>Covers the whole screen the window is on, or goes back to the frame before.</summary>
@@ -163,8 +161,13 @@ public sealed class WindowLayout : INotifyPropertyChanged
 
     private void Remember()
     {
-        // Only a plain frame is worth going back to; the custom shape's own "before" is kept.
-        if (!IsFullScreen && !IsStrip && !_isCustom) _restore = PlainBounds();
+        // Going full screen or into the strip from the custom shape keeps that shape, and comes
+        // back to it; from either of those, the frame to go back to is already held.
+        if (!IsFullScreen && !IsStrip)
+        {
+            if (_isCustom) StoreCustom();
+            _restore = PlainBounds();
+        }
         _isCustom = false;
     }
 
@@ -187,6 +190,11 @@ public sealed class WindowLayout : INotifyPropertyChanged
         Defaults.Set(CustomY, r.Y);
         Defaults.Set(CustomW, r.Width);
         Defaults.Set(CustomH, r.Height);
+    }
+
+    private static void ForgetCustom()
+    {
+        foreach (var key in new[] { CustomX, CustomY, CustomW, CustomH }) Defaults.Remove(key);
     }
 
     private static Rect? StoredCustom()
