@@ -139,7 +139,7 @@ public sealed class BackgroundPictureWindow : Window
         StackPanel settings = new();
 
         _fit = new MacKit.Segmented(_settings,
-            Enum.GetValues<BackgroundFit>().Select(v => (v.Raw(), v.Label())), fill: true);
+            Enum.GetValues<BackgroundFit>().Select(v => (v.Raw(), v.Label())), stretch: true);
         _fit.HorizontalAlignment = HorizontalAlignment.Stretch;
         _fit.Picked += value =>
         {

@@ -139,7 +139,7 @@ public sealed class StartupGuideWindow : Window
             e.Handled = true;
         };
         column.Children.Add(row);
-        Content = SheetChrome.Frame(column, settings, dark: true, radius: 10);
+        Content = SheetChrome.Frame(column, settings, cornerRadius: 10);
     }
 
     private static FrameworkElement Step(AppSettings settings, string name, string body)
@@ -221,7 +221,7 @@ public sealed class ModeChip : Border
         Child = stack;
         // The chip only reports the opposite of the last mode given to Update. The mode shown
         // changes only when Update is called again.
-        MouseLeftButtonDown += (_, _) => ModePicked?.Invoke(_mode == SongStore.Mode.Show ? SongStore.Mode.Edit : SongStore.Mode.Show);
+        MouseLeftButtonDown += (_, _) => ModePicked?.Invoke(_mode == SongStore.Mode.Show ? SongStore.Mode.Check : SongStore.Mode.Show);
     }
 
     public void Update(SongStore.Mode mode, AppSettings settings, bool locked = false)

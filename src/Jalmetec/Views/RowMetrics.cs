@@ -185,6 +185,10 @@ public static class RowMetrics
         // if it had none.
         return new Size(formatted.Width, formatted.Height);
     }
+    /// <summary>A text's advance in a given typeface and size, at the screen's pixels per dip.</summary>
+    public static double MeasureText(string text, Typeface typeface, double fontSize, double pixelsPerDip) =>
+        new FormattedText(text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+            typeface, fontSize, Brushes.Black, pixelsPerDip).Width;
     /// <summary>A word set out letter by letter, one TextBlock per letter.</summary>
     public static StackPanel Spaced(string word, double size, double spacing, FontWeight weight, Color? ink = null)
     {

@@ -29,7 +29,7 @@ public sealed class SheetWindow : Window
         // On banded sheets the outer margin is zero so the hairlines run edge to edge; each band
         // carries its own margin.
         var content = new StackPanel { Margin = new Thickness(bands ? 0 : 24) };
-        Content = SheetChrome.Frame(content, settings, hostsDialog: true);
+        Content = SheetChrome.Frame(content, settings);
         // With an empty heading there is no heading and no top hairline.
         if (heading.Length > 0)
         {

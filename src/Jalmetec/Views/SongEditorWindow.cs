@@ -543,6 +543,21 @@ public sealed partial class SongEditorWindow : Window
             : $"{int.Parse(minutes)}:{seconds}";
     }
 
+    /// <summary>
+    /// Typing in the End Locator box: a positive whole number sets the End Locator and an empty
+    /// box clears it; anything else keeps the last valid one, as the Start Locator box does.
+    /// </summary>
+    private void OnEndMarkerChanged(object sender, TextChangedEventArgs e)
+    {
+        bool hadEnd = _draft.LengthEndMarker is not null;
+        string text = ((TextBox)sender).Text.Trim();
+        if (text.Length == 0) _draft.LengthMarker = null;
+        else if (int.TryParse(text, out int number) && number > 0) _draft.LengthMarker = number;
+        else return;
+        TickStopOnFirstEnd(hadEnd);
+        RefreshDurationBox();
+    }
+
     /// <summary>A Song that gains an End Locator gets Stop at Song End switched on.</summary>
     private void TickStopOnFirstEnd(bool hadEnd)
     {
@@ -795,7 +810,7 @@ public sealed partial class SongEditorWindow : Window
         }
 
         /* Loops need the current Control Script in Live; an outdated one is flagged here. */
-        if (_draft.Loops.Count > 0 && _scriptState != LiveScriptInstaller.Staleness.Current)
+        if (_draft.Loops.Count > 0 && _scriptState != LiveScriptInstaller.Staleness.Fine)
         {
             FrameworkElement scriptNote = MacKit.Note(
                 _scriptState == LiveScriptInstaller.Staleness.NeedsInstall
