@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Windows;
+using App.Strings;
 
 namespace VelteVo;
 
@@ -47,6 +48,10 @@ public partial class App : System.Windows.Application
         // One handler for whatever slips through — it tells them what happened
         // rather than just dying.
         DispatcherUnhandledException += OnDispatcherException;
+
+        // The licence window reads the UI font under its hidden key, so the font is published
+        // under that key too.
+        Resources[StringTable.StringEntry27()] = Resources["UiFont"];
 
         var window = new MainWindow(Midi);
         MainWindow = window;

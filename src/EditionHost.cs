@@ -192,7 +192,7 @@ public sealed class EditionHost : IEditionShell
     private void OnLicenseChanged(object? _, System.ComponentModel.PropertyChangedEventArgs e)
     {
         // Other licence properties are ignored.
-        if (e.PropertyName == "PerformanceAllowed")
+        if (e.PropertyName == global::App.Strings.StringTable.StringEntry72())
             View?.LicenceChanged(Licensing.LicenseManager.Instance.IsBusy());
     }
 }

@@ -467,7 +467,7 @@ internal sealed class LicenceWindow : Window
     private bool CanRequestUpgrade()
     {
         return _licence.LastResponse is LicenseClient.LicenseResult.ValueCase choice
-            && choice.Clone().GetTier() == LicenseClient.PlanTier.Standard;
+            && choice.Choice.Kind == LicenseClient.PlanTier.Standard;
     }
 
     private string? TrimmedKey()
@@ -496,7 +496,7 @@ internal sealed class LicenceWindow : Window
         }
         if (response is LicenseClient.LicenseResult.ValueCase choice)
         {
-            return choice.Clone().GetTier() switch
+            return choice.Choice.Kind switch
             {
                 LicenseClient.PlanTier.Personal => StringTable.StringEntry58(),
                 LicenseClient.PlanTier.Standard => StringTable.StringEntry59(),

@@ -3,7 +3,7 @@ namespace Licensing
     internal static partial class LicenseClient
     {
         // The outcome of a licence request.
-        public abstract record LicenseResult
+        public abstract partial record LicenseResult
         {
             /// <summary>
             /// A result is either ObjectCase holding the licence info or ValueCase holding the

@@ -57,7 +57,7 @@ internal sealed class LicenseManager : Observable
     private void SetBusy(bool value)
     {
         // Pushed on every call, even when the value is unchanged.
-        RuntimeFlags.StopRequested(value);
+        RuntimeFlags.StopRequested = value;
         if (busy != value)
         {
             busy = value;
@@ -354,13 +354,13 @@ internal sealed class LicenseManager : Observable
             ServerSync.Stamp stamp = await ServerSync.FetchSyncResultAsync();
             if (stamp is ServerSync.Stamp.TimestampFlag flag)
             {
-                DateTime serverStart = flag.Clone();
+                DateTime serverStart = flag.Time;
                 // With no local timestamps the server start is used as is.
                 record.TrialStartedOn = Earlier(serverStart, localStart ?? serverStart);
                 record.TrialVerified = true;
-                record.TrialEnded = flag.GetFlag();
+                record.TrialEnded = flag.Flag;
                 ShowLog.Line(StringTable.StringEntry139()
-                    + (flag.GetFlag() ? StringTable.StringEntry141() : StringTable.StringEntry140())
+                    + (flag.Flag ? StringTable.StringEntry141() : StringTable.StringEntry140())
                     + StringTable.StringEntry142()
                     + (ServerSync.UserIdHash ?? StringTable.StringEntry89()));
             }
@@ -397,9 +397,9 @@ internal sealed class LicenseManager : Observable
         // Any result other than a timestamp leaves the record untouched.
         if (await ServerSync.FetchSyncResultAsync() is not ServerSync.Stamp.TimestampFlag flag)
             return;
-        record.TrialStartedOn = Earlier(flag.Clone(), record.TrialStartedOn ?? flag.Clone());
+        record.TrialStartedOn = Earlier(flag.Time, record.TrialStartedOn ?? flag.Time);
         record.TrialVerified = true;
-        record.TrialEnded = flag.GetFlag();
+        record.TrialEnded = flag.Flag;
         SaveRecord();
     }
 
@@ -420,16 +420,16 @@ internal sealed class LicenseManager : Observable
                 return;
             }
 
-            LicenseClient.LicenseInfo info = success.Clone();
+            LicenseClient.LicenseInfo info = success.Target;
             // The product check applies only when known ids are configured. An absent quantity
             // passes.
             if (LicenseClient.KnownProductIds.Count > 0)
             {
-                int? quantity = info.Quantity();
+                int? quantity = info.Quantity;
                 if (quantity.HasValue && !LicenseClient.KnownProductIds.Contains(quantity.Value))
                 {
                     int productId = quantity.Value;
-                    string? instance = info.ProductName();
+                    string? instance = info.ProductName;
                     if (instance != null)
                         await LicenseClient.Validate(trimmed, instance);
                     // Replaces the success response, so listeners see a refusal instead.
@@ -444,12 +444,12 @@ internal sealed class LicenseManager : Observable
             // RetryAfter and IsRevoked are cleared so that RefreshStatus reports Licensed for this
             // key.
             record.LicenseKey = trimmed;
-            record.InstallId = info.ProductName();
+            record.InstallId = info.ProductName;
             record.Customer = MachineInfo.InstallLocation;
-            record.ActivationLimit = info.ActivationLimit();
-            record.ActivationsUsed = info.ActivationUsage();
-            record.VersionName = info.InstanceName();
-            record.TrialMode = info.Disabled();
+            record.ActivationLimit = info.ActivationLimit;
+            record.ActivationsUsed = info.ActivationUsage;
+            record.VersionName = info.InstanceName;
+            record.TrialMode = info.Disabled;
             record.ActivatedOn = DateTime.UtcNow;
             record.LastVerifiedOn = DateTime.UtcNow;
             record.RetryAfter = null;
@@ -518,10 +518,10 @@ internal sealed class LicenseManager : Observable
 
         if (result is LicenseClient.LicenseResult.ObjectCase success)
         {
-            record.ActivationLimit = success.Clone().ActivationLimit();
-            record.ActivationsUsed = success.Clone().ActivationUsage();
-            record.VersionName = success.Clone().InstanceName();
-            record.TrialMode = success.Clone().Disabled();
+            record.ActivationLimit = success.Target.ActivationLimit;
+            record.ActivationsUsed = success.Target.ActivationUsage;
+            record.VersionName = success.Target.InstanceName;
+            record.TrialMode = success.Target.Disabled;
             record.LastVerifiedOn = DateTime.UtcNow;
             // A success after a lapse or revocation restores Licensed and clears both markers.
             if (record.RetryAfter.HasValue || record.IsRevoked)
