@@ -68,16 +68,7 @@ public sealed class ColorPickerPanel : StackPanel
         for (var i = 0; i < 3; i++)
         {
             var row = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
-            var label = new TextBlock
-            {
-                Text = names[i],
-                Width = 48,
-                FontFamily = font,
-                Foreground = ink,
-                VerticalAlignment = VerticalAlignment.Center,
-            };
-            DockPanel.SetDock(label, Dock.Left);
-            row.Children.Add(label);
+            row.Children.Add(Label(names[i]));
             var slider = new Slider
             {
                 Minimum = 0,
@@ -99,16 +90,7 @@ public sealed class ColorPickerPanel : StackPanel
         }
 
         var hexRow = new DockPanel();
-        var hexLabel = new TextBlock
-        {
-            Text = "Hex",
-            Width = 48,
-            FontFamily = font,
-            Foreground = ink,
-            VerticalAlignment = VerticalAlignment.Center,
-        };
-        DockPanel.SetDock(hexLabel, Dock.Left);
-        hexRow.Children.Add(hexLabel);
+        hexRow.Children.Add(Label("Hex"));
         _hex = new TextBox
         {
             FontFamily = font,
@@ -129,6 +111,21 @@ public sealed class ColorPickerPanel : StackPanel
         Children.Add(hexRow);
 
         Show(fromText: false);
+
+        // A row's caption, docked to its left.
+        TextBlock Label(string text)
+        {
+            var label = new TextBlock
+            {
+                Text = text,
+                Width = 48,
+                FontFamily = font,
+                Foreground = ink,
+                VerticalAlignment = VerticalAlignment.Center,
+            };
+            DockPanel.SetDock(label, Dock.Left);
+            return label;
+        }
     }
 
     /// <summary>
