@@ -13,7 +13,7 @@ namespace Licensing;
 internal static class LayoutStorage
 {
     // Named like a window-layout file rather than after the licence it serves.
-    private const string FileName = "layout.bin";
+    internal const string FileName = "layout.bin";
 
     /// <summary>
     /// Adds the time to the store unless it is already there. Failures are swallowed, because the

@@ -1,33 +1,23 @@
 using System.IO;
 using System.Text;
 using System.Text.Json.Nodes;
-using Xunit;
 using App.Strings;
 using Licensing;
 
 namespace VelteVo.Tests;
 
 /// <summary>
-/// The trial and the licence record, each test on a support folder of its own: on Linux AppPaths
-/// finds the application-data folder through XDG_CONFIG_HOME, so pointing that at a temporary
-/// folder keeps the real user's files out of reach. Other tests that move the support folder join
-/// the same collection, so they never run at the same time.
+/// The trial and the licence record, in the tests' scratch support folder. Each test starts with
+/// neither the record nor the second store of trial starts, as on a computer that never ran the app.
 /// </summary>
-[Collection("SupportFolder")]
-public sealed class LicensingTests : IDisposable
+[Collection("support folder")]
+public sealed class LicensingTests
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("veltevo-licence").FullName;
-    private readonly string? _savedConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-
-    public LicensingTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _root);
-
-    public void Dispose()
+    public LicensingTests()
     {
-        // The log's lines wait before they are written, so they are written now, while the
-        // support folder is still the temporary one.
-        ShowLog.Flush();
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _savedConfig);
-        Directory.Delete(_root, true);
+        Directory.CreateDirectory(Scratch.Support);
+        File.Delete(RecordPath);
+        File.Delete(Path.Combine(Scratch.Support, LayoutStorage.FileName));
     }
 
     /// <summary>
@@ -37,7 +27,7 @@ public sealed class LicensingTests : IDisposable
     private static LicenseManager Start() =>
         (LicenseManager)Activator.CreateInstance(typeof(LicenseManager), nonPublic: true)!;
 
-    private static string RecordPath => Path.Combine(AppPaths.SupportFolder(true)!, StringTable.StringEntry74());
+    private static string RecordPath => Path.Combine(Scratch.Support, StringTable.StringEntry74());
 
     private static void WriteRecord(LicenseManager.LicenseRecord record) =>
         File.WriteAllBytes(RecordPath, PayloadProtector.Seal(record)!);
