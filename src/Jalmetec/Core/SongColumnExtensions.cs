@@ -1,5 +1,3 @@
-using VelteVo.Core;
-
 namespace VelteVo.Jalmetec.Core;
 
 public static class SongColumnExtensions

@@ -3,7 +3,6 @@ using System.Windows.Threading;
 using Licensing;
 using VelteVo.Jalmetec.Live;
 using VelteVo.Jalmetec.Model;
-using VelteVo.Pairing;
 
 namespace VelteVo.Jalmetec.Core;
 
@@ -29,7 +28,7 @@ public sealed partial class SongStore : Observable
 
         // The Main hands its count-in to the listeners before the Play itself.
         double? sentCountIn = null;
-        if (CurrentMode == Mode.Rehearsal && Pairing.Shared.IsPaired && !Pairing.Shared.IsListening && !IsPlaying
+        if (CurrentMode == Mode.Check && Pairing.Shared.IsPaired && !Pairing.Shared.IsListening && !IsPlaying
             && CurrentSong is { IsNoteRow: false, NoPlayback: false }
             && CountInPoint() is { } point)
         {
@@ -58,9 +57,9 @@ public sealed partial class SongStore : Observable
             return;
         }
 
-        if (CurrentMode == Mode.Rehearsal && !Pairing.Shared.IsPaired && StartWithPluginCountIn()) return;
+        if (CurrentMode == Mode.Check && !Pairing.Shared.IsPaired && StartWithPluginCountIn()) return;
 
-        if (CurrentMode == Mode.Rehearsal && !Pairing.Shared.IsPaired && CountInStart() is { } countInStart)
+        if (CurrentMode == Mode.Check && !Pairing.Shared.IsPaired && CountInStart() is { } countInStart)
         {
             StartPlayback(countInStart);
             return;
@@ -243,7 +242,7 @@ public sealed partial class SongStore : Observable
         if (IsLastPlayable(CurrentIndex)) ShowTimer.ShowFinished();
         SyncMarkerIfLive();
 
-        if (CurrentMode == Mode.Rehearsal)
+        if (CurrentMode == Mode.Check)
         {
             if (atSongEnd) StopAndRecue();
             else StopInPlace();

@@ -1,10 +1,7 @@
-using VelteVo.Jalmetec.Jalmetec;
 using VelteVo.Jalmetec.Live;
 using VelteVo.Jalmetec.Model;
-using VelteVo.Jalmetec.Shows;
 using System;
 using System.Collections.Generic;
-using VelteVo.Jalmetec.Storage;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -14,6 +11,66 @@ namespace VelteVo.Jalmetec.Core;
 
 public sealed partial class SongStore : Observable
 {
+    /// <summary>Check prepares and rehearses the Show; Show performs it.</summary>
+    public enum Mode { Check, Show }
+
+    /// <summary>What the user chose to do with an unsaved Show.</summary>
+    public enum DiscardAnswer { Save, Discard, Cancel }
+
+    /// <summary>How an import turns Live's locators into songs: by the naming rules of SongBuilder.</summary>
+    public enum ImportMode { ByRules }
+
+    /// <summary>How a song's end is set in the setlist: at a locator, none, or no backing track
+    /// at all (the default branch of SetSetlistEnd).</summary>
+    public enum SetlistEndKind { Locator, None, NoBackingTrack }
+
+    /// <param name="Number">The locator's number.</param>
+    /// <param name="Name">The locator's name, empty when it has none.</param>
+    /// <param name="Beats">Where the locator sits, in beats.</param>
+    /// <param name="End">Where a span ends, in beats; null for a point.</param>
+    public readonly record struct SetlistLocator(int Number, string Name, double Beats, double? End = null);
+
+    /// <summary>One send's outcome. A class, so the error callback and the finisher share the flags.</summary>
+    private sealed class SendTicket
+    {
+        public bool HadWork;
+        public bool Failed;
+    }
+
+    /// <summary>A launch sent to Live and not yet seen to land: the target row and its locator.</summary>
+    private struct PendingLaunch
+    {
+        public int Index;
+        public int Marker;
+    }
+
+    /// <summary>
+    /// The song end handing over to the next autoplaying song, in beats. A mutable struct: setting
+    /// Sent on a copy changes the stored handover only once the copy is written back.
+    /// </summary>
+    private struct Handover
+    {
+        public Guid SongId;
+        public int TargetIndex;
+        public int TargetMarker;
+        public double EndBeats;
+        public double BarBeats;
+        public bool Sent;
+        /// <summary>The next song starts where this one ends, so playback simply runs on.</summary>
+        public bool RunsOn;
+    }
+
+    /// <summary>A song queued behind a loop: it launches once the loop's full pass ends.</summary>
+    private struct QueuedLoopLaunch
+    {
+        /// <summary>The beat the loop's pass runs to.</summary>
+        public double EndBeats;
+        /// <summary>Length of a bar, in beats.</summary>
+        public double BarBeats;
+        /// <summary>The launch has gone to Live.</summary>
+        public bool Sent;
+    }
+
     /// <summary>The first song we may play: skips note rows and disabled rows.</summary>
     private int? FirstPlayableIndex()
     {
@@ -311,13 +368,6 @@ public sealed partial class SongStore : Observable
         if (Midi?.TransportRunning ?? false) return;
         ScanAllLocators();
     }
-
-    public sealed record AppState(
-        List<Song> Songs,
-        AppearanceSnapshot Appearance,
-        Dictionary<int, string>? SectionNames = null,
-        Dictionary<int, string>? SectionColors = null,
-        Dictionary<string, SectionLyrics>? Lyrics = null);
 
     public readonly record struct LoopRun(Guid SongId, int Index, double StartBeats, double EndBeats, bool Engaged);
 

@@ -319,9 +319,9 @@ public sealed partial class SongStore : Observable
             PairingGate.WithOwnStop(() => Pairing.Shared.Quietly(() => Stop(true)));
             return;
         }
-        // Playback goes on to the next song only in `Mode.Nightly`, and only to a song marked
+        // Playback goes on to the next song only in `Mode.Show`, and only to a song marked
         // autoplay.
-        if (CurrentMode == Mode.Nightly && CurrentIndex is { } bank
+        if (CurrentMode == Mode.Show && CurrentIndex is { } bank
             && NextPlayableIndex(bank) is { } next && Songs[next].Autoplay)
         {
             SuppressMirroring(0.5);

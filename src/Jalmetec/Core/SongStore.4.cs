@@ -547,7 +547,7 @@ namespace VelteVo.Jalmetec.Core
             // early already counts as looping.
             if (!loop.Engaged && beats >= loop.StartBeats - LoopEnter)
             {
-                loop.Engaged = true;   // mid-span entry: the run is looping
+                loop = loop with { Engaged = true };   // mid-span entry: the run is looping
                 CurrentLoop = loop;
                 _loopedThisRun = true;
             }

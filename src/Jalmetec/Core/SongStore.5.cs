@@ -225,7 +225,7 @@ namespace VelteVo.Jalmetec.Core
                         // A listener forces IsPlaying so Stop runs even when this copy already
                         // thought it was stopped.
                         if (Pairing.Shared.IsListening) IsPlaying = true;
-                        if (IsPlaying) Stop(showEnd: false);
+                        if (IsPlaying) Stop(atSongEnd: false);
                     });
                     break;
                 case PairActionKind.StopInPlace:
@@ -261,7 +261,7 @@ namespace VelteVo.Jalmetec.Core
                     break;
                 case PairActionKind.Mode:
                     // Index 1 means Show, and any other value means Setup.
-                    CurrentMode = action.Index == 1 ? Mode.Show : Mode.Setup;
+                    CurrentMode = action.Index == 1 ? Mode.Show : Mode.Check;
                     break;
                 case PairActionKind.ResetTimer:
                     ResetShowTimer();
@@ -280,7 +280,7 @@ namespace VelteVo.Jalmetec.Core
                     ArmQueueForLoopEnd();
                     NoteLoopLetGo();
                     ReleaseLoop();
-                    UpdateQueueAfterLoop(hasLoop: true);
+                    UpdateQueueAfterLoop(fromPress: true);
                     break;
                 case PairActionKind.CueSection:
                     if (Pairing.Shared.IsListening) IsPlaying = false;
@@ -340,7 +340,7 @@ namespace VelteVo.Jalmetec.Core
             // A GUID in "N" form makes each received show's temp file unique, so two imports never
             // share a file.
             string temp = Path.Combine(Path.GetTempPath(), "veltevo-sync-" + Guid.NewGuid().ToString("N")
-                                                           + "." + Editions.FileExtension(Core.Edition.Jalmetec));
+                                                           + "." + Editions.FileExtension(Edition.Jalmetec));
             try
             {
                 File.WriteAllBytes(temp, bytes);
@@ -378,7 +378,7 @@ namespace VelteVo.Jalmetec.Core
             // A payload that fails to deserialise, is legacy, or is for another DAW or edition is
             // dropped. Nothing is held back for it.
             if (file == null || file.IsLegacy || file.Daw != "jalmetec"
-                || (file.Reads != Core.Edition.Jalmetec))
+                || file.Reads != ShowFile.Readability.Fine)
             {
                 ShowLog.Line("·  Pairing: an update arrived that this build can’t read; ignored");
                 return;
@@ -409,7 +409,7 @@ namespace VelteVo.Jalmetec.Core
             ReplaceLyrics(LyricsFromFile(file.Lyrics));
             ReplaceMeterBefore(file.MeterBefore);
             ReplaceMixedMeter(file.MixedMeter, true);
-            ApplySongs(file.Songs, focus: false);
+            ApplySongs(file.Songs, keepingPlayback: false);
             SetlistSubtitle = file.SetlistSubtitle ?? string.Empty;
             // Quiet: the adopted queuing must not be sent back to the other copy
             Pairing.Shared.Quietly(() => Queuing = file.Queuing == true);
@@ -636,7 +636,7 @@ namespace VelteVo.Jalmetec.Core
         private void AdoptPaired(PairState state)
         {
             // Mode and queuing are adopted even when the main's index is out of range here.
-            CurrentMode = state.Show ? Mode.Show : Mode.Setup;
+            CurrentMode = state.Show ? Mode.Show : Mode.Check;
             Queuing = state.Queuing;   // clears this copy's queue when off
             if (state.Index is not int i || i < 0 || i >= Songs.Count) return;
             var song = Songs[i];
@@ -665,7 +665,7 @@ namespace VelteVo.Jalmetec.Core
                 if (song.IsNoteRow || song.NoPlayback) return; // nothing of it to run
                 ShowLog.Line("·  Pairing: joining " + ShowLog.Name(i));
                 SyncMarkerIfLive();
-                Go(i, markerToo: true);
+                Go(i, sending: true);
                 StartPlayback(beats);
             }
             else

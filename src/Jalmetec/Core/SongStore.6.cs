@@ -28,7 +28,7 @@ public sealed partial class SongStore : Observable {
 
     public void PlayByDoubleClick(Song song) {
         if (!IsPlaying) { Play(song); return; }
-        if (CurrentSong?.Id == song.Id) { Stop(releaseLoop: false); return; }
+        if (CurrentSong?.Id == song.Id) { Stop(atSongEnd: false); return; }
         if (QueuingActive) {
             if (QueuedSongId != song.Id) QueueSong(song);
             // QueueSong may refuse, so the queue is checked again rather than assumed.

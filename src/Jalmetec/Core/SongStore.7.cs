@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Licensing;
 using VelteVo.Jalmetec.Live;
 using VelteVo.Jalmetec.Model;
-using VelteVo.Jalmetec.Support;
 using VelteVo.Jalmetec.Views;
 
 namespace VelteVo.Jalmetec.Core;
@@ -55,7 +54,7 @@ public sealed partial class SongStore : Observable
             // once.
             var wanted = new HashSet<int> { s.Marker };
             if (s.LengthMarker is { } length) wanted.Add(length);
-            foreach (var loop in s.Loops) if (loop.Bounds == LoopBounds.Absolute) { wanted.Add(loop.Start); wanted.Add(loop.End); }
+            foreach (var loop in s.Loops) if (loop.Bounds == LoopBounds.Locator) { wanted.Add(loop.Start); wanted.Add(loop.End); }
             var subset = new List<LiveCuePoint>();
             subset.AddRange(cues.Where(c => wanted.Contains(c.Number)));
             return subset;
@@ -340,12 +339,12 @@ public sealed partial class SongStore : Observable
     }
 
     /// <summary>The section being jumped to, while Live is performing its line.</summary>
-    public int? JumpingSectionMarker => _sectionLaunch?.Marker;
+    public int? JumpingSectionMarker => _sectionLaunch?.offset;
 
     /// <summary>
     /// A section launch is under way and its target is not yet playing.
     /// </summary>
-    public bool IsSectionLaunching => _sectionLaunch is { Playing: false };
+    public bool IsSectionLaunching => _sectionLaunch is { gaveUp: false };
 
     private void SetSectionLaunch((int Marker, double LaunchBeats, bool Playing)? launch)
     {
@@ -360,7 +359,7 @@ public sealed partial class SongStore : Observable
             _queueAfterLoop = null;
         }
         bool was = IsSectionLaunching;
-        int? before = _sectionLaunch?.Marker;
+        int? before = _sectionLaunch?.offset;
         // THE LINE THE SECTION IS LEAVING: the section the song is standing in
         // when a launch begins, kept while that launch runs.
         if (launch is null) _sectionLaunchLeaving = null;

@@ -3,10 +3,6 @@ using System.Globalization;
 using Licensing;
 using VelteVo.Jalmetec.Live;
 using VelteVo.Jalmetec.Model;
-using VelteVo.Browser;
-using VelteVo.Streaming;
-using VelteVo.UI;
-using Web = VelteVo.Streaming.Web;
 
 namespace VelteVo.Jalmetec.Core;
 
@@ -112,7 +108,7 @@ public sealed partial class SongStore : Observable
         if (!IsPlaying && _pendingNavigations != 0)
         {
             if (Pairing.Shared.IsListening) return;
-            var taken = section.First ? null : new SectionMark(song.Id, marker);
+            var taken = section.First ? null : (SectionMark?)new SectionMark(song.Id, marker);
             // The cue is only sent again when it differs, so repeated presses do not re-locate
             // Live.
             if (CuedSection != taken) SelectSection(marker);
@@ -200,14 +196,14 @@ public sealed partial class SongStore : Observable
             return;
         var sections = SectionSpans(song);
         // A playhead within LoopEnter of a section's start already counts as in that section.
-        int current = sections.FindLastIndex(section => beats >= section.Start - LoopEnter);
+        int current = sections.FindLastIndex(section => beats >= section.From - LoopEnter);
         if (current < 0) return;
-        double end = sections[current].End;
+        double end = sections[current].To;
         // When the queued section comes next anyway, Live plays into it, so the queue is only
         // cleared at the end.
-        if (current + 1 < sections.Count && sections[current + 1].Marker == mark.Marker)
+        if (current + 1 < sections.Count && sections[current + 1].Id == mark.Marker)
         { if (beats >= end - LoopEnter) QueuedSection = null; return; }
-        if (sections[current].Marker == mark.Marker) { QueuedSection = null; return; }
+        if (sections[current].Id == mark.Marker) { QueuedSection = null; return; }
         double bar = sync.BeatsPerBar;
         if (LocatorOnBarLine(end, song, bar) && LocatorOnBarLine(queuedAt, song, bar))
         {
@@ -297,7 +293,7 @@ public sealed partial class SongStore : Observable
     {
         // Cleared before its age is checked, so a reading is used at most once.
         var held = _mainCountIn; _mainCountIn = null;
-        return held is { When: var when } && (DateTime.UtcNow - when).TotalSeconds < 2 ? held.Value.Beats : null;
+        return held is { at: var when } && (DateTime.UtcNow - when).TotalSeconds < 2 ? held.Value.progress : null;
     }
 
     /// <summary>

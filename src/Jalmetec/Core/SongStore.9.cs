@@ -377,7 +377,7 @@ public sealed partial class SongStore : Observable
     public void ToggleMetronome()
     {
         if (ListenerLocked) return;
-        if (!LicenseManager.Instance.TryBeginOperation()) return;
+        if (!Licensing.LicenseManager.Instance.TryBeginOperation()) return;
         if (MetronomePlugin.Shared.FoundOn is { } pluginOn)
         {
             MetronomePlugin.Shared.SetOn(!pluginOn);

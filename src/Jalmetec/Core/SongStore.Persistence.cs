@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using Microsoft.Win32;
 using VelteVo.Jalmetec.Model;
-using VelteVo.Jalmetec.Services;
 
 namespace VelteVo.Jalmetec.Core;
 
@@ -62,7 +61,7 @@ public sealed partial class SongStore : Observable
 
         // The file is adopted and the dirty flag cleared only after the replace succeeded. A
         // failed save leaves the document unsaved.
-        Adopt(path, isShow: true, isEnvelope: true);
+        Adopt(path, asOrigin: true, reopening: true);
         HasUnsavedChanges = false;
         return true;
     }
@@ -241,7 +240,7 @@ public sealed partial class SongStore : Observable
         var draft = foreign || file.Reads == ShowFile.Readability.Incomplete;
         // A draft is not adopted as a Show, so its file is never the save target, yet it still
         // enters the recent list.
-        Adopt(path, isShow: !draft, isEnvelope: !draft);
+        Adopt(path, asOrigin: !draft, reopening: !draft);
         AddRecent(path);
         SelectFirstSong();
         HasUnsavedChanges = false;
@@ -467,7 +466,7 @@ public sealed partial class SongStore : Observable
     internal void Shutdown()
     {
         _retired = true;
-        Services.ShowLog.Line("·  Jalmetec edition retired");
+        ShowLog.Line("·  Jalmetec edition retired");
         StopPluginWatch();
         _recoveryTimer?.Stop();
         _playbackTimer?.Stop();

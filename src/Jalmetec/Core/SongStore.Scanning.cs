@@ -367,7 +367,7 @@ public sealed partial class SongStore : Observable
             {
                 var loop = song.Loops[i];
                 // Only loops bounded by Locators carry Locator numbers.
-                if (loop.Bounds != LoopBounds.Locators)
+                if (loop.Bounds != LoopBounds.Locator)
                 {
                     continue;
                 }

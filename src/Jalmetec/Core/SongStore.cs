@@ -423,8 +423,8 @@ namespace VelteVo.Jalmetec.Core
                 catch { _songs = new List<Song>(); }
             }
             RestoreScan();
-            // Any stored mode other than "show" starts in Edit.
-            _mode = Defaults.String(ModeKey, null) == "show" ? Mode.Show : Mode.Edit;
+            // Any stored mode other than "show" starts in Check.
+            _mode = Defaults.String(ModeKey, null) == "show" ? Mode.Show : Mode.Check;
             _setlistSubtitle = Defaults.String(SubtitleKey, null) ?? string.Empty;
             var pdf = Defaults.Data(PdfSettingsKey);
             if (pdf != null)

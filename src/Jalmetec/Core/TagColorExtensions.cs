@@ -1,5 +1,4 @@
 using System.Windows.Media;
-using VelteVo.Core;
 
 namespace VelteVo.Jalmetec.Core;
 

@@ -1,3 +1,4 @@
+using System.IO;
 using PdfSharp.Drawing;
 
 namespace VelteVo.Jalmetec.Model;

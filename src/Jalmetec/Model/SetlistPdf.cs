@@ -1,3 +1,4 @@
+using System.IO;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 

@@ -115,6 +115,10 @@ public struct Song : IEquatable<Song>
         }
     }
 
+    /// <summary>Whether the song has a length to stop at: an end locator or a stated length.</summary>
+    [JsonIgnore]
+    public readonly bool HasDuration => LengthEndMarker is not null || LengthSeconds is not null;
+
     /// <summary>Whether this song runs on into <paramref name="next"/>: it is held out to that song's marker, and either does not stop at its end or the next song autoplays and plays.</summary>
     public readonly bool RunsInto(Song next) =>
         // A note row has no position of its own, so nothing is held out into it and nothing holds for it.
