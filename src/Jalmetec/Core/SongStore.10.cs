@@ -301,6 +301,33 @@ public sealed partial class SongStore : Observable
         timer.Start();
     }
 
+    /// <summary>
+    /// Live stopped without the app asking. At the armed song end the stop is the song's end,
+    /// anywhere else the operator's stop; either way Live is already still, so the stop paths send
+    /// no Stop of their own. During a jump Live stands still for a moment, so the stop is looked at
+    /// again once the follow suppression has run out.
+    /// </summary>
+    private void HandleExternalStop()
+    {
+        if (!IsPlaying || Scanning) return;
+        if (_pendingNavigations != 0 || DateTime.UtcNow < _followSuppressedUntil)
+        {
+            LookAgainAfterPause();
+            return;
+        }
+        var atSongEnd = _stopAtEndArmed && StoppedAtArmedEnd();
+        ShowLog.Line(atSongEnd ? "·  Live stopped at the song's end" : "·  Live was stopped in Live");
+        _dawStoppedItself = true;
+        try
+        {
+            if (atSongEnd) PairingGate.WithOwnStop(() => Stop(true));
+            else Stop(false);
+        }
+        finally { _dawStoppedItself = false; }
+        // A gated pairing's Live may drift off the cue while it stands still.
+        if (PairingGate.IsGating && !IsPlaying) RecueOnceAtRest();
+    }
+
     /// <summary>Live started on its own: the app plays along from where the playhead is.</summary>
     private void HandleExternalStart()
     {
@@ -384,6 +411,9 @@ public sealed partial class SongStore : Observable
         get => _plannedStart;
         private set => Set(ref _plannedStart, value);
     }
+
+    /// <summary>The scheduled start as a time of day, to prefill the schedule sheet.</summary>
+    public (int hours, int minutes)? ListenerClockStart => PlannedStart is { } at ? (at.Hour, at.Minute) : null;
 
     /// <summary>Whether the shared show's start time can be set from here.</summary>
     public bool CanScheduleShowStart => FirstPlayableIndex() != null

@@ -436,6 +436,9 @@ public sealed partial class SongStore : Observable
         return reasons.Count == 0 ? null : string.Join("\n", reasons);
     }
 
+    /// <summary>Whether a song has been copied, so Paste has something to put in.</summary>
+    public bool HasCopiedSong => _copiedSong is not null;
+
     public void CopyCurrentSong() { _copiedSong = CurrentSong; Raise(nameof(HasCopiedSong)); }
 
     /// <summary>A song clicked in the grid becomes the copy source.</summary>

@@ -692,6 +692,27 @@ namespace VelteVo.Jalmetec.Core
             PlaybackProgressChanged?.Invoke();
         }
 
+        /// Each progress tick: notes how far Live's playhead is through the playing song, and lets
+        /// the line run on between readings while the transport runs. With no song length or
+        /// locator to measure against, there is no line.
+        private void UpdateProgressLine()
+        {
+            if (!IsPlaying || CurrentSong is not Song song || SongLengthFrames(song) is not int frames || frames <= 0
+                || !MarkerPositions.TryGetValue(song.Marker, out int start))
+            {
+                ClearProgressLine();
+                return;
+            }
+            // A stale reading or a playhead before the song's start (a launch still on its way)
+            // leaves the line where it is.
+            LiveSync midi = Midi;
+            if (midi == null || !midi.ReceivedRecently(2) || midi.PositionClocks is not int clocks || clocks < start)
+                return;
+            NoteProgress(song.Id, (double)(clocks - start) / frames, 30.0 / frames);
+            if (midi.TransportRunning && PlaybackProgress is ProgressMotion motion && motion.Song == song.Id)
+                RunProgressLineOn(motion);
+        }
+
         /// Keeps the line running on for the coast time past the last delivery.
         private void RunProgressLineOn(ProgressMotion motion)
         {

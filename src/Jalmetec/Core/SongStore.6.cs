@@ -300,6 +300,13 @@ public sealed partial class SongStore : Observable {
         timer.Start();
     }
 
+    /// <summary>Whether Live still stops at <paramref name="endBeats"/>: that end is still armed, no
+    /// handover has taken it, and the playhead has not passed it.</summary>
+    private bool LiveWillStopAt(double endBeats)
+        => _stopAtEndArmed && _handover is null
+           && _armedEndBeats is double armed && Math.Abs(armed - endBeats) <= 0.001
+           && Midi?.PositionBeats is double position && position < endBeats;
+
     private static string? Why(string reason) => reason;
 
     private string? QueueEndHold(double end) {

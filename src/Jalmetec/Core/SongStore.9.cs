@@ -225,6 +225,13 @@ public sealed partial class SongStore : Observable
             .ToList());
     }
 
+    // The locators free as the song's end: none that another song already ends at.
+    public IReadOnlyList<SetlistLocator> SetlistFreeEnds(Song song, IEnumerable<SetlistLocator> options)
+    {
+        var usedEnds = _songs.Where(s => !s.IsNoteRow && s.Id != song.Id).Select(s => s.LengthEndMarker).ToHashSet();
+        return new ColorChoiceList<SetlistLocator>(options.Where(l => !usedEnds.Contains(l.Number)).ToList());
+    }
+
     // Moves the song's start to a locator. An end lock at or before the new start
     // is dropped, and an automatic name follows the new locator.
     public void SetSetlistStart(Song song, SetlistLocator locator)
@@ -298,6 +305,12 @@ public sealed partial class SongStore : Observable
         }
         CurrentMode = mode;
     }
+
+    /// <summary>The highest locator number a song's start or end may name.</summary>
+    public const int LocatorMaximum = 999;
+
+    /// <summary>Tells the views to redraw what follows the mode, without changing it.</summary>
+    public void RaiseModeChanged() => Raise(nameof(CurrentMode));
 
     public Mode CurrentMode
     {

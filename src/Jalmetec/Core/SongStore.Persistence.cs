@@ -575,6 +575,12 @@ public sealed partial class SongStore : Observable
         };
     }
 
+    /// <summary>Whether the song's end hands over to the next song rather than stopping: a handover
+    /// is armed for it, or one would be at its end.</summary>
+    private bool HandoverApplies(Song song)
+        => _handover is { } run ? run.SongId == song.Id
+            : SongEndBeats(song) is { } end && HandoverTarget(song, end) is not null;
+
     /// <summary>The index of the next playable song, when it autoplays and has a known locator.</summary>
     private int? HandoverPair(Song song)
     {
