@@ -87,7 +87,7 @@ public static class LiveController
             }
             return;
         }
-        if (!RuntimeFlags.StopRequested())
+        if (!RuntimeFlags.StopRequested)
         {
             if (onComplete is not null)
             {

@@ -143,7 +143,7 @@ public sealed class LiveSync : Observable {
     if (_started) {
       return;
     }
-    if (!Licensing.RuntimeFlags.StopRequested()) {
+    if (!Licensing.RuntimeFlags.StopRequested) {
       return;
     }
     _started = true;
