@@ -77,7 +77,7 @@ public class JalmetecShowFileTests
     public void OldSongFieldsUpgradeOnRead()
     {
         var songs = ShowJson.Read<List<Song>>(Encoding.UTF8.GetBytes(
-            """[{"name":"Old","marker":2,"lengthMode":0,"lengthMarker":5,"stopAtEnd":true},{"id":"not a guid","lengthMode":2,"lengthMarker":5,"lengthSeconds":90}]"""))!;
+            """[{"name":"Old","marker":2,"lengthMode":"none","lengthMarker":5,"stopAtEnd":true},{"id":"not a guid","lengthMode":"manual","lengthMarker":5,"lengthSeconds":90}]"""))!;
 
         Assert.Null(songs[0].LengthMarker);
         Assert.False(songs[0].StopAtEnd);
