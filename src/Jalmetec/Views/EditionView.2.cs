@@ -139,9 +139,11 @@ public sealed partial class EditionView : UserControl, IEditionView
 
         if (end)
         {
+            // The Song's start as Live places it; a start Live doesn't know allows every point.
+            var start = _store.LocatorBeats(song.Marker) ?? double.NegativeInfinity;
             // Where this Song's END landed before the new loop length pulled it
             // down — the first in-point after its start.
-            var originalEnd = starts.Where(l => l.Beats > song.Beats).Select(l => (double?)l.Beats).FirstOrDefault();
+            var originalEnd = starts.Where(l => l.Beats > start).Select(l => (double?)l.Beats).FirstOrDefault();
             var next = _store.SetlistNextStart(song, starts);
             var endNumber = song.LengthEndMarker;
             AddCheckedItem("No Backing Track", song.NoPlayback, p => { SongActions.SetNoPlayback(_store, p); });
@@ -153,7 +155,7 @@ public sealed partial class EditionView : UserControl, IEditionView
             // Free ends are sought only among points after the Song's start. Only points from the
             // original end onward are listed.
             AddSetlistItems(_store.SetlistFreeEnds(song,
-                starts.Where(l => l.Beats > song.Beats)), starts.Where(l => l.Beats >= (originalEnd ?? double.MaxValue)),
+                starts.Where(l => l.Beats > start)), starts.Where(l => l.Beats >= (originalEnd ?? double.MaxValue)),
                 e => { SongActions.MoveEnd(_store, song.Id, e.Beats); });
         }
         else
@@ -195,7 +197,8 @@ public sealed partial class EditionView : UserControl, IEditionView
         {
             // A bare opaque colour. The panel already draws ListPanelTint over
             // whatever it holds.
-            var opaque = new Color { A = 0xFF, R = _settings.PanelColor.R, G = _settings.PanelColor.G, B = _settings.PanelColor.B };
+            var panel = _settings.Background.PanelColor();
+            var opaque = new Color { A = 0xFF, R = panel.R, G = panel.G, B = panel.B };
             Backdrop.Background = new SolidColorBrush(opaque);
             if (LyricsPanelLeft.Visibility == Visibility.Visible) LyricsPanelLeft.Background = new SolidColorBrush(opaque);
             if (LyricsPanelRight.Visibility == Visibility.Visible) LyricsPanelRight.Background = new SolidColorBrush(opaque);
@@ -204,6 +207,19 @@ public sealed partial class EditionView : UserControl, IEditionView
         };
         menu.IsOpen = true;
     }
+
+    /// <summary>
+    /// Notes in the show log the Song a setlist pick is about to change, as it stands before
+    /// the pick.
+    /// </summary>
+    private void Checkpoint()
+    {
+        if (_setlistFocus is { } focus && SetlistSong(focus.Item1) is { } song)
+            ShowLog.Line($"·  Setlist pick on “{song.Name}”: start {song.Marker}, end {song.LengthEndMarker?.ToString() ?? "none"}");
+    }
+
+    /// <summary>True when Shift is down, so Tab walks the Setlist backwards.</summary>
+    private static bool BackshiftHeld(KeyEventArgs e) => (e.KeyboardDevice.Modifiers & ModifierKeys.Shift) != 0;
 
     /// <summary>
     /// Moves the Setlist focus to the next or previous start or end point,

@@ -252,6 +252,8 @@ public sealed partial class EditionView : UserControl, IEditionView
 		_sync.Stop();
 		StopTourTimer();
 		CloseTour();
+		// The hidden pointer is an application-wide override, so it must not outlive the view.
+		RevealPointer();
 	}
 
 	public void LicenceChanged(bool allowed)
@@ -543,12 +545,27 @@ public sealed partial class EditionView : UserControl, IEditionView
 		// Stored in screen coordinates. When the host is not loaded it is NaN, which never equals
 		// any point, so the first move reveals the pointer.
 		Point at = _host.IsLoaded ? _host.PointToScreen(Mouse.GetPosition(_host)) : new Point(double.NaN, double.NaN);
-		_host.PreviewMouseMove += (_, ev) =>
+		_pointerWatch = (_, ev) =>
 		{
 			// Where it sat when it was hidden is not a move.
 			if (IsLoaded && at == _host.PointToScreen(ev.GetPosition(_host))) return;
 			RevealPointer();
 		};
+		_host.PreviewMouseMove += _pointerWatch;
+	}
+
+	/// <summary>The move handler of the pointer now hidden; RevealPointer takes it off again.</summary>
+	private MouseEventHandler? _pointerWatch;
+
+	/// <summary>
+	/// The pointer is back; the move handler goes, so the next hide adds the only one.
+	/// </summary>
+	private void RevealPointer()
+	{
+		if (_pointerWatch != null) _host.PreviewMouseMove -= _pointerWatch;
+		_pointerWatch = null;
+		_pointerHidden = false;
+		Mouse.OverrideCursor = null;
 	}
 
 	// --- Window appearance --------------------------------------------------

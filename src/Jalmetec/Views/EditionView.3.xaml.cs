@@ -6,10 +6,8 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using VelteVo.Editor;
 using VelteVo.Jalmetec.Core;
 using VelteVo.Jalmetec.Model;
-using VelteVo.Jalmetec.ViewModels;
 
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
@@ -173,7 +171,7 @@ public sealed partial class EditionView : UserControl, IEditionView
                 }
                 // These are the same exclusions as BeginRowPress, so clicks on these areas keep
                 // their own meaning.
-                if (_store.CurrentMode == SongStore.Mode.Edit
+                if (_store.CurrentMode == SongStore.Mode.Check
                     && row.IsTrailingBlock(e.OriginalSource))
                 {
                     return;
@@ -269,7 +267,7 @@ public sealed partial class EditionView : UserControl, IEditionView
             var toggle = new MenuItem { Header = "Loop Song", IsCheckable = true, IsChecked = loop };
             toggle.Click += (_, _) =>
             {
-                _store.ToggleLoop(song);
+                _store.ToggleSongLoop(song);
                 Apply();
             };
             menu.Items.Add(toggle);
@@ -290,7 +288,7 @@ public sealed partial class EditionView : UserControl, IEditionView
             menu.Items.Add(new Separator());
         }
         AddMenuItem(song.Enabled ? "Skip" : "Unskip", () => _store.ToggleEnabled(song));
-        AddMenuItem("Delete", () => _store.DeleteSongButKeepFolder(song));
+        AddMenuItem("Delete", () => _store.DeleteFrom(song));
 
         menu.IsOpen = true;
     }
@@ -320,7 +318,7 @@ public sealed partial class EditionView : UserControl, IEditionView
             return;
         }
 
-        if (_store.CurrentMode == SongStore.Mode.Edit
+        if (_store.CurrentMode == SongStore.Mode.Check
             && row.IsTrailingBlock(e.OriginalSource))
         {
             return;
@@ -657,9 +655,15 @@ public sealed partial class EditionView : UserControl, IEditionView
         {
             return;
         }
-        Show(new SongEditorWindow(_store, _settings, id, pushOnEscape: true));
+        Show(new SongEditorWindow(_store, _settings, id, created: true));
         Apply();
     }
+
+    /// <summary>A new Song after the row, opened in the editor as the Add Song item does.</summary>
+    private void ShowAddSongDialog(Song after) => AddAndEdit(_store.AddBlankSong(after.Id));
+
+    /// <summary>A new note row after the row, opened in the editor.</summary>
+    private void ShowAddNoteRowDialog(Song after) => AddAndEdit(_store.AddNoteRow(after.Id));
 
     private void OpenEditor(Song song)
     {
@@ -667,6 +671,6 @@ public sealed partial class EditionView : UserControl, IEditionView
         {
             return;
         }
-        Show(new SongEditorWindow(_store, _settings, song.Id, pushOnEscape: false));
+        Show(new SongEditorWindow(_store, _settings, song.Id, created: false));
     }
 }

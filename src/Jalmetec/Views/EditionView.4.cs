@@ -50,7 +50,7 @@ public sealed partial class EditionView : UserControl, IEditionView
             Sections = current is { } c ? _store.ArrangementSections(c) : Array.Empty<ArrangementBarSection>(),
             SongId = current?.Id,
             Playing = _store.IsPlaying,
-            Edit = _store.CurrentMode == SongStore.Mode.Edit && !SongStore.ListenerLocked,
+            Edit = _store.CurrentMode == SongStore.Mode.Check && !SongStore.ListenerLocked,
             CanLoop = true,
             Looping = current is { } song && _store.IsLooping(song),
             Light = light,
@@ -114,6 +114,9 @@ public sealed partial class EditionView : UserControl, IEditionView
         else { ExitShowButton.BeginAnimation(OpacityProperty, null); ExitShowButton.Opacity = on ? 1 : 0; }
     }
 
+    /// <summary>True while Schedule Show Start is up, so a closing menu leaves the keyboard with it.</summary>
+    private bool TimerWindowOpen { get; set; }
+
     // Asks for the clock time at which the show starts.
     private void ScheduleShowStart()
     {
@@ -140,7 +143,9 @@ public sealed partial class EditionView : UserControl, IEditionView
             placeholder.Visibility = field.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         sheet.Loaded += (_, _) => field.Text = _store.ListenerClockStart is { } goal
             ? $"{goal.hours:D2}:{goal.minutes:D2}" : "";
+        TimerWindowOpen = true;
         sheet.ShowDialog();
+        TimerWindowOpen = false;
         // Cancel and text that fails to parse both leave the schedule as it was.
         if (sheet.Result == "Done" && SongStore.TryParseClockTime(field.Text, out var h, out var m))
         {

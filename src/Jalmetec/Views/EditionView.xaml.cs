@@ -88,7 +88,6 @@ public sealed partial class EditionView : UserControl, IEditionView
             {
                 case nameof(LiveSync.IsReceiving):
                 case nameof(LiveSync.SyncWorking):
-                case nameof(LiveSync.OscSilent):
                     _lights.Refresh(); break;
             }
             if (e.PropertyName == nameof(LiveSync.MetronomeOn)) Apply();
@@ -354,7 +353,7 @@ public sealed partial class EditionView : UserControl, IEditionView
             case AppAction.ToggleMode:
                 // The mode key is ignored while PlannedStart is set.
                 if (_store.PlannedStart is null)
-                    _store.SetModeByHand(_store.CurrentMode == SongStore.Mode.Show ? SongStore.Mode.Edit : SongStore.Mode.Show);
+                    _store.SetModeByHand(_store.CurrentMode == SongStore.Mode.Show ? SongStore.Mode.Check : SongStore.Mode.Show);
                 break;
             case AppAction.ToggleMetronome:
                 // Metronome on/off anywhere
@@ -370,7 +369,7 @@ public sealed partial class EditionView : UserControl, IEditionView
                     RecordButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 break;
             case AppAction.ToggleQueuing:
-                if (_store.CurrentMode == SongStore.Mode.Edit && !SongStore.ListenerLocked)
+                if (_store.CurrentMode == SongStore.Mode.Check && !SongStore.ListenerLocked)
                     _store.Queuing = !_store.Queuing;
                 break;
             case AppAction.ToggleFullScreen: _layout.ToggleFullScreen(); break;
@@ -490,10 +489,10 @@ public sealed partial class EditionView : UserControl, IEditionView
         string name = ShowRecovery.DisplayName(recovered);
         // without asking, the Show simply comes back exactly as it was
         var sheet = new SheetWindow(_host, _settings,
-            "Recover unsaved changes to “" + name + "”?", 460, window: false)
+            "Recover unsaved changes to “" + name + "”?", 460, bands: false)
             .Text("VelteVo closed before these changes were saved.");
         sheet.Button("Recover");
-        sheet.Button("Discard", cancel: true, highlight: true);
+        sheet.Button("Discard", isDefault: true, isCancel: true);
         if (ask) sheet.ShowDialog();
         else ShowLog.Line("·  Update: the Show is back as it was before the update");
         // The stored recovery is dropped whichever way the answer goes. Closing the sheet without
