@@ -68,8 +68,8 @@ public sealed class BackgroundPictureWindow : Window
         _error.Visibility = Visibility.Collapsed;
 
         Title = "Set Background";
-        SheetChrome.Dress(this, settings, SheetWidth, SheetHeight, 10, borderless: false, closeable: false);
-        Content = SheetChrome.Frame(Build(panelAspect), settings, closeable: false);
+        SheetChrome.Dress(this, settings, SheetWidth, SheetHeight, 10);
+        Content = SheetChrome.Frame(Build(panelAspect), settings);
 
         _settings.PropertyChanged += OnSettingsChanged;
         // Unsubscribing on close stops the settings object from keeping the closed window alive

@@ -74,7 +74,7 @@ public sealed class ModeChip : Border
         // The click asks for the opposite of the mode last passed to Update and does not repaint
         // by itself. Until Update runs, _mode holds the enum's default value.
         MouseLeftButtonDown += (_, _) =>
-            ModePicked?.Invoke(_mode == SongStore.Mode.Show ? SongStore.Mode.Studio : SongStore.Mode.Show);
+            ModePicked?.Invoke(_mode == SongStore.Mode.Show ? SongStore.Mode.Check : SongStore.Mode.Show);
     }
 
     public void Update(SongStore.Mode mode, AppSettings settings, bool locked = false)

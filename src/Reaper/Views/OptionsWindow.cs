@@ -78,7 +78,7 @@ public sealed class OptionsWindow : Window
 
         Owner = owner;
         Title = "Options";
-        SheetChrome.Dress(this, settings, 290, DesignHeight, PanelRadius, content: false);
+        SheetChrome.Dress(this, settings, 290, DesignHeight, PanelRadius);
         // Runs on Loaded, so the height is fitted to the work area the window actually sits on.
         Loaded += (_, _) => FitToPanel();
 
@@ -130,7 +130,7 @@ public sealed class OptionsWindow : Window
         };
         dock.Children.Add(_scroller);
 
-        _frame = SheetChrome.Frame(dock, settings, content: false, radius: PanelRadius, shadow: false);
+        _frame = (Border)SheetChrome.Frame(dock, settings, scrolls: false, cornerRadius: PanelRadius);
         Content = _frame;
 
         // Painted once before subscribing, so the first settings change finds the brushes already
@@ -343,7 +343,7 @@ public sealed class OptionsWindow : Window
             on => { Defaults.Set("saveCustomWindow", on); _main.SaveCustomWindowShape(on); }));
 
         _body.Children.Add(Link("Reset to Defaults", null,
-            () => { _main.ResetAppearanceToDefaults(confirm: true); Changed(); }));
+            () => { _main.ResetAppearanceToDefaults(recordingUndo: true); Changed(); }));
     }
 
     // ---- Setup --------------------------------------------------------
@@ -474,7 +474,7 @@ public sealed class OptionsWindow : Window
         {
             // Changes under 0.0001 are ignored, so they neither record undo nor write the value.
             if (Math.Abs(e.NewValue - e.OldValue) < 0.0001) return;
-            _store.RecordUndo(staleLayoutAgainstRenderedRows: true);
+            _store.RecordUndo(coalescing: true);
             Defaults.Set(key, e.NewValue);
             _settings.BumpLayout();
             _onChanged();

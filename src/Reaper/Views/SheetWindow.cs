@@ -34,7 +34,7 @@ public sealed class SheetWindow : Window
         Owner = owner;
         Title = "VelteVo";
         // No chrome row at all: transparent title bar, body under it, button off.
-        SheetChrome.Dress(this, settings, width, closeable: false, resizable: false);
+        SheetChrome.Dress(this, settings, width);
         if (owner is null)
         {
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -43,7 +43,7 @@ public sealed class SheetWindow : Window
         // added to an *existing* Grid and binds it to the Grid's *last* row,
         // which left the body blank.
         var frame = new StackPanel { Margin = new Thickness(bands ? 0 : 24) };
-        Content = SheetChrome.Frame(frame, settings, centered: true);
+        Content = SheetChrome.Frame(frame, settings);
         // An empty heading adds neither the heading nor the hairline under it, so the body opens
         // the card.
         if (heading.Length > 0)

@@ -22,7 +22,7 @@ namespace VelteVo.Reaper.Views
         public StartupGuideWindow(AppSettings settings)
         {
             Title = "VelteVo";
-            SheetChrome.Dress(this, settings, 470, closeInset: 10);
+            SheetChrome.Dress(this, settings, 470);
 
             var panel = new StackPanel { Margin = new Thickness(24) };
             panel.Children.Add(SheetChrome.Heading("Before You Start"));
@@ -90,7 +90,7 @@ namespace VelteVo.Reaper.Views
             };
 
             panel.Children.Add(bottom);
-            Content = SheetChrome.Frame(panel, settings, toolbar: true, inset: 10);
+            Content = SheetChrome.Frame(panel, settings);
         }
 
         private static FrameworkElement Step(AppSettings settings, string name, string body)
