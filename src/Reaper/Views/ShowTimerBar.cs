@@ -33,6 +33,8 @@ public sealed class ShowTimerBar : Grid
     bool _dragging;
     // The bar's resize, from the height and appearance when it began.
     double? _resizeFrom;
+    // What the counters were last built from.
+    string? _layout;
     AppearanceSnapshot? _resizeBefore;
 
     /// <summary>Raised when the bar asks for Schedule Show Start.</summary>
@@ -106,14 +108,24 @@ public sealed class ShowTimerBar : Grid
     IEnumerable<ShowTimerField> Fields => _settings.ShowTimerOrder
         .Where(f => !_settings.ShowTimerHidden.Contains(f) && (!ShowMode || _settings.ShowTimerFields.Contains(f)));
 
-    /// <summary>Rebuilds the counters from the settings and the mode, then their readings.</summary>
+    /// <summary>
+    /// Rebuilds the counters when the settings or the mode change what they show, then updates
+    /// their readings. The view calls this often, so an unchanged strip keeps its counters and a
+    /// press on one of them survives.
+    /// </summary>
     public void Refresh()
     {
-        Height = Math.Clamp(Defaults.Double(AppSettings.ShowTimerHeightKey, AppSettings.DefaultShowTimerHeight), LeastHeight, MostHeight);
+        // A resize in progress owns the height until it is released.
+        if (_resizeFrom is null)
+            Height = Math.Clamp(Defaults.Double(AppSettings.ShowTimerHeightKey, AppSettings.DefaultShowTimerHeight), LeastHeight, MostHeight);
         _grip.VerticalAlignment = _settings.ShowTimerAtTop ? VerticalAlignment.Bottom : VerticalAlignment.Top;
+        var light = _settings.IsLightBackground;
+        var layout = string.Join(",", Fields.Select(f => $"{f}:{_settings.ShowTimerFields.Contains(f)}:{Ink(f, light)}"))
+            + $"|{ShowMode}|{Height}|{_settings.Background}|{_settings.TextColor}";
+        if (layout == _layout) { UpdateValues(); return; }
+        _layout = layout;
         _cells.Children.Clear();
         _shown.Clear();
-        var light = _settings.IsLightBackground;
         var labelSize = Math.Max(8, Height * 0.14);
         var valueSize = Math.Max(12, Height * 0.38);
         foreach (var field in Fields)

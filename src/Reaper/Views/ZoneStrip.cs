@@ -64,7 +64,7 @@ public sealed class ZoneStrip : Panel
         // A transparent ground lets presses between zones reach the strip too.
         Background = Brushes.Transparent;
         // Subscribed only while on screen, so the static event never holds a discarded row.
-        Loaded += (_, _) => FractionsMoved += OnFractionsMoved;
+        Loaded += (_, _) => { FractionsMoved -= OnFractionsMoved; FractionsMoved += OnFractionsMoved; };
         Unloaded += (_, _) => FractionsMoved -= OnFractionsMoved;
         PreviewMouseLeftButtonDown += OnPress;
         PreviewMouseMove += OnMove;
