@@ -55,6 +55,9 @@ namespace VelteVo.Reaper.Views
             "• Appearance settings are saved with the Show, so each Show reopens as you left it. Reset to Defaults restores the appearance only; Options ▸ Setup ▸ Reset All to Defaults also clears the Hotkeys and MIDI Triggers.\n" +
             "• The timer bar can be moved to the top of the Setlist by dragging.\n" +
             "\n" +
+            "SHOW MARKERS & REGIONS\n" +
+            "Show Markers & Regions, the key beside Scan, switches the Setlist to Song, Start and End. Show Notes switches it back. Choose each Song’s start and end from the Markers and Regions REAPER reported. Click A or S on a row to switch Autoplay or Stop at Song End. Not available in SHOW Mode.\n" +
+            "\n" +
             "SHOW TIMER\n" +
             "The stopwatch in the toolbar adds a timing bar beside the Setlist: Runtime (the whole Show), Playing, Break and Remaining (Setlist playing time counting down). It runs while SHOW Mode is on. When SHOW Mode is off, click a counter to show or hide it, drag sideways to reorder, drag up or down to move the bar to the other side of the Setlist, right-click to color it, and drag the bar’s inner edge to resize it. The clock button beside the stopwatch, or its Hotkey in SHOW Mode, resets it. Right-click the timer bar and choose Schedule Show Start… to enter a time: Runtime counts down to it and the first Song starts playing at that moment. Reset Show Timer cancels it.\n" +
             "\n" +
