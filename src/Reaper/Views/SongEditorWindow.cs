@@ -484,10 +484,12 @@ public sealed class SongEditorWindow : Window
         {
             if (_leaving) return;
             _leaving = true;
+            _committed = true;
+            // A row added for this sheet goes as if it was never added.
+            if (_addNew) { _store.DiscardAdded(_songId); Close(); return; }
             // Deleting records its own undo step; the preview is taken back first so that step
             // holds the saved Song.
             Restore();
-            _committed = true;
             if (_store.IndexOf(_songId) is int index) _store.Delete([index]);
             Close();
         };
