@@ -422,7 +422,7 @@ public sealed partial class SongStore
                 break;
             case PairActionKind.Mode:
                 // Only 1 means Show. Any other value means Editor.
-                CurrentMode = action.Index == 1 ? Mode.Show : Mode.Editor;
+                CurrentMode = action.Index == 1 ? Mode.Show : Mode.Check;
                 break;
             case PairActionKind.ResetTimer:
                 ResetShowTimer();
@@ -441,7 +441,7 @@ public sealed partial class SongStore
                     ArmQueueForLoopEnd();
                     NoteLoopLetGo();
                     ReleaseLoop();
-                    UpdateQueueAfterLoop(stayInLoop: true);
+                    UpdateQueueAfterLoop(fromPress: true);
                 }
                 break;
             case PairActionKind.CueSection:
@@ -525,7 +525,7 @@ public sealed partial class SongStore
     private void ApplySyncedShow(byte[] bytes)
     {
         ShowFile? file;
-        try { file = ShowJson.Read(bytes); } catch { file = null; }
+        try { file = ShowJson.Read<ShowFile>(bytes); } catch { file = null; }
         // Legacy files, files for another DAW and files with nonzero Reads are dropped without
         // touching anything.
         if (file is null || file.IsLegacy || file.Daw != "reaper" || file.Reads != 0)
@@ -540,7 +540,7 @@ public sealed partial class SongStore
         var unsavedBefore = HasUnsavedChanges;
         var savedBefore = CurrentFilePath is not null;
         // Recorded before any change, so the whole update undoes as one step.
-        RecordUndo(allowMerge: false);
+        RecordUndo(coalescing: false);
         _markerPositions = file.MarkerPositions ?? new();
         _markerNames = file.MarkerNames ?? new();
         _regionPositions = file.RegionPositions ?? new();
@@ -549,7 +549,7 @@ public sealed partial class SongStore
         ReplaceSectionNames(file.SectionNames ?? new());
         ReplaceSectionColors(file.SectionColors ?? new());
         ReplaceLyrics(LyricsFromFile(file.Lyrics));
-        ApplySongs(file.Songs, resetEditor: false);
+        ApplySongs(file.Songs, keepingPlayback: false);
         SetlistSubtitle = file.SetlistSubtitle ?? string.Empty;
         Pairing.Shared.Quietly(() => Queuing = file.Queuing ?? false);
         // A file without a PDF keeps the current one.

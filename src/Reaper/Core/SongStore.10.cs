@@ -3,7 +3,6 @@ using VelteVo.Reaper.Reaper;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Threading;
-using VelteVo.Core;
 using VelteVo.Reaper.Model;
 using System.Threading.Tasks;
 using VelteVo.Reaper;
@@ -418,7 +417,7 @@ namespace VelteVo.Reaper.Core
 				// The first packet inside the 4 s window decides the result: the probe's reply
 				// gives Working or BrokenReply. If no packet arrives, the result is NoScript.
 				if (midi.ReceivedRecently())
-					return await midi.ProbeOscAsync() ? LinkVerdict.Working : LinkVerdict.BrokenReply;
+					return await midi.ProbeOscAsync() ? LinkVerdict.Ok : LinkVerdict.NoOsc;
 				// Polls every 100 ms. Resuming on the captured context keeps the loop on the WPF
 				// dispatcher thread.
 				await Task.Delay(100).ConfigureAwait(true);

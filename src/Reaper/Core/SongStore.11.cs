@@ -111,34 +111,6 @@ public sealed partial class SongStore : Observable
         public bool Sent;
     }
 
-    /// <summary>Where a loop has got to.</summary>
-    public readonly partial struct LoopRun : IEquatable<SongStore.LoopRun>
-    {
-        /// <summary>
-        /// double.Equals treats two NaN values as equal, so runs holding NaN times still compare
-        /// equal.
-        /// </summary>
-        public bool Equals(LoopRun other) =>
-            loopSongId == other.loopSongId
-            && index2 == other.index2
-            && loopStartSeconds.Equals(other.loopStartSeconds)
-            && endSeconds.Equals(other.endSeconds)
-            && engaged == other.engaged;
-
-        /// <summary>
-        /// Positional deconstruction follows this parameter order, so swapping StartSeconds and
-        /// EndSeconds here would still compile and quietly swap them at every call.
-        /// </summary>
-        public void Deconstruct(out Guid SongId, out int Index, out double StartSeconds, out double EndSeconds, out bool Engaged)
-        {
-            SongId = this.SongId;
-            Index = this.Index;
-            StartSeconds = this.StartSeconds;
-            EndSeconds = this.EndSeconds;
-            Engaged = this.Engaged;
-        }
-    }
-
     /// <summary>A section of a song, identified by its marker.</summary>
     public readonly record struct SectionMark(Guid Song, int Marker);
 

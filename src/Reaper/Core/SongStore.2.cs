@@ -61,7 +61,7 @@ public sealed partial class SongStore : Observable
             catch { _songs = new(); }
         }
         // Any stored value other than "show" opens in Setlist mode.
-        _mode = Defaults.String(ModeKey) == "show" ? Mode.Show : Mode.Setlist;
+        _mode = Defaults.String(ModeKey) == "show" ? Mode.Show : Mode.Check;
         _setlistSubtitle = Defaults.String(SubtitleKey) ?? string.Empty;
         if (Defaults.Data(PdfSettingsKey) is { } pdfData)
         {
@@ -289,16 +289,16 @@ public sealed partial class SongStore : Observable
         Delete(new[] { offset });
         // Truncate only if the stack is still at least this deep; if it has shrunk, RemoveRange
         // would throw.
-        if (snapshot is { } s && s.undoCount <= _undoStack.Count)
+        if (snapshot is { } s && s.Number <= _undoStack.Count)
         {
-            _undoStack.RemoveRange(s.undoCount, _undoStack.Count - s.undoCount);
+            _undoStack.RemoveRange(s.Number, _undoStack.Count - s.Number);
             _redoStack.Clear();
             _lastRecord = DateTime.MinValue;
             Raise(nameof(CanUndo));
             Raise(nameof(CanRedo));
             // A show that was clean before Add Song is clean again once the added row is
             // discarded.
-            if (!s.wasDirty) HasUnsavedChanges = false;
+            if (!s.Adds) HasUnsavedChanges = false;
             _addedRow = null;
         }
     }

@@ -28,6 +28,9 @@ namespace VelteVo.Reaper.Core
             Raise("HasCopiedSong");
         }
 
+        /// <summary>Whether a copied Song is waiting to be pasted.</summary>
+        public bool HasCopiedSong => _copiedSong is not null;
+
         public void PasteSong()
         {
             if (_copiedSong is not Song copied) return;
@@ -260,7 +263,7 @@ namespace VelteVo.Reaper.Core
             SuggestedName = null;
             // This stops the next launch from reopening the previous file.
             Defaults.Remove(LastProjectKey);
-            Pairing.Shared.Quietly(() => CurrentMode = Mode.Manual);
+            Pairing.Shared.Quietly(() => CurrentMode = Mode.Check);
             ApplySongs(new List<Song>(), false);
             SetlistSubtitle = string.Empty;
             ReplaceSectionNames(new Dictionary<int, string>());

@@ -380,6 +380,30 @@ public sealed partial class SongStore : Observable
         return true;
     }
 
+    /// <summary>
+    /// Launches the queued song now: seeks to its start while playing and notes it as a pending
+    /// launch. A press while a launch is pending drops it and the queue instead.
+    /// </summary>
+    public bool LaunchQueued()
+    {
+        if (!QueuingActive || QueuedSongId is not Guid queued) return false;
+        // If the pairing refuses the mirror, nothing changes here either.
+        if (!Pairing.Shared.Send(new PairAction(PairActionKind.LaunchQueued))) return false;
+        if (_pendingLaunch is not null) { _pendingLaunch = null; QueuedSongId = null; return false; }
+        if (IndexOf(queued) is not int index) { QueuedSongId = null; return false; }
+        var song = Songs[index];
+        if (song.IsNoteRow || song.NoPlayback || SongStartSeconds(song) is not { } start) return false;
+        _pendingLaunch = new PendingLaunch { Index = index, Marker = song.Marker };
+        SongLaunchTakesOver();
+        // Released and disarmed before the seek, so REAPER doesn't stop at the old end instead.
+        var keys = ReleaseKeys();
+        keys.AddRange(CancelArmedSongEndKeys());
+        keys.Add(ReaperAction.Seek(start));
+        SendLoop(keys);
+        QueuedSongId = null;
+        return true;
+    }
+
     /// <summary>Confirms a pending launch once the position falls within the
     /// first bar of the launched song, and makes that song current.</summary>
     private void UpdatePendingLaunch()

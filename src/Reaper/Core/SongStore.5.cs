@@ -251,7 +251,7 @@ public sealed partial class SongStore : Observable {
             PairingGate.WithOwnStop(() => Pairing.Shared.Quietly(() => Stop(true)));
             return;
         }
-        if (CurrentMode == Mode.Randomized
+        if (CurrentMode == Mode.Show
             && CurrentIndex is { } random
             && NextPlayableIndex(random) is { } randomNext && Songs[randomNext].Autoplay) {
             SuppressMirroring(0.5);
@@ -317,7 +317,7 @@ public sealed partial class SongStore : Observable {
     // Numbers key positions in BOTH timelines — MIDI seconds wins where present (markers moved in REAPER carry it)
     public (double Start, double End)? LoopSpan(SongLoop loop) {
         if (!loop.IsSet) return null;
-        if (loop.Bounds == LoopBoundKind.Markers) {
+        if (loop.Bounds == LoopBounds.Marker) {
             // Zero-length or reversed spans resolve to nothing.
             if (MarkerSeconds(loop.StartMarker) is not { } s || MarkerSeconds(loop.EndMarker) is not { } e || e <= s)
                 return null;
@@ -329,7 +329,7 @@ public sealed partial class SongStore : Observable {
     // A Loop's length in bars — from REAPER's bar numbers where given, else from seconds
     public double? LoopBars(SongLoop loop) {
         if (!loop.IsSet || Midi is not { } midi) return null;
-        if (loop.Bounds == LoopBoundKind.Markers) {
+        if (loop.Bounds == LoopBounds.Marker) {
             ReaperCue? start = null, end = null;
             foreach (var marker in midi.Markers) {
                 // With duplicate numbers, the last marker listed wins.

@@ -183,6 +183,25 @@ namespace VelteVo.Reaper.Core
         }
 
         /// <summary>
+        /// A quiet, gated listener arms its REAPER: Play is pressed so REAPER waits on the main's
+        /// clock and starts with it. Arming again first switches Timecode Sync back on, in case
+        /// REAPER let go of it meanwhile.
+        /// </summary>
+        private void NotifyPairingChanged(bool again)
+        {
+            // Nothing to arm once released, while the main is heard playing, while REAPER already
+            // runs, or while a restart guard holds Play back.
+            if (!Pairing.Shared.IsListening || !PairingGate.IsGating || PairingGate.SyncReleased
+                || _mainPlayingHeard == true || IsPlaying || Midi?.TransportRunning == true
+                || DateTime.UtcNow < _restartGuardUntil) return;
+            var keys = new List<ReaperAction>();
+            if (again) keys.Add(ReaperAction.TimecodeSync(true));
+            keys.Add(ReaperAction.Play());
+            ShowLog.Line("·  Pairing: quiet — this REAPER is armed on the main's clock");
+            ReaperController.Send(keys, ReportError);
+        }
+
+        /// <summary>
         /// After the main restarted with another song: (1) stop,
         /// (2) pick the new song and cue it, (3) Play once the new song has settled.
         /// </summary>
@@ -523,7 +542,7 @@ namespace VelteVo.Reaper.Core
         /// </summary>
         private void AdoptPaired(PairState state)
         {
-            CurrentMode = state.Show ? Mode.Show : Mode.Song;
+            CurrentMode = state.Show ? Mode.Show : Mode.Check;
             Queuing = state.Queuing;
 
             // Mode and queuing are taken over even when the row index is out of range.

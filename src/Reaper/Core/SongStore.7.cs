@@ -1,6 +1,5 @@
 using VelteVo.Reaper.Model;
 using VelteVo.Reaper.Reaper;
-using VelteVo.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;

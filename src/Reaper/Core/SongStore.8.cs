@@ -184,7 +184,7 @@ public sealed partial class SongStore : Observable
         if (targets.Count == 0) return;
         // One click, one undo step — even over a whole selection. One refresh for all
         // the rows, not one per row.
-        RecordUndo(repeating: false);
+        RecordUndo(coalescing: false);
         // Any target already on turns all off, and only when none is on do all turn on. For
         // example, two of three on turns all three off.
         var levelled = Levelled(targets, get);
@@ -264,6 +264,9 @@ public sealed partial class SongStore : Observable
     {
         var usedEnds = _songs.Where(CountsAsARow).Select(s => s.LengthEndMarker).ToHashSet();
         return [.. options.Where(l => !usedEnds.Contains(l.Number))];
+
+        // The other setlist rows; a note row ends nowhere, and the row's own end stays free to it.
+        bool CountsAsARow(Song other) => other.Id != song.Id && !other.IsNoteRow;
     }
 
     /// <summary>What's free as a setlist row's start: the row's own current start, or a point that isn't another

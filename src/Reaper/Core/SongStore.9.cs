@@ -57,12 +57,6 @@ public sealed partial class SongStore : Observable
         }
     }
 
-    private sealed class SendTicket
-    {
-        public bool HadWork;
-        public bool Failed;
-    }
-
     /// <summary>
     /// An empty key list marks the ticket as having no work, so finishing it never clears
     /// CommError.
@@ -145,12 +139,12 @@ public sealed partial class SongStore : Observable
         if (song.IsNoteRow)
         {
             // A note row isn't playable, so don't move REAPER for one either.
-            if (CurrentMode == Mode.Controller) CurrentIndex = index;
+            if (CurrentMode == Mode.Check) CurrentIndex = index;
             return;
         }
         SuppressMirroring(0.4);
         SyncMarkerIfLive();
-        Go(index, playVisual: true);
+        Go(index, sending: true);
         SendPositionAfterRowChange();
     }
 
@@ -168,7 +162,7 @@ public sealed partial class SongStore : Observable
         // stopped controller has a playable cued song and CountInBars set; the same bars are kept
         // so both machines count the same.
         int? listenerCueBars = null;
-        if (CurrentMode == Mode.Controller
+        if (CurrentMode == Mode.Check
             && Pairing.Shared.IsPaired && !Pairing.Shared.IsListening && !IsPlaying
             && CurrentSong is var maybeSong
             && maybeSong.HasValue
@@ -192,7 +186,7 @@ public sealed partial class SongStore : Observable
             // one, else the first.
             var next = (CurrentIndex is int from ? NextNavIndex(from) : null) ?? FirstNavIndex();
             if (next == null) return;
-            Go(next.Value, playVisual: true);
+            Go(next.Value, sending: true);
         }
 
         if (CurrentSong?.NoPlayback == true)
@@ -202,9 +196,9 @@ public sealed partial class SongStore : Observable
         }
 
         // The plugin count-in is used only by an unpaired controller.
-        if (CurrentMode == Mode.Controller && !Pairing.Shared.IsPaired && StartWithPluginCountIn()) return;
+        if (CurrentMode == Mode.Check && !Pairing.Shared.IsPaired && StartWithPluginCountIn()) return;
 
-        if (CurrentMode == Mode.Controller && !Pairing.Shared.IsPaired
+        if (CurrentMode == Mode.Check && !Pairing.Shared.IsPaired
             && CountInStart(null) is { } countIn)
         {
             StartPlayback(countIn: countIn);
@@ -239,7 +233,7 @@ public sealed partial class SongStore : Observable
             ShowTimer.ShowFinished();
             return;
         }
-        Go(next.Value, playVisual: true);
+        Go(next.Value, sending: true);
         if (CurrentMode == Mode.Show && Songs[next.Value].Autoplay)
         {
             StartPlayback();
@@ -257,7 +251,7 @@ public sealed partial class SongStore : Observable
         if (!Pairing.Shared.Send(new PairAction(PairActionKind.PlaySong, index))) return;
         SyncMarkerIfLive();
         // The selection moves visually only if already playing or the song has no playback.
-        Go(index, playVisual: IsPlaying || song.NoPlayback);
+        Go(index, sending: IsPlaying || song.NoPlayback);
         if (song.NoPlayback) return;
         StartPlayback();
     }
@@ -329,7 +323,7 @@ public sealed partial class SongStore : Observable
             ArmQueueForLoopEnd();
             NoteLoopLetGo();
             ReleaseLoop();
-            UpdateQueueAfterLoop(startQueue: true);
+            UpdateQueueAfterLoop(fromPress: true);
             return;
         }
         // While playing, a queued section and then a queued song take the press before Stop does.
@@ -366,7 +360,7 @@ public sealed partial class SongStore : Observable
             ShowTimer.ShowFinished();
         }
         SyncMarkerIfLive();
-        if (CurrentMode == Mode.Controller)
+        if (CurrentMode == Mode.Check)
         {
             if (atSongEnd)
             {
@@ -382,7 +376,7 @@ public sealed partial class SongStore : Observable
         {
             if (FirstPlayableIndex() is int first)
             {
-                Go(first, playVisual: true);
+                Go(first, sending: true);
                 return;
             }
             StopAndRecue();
@@ -400,7 +394,7 @@ public sealed partial class SongStore : Observable
             }
             else _pendingLaunch = null;
 
-            Go(next, playVisual: true);
+            Go(next, sending: true);
             if (Songs[next].Autoplay)
             {
                 StartPlayback();
@@ -445,6 +439,31 @@ public sealed partial class SongStore : Observable
     }
 
     // REAPER started playing.
+    /// <summary>
+    /// REAPER's transport stopped without the app asking. Stopped at the armed song end, it is
+    /// the song's own end; anywhere else it is the operator's Stop. Either way REAPER is already
+    /// stopped, so no Stop is sent back to it.
+    /// </summary>
+    private void HandleExternalStop()
+    {
+        if (Scanning || !IsPlaying) return;
+        // A listener's REAPER stops with its main; the main's Stop arrives over the pairing.
+        if (Pairing.Shared.IsListening) return;
+        // The app's own send may be what stopped it: look again once that has settled.
+        if (_pendingNavigations != 0 || DateTime.UtcNow < _followSuppressedUntil)
+        {
+            LookAgainAfterPause();
+            return;
+        }
+        _dawStoppedItself = true;
+        try
+        {
+            if (_stopAtEndArmed && StoppedAtArmedEnd()) StopAtSongEnd();
+            else Stop();
+        }
+        finally { _dawStoppedItself = false; }
+    }
+
     private void HandleExternalStart()
     {
         if (Scanning || IsPlaying) return;
@@ -505,7 +524,7 @@ public sealed partial class SongStore : Observable
         {
             if (FirstPlayableIndex() is int first)
             {
-                Go(first, playVisual: true);
+                Go(first, sending: true);
                 return;
             }
         }
@@ -514,7 +533,7 @@ public sealed partial class SongStore : Observable
         var keys = ReleaseKeys();
         keys.Add(ReaperAction.Stop());
         var stopTicket = BeginSend(keys);
-        ReaperController.Send(keys, ErrorReporter(stopTicket), onSent: () => FinishSend(stopTicket));
+        ReaperController.Send(keys, ErrorReporter(stopTicket), onComplete: () => FinishSend(stopTicket));
         // Cleared at once, without waiting for the send to finish.
         IsPlaying = false;
         if (IsLastPlayable(CurrentIndex))

@@ -94,7 +94,7 @@ public sealed partial class SongStore : Observable
                     {
                         // Only loops bounded by Markers refer to Marker numbers, so only they are
                         // rekeyed.
-                        if (loops[n].Bounds != LoopBounds.UnderMarkers) continue;
+                        if (loops[n].Bounds != LoopBounds.Marker) continue;
                         var loop = loops[n];
                         if (moved.TryGetValue(loop.StartMarker, out var start))
                             loop.StartMarker = start;
@@ -162,6 +162,23 @@ public sealed partial class SongStore : Observable
         orphaned.AddRange(matched.Orphaned.Select(RefName));
         report.Orphaned = orphaned;
         return (report, additions);
+
+        // A Marker-bounded loop with an end whose Marker moved to another number.
+        bool IsMovedLoop(SongLoop loop) => loop.Bounds == LoopBounds.Marker
+            && (moved.ContainsKey(loop.StartMarker) || moved.ContainsKey(loop.EndMarker));
+
+        // The project's cue of that kind and number now, if it has one.
+        MarkerReconciler.Cue? FindCue(SongKind kind, int number)
+            => cues.FirstOrDefault(c => c.Kind == kind && c.Number == number);
+
+        // A new Marker strictly inside an area a Song already covers is one of its sections; one
+        // within 2 frames of an edge still starts a Song of its own.
+        bool NotInSpans((int Index, SongBuilder.Mark Mark) c)
+            => !spans.Any(s => c.Mark.Position > s.Start + 2 && c.Mark.Position < s.End - 2);
+
+        // An unnamed row is reported by its cue, so the report never lists an empty name.
+        static string RefName(MarkerReconciler.SongRef r)
+            => r.Name.Trim().Length > 0 ? r.Name : $"{r.Kind} {r.Marker}";
     }
 
     // The project's Markers or Regions changed: applies the new catalogue.

@@ -63,8 +63,7 @@ public sealed partial class SongStore
         // Engages slightly early, LoopEnter seconds before the loop start.
         if (!loop.Engaged && position >= loop.StartSeconds - LoopEnter)
         {
-            LoopRun engaged = loop;
-            engaged.Engaged = true;
+            LoopRun engaged = loop with { Engaged = true };
             CurrentLoop = engaged;
             _loopedThisRun = true;
         }
@@ -223,9 +222,30 @@ public sealed partial class SongStore
 
     private void RunProgressLineOn(ProgressMotion motion)
     {
-        motion.RunUntil = Stopwatch.GetTimestamp() + ProgressMotion.CoastTicks;
+        motion = motion with { RunUntil = Stopwatch.GetTimestamp() + ProgressMotion.CoastTicks };
         PlaybackProgress = motion;
         PlaybackProgressChanged?.Invoke();
+    }
+
+    /// <summary>
+    /// The progress timer's tick: the line follows REAPER's playhead through the current song.
+    /// An unchanged position between REAPER's reports keeps the line running on; with no fresh
+    /// position it coasts to a halt.
+    /// </summary>
+    private void UpdateProgressLine()
+    {
+        if (!IsPlaying || CurrentSong is not { IsNoteRow: false } song
+            || SongLengthFrames(song) is not { } length || length <= 0)
+        {
+            ClearProgressLine();
+            return;
+        }
+        if (PositionElapsedFrames() is not { } elapsed) return;
+        double fraction = Math.Clamp((double)elapsed / length, 0d, 1d);
+        if (PlaybackProgress is { } motion && motion.Song == song.Id && _lastNotedProgress == fraction)
+            RunProgressLineOn(motion);
+        else
+            NoteProgress(song.Id, fraction, FramesPerSecond / (double)length);
     }
 
     private void ClearProgressLine()
@@ -329,6 +349,12 @@ public sealed partial class SongStore
         }
         return positional;
     }
+
+    /// <summary>
+    /// A handover from this song to the next is under way, so its end runs on into the next
+    /// song rather than stopping.
+    /// </summary>
+    private bool HandoverApplies(VelteVo.Reaper.Model.Song song) => _handover is { } h && h.SongId == song.Id;
 
     private bool StopAtEndDue()
     {

@@ -23,7 +23,7 @@ public sealed partial class SongStore : Observable
 
     private bool _hasUnsavedChanges = false;
 
-    private Mode _mode = Mode.Studio;
+    private Mode _mode = Mode.Check;
 
     private string? _currentFilePath;
 
@@ -112,10 +112,9 @@ public sealed partial class SongStore : Observable
     private SectionMark? _countingIn;
     private double? _countInUntil;
     private double _countInFrom;
-    private (int, double, bool)? _sectionLaunch;
-    private int? _pendingSectionLocate;
+    private (int Marker, double Seconds, bool JumpQuantized)? _sectionLaunch;
     private (Guid, QueuedLoopLaunch)? _releasedLoop;
-    private (Guid, int, double)? _startingIn;
+    private (Guid Song, int Marker, double Seconds)? _startingIn;
     private int? _sectionLaunchLeaving;
     private double? _countInStaleReading;
     private (int, DateTime)? _mainCountIn;
@@ -269,7 +268,7 @@ public sealed partial class SongStore : Observable
             // second, frames 300 to 600 are 10 s to 20 s, and a loop from 9.995 s to 20.005 s
             // covers them.
             var loop = ArrangementLoop.None;
-            if (loopEnd is { } endId && loops.Any(l => l.Bounds == LoopBounds.Markers
+            if (loopEnd is { } endId && loops.Any(l => l.Bounds == LoopBounds.Marker
                     && l.StartMarker == point.Id && l.EndMarker == endId))
             {
                 loop = ArrangementLoop.Single;
@@ -321,6 +320,33 @@ public sealed partial class SongStore : Observable
                 _sectionColors.TryGetValue(point.Id, out var colour) ? colour : null));
         }
         return sections;
+    }
+
+    /// <summary>
+    /// What ArrangementSections asks about the place a song opens on: whether a marker stands
+    /// there, within PositionTolerance.
+    /// </summary>
+    private sealed class RegionStartMatcher
+    {
+        public Song song;
+        public int start;
+
+        public bool IsRegionNear(int frames) => Math.Abs(frames - start) <= PositionTolerance * FramesPerSecond;
+
+        public bool IsRegionNearPair(KeyValuePair<int, int> marker) => IsRegionNear(marker.Value);
+    }
+
+    /// <summary>
+    /// Picks a marker at a region's opening that is not where another song ends, so the region's
+    /// first section takes a marker that belongs to it.
+    /// </summary>
+    private sealed class RegionEndFilter
+    {
+        public RegionStartMatcher matcher = null!;
+        public HashSet<int> ends = null!;
+
+        public bool IsUnendedRegion(KeyValuePair<int, int> marker) =>
+            !ends.Contains(marker.Key) && matcher.IsRegionNear(marker.Value);
     }
 
     /// <summary>
@@ -453,7 +479,7 @@ public sealed partial class SongStore : Observable
         updated.Loops = [.. song.Loops];
         // Only the first loop with exactly these bounds is removed.
         var index = updated.Loops.FindIndex(
-            l => l.Bounds == LoopBounds.Markers
+            l => l.Bounds == LoopBounds.Marker
                 && l.StartMarker == marker && l.EndMarker == end);
         if (index >= 0) updated.Loops.RemoveAt(index);
         else updated.Loops.Add(SongLoop.Markers(marker, end));

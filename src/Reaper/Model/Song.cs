@@ -94,6 +94,14 @@ public struct Song : IEquatable<Song>
         Kind == SongKind.Marker && !NoPlayback && LengthMarker is int m && m != Marker ? m : null;
 
     /// <summary>
+    /// Whether the song has an end to stop at: a region ends with itself, a marker song needs a
+    /// length marker or a fixed length.
+    /// </summary>
+    [JsonIgnore]
+    public readonly bool HasDuration =>
+        Kind == SongKind.Region || LengthEndMarker is not null || LengthSeconds is not null;
+
+    /// <summary>
     /// Marker numbers that hold this song when they play — its
     /// <see cref="LengthEndMarker"/> and every set marker-bounded loop's
     /// endpoints. Region numbers are <see cref="HeldRegions"/>.

@@ -198,7 +198,7 @@ public static class ReaperController
             return;
         }
 
-        if (!Licensing.RuntimeFlags.StopRequested())
+        if (!Licensing.RuntimeFlags.StopRequested)
         {
             if (onComplete is not null) OnUi(onComplete);
             return;

@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using Licensing;
 using VelteVo.Reaper.Model;
-using VelteVo.Tools;
-using ReaperLink = global::Reaper.ReaperLink;
 
 namespace VelteVo.Reaper.Reaper;
 
@@ -170,7 +168,7 @@ public sealed class ReaperSync : Observable
     public void Start()
     {
         if (_started) return;
-        if (!RuntimeFlags.StopRequested()) return;
+        if (!RuntimeFlags.StopRequested) return;
         _started = true;
         // The handlers are attached before the link starts, so the first messages are not lost.
         ReaperLink.Shared.OnOsc = HandleOsc;
