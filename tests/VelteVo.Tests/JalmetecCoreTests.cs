@@ -184,11 +184,7 @@ public class JalmetecSetlistPdfTests
     public void TheSetlistIsRenderedOnOnePage()
     {
         // PDFsharp's resolver reads the Windows font folder; Debian's DejaVu stands in for it here.
-        var fonts = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Fonts");
-        Directory.CreateDirectory(fonts);
-        foreach (var (face, dejaVu) in new[] { ("arial.ttf", "DejaVuSans.ttf"), ("arialbd.ttf", "DejaVuSans-Bold.ttf"),
-                     ("ariali.ttf", "DejaVuSans-Oblique.ttf"), ("arialbi.ttf", "DejaVuSans-BoldOblique.ttf") })
-            File.Copy(Path.Combine("/usr/share/fonts/truetype/dejavu", dejaVu), Path.Combine(fonts, face), overwrite: true);
+        DejaVuFonts.StandIn();
 
         var items = Enumerable.Range(1, 40)
             .Select(i => new SetlistPdf.Item(i, $"Song number {i}", i % 3 == 0 ? "capo 2" : null!, false))

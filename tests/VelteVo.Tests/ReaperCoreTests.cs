@@ -317,19 +317,33 @@ public class ReaperRecoveryTests
 }
 
 /// <summary>
-/// The setlist PDF. Its fonts come from Windows' font folder; on Linux that folder name is empty,
-/// so the resolver looks in Fonts under the working folder, where the test puts a system face.
+/// PDFsharp's resolvers read Windows' font folder; on Linux that folder's name is empty, so they
+/// look in Fonts under the working folder, where DejaVu stands in for Arial.
 /// </summary>
+internal static class DejaVuFonts
+{
+    public static void StandIn()
+    {
+        var fonts = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Fonts");
+        Directory.CreateDirectory(fonts);
+        foreach (var (face, dejaVu) in new[] { ("arial.ttf", "DejaVuSans.ttf"), ("arialbd.ttf", "DejaVuSans-Bold.ttf"),
+                     ("ariali.ttf", "DejaVuSans-Oblique.ttf"), ("arialbi.ttf", "DejaVuSans-BoldOblique.ttf") })
+        {
+            // Both editions' tests lay the faces down at the same time, so each lands whole by a rename.
+            var temporary = Path.Combine(fonts, Guid.NewGuid() + ".tmp");
+            File.Copy(Path.Combine("/usr/share/fonts/truetype/dejavu", dejaVu), temporary);
+            File.Move(temporary, Path.Combine(fonts, face), overwrite: true);
+        }
+    }
+}
+
+/// <summary>The setlist PDF, rendered through PDFsharp with no WPF type on its path.</summary>
 public class ReaperSetlistPdfTests
 {
     [Fact]
     public void TheSetlistRendersAsOnePdfPage()
     {
-        var face = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
-        var fonts = Path.Combine(Environment.CurrentDirectory, "Fonts");
-        Directory.CreateDirectory(fonts);
-        foreach (var name in new[] { "arial.ttf", "arialbd.ttf", "ariali.ttf", "arialbi.ttf" })
-            File.Copy(face, Path.Combine(fonts, name), overwrite: true);
+        DejaVuFonts.StandIn();
 
         var items = new List<SetlistPdf.Item>
         {

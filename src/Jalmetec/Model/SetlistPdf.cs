@@ -170,7 +170,9 @@ internal sealed class WindowsFonts : IFontResolver
         {
             // Repeated exports keep the resolver installed the first time instead of replacing it.
             if (_installed) return;
-            GlobalFontSettings.FontResolver = new WindowsFonts();
+            // PDFsharp keeps one resolver a process and refuses a second once fonts were read;
+            // the REAPER edition's reads the same Windows faces, so one already there is kept.
+            GlobalFontSettings.FontResolver ??= new WindowsFonts();
             _installed = true;
         }
     }

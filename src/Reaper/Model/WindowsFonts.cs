@@ -40,7 +40,9 @@ internal sealed class WindowsFonts : IFontResolver
             // The check and the set happen under the same lock, so concurrent first calls install
             // only one resolver.
             if (_installed) return;
-            GlobalFontSettings.FontResolver = new WindowsFonts();
+            // PDFsharp keeps one resolver a process and refuses a second once fonts were read;
+            // the Jalmetec edition's reads the same Windows faces, so one already there is kept.
+            GlobalFontSettings.FontResolver ??= new WindowsFonts();
             _installed = true;
         }
     }
