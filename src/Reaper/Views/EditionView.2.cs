@@ -458,4 +458,80 @@ public sealed partial class EditionView : UserControl, IEditionView
         panel.Left = Math.Clamp(panelLeft, area.Left, Math.Max(area.Left, area.Right - panel.Width));
         panel.Top = Math.Clamp(panelTop, area.Top, Math.Max(area.Top, area.Bottom - panel.Height));
     }
+
+    /// <summary>
+    /// Publishes the chrome brushes the menus, sheets, scroll bars and toolbar keys look up by
+    /// key, for the current background.
+    /// </summary>
+    private void PublishChromeBrushes(BackgroundChoice background)
+    {
+        var resources = Application.Current.Resources;
+        var light = background.IsLight();
+        var ink = _settings.TextColor;
+        resources["ChromeBack"] = new SolidColorBrush(background.WindowColor());
+        resources["ChromeInk"] = new SolidColorBrush(ink);
+        var panel = background.PanelColor();
+        var lane = RowMetrics.Solid(AppTheme.WithOpacity(ink, 0.065), panel);
+        resources["ListLane"] = new SolidColorBrush(lane);
+        resources["ListLaneLine"] = new SolidColorBrush(RowMetrics.Solid(AppTheme.WithOpacity(ink, 0.14), panel));
+        // The thumb is blended over the lane colour it sits on, not over the panel.
+        resources["ListThumb"] = new SolidColorBrush(RowMetrics.Solid(AppTheme.WithOpacity(ink, 0.33), lane));
+        resources["MenuBarInk"] = new SolidColorBrush(RowMetrics.Solid(AppTheme.WithOpacity(ink, 0.55), MainWindow.CaptionBand(background.WindowColor())));
+        resources["ChromeHover"] = new SolidColorBrush(AppTheme.WithOpacity(light ? Colors.Black : Colors.White, 0.1));
+        resources["ChromePlate"] = new SolidColorBrush(AppTheme.WithOpacity(light ? Colors.Black : Colors.White, 0.2));
+        resources["ChromePressed"] = new SolidColorBrush(AppTheme.WithOpacity(light ? Colors.Black : Colors.White, 0.18));
+        resources["ChromeLine"] = new SolidColorBrush(SheetChrome.Hairline(_settings));
+        // A black background gets a slightly stronger plate, 0.12 against 0.1.
+        var plate = new SolidColorBrush(light
+            ? AppTheme.WithOpacity(Colors.Black, 0.08)
+            : AppTheme.WithOpacity(Colors.White, background == BackgroundChoice.Black ? 0.12 : 0.1));
+        // Frozen, it cannot be changed after it goes into the application resources.
+        plate.Freeze();
+        resources["ToolbarPlate"] = plate;
+        resources["ChromeDisabled"] = new SolidColorBrush(RowMetrics.Solid(AppTheme.WithOpacity(ink, 0.35), background.WindowColor()));
+        resources["ChromeAccent"] = new SolidColorBrush(AppTheme.Blue(light));
+    }
+
+    public Edition Edition => VelteVo.Edition.Reaper;
+
+    public UserControl Element => this;
+
+    public double MenuBarHeight => MainMenu.Visibility == Visibility.Collapsed ? 0 : MainMenu.ActualHeight;
+
+    public (Color, Color, Color, bool) Chrome =>
+        (_settings.Background.WindowColor(), _settings.TextColor,
+         RowMetrics.DividerColor(_settings.IsLightBackground), _settings.IsLightBackground);
+
+    public bool ConfirmDiscard() => _store.ConfirmDiscardingChanges();
+
+    public string ChooseFileToOpen() => _store.ChooseShowToOpen();
+
+    public void OpenPath(string path)
+    {
+        ResetSetlistView();
+        // An open that returns no appearance leaves the current settings as they are.
+        if (_store.OpenFile(path) is { } appearance) _settings.Apply(appearance);
+        Apply();
+    }
+
+    public void NewShow()
+    {
+        // The appearance baseline is reset only when a new Show was made; Apply runs either way.
+        if (_store.NewShow(true))
+        {
+            ResetSetlistView();
+            _store.ResetAppearanceBaseline(_settings.Snapshot());
+        }
+        Apply();
+    }
+
+    /// <summary>Shown through the store's LastError, like every other error of this view.</summary>
+    public void ReportError(string message) => _store.LastError = message;
+
+    public void HandlePreviewKeyDown(KeyEventArgs e) => OnPreviewKeyDown(this, e);
+
+    public void HandlePreviewKeyUp(KeyEventArgs e) => OnPreviewKeyUp(this, e);
+
+    /// <summary>Full screen, strip and custom shape change the chrome, so the view is re-applied.</summary>
+    private void OnLayoutChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => Apply();
 }

@@ -6,8 +6,10 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
+using System.Windows.Threading;
 using VelteVo.Reaper.Core;
 using VelteVo.Reaper.Model;
+using VelteVo.Reaper.Reaper;
 
 namespace VelteVo.Reaper.Views;
 
@@ -141,11 +143,11 @@ public sealed partial class EditionView : UserControl, IEditionView
 	private void OfferRecovery(ShowRecovery.Envelope recovered, bool ask = true)
 	{
 		var name = ShowRecovery.DisplayName(recovered);
-		var offer = new SheetWindow(_host, _settings, $"Recover unsaved changes to “{name}”?", 460, afterReaper: false)
+		var offer = new SheetWindow(_host, _settings, $"Recover unsaved changes to “{name}”?", 460, bands: false)
 			.Text("VelteVo closed before these changes were saved.");
 		offer.Button("Recover");
 		// Discard is the default answer, so confirming without choosing discards.
-		offer.Button("Discard", cancel: true, defaultAnswer: true);
+		offer.Button("Discard", isDefault: true, isCancel: true);
 		// Without asking, no sheet is shown and the recovered state is always applied.
 		if (ask)
 		{
@@ -231,7 +233,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 			ScanButton.IsEnabled = !_store.EditingLocked && !_store.Scanning;
 			_icons[SetlistButton].Opacity = _setlistView ? 1.0 : 0.45;
 			SetlistButton.IsEnabled = !SongStore.ListenerLocked;
-			SetlistButton.ToolTip = Tooltip(AppAction.ToggleSetlist, station: _setlistView ? "Show Notes" : "Show Markers & Regions");
+			SetlistButton.ToolTip = Tooltip(AppAction.ToggleSetlist, name: _setlistView ? "Show Notes" : "Show Markers & Regions");
 			// Stays enabled while armed even when editing is locked, so recording can still be
 			// disarmed.
 			RecordButton.IsEnabled = !_store.EditingLocked || _store.RecordArmed;
@@ -240,7 +242,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 			MetronomeButton.IsEnabled = !SongStore.ListenerLocked;
 			MetronomeButton.ToolTip = Tooltip(AppAction.ToggleMetronome, inShow ? null : "Turns the metronome in REAPER on or off.");
 			ApplyCountInKey();
-			FullScreenButton.ToolTip = Tooltip(AppAction.ToggleFullScreen, station: _layout.IsFullScreen ? "Exit Full Screen" : null);
+			FullScreenButton.ToolTip = Tooltip(AppAction.ToggleFullScreen, name: _layout.IsFullScreen ? "Exit Full Screen" : null);
 			StripButton.ToolTip = Tooltip(AppAction.ToggleStrip,
 				_layout.IsStrip ? null : "Shrinks the window to a strip along the bottom of the screen.",
 				_layout.IsStrip ? "Restore Window" : null);
@@ -254,7 +256,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 			ShowTimerResetButton.ToolTip = Tooltip(AppAction.ResetShowTimer, "Resets the Show Timer to zero.");
 			OptionsButton.ToolTip = "Options";
 			// Enabled when time has accrued or the timer is not stopped.
-			ShowTimerResetButton.IsEnabled = _store.ShowTimer.TotalSeconds > 0 || _store.ShowTimer.State != ShowTimer.Phase.Stopped;
+			ShowTimerResetButton.IsEnabled = _store.ShowTimer.TotalSeconds > 0 || _store.ShowTimer.State != ShowTimer.ShowState.Idle;
 			ApplyTitle();
 			_modeChip.Update(_store.CurrentMode, _settings, SongStore.ListenerLocked);
 			var (chipState, chipDetail) = ModeChip.TooltipParts();
@@ -263,7 +265,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 			// Hidden rather than Collapsed keeps its space in Show mode, so the toolbar does not
 			// shift when it is hidden.
 			ExitShowButton.Visibility = inShow ? ((_store.PlannedStart is null && !SongStore.ListenerLocked) ? Visibility.Visible : Visibility.Hidden) : Visibility.Collapsed;
-			ExitShowButton.ToolTip = Tooltip(AppAction.ToggleMode, station: "Exit SHOW Mode");
+			ExitShowButton.ToolTip = Tooltip(AppAction.ToggleMode, name: "Exit SHOW Mode");
 			// Stops any pending hide before the cross is set from the current hover state.
 			_exitCrossHide.Stop();
 			ShowExitCross(inShow && Toolbar.IsMouseOver);
@@ -554,5 +556,346 @@ public sealed partial class EditionView : UserControl, IEditionView
 		}
 		// _timerBar must exist whenever a timer bar is shown.
 		_timerBar!.Refresh();
+	}
+
+	// When the Pairing role flips, everything that depends on it is re-applied.
+	private void OnPairingRoleChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+	{
+		// Other property changes on Pairing are ignored; only these two change what the view
+		// shows.
+		if (e.PropertyName == "IsListening" || e.PropertyName == "IsMain") Apply();
+	}
+
+	// Runs once, after the first layout pass has given the controls their positions and sizes.
+	private void OnFirstLoaded(object sender, RoutedEventArgs e)
+	{
+		Loaded -= OnFirstLoaded;
+		Apply();
+	}
+
+	// Coming back asks REAPER for its Markers and Regions again, but only after being away.
+	private void OnHostDeactivated(object? sender, EventArgs e)
+	{
+		// A switch to one of the app's own windows is not being away.
+		if (!AppActivation.IsActive) _wasAway = true;
+	}
+
+	private void OnHostActivated(object? sender, EventArgs e)
+	{
+		if (!_wasAway) return;
+		_wasAway = false;
+		_store.RefreshCatalogue();
+	}
+
+	/// <summary>
+	/// The per-launch setup: opens the Show to start with, then the last project, starts the
+	/// recovery autosave, and queues the recovery offer, the first-run guide and the tour.
+	/// </summary>
+	public void Start(EditionStart start)
+	{
+		// Taken before anything below opens a Show; offered once the window is up.
+		var recovery = ShowRecovery.TakeAtLaunch();
+		// A Show carried across an update comes back without asking.
+		bool wentCarried = UpdateCheck.TakeCarriedShow();
+
+		switch (start)
+		{
+			case EditionStart.OpenFile open:
+				if (_store.OpenFile(open.Path) is { } opened) _settings.Apply(opened);
+				break;
+			case EditionStart.Empty:
+				_store.NewShow(false);
+				break;
+		}
+
+		// The last project's settings are applied last, so they win over the opened file's.
+		if (_store.OpenLastProject() is { } fromLast) _settings.Apply(fromLast);
+		_store.StartRecoveryAutosave();
+
+		if (recovery is not null)
+		{
+			// Queued, so the modal offer has a shown window as its parent.
+			Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, () => OfferRecovery(recovery, !wentCarried));
+		}
+
+		// Cleared before it is applied, so a saved frame is used once per launch.
+		if (_store.PendingWindowFrame is { } frame) { _store.PendingWindowFrame = null; _layout.ApplySavedFrame(frame); }
+		// After the saved frame, so a frame saved on another screen layout comes back on screen.
+		_layout.FitToScreen();
+		_layout.SetAlwaysOnTop(_settings.AlwaysOnTop);
+		InstallGlobalKeysIfWanted();
+		Apply();
+
+		Loaded += OnFirstLoaded;
+
+		// The first-run guide only when there is no recovery to offer.
+		if (recovery is null)
+			Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, OfferFirstRunGuide);
+		Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, ScheduleTour);
+	}
+
+	/// <summary>
+	/// The first-launch tour starts only after two ticks in a row with the window loaded,
+	/// active, laid out and no owned window open.
+	/// </summary>
+	private void ScheduleTour()
+	{
+		if (FirstLaunchTour.HasBeenShown || _tourTimer is not null) return;
+		// Consecutive clear ticks; any blocked tick starts the count again.
+		int free = 0;
+		_tourTimer = new DispatcherTimer(DispatcherPriority.ApplicationIdle) { Interval = TimeSpan.FromMilliseconds(500) };
+		_tourTimer.Tick += (_, _) =>
+		{
+			if (FirstLaunchTour.HasBeenShown) { StopTourTimer(); return; }
+			bool prompting = _host.OwnedWindows.Count > 0 || !_host.IsActive || !IsLoaded || ContentHost.ActualWidth <= 0;
+			free = prompting ? 0 : free + 1;
+			if (free < 2) return;
+			// Stopped first, so a later tick can't start the tour a second time.
+			StopTourTimer();
+			StartTour();
+		};
+		_tourTimer.Start();
+	}
+
+	private void StopTourTimer()
+	{
+		_tourTimer?.Stop();
+		_tourTimer = null;
+	}
+
+	/// <summary>Mounts the tour in ContentHost, above everything else there.</summary>
+	private void StartTour()
+	{
+		if (_tour is not null) return;
+		bool light = _settings.IsLightBackground;
+		_tour = new TourOverlay(
+			TourSteps(),
+			TourTargets,
+			new TourColors(_settings.Background.WindowColor(), AppTheme.DefaultInk(light),
+				_settings.Background.TagInk(), AppTheme.Red(light), light),
+			OpenTutorial, CloseTour);
+		Panel.SetZIndex(_tour, 100);
+		ContentHost.Children.Add(_tour);
+	}
+
+	/// <summary>Every way the tour ends runs here: take it off the screen and let go.</summary>
+	private void CloseTour()
+	{
+		if (_tour is null) return;
+		ContentHost.Children.Remove(_tour);
+		_tour = null;
+	}
+
+	/// <summary>The controls each tour stop outlines; a stop with no controls outlines nothing.</summary>
+	private IEnumerable<FrameworkElement> TourTargets(TourStop stop) => stop switch
+	{
+		TourStop.Lamps => new FrameworkElement[] { StatusLightsHost },
+		TourStop.Scan => new FrameworkElement[] { SetlistButton, ScanButton },
+		TourStop.Setlist => new FrameworkElement[] { ListPanel },
+		TourStop.Bars => new FrameworkElement[] { ArrangementButton, LyricsButton },
+		TourStop.Window => new FrameworkElement[] { StripButton, FullScreenButton },
+		TourStop.Show => new FrameworkElement[] { ModeChipHost },
+		TourStop.Timer => new FrameworkElement[] { ShowTimerButton, ShowTimerResetButton },
+		TourStop.Record => new FrameworkElement[] { CountInButton, MetronomeButton, RecordButton },
+		TourStop.Options => new FrameworkElement[] { OptionsButton },
+		TourStop.TimerBar => new FrameworkElement[] { TimerPanelTop, TimerPanelBottom },
+		TourStop.ArrangementBar => new FrameworkElement[] { ArrangementPanelTop, ArrangementPanelBottom },
+		TourStop.LyricsBar => new FrameworkElement[] { LyricsPanelLeft, LyricsPanelRight },
+		_ => Array.Empty<FrameworkElement>(),
+	};
+
+	/// <summary>The tour's steps, in the order the user sees them, each title with the hotkeys of its controls.</summary>
+	private List<TourStep> TourSteps() => new()
+	{
+		new(TourStop.Lamps, "Connection lamps",
+			"These lamps show the **connection status** to **REAPER**. Both lamps have to be green for the connection to work."),
+		new(TourStop.Scan, "Show Markers & Regions" + HotkeyHint(AppAction.ToggleSetlist) + ", Scan" + HotkeyHint(AppAction.ScanMarkers),
+			$"Click Scan{HotkeyHint(AppAction.ScanMarkers)} to read the position of every **Marker** and **Region** in your REAPER project and import new ones. Run **Scan** after you add or delete Markers or Regions. Show Markers & Regions{HotkeyHint(AppAction.ToggleSetlist)} lets you pick each Song’s **Start** and **End** manually."),
+		new(TourStop.Setlist, "Setlist",
+			"Double-click a row to open the **Edit window**. Drag rows to rearrange your Setlist. You can reorder, resize or hide the columns. Use **Options ▸ Appearance** to change text sizes, colors and the background."),
+		new(TourStop.Bars, "Arrangement Bar" + HotkeyHint(AppAction.ToggleArrangementBar) + ", Lyrics" + HotkeyHint(AppAction.ToggleLyrics),
+			"The **Arrangement Bar** shows the sections of the current Song. The **Lyrics** bar displays the words for each section of the Song.",
+			new[] { TourStop.ArrangementBar, TourStop.LyricsBar }),
+		new(TourStop.Window, $"Full Screen{HotkeyHint(AppAction.ToggleFullScreen)}, Bottom Strip{HotkeyHint(AppAction.ToggleStrip)}, Custom Window{HotkeyHint(AppAction.CustomWindow)}",
+			"To save your preferred window size and position, use **Save Custom Window Shape** in **Options ▸ Appearance**. Custom Window" + HotkeyHint(AppAction.CustomWindow) + " brings it back."),
+		new(TourStop.Timer, "Show Timer bar" + HotkeyHint(AppAction.ToggleShowTimer),
+			"Click a timer to choose whether it appears in **SHOW Mode**. In SHOW Mode, double-click the bar to open **Schedule Show Start**. Press Reset Show Timer" + HotkeyHint(AppAction.ResetShowTimer) + " to reset the timers or to cancel a scheduled Show start.",
+			new[] { TourStop.TimerBar }),
+		new(TourStop.Record, $"Count-In{HotkeyHint(AppAction.ToggleCountIn)}, Metronome{HotkeyHint(AppAction.ToggleMetronome)}, Record Mode{HotkeyHint(AppAction.ToggleRecord)}",
+			$"**Count-In**{HotkeyHint(AppAction.ToggleCountIn)} starts playback one or two bars early. **Metronome**{HotkeyHint(AppAction.ToggleMetronome)} toggles REAPER’s metronome. Turn on Record Mode{HotkeyHint(AppAction.ToggleRecord)} to record your performance. While it is on, VelteVo runs **recording in REAPER** instead of playback."),
+		new(TourStop.Show, "SHOW Mode" + HotkeyHint(AppAction.ToggleMode),
+			"Enter SHOW Mode" + HotkeyHint(AppAction.ToggleMode) + " for your performance. It locks editing and most **Hotkeys**. When a Song ends, the next Song is armed automatically."),
+		new(TourStop.Options, "Options",
+			"Customize the **Appearance** and **Setup**, and assign custom Hotkeys or MIDI triggers."),
+		new(null, "Need more help?", "Read the full Tutorial, or visit our website at " + FirstLaunchTour.Website + "."),
+	};
+
+	/// <summary>
+	/// Lets go of every subscription into shared objects, the timers and the background work,
+	/// so nothing outlives the view. Safe to call more than once.
+	/// </summary>
+	public void Stop()
+	{
+		_host.Deactivated -= OnHostDeactivated;
+		_host.Activated -= OnHostActivated;
+		_layout.PropertyChanged -= OnLayoutChanged;
+		Pairing.Shared.PropertyChanged -= OnPairingRoleChanged;
+		_pairLamp.Unhook();
+		_timerBar.Unhook();
+		_midi.OnTrigger = null;
+		DismissProgressSheets();
+		_globalKeys.Dispose();
+		_presence.Dispose();
+		_store.Shutdown();
+		_sync.Stop();
+		StopTourTimer();
+		CloseTour();
+	}
+
+	public void LicenceChanged(bool allowed)
+	{
+		// The link to REAPER runs only while the licence allows it.
+		if (allowed) _sync.Start();
+		else _sync.Stop();
+		Apply();
+	}
+
+	/// <summary>
+	/// The "Before You Start" guide, then either the REAPER setup or a check that the link
+	/// works. Skipped when a Show was opened or this edition started for a paired Show.
+	/// </summary>
+	private void OfferFirstRunGuide()
+	{
+		ShowLog.Line("·  first-run windows: checking");
+		if (_store.OpenedExistingShow)
+		{
+			ShowLog.Line("·  Before You Start: not shown — a Show was opened");
+			return;
+		}
+		if (Pairing.Shared.StartedForSyncedShow)
+		{
+			// Consumed here, so it skips the guide once.
+			Pairing.Shared.StartedForSyncedShow = false;
+			ShowLog.Line("·  Before You Start: not shown — this edition started for a paired Show");
+			return;
+		}
+		bool guideShown = false;
+		if (_store.StartupGuideHidden)
+		{
+			ShowLog.Line("·  Before You Start: not shown — switched off");
+		}
+		else
+		{
+			var guide = new StartupGuideWindow(_settings) { Owner = _host };
+			ShowLog.Line("·  Before You Start: shown");
+			guide.ShowDialog();
+			ShowLog.Line("·  Before You Start: closed");
+			guideShown = true;
+			// This only ever switches the guide off.
+			if (guide.Suppressed) _store.StartupGuideHidden = true;
+		}
+		// The setup follows a shown guide unless it was suppressed, or whenever the store asks
+		// for it; otherwise the link is only checked.
+		if ((guideShown && !_store.LinkSetupSuppressed) || _store.ShouldPromptLinkSetup)
+		{
+			_store.MarkLinkSetupPrompted();
+			ShowSetupByItself();
+		}
+		else
+		{
+			CheckLinkWorking();
+		}
+	}
+
+	/// <summary>
+	/// Polls for up to a minute whether the running Publisher Script is current once REAPER is
+	/// up, and opens the setup when it is not and nothing else is on screen.
+	/// </summary>
+	private async void WarnIfOutdatedScriptAfterLaunch()
+	{
+		for (int tries = 0; tries < 30; tries++)
+		{
+			await System.Threading.Tasks.Task.Delay(2000);
+			if (!ReaperPresence.IsReaperRunning || _store.LinkSetupSuppressed) return;
+			// Null means the running script's version isn't known yet, so polling goes on.
+			if (ReaperLink.Shared.RunningScriptIsCurrent is bool isCurrent)
+			{
+				if (isCurrent || _host.OwnedWindows.Count > 0) return;
+				ShowSetupByItself();
+				return;
+			}
+		}
+	}
+
+	/// <summary>Opens the setup when REAPER is running but the link doesn't work or runs an outdated script.</summary>
+	private async void CheckLinkWorking()
+	{
+		if (!ReaperPresence.IsReaperRunning || _store.LinkSetupSuppressed || _linkCheckRunning) return;
+		_linkCheckRunning = true;
+		SongStore.LinkVerdict verdict;
+		try
+		{
+			verdict = await _store.VerifyLinkAsync();
+		}
+		finally
+		{
+			_linkCheckRunning = false;
+		}
+		// An unknown script version passes when the link works.
+		if (verdict == SongStore.LinkVerdict.Ok && ReaperLink.Shared.RunningScriptIsCurrent != false) return;
+		if (_host.OwnedWindows.Count > 0) return;
+		ShowSetupByItself();
+	}
+
+	/// <summary>
+	/// Whether the window may close: carries the Show across an update, and otherwise asks
+	/// about unsaved changes.
+	/// </summary>
+	public bool ConfirmClose()
+	{
+		if (UpdateCheck.QuittingForUpdate)
+		{
+			// The Show is carried across only if the recovery file was written.
+			if (_store.WriteRecoveryForUpdate()) UpdateCheck.CarryShowAcrossUpdate();
+			DismissProgressSheets();
+			return true;
+		}
+		// A Show from the main machine of a pair closes without a prompt, and its recovery goes.
+		if (!_store.HasUnsavedChanges || _store.ShowFromMain)
+		{
+			if (_store.HasUnsavedChanges) _store.DiscardRecovery();
+			DismissProgressSheets();
+			return true;
+		}
+		bool cancelled = false;
+		switch (AskDiscard(true))
+		{
+			case SongStore.DiscardAnswer.Save:
+				_store.SaveShow(_settings.Snapshot());
+				// A save that failed or was backed out of leaves changes unsaved and keeps the window.
+				cancelled = _store.HasUnsavedChanges;
+				break;
+			case SongStore.DiscardAnswer.Cancel:
+				cancelled = true;
+				break;
+			case SongStore.DiscardAnswer.Discard:
+				_store.DiscardRecovery();
+				break;
+		}
+		// On a cancelled close any running scan or import goes on.
+		if (!cancelled) DismissProgressSheets();
+		return !cancelled;
+	}
+
+	/// <summary>Ends any scan or import still running and closes their progress sheets.</summary>
+	private void DismissProgressSheets()
+	{
+		// Closing a sheet only unmounts it, so a running task is told to stop.
+		if (_store.ScanningMarkers) _store.CancelScan();
+		if (_store.Importing) _store.CancelImport();
+		_scanSheet?.Finish();
+		_importSheet?.Finish();
+		_scanSheet = null;
+		_importSheet = null;
 	}
 }

@@ -89,7 +89,7 @@ public sealed partial class EditionView : UserControl, IEditionView
             Sections = song is { } s ? _store.ArrangementSections(s) : Array.Empty<ArrangementBarSection>(),
             SongId = song?.Id,
             Playing = _store.IsPlaying,
-            Edit = _store.CurrentMode == SongStore.Mode.Edit && !SongStore.ListenerLocked,
+            Edit = _store.CurrentMode == SongStore.Mode.Check && !SongStore.ListenerLocked,
             CanLoop = true,
             AtTop = _settings.ArrangementBarAtTop,
             Ink = _settings.DefaultInk,
@@ -214,7 +214,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         var tagFace = new Typeface(RowMetrics.UiFont, FontStyles.Normal, FontWeights.Bold,
             FontStretches.Normal);
         double MeasureTextWidth(string text, Typeface face, double fontSize) =>
-            RowMetrics.MeasureText(text, dip, face, fontSize);
+            new TextMeasurer { PixelsPerDip = dip }.MeasureTextWidth(text, face, fontSize);
         double widest = 0;
         foreach (var song in _store.Songs)
         {

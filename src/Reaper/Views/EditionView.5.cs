@@ -104,7 +104,7 @@ namespace VelteVo.Reaper.Views
                     // While editing is locked the pick reverts: the row is
                     // redrawn as it was.
                     if (_store.EditingLocked) { Apply(); return; }
-                    _store.ToggleEnabled(e.song);
+                    _store.ToggleEnabled(e.Song);
                     Apply();
                 };
                 row.AutoplayToggled += (_, song) =>
@@ -119,7 +119,7 @@ namespace VelteVo.Reaper.Views
                     _store.ToggleStopAtEnd(song);
                     Apply();
                 };
-                row.ColumnMoved += (_, e) => MoveColumn(e.column, e.before);
+                row.ColumnMoved += (_, e) => MoveColumn(e.Column, e.Before);
                 row.PreviewMouseLeftButtonDown += (_, e) => BeginRowPress(row, e);
                 row.MouseMove += (_, e) => TrackRowDrag(row, e);
                 row.MouseLeftButtonUp += (_, e) => EndRowDrag(row, e);
@@ -130,7 +130,7 @@ namespace VelteVo.Reaper.Views
                     if (row.Song is not { } song) return;
                     // A click on a row's trailing white block (song list) is a
                     // selection, never a launch.
-                    if (_store.CurrentMode == Core.SongStore.Mode.Song
+                    if (_store.CurrentMode == Core.SongStore.Mode.Check
                         && row.IsTrailingBlock(e.OriginalSource)) return;
                     // A double-click on the setlist's own numbered boxes is not
                     // a launch either.
@@ -187,31 +187,31 @@ namespace VelteVo.Reaper.Views
                 item.Click += (_, _) => action();
                 menu.Items.Add(item);
             }
-            Item("Add Song…", () => AddAndEdit(_store.AddSong()));
-            Item("Add Note Row…", () => AddAndEdit(_store.AddNoteRow()));
+            Item("Add Song…", () => AddAndEdit(_store.AddBlankSong(song.Id)));
+            Item("Add Note Row…", () => AddAndEdit(_store.AddNoteRow(song.Id)));
             if (!song.IsNoteRow)
-                Item("Play", () => PlaySelection());
+                Item("Play", () => { _store.Play(song); Apply(); });
             Item("Edit…", () => OpenEditor(song));
             // Loop control applies only to media rows; note rows have no media.
             if (!song.IsNoteRow && _store.SongLoopState(song) is { } loopChecked)
             {
                 var loopItem = new MenuItem { Header = "Loop Song", IsCheckable = true, IsChecked = loopChecked };
-                loopItem.Click += (_, _) => { _store.ToggleLoop(song); Apply(); };
+                loopItem.Click += (_, _) => { _store.ToggleSongLoop(song); Apply(); };
                 menu.Items.Add(loopItem);
             }
             menu.Items.Add(new Separator());
             if (!song.IsNoteRow)
-                Item("Copy", () => _store.CopySong());
-            Item("Duplicate", () => AddAndEdit(_store.DuplicateSong(song.Id)));
+                Item("Copy", () => { _store.CopySong(song); Apply(); });
+            Item("Duplicate", () => { _store.DuplicateSong(song); Apply(); });
             if (!song.IsNoteRow)
             {
                 // Paste only shows once something has actually been copied.
                 if (_store.HasCopiedSong)
-                    Item("Paste", () => AddAndEdit(_store.PasteSong()));
+                    Item("Paste", () => { _store.PasteSong(song); Apply(); });
                 menu.Items.Add(new Separator());
             }
             Item(song.Enabled ? "Skip" : "Unskip", () => { _store.ToggleEnabled(song); Apply(); });
-            Item("Delete", () => { _store.RemoveSong(song.Id); Apply(); });
+            Item("Delete", () => { _store.DeleteFrom(song); Apply(); });
             menu.IsOpen = true;
         }
 
@@ -231,7 +231,7 @@ namespace VelteVo.Reaper.Views
             if (row.Song == null) return;
             // The trailing white block is a selection aid (Song-mode click),
             // not a drag grip; neither is a setlist box.
-            if (_store.CurrentMode == Core.SongStore.Mode.Song
+            if (_store.CurrentMode == Core.SongStore.Mode.Check
                 && row.IsTrailingBlock(e.OriginalSource))
                 return;
             if (SetlistOn && SongRowControl.IsSetlistBox(e.OriginalSource))
@@ -318,7 +318,7 @@ namespace VelteVo.Reaper.Views
                 if (song.Id == drag.Id) continue;
                 if (!drag.Rows.TryGetValue(song.Id, out var slot)) continue;
                 // Above a row's middle line, the drop point sits before it.
-                if (y < slot.Center) return i;
+                if (y < slot.Height) return i;
             }
             return _store.Songs.Count;
         }

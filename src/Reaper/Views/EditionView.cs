@@ -7,16 +7,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using VelteVo.Reaper.Core;
-using VelteVo.Reaper.Help;
 using VelteVo.Reaper.Model;
-using VelteVo.Reaper.Pdf;
 using VelteVo.Reaper.Reaper;
-using VelteVo.Reaper.Reaper.Arrangements;
-using VelteVo.Reaper.Sync;
-using MessageBox = VelteVo.Reaper.Core.MessageBox;
-using Defaults = VelteVo.Reaper.Core.Defaults;
-using MidiEvent = VelteVo.Reaper.Core.MidiEvent;
-using MidiEvents = VelteVo.Reaper.Core.MidiEvents;
 
 namespace VelteVo.Reaper.Views;
 
@@ -94,7 +86,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         CountInButton.ContextMenuOpening += (_, e) =>
         {
             // Handled stops the menu opening outside edition mode or while the listener is locked.
-            if (_store.CurrentMode != VelteVo.Reaper.Core.SongStore.Mode.Edition || VelteVo.Reaper.Core.SongStore.ListenerLocked) { e.Handled = true; return; }
+            if (_store.CurrentMode != VelteVo.Reaper.Core.SongStore.Mode.Check || VelteVo.Reaper.Core.SongStore.ListenerLocked) { e.Handled = true; return; }
             var menu = CountInButton.ContextMenu;
             menu.Items.Clear();
             // Rebuilt on every opening so the check mark follows the current count. Each item's
@@ -125,7 +117,7 @@ public sealed partial class EditionView : UserControl, IEditionView
     // the key's action: Alt steps the bar count instead, 1 <-> 2
     private void ToggleCountIn(bool bars = false)
     {
-        if (_store.CurrentMode != VelteVo.Reaper.Core.SongStore.Mode.Edition || VelteVo.Reaper.Core.SongStore.ListenerLocked) return;
+        if (_store.CurrentMode != VelteVo.Reaper.Core.SongStore.Mode.Check || VelteVo.Reaper.Core.SongStore.ListenerLocked) return;
         // Any count other than 1 steps to 1.
         if (bars) _settings.CountInBars = _settings.CountInBars == 1 ? 2 : 1;
         else _settings.CountIn = !_settings.CountIn;
@@ -138,7 +130,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         CountInButton.IsEnabled = !VelteVo.Reaper.Core.SongStore.ListenerLocked;
         CountInButton.ToolTip = Tooltip(VelteVo.Reaper.Core.AppAction.ToggleCountIn);
         // the bars the playback counts in, only while counting in and in edition mode
-        _store.CountInBars = _settings.CountIn && _store.CurrentMode == VelteVo.Reaper.Core.SongStore.Mode.Edition ? _settings.CountInBars : null;
+        _store.CountInBars = _settings.CountIn && _store.CurrentMode == VelteVo.Reaper.Core.SongStore.Mode.Check ? _settings.CountInBars : null;
         // The count digit can change the key's width, so the toolbar floor is measured again.
         QueueToolbarMinimum();
     }
@@ -161,7 +153,7 @@ public sealed partial class EditionView : UserControl, IEditionView
     {
         // the floor of the window: the toolbar's content width, and the lyrics panels' page
         double floor = _settings.LyricsBar ? System.Math.Ceiling(644.0) : 0;
-        if (_store.CurrentMode != SongStore.Mode.Edition)
+        if (_store.CurrentMode != SongStore.Mode.Check)
         {
             // Outside edition mode the toolbar doesn't count, only the lyrics floor. The 1px
             // tolerance keeps sub-pixel noise from resetting MinWidth and relaying out the window.
@@ -246,9 +238,9 @@ public sealed partial class EditionView : UserControl, IEditionView
             LastAlign = _settings.LyricsAlign, Scale = _settings.LyricsScale, Fit = _settings.LyricsFit, OnLeft = _settings.LyricsBarOnLeft,
             Ink = _settings.DefaultInk,
             Rule = RowMetrics.DividerColor(light), RuleWidth = 2,
+            // every named colour but the greys, resolved for the current light
+            Palette = new ColorChoiceList<(string, Color?)>(NamedColor.All.Where(c => c.Kind != NamedColorKind.Gray).Select(c => (c.Label(), c.Resolve(light))).ToList()),
         };
-        // every named colour but the greys, resolved for the current light
-        state.Palette = new ColorChoiceList<(string, Color?)>(NamedColor.All.Where(c => c.Kind != NamedColorKind.Gray).Select(c => (c.Label(), c.Resolve(light))).ToList());
         return state;
     }
 
@@ -322,7 +314,7 @@ public sealed partial class EditionView : UserControl, IEditionView
     // The key's action - the setlist editor view toggling on a key. Edition mode only.
     private void ToggleSetlist()
     {
-        if (_store.CurrentMode != VelteVo.Reaper.Core.SongStore.Mode.Edition || VelteVo.Reaper.Core.SongStore.ListenerLocked) return;
+        if (_store.CurrentMode != VelteVo.Reaper.Core.SongStore.Mode.Check || VelteVo.Reaper.Core.SongStore.ListenerLocked) return;
         _setlistView = !_setlistView;
         // leaving the setlist editor drops the focused box
         if (!_setlistView) _setlistFocus = null;
@@ -335,7 +327,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         // now.
         if (!_store.SetlistEditorRequested) return;
         _store.SetlistEditorRequested = false;
-        if (_store.CurrentMode != VelteVo.Reaper.Core.SongStore.Mode.Edition || VelteVo.Reaper.Core.SongStore.ListenerLocked || _setlistView) return;
+        if (_store.CurrentMode != VelteVo.Reaper.Core.SongStore.Mode.Check || VelteVo.Reaper.Core.SongStore.ListenerLocked || _setlistView) return;
         _setlistView = true;
         Apply();
     }

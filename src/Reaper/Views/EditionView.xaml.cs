@@ -1,10 +1,8 @@
 namespace VelteVo.Reaper.Views;
 
 using VelteVo.Reaper.Core;
-using VelteVo.Reaper.Content;
-using VelteVo.Reaper.Content.Pdf;
 using VelteVo.Reaper.Model;
-using Setlists = VelteVo.Reaper.Content.Setlists;
+using VelteVo.Reaper.Reaper;
 
 using System;
 using System.Linq;
@@ -149,7 +147,7 @@ public sealed partial class EditionView : UserControl, IEditionView
             this._pointerHidden = false;
             // In Show mode, or while the options menu is open, the override stays cleared and the
             // elements' own cursors apply.
-            if (this._store.CurrentMode != SongStore.Mode.Show && this._optionsMenu is null)
+            if (this._store.CurrentMode != SongStore.Mode.Show && this._optionsPanel is null)
                 Mouse.OverrideCursor = Cursors.Arrow;
         };
     }
@@ -283,14 +281,14 @@ public sealed partial class EditionView : UserControl, IEditionView
 
         this._sync.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName is nameof(Synchroniser.IsReceiving)
-                                  or nameof(Synchroniser.SyncWorking)
-                                  or nameof(Synchroniser.OscSilent))
+            if (e.PropertyName is nameof(ReaperSync.IsReceiving)
+                                  or nameof(ReaperSync.SyncWorking)
+                                  or nameof(ReaperSync.OscSilent))
             {
                 this._lights.Refresh();
             }
 
-            if (e.PropertyName == nameof(Synchroniser.MetronomeOn)) this.Apply();
+            if (e.PropertyName == nameof(ReaperSync.MetronomeOn)) this.Apply();
         };
 
         this._presence.PropertyChanged += (_, _) =>
@@ -327,7 +325,7 @@ public sealed partial class EditionView : UserControl, IEditionView
     private void SetBackground(BackgroundChoice choice)
     {
         // A discrete choice, so recorded for undo.
-        if (this._settings.Background != choice) this._store.RecordUndo(coalesce: false);
+        if (this._settings.Background != choice) this._store.RecordUndo(coalescing: false);
         this._settings.Background = choice;
         this.Apply();
     }
@@ -335,7 +333,7 @@ public sealed partial class EditionView : UserControl, IEditionView
     private void SetPlaybackTime(PlaybackTime mode)
     {
         // A discrete choice, recorded like the background is.
-        if (this._settings.PlaybackTime != mode) this._store.RecordUndo(coalesce: false);
+        if (this._settings.PlaybackTime != mode) this._store.RecordUndo(coalescing: false);
         this._settings.PlaybackTime = mode;
         this.Apply();
     }
