@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO;
 using System.Windows;
 using Licensing;
 
@@ -86,7 +87,7 @@ public static class LiveController
             }
             return;
         }
-        if (!RuntimeFlags.StopRequested())
+        if (!RuntimeFlags.StopRequested)
         {
             if (onComplete is not null)
             {
