@@ -239,11 +239,15 @@ public sealed class ReaperSetupWindow : Window
     {
         try
         {
+            var running = ReaperPresence.CheckNow();
+            var surfaceAdded = ReaperLink.ConfiguredSurface() is null;
             ReaperInstaller.Install();
             _installFailed = false;
-            _installMessage.Text = ReaperPresence.CheckNow()
-                ? "Installed. Restart REAPER to start the script and the OSC surface."
-                : "Installed. Start REAPER to run the script.";
+            // A running REAPER writes its own reaper.ini back when it quits, which would drop a
+            // surface added now.
+            _installMessage.Text = !running ? "Installed. Start REAPER to run the script."
+                : surfaceAdded ? "Installed, but REAPER was running: quit REAPER, click Reinstall so the OSC surface stays, then start REAPER."
+                : "Installed. Restart REAPER to start the script.";
             ShowLog.Line("·  REAPER: Publisher Script installed");
         }
         catch (ReaperInstaller.InstallException e)
