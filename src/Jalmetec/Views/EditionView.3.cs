@@ -253,7 +253,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 		StopTourTimer();
 		CloseTour();
 		// The hidden pointer is an application-wide override, so it must not outlive the view.
-		RevealPointer();
+		if (_pointerHidden) RevealPointer();
 	}
 
 	public void LicenceChanged(bool allowed)
