@@ -69,7 +69,7 @@ public sealed class EditionHost : IEditionShell
         {
             // The first-run chooser is shown without animation and cannot be dismissed.
             PickerIsFirstRun = true;
-            _window.ShowPicker(animated: false);
+            _window.ShowPicker(canDismiss: false);
         }
     }
 
@@ -81,7 +81,7 @@ public sealed class EditionHost : IEditionShell
         // One DAW among several: let the chooser switch rather than assume
         // Show › New Show is about the one already up.
         PickerIsFirstRun = View is null;
-        _window.ShowPicker(animated: !PickerIsFirstRun);
+        _window.ShowPicker(canDismiss: !PickerIsFirstRun);
     }
 
     public void ChooseEdition(Edition edition)
