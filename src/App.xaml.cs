@@ -49,9 +49,11 @@ public partial class App : System.Windows.Application
         // rather than just dying.
         DispatcherUnhandledException += OnDispatcherException;
 
-        // The licence window reads the UI font under its hidden key, so the font is published
-        // under that key too.
+        // The licence window reads the UI font, its prose style and its button style under hidden
+        // keys, so each is published under that key too.
         Resources[StringTable.StringEntry27()] = Resources["UiFont"];
+        Resources[StringTable.StringEntry29()] = Resources["SheetProse"];
+        Resources[StringTable.StringEntry62()] = Resources["SheetButton"];
 
         var window = new MainWindow(Midi);
         MainWindow = window;
