@@ -320,7 +320,8 @@ public sealed partial class SongStore : Observable
         _dawStoppedItself = true;
         try
         {
-            if (atSongEnd) PairingGate.WithOwnStop(() => Stop(true));
+            // The song's own end goes where the tick's does, so an autoplaying next song starts.
+            if (atSongEnd) StopAtSongEnd();
             else Stop(false);
         }
         finally { _dawStoppedItself = false; }
