@@ -288,6 +288,9 @@ public sealed partial class SongStore : Observable
         // Start markers were already set from the plan above, so with includingStart left false
         // only length markers and loop bounds are renumbered here.
         SetSongs(Renumbered(entries, plan.LocatorRenumbering));
+        // Section names and colours, lyrics and the last reading are keyed by Locator number as
+        // well, so they move with the songs, as they do when Live renumbers while connected.
+        RekeyScannedPositions(plan.LocatorRenumbering);
         CurrentIndex  = currentId is { } id ? IndexOf(id) : null;
 
         // Each song's span in beats: from its Locator to its end Locator, or to
