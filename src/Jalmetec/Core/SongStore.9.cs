@@ -60,12 +60,12 @@ public sealed partial class SongStore : Observable
         _selectionAnchor = song.Id;
     }
 
-    // Ctrl-click: add/remove this row from the group. Plain mode has no group —
+    // Ctrl-click: add/remove this row from the group. Show mode has no group —
     // it behaves like SelectOnly. With nothing ctrl-picked, the playing/selected
     // row comes along first, so the click names a whole group.
     public void ToggleSelection(Song song)
     {
-        if (CurrentMode != Mode.Show) { SelectOnly(song); return; }
+        if (CurrentMode != Mode.Check) { SelectOnly(song); return; }
         // With nothing ctrl-picked, a ctrl-click on the current row adds it here and then removes
         // it just below, which leaves the group empty. EditSelection then falls back to the
         // current row on its own.
@@ -83,7 +83,7 @@ public sealed partial class SongStore : Observable
     // replacing the ctrl-picked group. The anchor stays put for further extends.
     public void ExtendSelection(Song song)
     {
-        if (CurrentMode != Mode.Show) { SelectOnly(song); return; }
+        if (CurrentMode != Mode.Check) { SelectOnly(song); return; }
         // The anchor falls back to the current row. If either row isn't in the list, the click
         // acts like a plain click.
         if ((_selectionAnchor ?? CurrentSong?.Id) is not { } anchor
@@ -99,11 +99,11 @@ public sealed partial class SongStore : Observable
         Raise(nameof(SelectedIds));
     }
 
-    // Select All: every song. Checks mode has no group, so it's a quiet refusal there.
+    // Select All: every song. Show mode has no group, so it's a quiet refusal there.
     public void SelectAll()
     {
         // An empty list leaves the group as it was.
-        if (CurrentMode != Mode.Show || Songs.Count == 0) return;
+        if (CurrentMode != Mode.Check || Songs.Count == 0) return;
         _selectedIds.Clear();
         foreach (var s in Songs) _selectedIds.Add(s.Id);
         Raise(nameof(SelectedIds));
@@ -112,7 +112,7 @@ public sealed partial class SongStore : Observable
     // A whole-song change acts on every row in the selection when the clicked
     // row is part of it — otherwise on that row alone.
     List<Song> EditTargets(Song song) =>
-        CurrentMode == Mode.Show && _selectedIds.Contains(song.Id) ? EditSelection : [song];
+        CurrentMode == Mode.Check && _selectedIds.Contains(song.Id) ? EditSelection : [song];
 
     // Delete: the clicked row, or the whole selection it belongs to, in one step.
     public void DeleteFrom(Song song)
