@@ -98,8 +98,9 @@ public partial class App : System.Windows.Application
         base.OnExit(e);
     }
 
-    /// <summary>The file named by the last argument that looks like a path.</summary>
+    /// <summary>The file named by the last argument that looks like a path, made full: a second
+    /// launch hands it to a copy running in another folder.</summary>
     private static string? ShowFileArgument(string[] args)
         => args.LastOrDefault(a => !string.IsNullOrWhiteSpace(a)
-            && a[0] != '-' && a[0] != '/' && File.Exists(a));
+            && a[0] != '-' && a[0] != '/' && File.Exists(a)) is { } path ? Path.GetFullPath(path) : null;
 }
