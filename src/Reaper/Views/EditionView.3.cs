@@ -750,6 +750,8 @@ public sealed partial class EditionView : UserControl, IEditionView
 		_sync.Stop();
 		StopTourTimer();
 		CloseTour();
+		// The hidden pointer is an application-wide override, so it must not outlive the view.
+		if (_pointerWatch is not null) { _host.PreviewMouseMove -= _pointerWatch; _pointerWatch = null; Mouse.OverrideCursor = null; }
 	}
 
 	public void LicenceChanged(bool allowed)

@@ -139,10 +139,13 @@ public sealed partial class EditionView : UserControl, IEditionView
         Point at = this._host.IsLoaded ? this._host.PointToScreen(Mouse.GetPosition(this._host)) : new(double.NaN, double.NaN);
         // Moves are compared against the position taken when hiding began, so a move event raised
         // by the cursor change itself does not count.
-        this._host.PreviewMouseMove += (_, e) =>
+        this._pointerWatch = (_, e) =>
         {
             Point now = this._host.PointToScreen(e.GetPosition(this._host));
             if (now == at) return;   // not actually moved
+            // Taken off again, so a later hide is watched by its own handler alone.
+            this._host.PreviewMouseMove -= this._pointerWatch;
+            this._pointerWatch = null;
             Mouse.OverrideCursor = null;
             this._pointerHidden = false;
             // In Show mode, or while the options menu is open, the override stays cleared and the
@@ -150,7 +153,11 @@ public sealed partial class EditionView : UserControl, IEditionView
             if (this._store.CurrentMode != SongStore.Mode.Show && this._optionsPanel is null)
                 Mouse.OverrideCursor = Cursors.Arrow;
         };
+        this._host.PreviewMouseMove += this._pointerWatch;
     }
+
+    /// <summary>The move handler of the pointer now hidden, taken off when it shows again.</summary>
+    private MouseEventHandler? _pointerWatch;
 
     /// <summary>
     ///   Queues one appearance-change check at background priority, however
