@@ -138,9 +138,13 @@ public sealed partial class EditionView : UserControl, IEditionView
         row.Children.Add(label); row.Children.Add(fieldStack);
         sheet.Body.Children.Add(row);
         sheet.Button("Cancel", false, true).Button("Done");
-        // Registered before the Loaded prefill, so a prefilled time hides the placeholder.
+        // Registered before the Loaded prefill, so a prefilled time hides the placeholder. Typed
+        // digits fill the time from the right; the caret stays at the end.
         field.TextChanged += (_, _) =>
+        {
+            if (FormatTimeText(field.Text) is var time && time != field.Text) { field.Text = time; field.CaretIndex = time.Length; }
             placeholder.Visibility = field.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+        };
         sheet.Loaded += (_, _) => field.Text = _store.ListenerClockStart is { } goal
             ? $"{goal.hours:D2}:{goal.minutes:D2}" : "";
         TimerWindowOpen = true;
@@ -412,8 +416,9 @@ public sealed partial class EditionView : UserControl, IEditionView
     /// <summary>The segue links into and out of the row at <paramref name="index"/>; a note or disabled row carries the segue that passes across it.</summary>
     private SegueLinks? SeguePositionAt(IReadOnlyList<Song> visible, int index)
     {
+        // A stop-at-end handover that an off-grid locator blocks shows as the off-grid link.
         SegueLink? Link(Song a, Song b) =>
-            _store.PlaysInto(a, b) ? SegueLink.Smooth : null;
+            _store.PlaysInto(a, b) ? SegueLink.Smooth : _store.LinksOffGrid(a, b) ? SegueLink.OffGrid : null;
         var song = visible[index];
         var previous = NearestPlayable(visible, index - 1, -1);
         var next = NearestPlayable(visible, index + 1, 1);
