@@ -49,9 +49,11 @@ public partial class App : System.Windows.Application
         // rather than just dying.
         DispatcherUnhandledException += OnDispatcherException;
 
-        // The licence window reads the UI font under its hidden key, so the font is published
-        // under that key too.
+        // The licence window reads the UI font, its prose style and its button style under hidden
+        // keys, so each is published under that key too.
         Resources[StringTable.StringEntry27()] = Resources["UiFont"];
+        Resources[StringTable.StringEntry29()] = Resources["SheetProse"];
+        Resources[StringTable.StringEntry62()] = Resources["SheetButton"];
 
         var window = new MainWindow(Midi);
         MainWindow = window;
@@ -96,8 +98,9 @@ public partial class App : System.Windows.Application
         base.OnExit(e);
     }
 
-    /// <summary>The file named by the last argument that looks like a path.</summary>
+    /// <summary>The file named by the last argument that looks like a path, made full: a second
+    /// launch hands it to a copy running in another folder.</summary>
     private static string? ShowFileArgument(string[] args)
         => args.LastOrDefault(a => !string.IsNullOrWhiteSpace(a)
-            && a[0] != '-' && a[0] != '/' && File.Exists(a));
+            && a[0] != '-' && a[0] != '/' && File.Exists(a)) is { } path ? Path.GetFullPath(path) : null;
 }
