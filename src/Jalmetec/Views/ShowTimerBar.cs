@@ -200,8 +200,8 @@ public sealed class ShowTimerBar : Grid
                     ? Song.FormatLength(Math.Max(0, set - Math.Max(0, timer.PlaySeconds - timer.LoopedSeconds)))
                     : "–:––";
             default:
-                return DateTime.Now.ToString(_settings.ShowTimerClockSeconds ? "HH:mm:ss" : "HH:mm",
-                    System.Globalization.CultureInfo.InvariantCulture);
+                // The clock as this machine writes the time.
+                return WallClock.Reading(DateTime.Now, _settings.ShowTimerClockSeconds);
         }
     }
 
