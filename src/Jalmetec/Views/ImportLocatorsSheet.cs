@@ -12,7 +12,7 @@ public static class ImportLocatorsSheet
     public static SongStore.ImportMode? Ask(Window owner, AppSettings settings)
     {
         var sheet = new SheetWindow(owner, settings, "Import Locators from Jalmetec Live?")
-            .Text("Each Locator in Live’s Arrangement starts a Song. A Locator named “End”, “Fin” or “Stop” ends the Song before it, and Locators named as sections (Verse, Chorus, Bridge, Solo) stay inside their Song. The Setlist is replaced; Undo brings it back.");
+            .Text("Live’s Locators are read in order, in pairs: a Song’s start, then its end. A Locator named “End”, “Fin” or “Stop” ends the Song before it, and Locators named as sections (Verse, Chorus, Bridge, Solo) stay inside their Song. The Setlist is replaced; Undo brings it back.");
         sheet.Button("Cancel", isCancel: true).Button("Import", isDefault: true);
         sheet.ShowDialog();
         // Closing the sheet any other way leaves Result null, which declines the import.
