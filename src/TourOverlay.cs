@@ -188,7 +188,7 @@ public sealed class TourOverlay : Grid
     {
         // UseShellExecute is needed so the address opens in the default browser instead of being
         // started as a program.
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://www.product-site.example") { UseShellExecute = true }); }
+        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(FirstLaunchTour.Website) { UseShellExecute = true }); }
         catch { /* nothing to report; the tour ends either way */ }
         Finish();
     }
