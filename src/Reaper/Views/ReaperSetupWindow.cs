@@ -19,7 +19,7 @@ public sealed class ReaperSetupWindow : Window
     readonly ReaperSync _sync;
     readonly TextBox _folderLabel, _parts, _surfaceState, _status, _installMessage;
     readonly RichTextBox _scriptState;
-    Button _useDefault = null!, _verify = null!;
+    Button _install = null!, _useDefault = null!, _verify = null!;
     /// <summary>Set by a failed install and cleared by a good one or a folder change; it draws the message red.</summary>
     bool _installFailed;
     /// <summary>The last verification's answer, shown until the link changes state.</summary>
@@ -121,7 +121,8 @@ public sealed class ReaperSetupWindow : Window
     {
         var panel = new StackPanel();
         var buttons = new WrapPanel();
-        buttons.Children.Add(Action(ReaperInstaller.IsInstalled ? "Reinstall" : "Install", Install));
+        _install = Action("Install", Install);
+        buttons.Children.Add(_install);
         buttons.Children.Add(Action("Choose Folder…", ChooseFolder));
         _useDefault = Action("Use Default", () => FolderChanged(null));
         buttons.Children.Add(_useDefault);
@@ -304,6 +305,8 @@ public sealed class ReaperSetupWindow : Window
         _folderLabel.Text = "REAPER resource folder: " + ReaperInstaller.ResourceFolder
             + (Directory.Exists(ReaperInstaller.ResourceFolder) ? "" : "  (not found)");
         _useDefault.Visibility = ReaperInstaller.ChosenResourceFolder is null ? Visibility.Collapsed : Visibility.Visible;
+        // Named as the messages below name it, once the script is in the chosen folder.
+        _install.Content = ReaperInstaller.IsInstalled ? "Reinstall" : "Install";
         var surface = ReaperLink.ConfiguredSurface();
         _parts.Text = string.Join("\n",
             Tick(ReaperInstaller.IsInstalled, ReaperInstaller.ScriptFile),
