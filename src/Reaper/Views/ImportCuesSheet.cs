@@ -14,7 +14,7 @@ public static class ImportCuesSheet
         IReadOnlySet<SongKind> defaults, string? message = null, bool hasMarkers = true, bool hasRegions = true)
     {
         var sheet = new SheetWindow(owner, settings, heading);
-        sheet.Text(message ?? "Each Marker starts a Song that runs to the next one, and each Region is a Song of its own. Choose what to bring into the Setlist; Undo brings the old one back.");
+        sheet.Text(message ?? "REAPER’s Markers are read in order, in pairs: a Song’s start, then its end. A Marker named “End”, “Fin” or “Stop” ends the Song before it, and Markers named as sections (Verse, Chorus, Bridge, Solo) stay inside their Song. Each Region is a Song of its own, with the Markers inside it. Choose what to bring into the Setlist; Undo brings the old one back.");
         var markers = Choice(settings, "Markers", hasMarkers, defaults.Contains(SongKind.Marker));
         var regions = Choice(settings, "Regions", hasRegions, defaults.Contains(SongKind.Region));
         sheet.Body.Children.Add(markers);

@@ -29,7 +29,7 @@ namespace VelteVo.Reaper.Views
             "\n" +
             "WORKFLOW FOR REAPER\n" +
             "• Import the Markers and Regions of your project, or add Songs to your Setlist manually.\n" +
-            "• A Marker starts a Song that runs to the next Marker; a Region is a Song with its own start and end, so its duration is known.\n" +
+            "• Imported Markers pair up in order, a Song’s start and then its end; a Region is a Song with its own start and end, so its duration is known.\n" +
             "• Moved or deleted Markers and Regions are picked up automatically. Run a Scan after adding new ones.\n" +
             "\n" +
             "SHOW MODE\n" +
