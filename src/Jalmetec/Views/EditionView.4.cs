@@ -139,10 +139,11 @@ public sealed partial class EditionView : UserControl, IEditionView
         sheet.Body.Children.Add(row);
         sheet.Button("Cancel", false, true).Button("Done");
         // Registered before the Loaded prefill, so a prefilled time hides the placeholder. Typed
-        // digits fill the time from the right; the caret stays at the end.
+        // digits fill the time from the right; a whole time, midnight included, stays as it is.
         field.TextChanged += (_, _) =>
         {
-            if (FormatTimeText(field.Text) is var time && time != field.Text) { field.Text = time; field.CaretIndex = time.Length; }
+            if (!SongStore.TryParseClockTime(field.Text, out _, out _) && FormatTimeText(field.Text) is var time && time != field.Text)
+            { field.Text = time; field.CaretIndex = time.Length; }
             placeholder.Visibility = field.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         };
         sheet.Loaded += (_, _) => field.Text = _store.ListenerClockStart is { } goal
