@@ -47,6 +47,9 @@ public sealed class EditionHost : IEditionShell
         _window.ShowEdition(view);
         // The view is already in the window when it is told how to start.
         view.Start(start);
+        // The licence's state was settled before this view listened, so the view hears it once
+        // now: the DAW sync starts only where the licence allows playback.
+        view.LicenceChanged(Licensing.LicenseManager.Instance.IsBusy());
     }
 
     public void StartAtLaunch(string? handedOver)
