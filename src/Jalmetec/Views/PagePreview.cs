@@ -16,18 +16,14 @@ public sealed class PagePreview : IPageSink
 
     private System.Windows.Media.DrawingGroup? page;
     private System.Windows.Media.DrawingContext? ink;
-    private XSize size;
 
     public IReadOnlyList<System.Windows.Media.DrawingGroup> Pages => pages;
-
-    public XSize PageSize => size;
 
     public void BeginPage(XSize size)
     {
         // Closes any page still open first, so a skipped EndPage never leaves a drawing context
         // open or drops a finished page.
         EndPage();
-        this.size = size;
         page = new System.Windows.Media.DrawingGroup();
         ink = page.Open();
         // Paints the white sheet before any content so later text and rules land on opaque paper.
