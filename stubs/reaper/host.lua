@@ -51,7 +51,7 @@ local cues = {
 local transport = {
   playing = false, recording = false,
   pos = 0, cursor = 0,          -- pos is where playback is; the edit cursor stays put while playing
-  repeat_on = false, loop_start = 0, loop_end = 0, sel_start = 0, sel_end = 0,
+  repeat_on = false, loop_start = 0, loop_end = 0,
   metronome = false, sync = false, midi_resets = 0,
 }
 local last_tick = socket.gettime()
@@ -145,7 +145,6 @@ function reaper.time_precise() return socket.gettime() end
 function reaper.GetOS() return WINDOWS and "Win64" or "Other" end
 function reaper.GetAppVersion() return "7.0/stand-in" end
 function reaper.GetResourcePath() return options.resource end
-function reaper.ShowConsoleMsg(s) io.stderr:write(s) end
 
 function reaper.RecursiveCreateDirectory(path)
   os.execute((WINDOWS and "mkdir " or "mkdir -p ") .. shell_quote(path) .. (WINDOWS and " 2>nul" or ""))
@@ -190,30 +189,21 @@ function reaper.GetToggleCommandState(command)
   return -1
 end
 
-function reaper.GetSet_LoopTimeRange(isSet, isLoop, start, stop)
-  if isSet then
-    if isLoop then transport.loop_start, transport.loop_end = start, stop
-    else transport.sel_start, transport.sel_end = start, stop end
-  end
-  if isLoop then return transport.loop_start, transport.loop_end end
-  return transport.sel_start, transport.sel_end
+--- The script sets only the loop range.
+function reaper.GetSet_LoopTimeRange(_, _, start, stop)
+  transport.loop_start, transport.loop_end = start, stop
 end
 
---- -1 asks, 0 clears, 1 sets, 2 toggles; answers the repeat state.
-function reaper.GetSetRepeat(value)
-  if value == 0 then transport.repeat_on = false
-  elseif value == 1 then transport.repeat_on = true
-  elseif value == 2 then transport.repeat_on = not transport.repeat_on end
-  return transport.repeat_on and 1 or 0
-end
+--- The script only clears (0) or sets (1) repeat.
+function reaper.GetSetRepeat(value) transport.repeat_on = value == 1 end
 
 function reaper.TimeMap_GetTimeSigAtTime() return NUM, DENOM, TEMPO end
 
---- Beats since the bar, bars (from 0), beats a bar, all beats, the denominator.
+--- Beats since the bar, bars (from 0), beats a bar, all beats.
 function reaper.TimeMap2_timeToBeats(_, time)
   local beats = time / seconds_per_beat()
   local measures = math.floor(beats / NUM)
-  return beats - measures * NUM, measures, NUM, beats, DENOM
+  return beats - measures * NUM, measures, NUM, beats
 end
 
 function reaper.TimeMap2_beatsToTime(_, beats, measures)
@@ -226,10 +216,8 @@ function reaper.EnumProjectMarkers3(_, index)
   return index + 1, c.region, c.pos, c.stop or 0, c.name, c.number, 0
 end
 
-function reaper.EnumProjects(index)
-  if index == -1 or index == 0 then return {}, project_file end
-  return nil, ""
-end
+--- The script asks only for the current project (-1).
+function reaper.EnumProjects() return {}, project_file end
 
 -- ---------------------------------------------------------------------------------------------
 -- Start as REAPER does, then run the deferred loop.

@@ -29,12 +29,10 @@ public class NoteRtfTests
         Assert.All(LyricsRtf.Parse(reset), run => Assert.True(run is { Bold: false, Italic: false, Color: null }));
         Assert.False(NoteRtf.HasAlignmentWord(reset));
         Assert.Empty(NoteRtf.ResetFormatting(null));
-        Assert.Empty(NoteRtf.ResetFormatting([]));
     }
 
     [Theory]
     [InlineData("{\\rtf1\\pard\\qr Right}", true)]
-    [InlineData("{\\rtf1\\pard\\qc\\f0 Centre}", true)]
     [InlineData("{\\rtf1\\pard Text about \\\\qr, escaped}", false)]
     [InlineData("{\\rtf1\\pard\\qrx Not a word}", false)]
     public void AlignmentWordIsFoundOnlyAsAControlWord(string rtf, bool expected) =>

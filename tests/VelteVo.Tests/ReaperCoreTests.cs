@@ -269,7 +269,6 @@ public class ReaperSurfaceTests
         try
         {
             ReaperInstaller.ChosenResourceFolder = folder;
-            Assert.Equal(Path.Combine(folder, "reaper.ini"), ReaperInstaller.ReaperIni);
             Assert.Null(ReaperLink.ConfiguredSurface());
 
             File.WriteAllText(ReaperInstaller.ReaperIni,

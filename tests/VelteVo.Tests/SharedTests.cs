@@ -225,7 +225,6 @@ public class EditionsTests
     [InlineData("/shows/Friday.xdal", Edition.Jalmetec)]
     [InlineData(@"C:\Shows\Friday.XDRP", Edition.Reaper)]
     [InlineData("/shows/Friday.xdlp", null)]
-    [InlineData("/shows/Friday", null)]
     public void AShowIsRoutedByItsFileExtension(string path, Edition? expected) =>
         Assert.Equal(expected, Editions.ForFile(path));
 

@@ -191,9 +191,8 @@ namespace VelteVo.Reaper.Core
         {
             // Nothing to arm once released, while the main is heard playing, while REAPER already
             // runs, or while a restart guard holds Play back.
-            if (!Pairing.Shared.IsListening || !PairingGate.IsGating || PairingGate.SyncReleased
-                || _mainPlayingHeard == true || IsPlaying || Midi?.TransportRunning == true
-                || DateTime.UtcNow < _restartGuardUntil) return;
+            if (PairingGate.SyncReleased || _mainPlayingHeard == true || IsPlaying
+                || Midi?.TransportRunning == true || DateTime.UtcNow < _restartGuardUntil) return;
             var keys = new List<ReaperAction>();
             if (again) keys.Add(ReaperAction.TimecodeSync(true));
             keys.Add(ReaperAction.Play());
