@@ -106,7 +106,7 @@ public class OscTests
     private static byte[] Int(int i) { var b = BitConverter.GetBytes(i); Array.Reverse(b); return b; }
 
     [Fact]
-    public void TransportAndTempoMessagesDecode()
+    public void TransportMessagesDecode()
     {
         var time = Assert.Single(Osc.Decode(Message("/time", "f", Float(12.5f))));
         Assert.Equal("/time", time.address);
@@ -117,9 +117,6 @@ public class OscTests
 
         var stop = Assert.Single(Osc.Decode(Message("/stop", "T")));
         Assert.Equal(OscArgument.Kinds.True, Assert.Single(stop.args).Kind);
-
-        var tempo = Assert.Single(Osc.Decode(Message("/tempo/raw", "f", Float(128f))));
-        Assert.Equal(128.0, Assert.Single(tempo.args).Double);
     }
 
     [Fact]

@@ -99,8 +99,6 @@ class VelteVo(object):
             except OSError:
                 return
             text = data.decode("utf-8", "replace").strip()
-            if not text:
-                continue
             try:
                 self._handle(text, addr)
             except Exception as e:
@@ -151,8 +149,6 @@ class VelteVo(object):
                 song.loop = False
             else:
                 start, end = float(args[0]), float(args[1])
-                if end <= start:
-                    raise ValueError("empty loop")
                 song.loop_start = start
                 song.loop_length = end - start
                 song.loop = True

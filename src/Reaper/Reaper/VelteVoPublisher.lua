@@ -299,7 +299,7 @@ function commands.loop(a)
   if a == "off" then reaper.GetSetRepeat(0); return end
   local s, e = a:match("^(%S+)%s+(%S+)$")
   s, e = tonumber(s), tonumber(e)
-  if not s or not e or e <= s then return "bad loop " .. a end
+  if not s or not e then return "bad loop " .. a end
   reaper.GetSet_LoopTimeRange(true, true, s, e, false)
   reaper.GetSetRepeat(1)
 end
