@@ -9,7 +9,7 @@ namespace VelteVo.Reaper.Views;
 /// </summary>
 public static class ImportCuesSheet
 {
-    /// <summary>The chosen kinds, or null when the import was declined or nothing was ticked.</summary>
+    /// <summary>The chosen kinds, or null when the import was declined.</summary>
     public static IReadOnlySet<SongKind>? Ask(Window owner, AppSettings settings, string heading,
         IReadOnlySet<SongKind> defaults, string? message = null, bool hasMarkers = true, bool hasRegions = true)
     {
@@ -32,7 +32,7 @@ public static class ImportCuesSheet
         var kinds = new HashSet<SongKind>();
         if (markers.IsChecked == true) kinds.Add(SongKind.Marker);
         if (regions.IsChecked == true) kinds.Add(SongKind.Region);
-        return kinds.Count > 0 ? kinds : null;
+        return kinds;
     }
 
     static CheckBox Choice(AppSettings settings, string label, bool available, bool ticked) => new()
