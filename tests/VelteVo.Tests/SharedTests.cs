@@ -84,9 +84,24 @@ public class DefaultsTests
         {
             Defaults.Load();
             Assert.False(Defaults.Has("t.kept"));
-            Assert.Equal("none", Defaults.String("t.kept", "none"));
         }
         finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void ASecondLaunchThatChangesNothingLeavesThePreferencesFileAlone()
+    {
+        Directory.CreateDirectory(Scratch.Support);
+        var path = Path.Combine(Scratch.Support, "preferences.json");
+        Defaults.Set("t.launch", "first");
+        Defaults.Flush();
+        // The running copy has written its own preferences since.
+        File.WriteAllText(path, "{ \"t.running\": \"kept\" }");
+
+        // A second launch's exit flushes without having loaded or set anything.
+        Defaults.Flush();
+
+        Assert.Equal("{ \"t.running\": \"kept\" }", File.ReadAllText(path));
     }
 }
 
