@@ -63,7 +63,7 @@ public static class AppTheme
     public static Color Gray(bool light) => light ? Color.FromRgb(142, 142, 147) : Color.FromRgb(152, 152, 157);
 
     /// <summary>Weighted brightness above the middle counts as a light ground.</summary>
-    private static bool IsLight(Color ground) => 0.2126 * ground.R + 0.7152 * ground.G + 0.0722 * ground.B > 128;
+    public static bool IsLight(Color ground) => 0.2126 * ground.R + 0.7152 * ground.G + 0.0722 * ground.B > 128;
 
     private static byte Channel(double value) => (byte)Math.Round(Math.Clamp(value, 0, 255));
 }

@@ -24,7 +24,7 @@ public sealed class ColorPickerPanel : StackPanel
     public ColorPickerPanel(Color start, Color textColor, FontFamily font, Color ground)
     {
         Selected = Color.FromRgb(start.R, start.G, start.B);
-        var light = 0.2126 * ground.R + 0.7152 * ground.G + 0.0722 * ground.B > 128;
+        var light = AppTheme.IsLight(ground);
         var ink = new SolidColorBrush(textColor);
         var rim = new SolidColorBrush(textColor.WithOpacity(0.3).Over(ground));
 

@@ -150,14 +150,9 @@ public sealed class PairDividerHandle : System.Windows.Controls.Control
         SetFraction(Left, leftStart + dx);
         SetFraction(Right, rightStart - dx);
         moved = true;
-        WidthsChanged?.Invoke(this, EventArgs.Empty);
         // Tells other listeners on every move that stored fractions changed.
         ZoneStrip.RaiseFractionsMoved();
     }
-
-    // Raised on every move while this drag runs, so the zone and its header repaint against the
-    // preview width rather than the one still on the page.
-    public event EventHandler? WidthsChanged;
 
     protected override void OnMouseLeftButtonUp(System.Windows.Input.MouseButtonEventArgs e)
     {
