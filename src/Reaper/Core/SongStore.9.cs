@@ -438,7 +438,6 @@ public sealed partial class SongStore : Observable
         return true;
     }
 
-    // REAPER started playing.
     /// <summary>
     /// REAPER's transport stopped without the app asking. Stopped at the armed song end, it is
     /// the song's own end; anywhere else it is the operator's Stop. Either way REAPER is already
@@ -464,6 +463,7 @@ public sealed partial class SongStore : Observable
         finally { _dawStoppedItself = false; }
     }
 
+    // REAPER started playing.
     private void HandleExternalStart()
     {
         if (Scanning || IsPlaying) return;
