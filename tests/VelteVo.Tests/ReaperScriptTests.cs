@@ -12,7 +12,8 @@ namespace VelteVo.Tests;
 /// <summary>
 /// A REAPER resource folder with VelteVo installed into it by ReaperInstaller, and the REAPER stand-in
 /// (stubs/reaper/host.lua) started on it, so the installed Publisher Script runs from REAPER's startup hook
-/// with an app folder of its own. Commands go in as ReaperLink writes them.
+/// with an app folder of its own. Commands go in as ReaperLink writes them; OSC comes back to a loopback
+/// port of this test's own.
 /// </summary>
 internal sealed class ReaperStandIn : IDisposable
 {
@@ -21,8 +22,7 @@ internal sealed class ReaperStandIn : IDisposable
     private readonly Process _host;
     private int _seq;
 
-    // A port of the test's own for the surface's OSC, so none reaches a running app.
-    private readonly UdpClient _osc = new(new IPEndPoint(IPAddress.Loopback, 0));
+    public UdpClient Osc { get; } = new(new IPEndPoint(IPAddress.Loopback, 0));
     public string Resource => Path.Combine(_root, "REAPER");
     public string Folder => Path.Combine(_root, "config", "VelteVo", "reaper");
 
@@ -31,7 +31,7 @@ internal sealed class ReaperStandIn : IDisposable
         Directory.CreateDirectory(Resource);
         Install(Resource);
         var start = new ProcessStartInfo("lua5.4") { WorkingDirectory = RepositoryRoot(), RedirectStandardError = true };
-        var port = ((IPEndPoint)_osc.Client.LocalEndPoint!).Port.ToString();
+        var port = ((IPEndPoint)Osc.Client.LocalEndPoint!).Port.ToString();
         foreach (var a in new[] { "stubs/reaper/host.lua", "--resource", Resource, "--osc", port, "--seconds", "60" })
             start.ArgumentList.Add(a);
         start.Environment["XDG_CONFIG_HOME"] = Path.Combine(_root, "config");
@@ -99,7 +99,7 @@ internal sealed class ReaperStandIn : IDisposable
     public void Dispose()
     {
         try { _host.Kill(true); _host.WaitForExit(2000); } catch (InvalidOperationException) { }
-        _osc.Dispose();
+        Osc.Dispose();
         try { Directory.Delete(_root, true); } catch (IOException) { }
     }
 }
@@ -220,5 +220,33 @@ public class ReaperScriptTests
         Assert.Equal("no marker 9", state.Error);
 
         Assert.Equal("", reaper.Answer("pos").Error);
+    }
+
+    [Fact]
+    public void SurfaceOscDecodesWithTheAppsOsc()
+    {
+        using var reaper = new ReaperStandIn();
+        reaper.Send("marker 2\nplay");
+        Assert.True(Heard(reaper, (a, v) => a == "/play" && v == 1));
+        Assert.True(Heard(reaper, (a, v) => a == "/time" && v >= 16));
+
+        reaper.Send("refresh");
+        Assert.True(Heard(reaper, (a, v) => a == "/tempo/raw" && v == 120));
+    }
+
+    /// <summary>Whether a message passing the test arrives within three seconds.</summary>
+    private static bool Heard(ReaperStandIn reaper, Func<string, double?, bool> wanted)
+    {
+        var until = DateTime.UtcNow.AddSeconds(3);
+        reaper.Osc.Client.ReceiveTimeout = 500;
+        while (DateTime.UtcNow < until)
+        {
+            IPEndPoint? from = null;
+            byte[] data;
+            try { data = reaper.Osc.Receive(ref from); }
+            catch (SocketException) { continue; }
+            if (Osc.Decode(data).Any(m => wanted(m.address, m.args.Count > 0 ? m.args[0].Double : null))) return true;
+        }
+        return false;
     }
 }
