@@ -138,14 +138,15 @@ public sealed partial class EditionView : UserControl, IEditionView
         row.Children.Add(label); row.Children.Add(fieldStack);
         sheet.Body.Children.Add(row);
         sheet.Button("Cancel", false, true).Button("Done");
-        // Registered before the Loaded prefill, so a prefilled time hides the placeholder. Typed
-        // digits fill the time from the right; a whole time, midnight included, stays as it is.
+        // Typed digits fill the time from the right; a whole time, midnight included, stays as it is.
         field.TextChanged += (_, _) =>
         {
             if (!SongStore.TryParseClockTime(field.Text, out _, out _) && FormatTimeText(field.Text) is var time && time != field.Text)
             { field.Text = time; field.CaretIndex = time.Length; }
-            placeholder.Visibility = field.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         };
+        // Registered before the Loaded prefill, so a prefilled time hides the placeholder.
+        field.TextChanged += (_, _) =>
+            placeholder.Visibility = field.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         sheet.Loaded += (_, _) => field.Text = _store.ListenerClockStart is { } goal
             ? $"{goal.hours:D2}:{goal.minutes:D2}" : "";
         TimerWindowOpen = true;
