@@ -71,9 +71,8 @@ public sealed class BackgroundImageLayer : Canvas
             BackgroundFit.Stretch => (across, down),
             _ => (Math.Max(across, down), Math.Max(across, down)),
         };
-        var zoom = _settings.Zoom > 0 ? _settings.Zoom : 1;
-        var width = bitmap.PixelWidth * scaleX * zoom;
-        var height = bitmap.PixelHeight * scaleY * zoom;
+        var width = bitmap.PixelWidth * scaleX * _settings.Zoom;
+        var height = bitmap.PixelHeight * scaleY * _settings.Zoom;
         _image.Width = width;
         _image.Height = height;
         // The picture is centred in the area, then panned by fractions of the area's size.
