@@ -59,7 +59,7 @@ public sealed class ColorPickerPanel : StackPanel
                 Cursor = Cursors.Hand,
                 ToolTip = Hex(hue),
             };
-            swatch.OnClick((_, _) => Choose(hue));
+            PressRelease.OnClick(swatch, (_, _) => Choose(hue));
             hues.Children.Add(swatch);
         }
         Children.Add(hues);

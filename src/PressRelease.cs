@@ -9,7 +9,7 @@ public static class PressRelease
         DependencyProperty.RegisterAttached(
             "Armed", typeof(bool), typeof(PressRelease), new PropertyMetadata(false));
 
-    public static void OnClick(this UIElement target, MouseButtonEventHandler click)
+    public static void OnClick(UIElement target, MouseButtonEventHandler click)
     {
         // The press is heard even when a child has already handled it, so the element still arms.
         target.AddHandler(UIElement.MouseLeftButtonDownEvent,

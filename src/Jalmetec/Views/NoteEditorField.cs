@@ -173,7 +173,7 @@ public sealed class NoteEditorField : StackPanel
                 Cursor = Cursors.Hand,
                 ToolTip = name,
             };
-            dot.OnClick((_, _) =>
+            PressRelease.OnClick(dot, (_, _) =>
                 Apply(TextElement.ForegroundProperty, new SolidColorBrush(color)));
             row.Children.Add(dot);
         }
@@ -226,7 +226,7 @@ public sealed class NoteEditorField : StackPanel
                 Cursor = Cursors.Hand,
                 Child = path,
             };
-            button.OnClick((_, _) =>
+            PressRelease.OnClick(button, (_, _) =>
             {
                 // The refresh here makes the highlight follow the new alignment immediately.
                 Apply(Block.TextAlignmentProperty, value);
