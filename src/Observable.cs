@@ -80,6 +80,7 @@ public readonly record struct PairAction(PairActionKind Kind, int Index = -1)
         PairActionKind.LaunchSection => "launchSection",
         PairActionKind.PlaySection => "playSection",
         PairActionKind.CountIn => "countIn",
+        PairActionKind.Metronome => "metronome",
         _ => throw new ArgumentOutOfRangeException(),
     };
 
@@ -108,6 +109,7 @@ public readonly record struct PairAction(PairActionKind Kind, int Index = -1)
         "launchSection" => new(PairActionKind.LaunchSection),
         "playSection" when index is { } i => new(PairActionKind.PlaySection, i),
         "countIn" when index is { } i => new(PairActionKind.CountIn, i),
+        "metronome" when index is { } i => new(PairActionKind.Metronome, i),
         _ => null,
     };
 }
