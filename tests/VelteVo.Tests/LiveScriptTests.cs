@@ -47,6 +47,8 @@ public sealed class LiveScriptHost : IDisposable
     }
 }
 
+// The install test keeps its choice in the preferences, which other tests of the collection reload.
+[Collection("support folder")]
 public class LiveScriptTests : IClassFixture<LiveScriptHost>, IDisposable
 {
     private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
@@ -129,6 +131,7 @@ public class LiveScriptTests : IClassFixture<LiveScriptHost>, IDisposable
     [Fact]
     public void InstallPutsTheScriptIntoTheChosenLibrary()
     {
+        _ = Scratch.Support;
         string? chosenBefore = LiveScriptInstaller.ChosenUserLibrary;
         string picked = Directory.CreateTempSubdirectory("veltevo-library-").FullName;
         try
