@@ -174,16 +174,41 @@ public class MarkerReconcilerTests
     private static readonly Dictionary<int, string> OldRegionNames = new() { [1] = "Encore" };
 
     [Fact]
-    public void SongsFollowTheirCuesWhenReaperRenumbersThem()
+    public void ASongsStartAndEndMarkerStayTogetherWhenReaperRenumbers()
     {
-        // Marker 1 was deleted and the rest renumbered in timeline order; a region was added
-        // before the old one, which renumbered it too.
+        // A marker was added before the Song and REAPER renumbered in timeline order, so its
+        // markers 1 and 2 stand as 2 and 3. Both numbers are still in the project, so the store
+        // moves neither the start nor the end; the reconciler must keep the start on 1 too.
+        var old = new Dictionary<int, int> { [1] = 100, [2] = 400 };
         var cues = new List<MarkerReconciler.Cue>
         {
-            new(SongKind.Marker, 1, 300, null, "Song A"),
-            new(SongKind.Marker, 2, 600, null, "Song A end"),
-            new(SongKind.Marker, 3, 900, null, "Song B"),
-            new(SongKind.Region, 1, 30, 90, "Soundcheck"),
+            new(SongKind.Marker, 1, 0, null, "Count-in"),
+            new(SongKind.Marker, 2, 100, null, "Song A"),
+            new(SongKind.Marker, 3, 400, null, "Song A end"),
+        };
+
+        var plan = MarkerReconciler.BuildPlan([Ref("Song A", 1, heldMarkers: [2])], cues, old,
+            OldMarkerNames, OldRegions, OldRegionNames);
+
+        Assert.Equal(1, Assert.Single(plan.Entries, e => !e.IsNew).Number);
+        // The held end is still part of the Song; only marker 3 is new.
+        Assert.Equal([3], plan.Entries.Where(e => e.IsNew).Select(e => e.Number));
+    }
+
+    [Fact]
+    public void AVanishedCueFollowsTheLowestNewCueAtItsPlaceOrIsOrphaned()
+    {
+        // Marker 4 was deleted and markers 6 and 8 added at its place, beside marker 5, which
+        // stood there before; marker 1 was deleted with nothing in its place; Region 1 came back
+        // as Region 2.
+        var old = new Dictionary<int, int>(OldMarkers) { [5] = 900 };
+        var cues = new List<MarkerReconciler.Cue>
+        {
+            new(SongKind.Marker, 2, 300, null, "Song A"),
+            new(SongKind.Marker, 3, 600, null, "Song A end"),
+            new(SongKind.Marker, 5, 900, null, "Verse"),
+            new(SongKind.Marker, 6, 900, null, "Bridge"),
+            new(SongKind.Marker, 8, 902, null, "Chorus"),
             new(SongKind.Region, 2, 1200, 2400, "Encore"),
         };
         var refs = new[]
@@ -195,19 +220,16 @@ public class MarkerReconcilerTests
             Ref("Intro", 1),
         };
 
-        var plan = MarkerReconciler.BuildPlan(refs, cues, OldMarkers, OldMarkerNames, OldRegions, OldRegionNames);
+        var plan = MarkerReconciler.BuildPlan(refs, cues, old, OldMarkerNames, OldRegions, OldRegionNames);
 
         var kept = plan.Entries.Where(e => !e.IsNew).ToList();
         Assert.Equal([0, 1, 2, 3], kept.Select(e => e.Index));
-        Assert.Equal([1, 0, 3, 2], kept.Select(e => e.Number));
+        Assert.Equal([2, 0, 6, 2], kept.Select(e => e.Number));
         Assert.Equal(SongKind.Region, kept[3].Kind);
         // The note row comes back where it stood, untouched.
         Assert.Equal(("Talk", 0), (kept[1].Name, kept[1].Number));
-        // The held end marker is part of Song A; only the new region is new, placed before every
-        // kept row because it starts first.
-        var added = Assert.Single(plan.Entries, e => e.IsNew);
-        Assert.Equal((SongKind.Region, 1, "Soundcheck"), (added.Kind, added.Number, added.Name));
-        Assert.Same(added, plan.Entries[0]);
+        // Marker 5 is not new at 900, so Song B doesn't follow it; it and 8 are new Songs.
+        Assert.Equal([5, 8], plan.Entries.Where(e => e.IsNew).Select(e => e.Number));
         // The deleted marker's song is reported, not kept.
         Assert.Equal("Intro", Assert.Single(plan.Orphaned).Name);
     }

@@ -153,7 +153,7 @@ namespace VelteVo.Jalmetec.Core
         /// the queue.</summary>
         private void RearmSongEndAsMain()
         {
-            if (!IsPlaying || CurrentSong is not { } song || !song.IsNoteRow) return;
+            if (!IsPlaying || CurrentSong is not { } song || song.IsNoteRow) return;
             var actions = ArmSongEndKeys(song);
             if (actions.Count == 0)
             {

@@ -3,10 +3,10 @@ using VelteVo.Reaper.Model;
 namespace VelteVo.Reaper.Core;
 
 /// <summary>
-/// Matches the set list onto REAPER's Markers and Regions after the project changed. REAPER
-/// renumbers cues freely (renumbering in timeline order, deleting one), but a cue rarely moves, so
-/// a Song follows the cue that now stands where its own cue stood, and only falls back to its
-/// number or name when the position tells nothing.
+/// Matches the set list onto REAPER's Markers and Regions after the project changed. The store
+/// ties a Song and everything it holds (its end, loops, sections and lyrics) to cue numbers, so a
+/// number still in the project is the same cue, and only a vanished one follows a new cue at its
+/// place, as the store's own renumbering does; otherwise a Song's start would part from its end.
 /// </summary>
 public static class MarkerReconciler
 {
@@ -38,7 +38,7 @@ public static class MarkerReconciler
     /// <summary>
     /// Kept rows stay in set-list order; each new cue comes right after the kept row whose cue
     /// starts last before it, or first when none does. The maps are the ones held before this
-    /// catalogue arrived.
+    /// catalogue arrived; names take no part in the matching.
     /// </summary>
     public static Plan BuildPlan(IReadOnlyList<SongRef> refs, IReadOnlyList<Cue> cues,
         IReadOnlyDictionary<int, int> markerPositions, IReadOnlyDictionary<int, string> markerNames,
@@ -52,15 +52,15 @@ public static class MarkerReconciler
             var r = refs[i];
             // A note row stands on no cue, so it is always kept where it is.
             if (r.IsNoteRow) continue;
-            found[i] = Find(r.Kind, r.Marker, cues, markerPositions, markerNames, regionPositions, regionNames);
+            found[i] = Find(r.Kind, r.Marker, cues, markerPositions, regionPositions);
             if (found[i] is { } cue) claimed.Add(cue);
             else orphaned.Add(r);
             // The cues a Song holds (its length end, its loops' bounds) are part of it, not new Songs.
             foreach (var n in r.HeldMarkers)
-                if (Find(SongKind.Marker, n, cues, markerPositions, markerNames, regionPositions, regionNames) is { } held)
+                if (Find(SongKind.Marker, n, cues, markerPositions, regionPositions) is { } held)
                     claimed.Add(held);
             foreach (var n in r.HeldRegions)
-                if (Find(SongKind.Region, n, cues, markerPositions, markerNames, regionPositions, regionNames) is { } held)
+                if (Find(SongKind.Region, n, cues, markerPositions, regionPositions) is { } held)
                     claimed.Add(held);
         }
 
@@ -114,29 +114,26 @@ public static class MarkerReconciler
     }
 
     /// <summary>
-    /// The cue that Marker or Region <paramref name="number"/> of the held maps is now. A cue at
-    /// the same place wins, the one with the same number first, then the same name, then the
-    /// lowest number. With no cue there, or no place known, the same number keeps it when the
-    /// name has not changed (a moved cue), and with no name known either, the number alone does.
+    /// The cue that Marker or Region <paramref name="number"/> of the held maps is now. A number
+    /// still in the catalogue, of its kind, is the same cue. A vanished one follows the
+    /// lowest-numbered cue of its kind at its old place that did not stand there under its own
+    /// number before. With no such cue, or no place known, it has none.
     /// </summary>
     static Cue? Find(SongKind kind, int number, IReadOnlyList<Cue> cues,
-        IReadOnlyDictionary<int, int> markerPositions, IReadOnlyDictionary<int, string> markerNames,
-        IReadOnlyDictionary<int, RegionSpan> regionPositions, IReadOnlyDictionary<int, string> regionNames)
+        IReadOnlyDictionary<int, int> markerPositions, IReadOnlyDictionary<int, RegionSpan> regionPositions)
     {
         var ofKind = cues.Where(c => c.Kind == kind).ToList();
-        var names = kind == SongKind.Marker ? markerNames : regionNames;
-        names.TryGetValue(number, out var oldName);
-        IEnumerable<Cue> there = Array.Empty<Cue>();
+        if (ofKind.FirstOrDefault(c => c.Number == number) is { } same) return same;
+        Func<Cue, bool> there;
         if (kind == SongKind.Marker && markerPositions.TryGetValue(number, out var at))
-            there = ofKind.Where(c => Near(c.StartFrames, at));
+            there = c => Near(c.StartFrames, at)
+                && !(markerPositions.TryGetValue(c.Number, out var was) && Near(was, at));
         else if (kind == SongKind.Region && regionPositions.TryGetValue(number, out var span))
-            there = ofKind.Where(c => Near(c.StartFrames, span.Start)
-                && (c.EndFrames is not { } end || Near(end, span.End)));
-        var best = there.OrderBy(c => c.Number == number ? 0 : c.Name == oldName ? 1 : 2)
-            .ThenBy(c => c.Number).FirstOrDefault();
-        if (best is not null) return best;
-        var same = ofKind.FirstOrDefault(c => c.Number == number);
-        return same is not null && (oldName is null || same.Name == oldName) ? same : null;
+            there = c => Near(c.StartFrames, span.Start) && (c.EndFrames is not { } end || Near(end, span.End))
+                && !(regionPositions.TryGetValue(c.Number, out var was) && Near(was.Start, span.Start)
+                    && Near(was.End, span.End));
+        else return null;
+        return ofKind.Where(there).MinBy(c => c.Number);
     }
 
     static bool Near(int a, int b) => Math.Abs(a - b) <= SamePlaceFrames;
