@@ -65,11 +65,26 @@ public class DefaultsTests
         Assert.Equal(46, Defaults.Double("t.never", 46));
         Assert.Equal("fallback", Defaults.String("t.flag", "fallback"));
         Assert.Equal(7, Defaults.Int("t.flag", 7));
-        Assert.Null(Defaults.StringArray("t.flag"));
+        Assert.Empty(Defaults.StringArray("t.flag"));
+        Assert.Empty(Defaults.StringArray("t.never"));
         Assert.False(Defaults.Has("t.name"));
         // A whole number stored reads back as a double too, as the width keys are read.
         Defaults.Set("t.whole", 280);
         Assert.Equal(280.0, Defaults.Double("t.whole"));
+    }
+
+    [Fact]
+    public void EachEditionsStoreStartsOnAFreshProfile()
+    {
+        // A fresh profile: no preferences file, so no recent Shows are stored either.
+        Directory.CreateDirectory(Scratch.Support);
+        File.Delete(Path.Combine(Scratch.Support, "preferences.json"));
+        Defaults.Load();
+        // The constructor's last step joins the pairing, which needs WPF and so fails on Linux;
+        // reaching it means every preference read at launch went through.
+        foreach (var make in new Func<object>[] { () => new VelteVo.Jalmetec.Core.SongStore(), () => new VelteVo.Reaper.Core.SongStore() })
+            if (Record.Exception(make) is { } e)
+                Assert.Equal(typeof(Pairing).FullName, Assert.IsType<TypeInitializationException>(e).TypeName);
     }
 
     [Fact]
