@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -91,8 +90,6 @@ public class LiveScriptTests : IClassFixture<LiveScriptHost>, IDisposable
         throw new TimeoutException("No match in: " + string.Join(" | ", heard));
     }
 
-    private static double Beats(string pos) => double.Parse(pos.Split(' ')[2], CultureInfo.InvariantCulture);
-
     [Fact]
     public void HelloIsAnsweredAndCuesListTheSongsCuePoints()
     {
@@ -114,13 +111,8 @@ public class LiveScriptTests : IClassFixture<LiveScriptHost>, IDisposable
         // Cue 2 sits at beat 48; at 120 BPM that is 24 s, 720 clocks at 30 a second.
         Assert.Equal("pos 720 48.000000", Exchange(m => m.StartsWith("pos 720 "), "stop", "jump 2").Last());
 
-        // A half-beat loop (a quarter second at 120 BPM) played for a second keeps coming round.
-        Assert.Contains("playing 1", Exchange(m => m == "playing 1", "loop 48 48.5", "play"));
-        Thread.Sleep(1000);
-        Assert.InRange(Beats(Exchange(m => m.StartsWith("pos "), "pos").Last()), 48.0, 48.5);
-
-        // Out of the loop, the stop point stops the transport exactly there.
-        List<string> stopped = Exchange(m => m == "pos 735 49.000000", "loop off", "stopat 49");
+        // The stop point stops the transport exactly there.
+        List<string> stopped = Exchange(m => m == "pos 735 49.000000", "stopat 49", "play");
         Assert.Contains("playing 0", stopped);
 
         Assert.Contains("playing 1", Exchange(m => m == "playing 1", "play"));

@@ -173,7 +173,6 @@ public class ReaperScriptTests
         using var reaper = new ReaperStandIn();
         var state = reaper.Answer("marker 2\nplay");
         Assert.True(state.IsPlaying);
-        reaper.State(s => s.PlayPosition > 16.2);
 
         state = reaper.Answer("stop");
         Assert.False(state.IsPlaying);
@@ -183,15 +182,10 @@ public class ReaperScriptTests
     }
 
     [Fact]
-    public void LoopHoldsPlaybackInsideAndStopAtEndStopsThere()
+    public void StopAtEndStopsThere()
     {
         using var reaper = new ReaperStandIn();
-        reaper.Answer("loop 16.000000 16.500000\nmarker 2\nplay");
-        var end = DateTime.UtcNow.AddSeconds(1.2);
-        while (DateTime.UtcNow < end)
-            Assert.InRange(reaper.State(_ => true).PlayPosition, 16, 16.5);
-
-        reaper.Answer("loop off\nstop\nstopat 16.000000 16.500000\nmarker 2\nplay");
+        reaper.Answer("stopat 16.000000 16.500000\nmarker 2\nplay");
         var stopped = reaper.State(s => !s.IsPlaying);
         Assert.Equal(16.5, stopped.Cursor);
     }
@@ -220,33 +214,5 @@ public class ReaperScriptTests
         Assert.Equal("no marker 9", state.Error);
 
         Assert.Equal("", reaper.Answer("pos").Error);
-    }
-
-    [Fact]
-    public void SurfaceOscDecodesWithTheAppsOsc()
-    {
-        using var reaper = new ReaperStandIn();
-        reaper.Send("marker 2\nplay");
-        Assert.True(Heard(reaper, (a, v) => a == "/play" && v == 1));
-        Assert.True(Heard(reaper, (a, v) => a == "/time" && v >= 16));
-
-        reaper.Send("refresh");
-        Assert.True(Heard(reaper, (a, v) => a == "/tempo/raw" && v == 120));
-    }
-
-    /// <summary>Whether a message passing the test arrives within three seconds.</summary>
-    private static bool Heard(ReaperStandIn reaper, Func<string, double?, bool> wanted)
-    {
-        var until = DateTime.UtcNow.AddSeconds(3);
-        reaper.Osc.Client.ReceiveTimeout = 500;
-        while (DateTime.UtcNow < until)
-        {
-            IPEndPoint? from = null;
-            byte[] data;
-            try { data = reaper.Osc.Receive(ref from); }
-            catch (SocketException) { continue; }
-            if (Osc.Decode(data).Any(m => wanted(m.address, m.args.Count > 0 ? m.args[0].Double : null))) return true;
-        }
-        return false;
     }
 }

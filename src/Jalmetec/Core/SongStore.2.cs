@@ -122,18 +122,18 @@ public sealed partial class SongStore : Observable
         // Read the added-row mark before Delete, which records an undo step of its own.
         var added = _addedRow;
         Delete([row]);
-        // locator holds the undo depth from just before the add. Cutting the stack back to it drops both
+        // Mark is the undo depth from just before the add. Cutting the stack back to it drops both
         // the add and this delete, so a discarded new row leaves no undo history. The bound check
         // skips this when the stack has since shrunk below the mark.
-        if (added is { } seen && seen.locator <= _undoStack.Count)
+        if (added is { } seen && seen.Mark <= _undoStack.Count)
         {
-            _undoStack.RemoveRange(seen.locator, _undoStack.Count - seen.locator);
+            _undoStack.RemoveRange(seen.Mark, _undoStack.Count - seen.Mark);
             _redoStack.Clear();
             _lastRecord = DateTime.MinValue;
             Raise(nameof(CanUndo));
             Raise(nameof(CanRedo));
             // The saved state comes back only if the show had no unsaved changes before the add.
-            if (!seen.wasOnBarLine)
+            if (!seen.Unsaved)
             {
                 HasUnsavedChanges = false;
             }

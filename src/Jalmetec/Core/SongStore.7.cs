@@ -339,12 +339,12 @@ public sealed partial class SongStore : Observable
     }
 
     /// <summary>The section being jumped to, while Live is performing its line.</summary>
-    public int? JumpingSectionMarker => _sectionLaunch?.offset;
+    public int? JumpingSectionMarker => _sectionLaunch?.Marker;
 
     /// <summary>
     /// A section launch is under way and its target is not yet playing.
     /// </summary>
-    public bool IsSectionLaunching => _sectionLaunch is { gaveUp: false };
+    public bool IsSectionLaunching => _sectionLaunch is { Playing: false };
 
     private void SetSectionLaunch((int Marker, double LaunchBeats, bool Playing)? launch)
     {
@@ -359,7 +359,7 @@ public sealed partial class SongStore : Observable
             _queueAfterLoop = null;
         }
         bool was = IsSectionLaunching;
-        int? before = _sectionLaunch?.offset;
+        int? before = _sectionLaunch?.Marker;
         // THE LINE THE SECTION IS LEAVING: the section the song is standing in
         // when a launch begins, kept while that launch runs.
         if (launch is null) _sectionLaunchLeaving = null;

@@ -293,7 +293,7 @@ public sealed partial class SongStore : Observable
     {
         // Cleared before its age is checked, so a reading is used at most once.
         var held = _mainCountIn; _mainCountIn = null;
-        return held is { at: var when } && (DateTime.UtcNow - when).TotalSeconds < 2 ? held.Value.progress : null;
+        return held is { When: var when } && (DateTime.UtcNow - when).TotalSeconds < 2 ? held.Value.Beats : null;
     }
 
     /// <summary>

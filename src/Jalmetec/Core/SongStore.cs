@@ -41,7 +41,7 @@ namespace VelteVo.Jalmetec.Core
         private ulong _editSerial;
         private ulong _recoveredSerial;
         private DispatcherTimer _recoveryTimer;
-        private (int locator, bool wasOnBarLine)? _addedRow;
+        private (int Mark, bool Unsaved)? _addedRow;
         private Guid? _editorUndoSongId;
         private Song? _copiedSong;
 
@@ -305,7 +305,7 @@ namespace VelteVo.Jalmetec.Core
         private SectionMark? _countingIn;
         private double? _countInUntil;
         private double _countInFrom;
-        private (int offset, double fallback, bool gaveUp)? _sectionLaunch;
+        private (int Marker, double fallback, bool Playing)? _sectionLaunch;
         private int? _pendingSectionLocate;
         private (Guid song, QueuedLoopLaunch launch)? _releasedLoop;
         
@@ -315,7 +315,7 @@ namespace VelteVo.Jalmetec.Core
         private double? _countInStaleReading;
         private const double BarTolerance = 0.02;
         
-        private (double progress, DateTime at)? _mainCountIn;
+        private (double Beats, DateTime When)? _mainCountIn;
         
         public ShowTimer ShowTimer { get; } = new ShowTimer();
 

@@ -55,16 +55,16 @@ public sealed partial class EditionView
    BuildRecordChip(light, performing);
 
    ScanButton.ToolTip = _store.Scanning ? "Scanning…"
-                              : Tooltip(AppAction.ScanMarkers, detail: "Reads the position of every Locator and imports any new ones.");
+                              : Tooltip(AppAction.ScanMarkers, description: "Reads the position of every Locator and imports any new ones.");
    ScanButton.IsEnabled = !_store.EditingLocked && !_store.Scanning;
    // A toggle that is off is dimmed to 0.45 rather than hidden.
    _icons[SetlistButton].Opacity = _setlistView ? 1 : 0.45;
    SetlistButton.IsEnabled = !SongStore.ListenerLocked;
    // The tooltip carries the alternative: what the click switches to.
-   SetlistButton.ToolTip = Tooltip(AppAction.ToggleSetlist, name: _setlistView ? "Show Notes" : "Show Locators");
+   SetlistButton.ToolTip = Tooltip(AppAction.ToggleSetlist, exit: _setlistView ? "Show Notes" : "Show Locators");
    RecordButton.IsEnabled = !_store.EditingLocked || _store.RecordArmed;
    RecordButton.ToolTip = Tooltip(AppAction.ToggleRecord,
-    detail: "Play records in Jalmetec Live instead of starting playback.");
+    description: "Play records in Jalmetec Live instead of starting playback.");
 
    _icons[MetronomeButton].Opacity = _store.MetronomeOn == true ? 1 : 0.45;
    MetronomeButton.IsEnabled = !SongStore.ListenerLocked;
@@ -72,12 +72,12 @@ public sealed partial class EditionView
     performing ? null : "Turns the metronome in Jalmetec Live on or off.");
    ApplyCountInKey();
    FullScreenButton.ToolTip = Tooltip(AppAction.ToggleFullScreen,
-    name: _layout.IsFullScreen ? "Exit Full Screen" : null);
+    exit: _layout.IsFullScreen ? "Exit Full Screen" : null);
    StripButton.ToolTip = Tooltip(AppAction.ToggleStrip,
-    detail: _layout.IsStrip ? null : "Shrinks the window to a strip along the bottom of the screen.",
-    name: _layout.IsStrip ? "Restore Window" : null);
+    description: _layout.IsStrip ? null : "Shrinks the window to a strip along the bottom of the screen.",
+    exit: _layout.IsStrip ? "Restore Window" : null);
    ShowTimerButton.ToolTip = Tooltip(AppAction.ToggleShowTimer,
-    detail: "Shows a bar of timers beside the Setlist.");
+    description: "Shows a bar of timers beside the Setlist.");
    _icons[ShowTimerButton].Opacity = _settings.ShowTimer ? 1 : 0.45;
    ShowTimerButton.IsEnabled = !SongStore.ListenerLocked;
    _icons[ArrangementButton].Opacity = _settings.ArrangementBar ? 1 : 0.45;
@@ -85,7 +85,7 @@ public sealed partial class EditionView
    ArrangementButton.ToolTip = Tooltip(AppAction.ToggleArrangementBar);
    ApplyLyricsKey();
    ShowTimerResetButton.ToolTip = Tooltip(AppAction.ResetShowTimer,
-    detail: "Resets the Show Timer to zero.");
+    description: "Resets the Show Timer to zero.");
    OptionsButton.ToolTip = "Options";
    // Reset stays available while time has built up or the timer is not stopped, including a
    // running timer still at zero.
@@ -99,7 +99,7 @@ public sealed partial class EditionView
    // In SHOW the exit cross shows only without a planned start; otherwise it keeps its space.
    ExitShowButton.Visibility = !performing ? Visibility.Collapsed
     : _store.PlannedStart == null && !SongStore.ListenerLocked ? Visibility.Visible : Visibility.Hidden;
-   ExitShowButton.ToolTip = Tooltip(AppAction.ToggleMode, name: "Exit SHOW Mode");
+   ExitShowButton.ToolTip = Tooltip(AppAction.ToggleMode, exit: "Exit SHOW Mode");
    // Any pending hide of the exit cross is stopped, so it cannot act after the visibility set
    // below.
    _exitCrossHide.Stop();

@@ -96,12 +96,12 @@ public sealed partial class EditionView : UserControl, IEditionView
     }
 
     // Tooltips name the action and the hotkey it is bound to.
-    private string Tooltip(AppAction action, string? detail = null, string? name = null)
+    private string Tooltip(AppAction action, string? description = null, string? exit = null)
     {
         var hot = _settings.Hotkey(action);
         // For example "Play (Space)", with " — detail" appended when a detail is given.
-        var label = hot is { } h ? $"{name ?? action.Label()} ({h.Display})" : name ?? action.Label();
-        return detail is null ? label : $"{label} — {detail}";
+        var label = hot is { } h ? $"{exit ?? action.Label()} ({h.Display})" : exit ?? action.Label();
+        return description is null ? label : $"{label} — {description}";
     }
 
     private void ShowExitCross(bool on, bool animate = true)

@@ -425,7 +425,7 @@ namespace VelteVo.Reaper.Core
 			return LinkVerdict.NoScript;
 		}
 
-		void Go(int index, bool sending = true)
+		void Go(int index, bool playVisual = true)
 		{
 			if ((uint) index >= (uint) Songs.Count) return;
 			if (HasLivePosition) SyncMarkerFromPosition();
@@ -452,7 +452,7 @@ namespace VelteVo.Reaper.Core
 
 			actions.AddRange(NavigationKeys(Songs[index]));
 			// With sending false, only the local state is moved and nothing goes to REAPER.
-			if (sending) SendDriving(actions);
+			if (playVisual) SendDriving(actions);
 
 			CurrentIndex = index;
 			_currentMarker = marker;

@@ -38,7 +38,7 @@ public sealed partial class SongStore : Observable
     private sealed class PendingScanImport
     {
         public int Markers { get; set; }
-        public List<(int index, Song song)> Additions { get; set; } = new();
+        public List<(int index, Song New)> Additions { get; set; } = new();
         public ScanResult Result { get; set; } = new();
     }
 

@@ -289,16 +289,16 @@ public sealed partial class SongStore : Observable
         Delete(new[] { offset });
         // Truncate only if the stack is still at least this deep; if it has shrunk, RemoveRange
         // would throw.
-        if (snapshot is { } s && s.Number <= _undoStack.Count)
+        if (snapshot is { } s && s.undoCount <= _undoStack.Count)
         {
-            _undoStack.RemoveRange(s.Number, _undoStack.Count - s.Number);
+            _undoStack.RemoveRange(s.undoCount, _undoStack.Count - s.undoCount);
             _redoStack.Clear();
             _lastRecord = DateTime.MinValue;
             Raise(nameof(CanUndo));
             Raise(nameof(CanRedo));
             // A show that was clean before Add Song is clean again once the added row is
             // discarded.
-            if (!s.Adds) HasUnsavedChanges = false;
+            if (!s.wasDirty) HasUnsavedChanges = false;
             _addedRow = null;
         }
     }

@@ -144,7 +144,7 @@ public sealed partial class SongStore : Observable
         }
         SuppressMirroring(0.4);
         SyncMarkerIfLive();
-        Go(index, sending: true);
+        Go(index, playVisual: true);
         SendPositionAfterRowChange();
     }
 
@@ -186,7 +186,7 @@ public sealed partial class SongStore : Observable
             // one, else the first.
             var next = (CurrentIndex is int from ? NextNavIndex(from) : null) ?? FirstNavIndex();
             if (next == null) return;
-            Go(next.Value, sending: true);
+            Go(next.Value, playVisual: true);
         }
 
         if (CurrentSong?.NoPlayback == true)
@@ -233,7 +233,7 @@ public sealed partial class SongStore : Observable
             ShowTimer.ShowFinished();
             return;
         }
-        Go(next.Value, sending: true);
+        Go(next.Value, playVisual: true);
         if (CurrentMode == Mode.Show && Songs[next.Value].Autoplay)
         {
             StartPlayback();
@@ -251,7 +251,7 @@ public sealed partial class SongStore : Observable
         if (!Pairing.Shared.Send(new PairAction(PairActionKind.PlaySong, index))) return;
         SyncMarkerIfLive();
         // The selection moves visually only if already playing or the song has no playback.
-        Go(index, sending: IsPlaying || song.NoPlayback);
+        Go(index, playVisual: IsPlaying || song.NoPlayback);
         if (song.NoPlayback) return;
         StartPlayback();
     }
@@ -376,7 +376,7 @@ public sealed partial class SongStore : Observable
         {
             if (FirstPlayableIndex() is int first)
             {
-                Go(first, sending: true);
+                Go(first, playVisual: true);
                 return;
             }
             StopAndRecue();
@@ -394,7 +394,7 @@ public sealed partial class SongStore : Observable
             }
             else _pendingLaunch = null;
 
-            Go(next, sending: true);
+            Go(next, playVisual: true);
             if (Songs[next].Autoplay)
             {
                 StartPlayback();
@@ -524,7 +524,7 @@ public sealed partial class SongStore : Observable
         {
             if (FirstPlayableIndex() is int first)
             {
-                Go(first, sending: true);
+                Go(first, playVisual: true);
                 return;
             }
         }

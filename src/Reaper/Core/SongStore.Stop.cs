@@ -276,7 +276,7 @@ namespace VelteVo.Reaper.Core {
 
         public int PendingImportMarkerCount => _pendingScanImport?.Markers ?? 0;
 
-        public int PendingImportRegionCount => _pendingScanImport?.Additions.Count(static a => a.song.Kind == SongKind.Region) ?? 0;
+        public int PendingImportRegionCount => _pendingScanImport?.Additions.Count(static a => a.New.Kind == SongKind.Region) ?? 0;
 
         public string PendingImportMessage =>
             $"The Scan found {Counted(PendingImportMarkerCount, "Marker")} and {Counted(PendingImportRegionCount, "Region")}.";
@@ -380,7 +380,7 @@ namespace VelteVo.Reaper.Core {
             SetPendingScanImport(null);
             LastImportKinds = kinds;
             // Only the chosen Kinds are inserted. If none are left, just the report is shown.
-            var additions = pending.Additions.Where(a => kinds.Contains(a.song.Kind)).ToList();
+            var additions = pending.Additions.Where(a => kinds.Contains(a.New.Kind)).ToList();
             if (additions.Count == 0) {
                 LastError = ScanReport(pending.Result);
                 return;

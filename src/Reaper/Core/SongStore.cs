@@ -43,7 +43,7 @@ public sealed partial class SongStore : Observable
 
     private DispatcherTimer? _recoveryTimer;
 
-    private (int Number, bool Adds)? _addedRow;
+    private (int undoCount, bool wasDirty)? _addedRow;
 
     private Guid? _editorUndoSongId;
 

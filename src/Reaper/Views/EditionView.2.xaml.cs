@@ -63,7 +63,7 @@ namespace VelteVo.Reaper.Views
             /// Maps each row id to its index and height when the drag started.
             /// </summary>
             public required Dictionary<System.Guid,
-                (int Index, double Height)> Rows { get; init; }
+                (int Index, double Center)> Rows { get; init; }
             public double Offset { get; set; }
             public int Drop { get; set; }
         }

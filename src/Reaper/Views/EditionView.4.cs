@@ -135,10 +135,10 @@ public sealed partial class EditionView : UserControl, IEditionView
         MenuRecent.IsEnabled = MenuRecent.Items.Count > 0 && !SongStore.ListenerLocked;
     }
 
-    private string Tooltip(AppAction action, string? detail = null, string? name = null)
+    private string Tooltip(AppAction action, string? detail = null, string? station = null)
     {
         var combo = _settings.Hotkey(action);
-        var head = combo is { } h ? $"{name ?? action.Label()} ({h.Display})" : (name ?? action.Label());
+        var head = combo is { } h ? $"{station ?? action.Label()} ({h.Display})" : (station ?? action.Label());
         return detail is null ? head : $"{head} — {detail}";
     }
 

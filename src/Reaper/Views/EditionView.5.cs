@@ -318,7 +318,7 @@ namespace VelteVo.Reaper.Views
                 if (song.Id == drag.Id) continue;
                 if (!drag.Rows.TryGetValue(song.Id, out var slot)) continue;
                 // Above a row's middle line, the drop point sits before it.
-                if (y < slot.Height) return i;
+                if (y < slot.Center) return i;
             }
             return _store.Songs.Count;
         }
