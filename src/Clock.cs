@@ -137,6 +137,7 @@ public sealed class ShowTimer : Observable
             if (State == ShowState.Finished && atFirstSong)
                 Reset();
             State = ShowState.Running;
+            StartsAt = null;
             var wall = DateTime.UtcNow;
             // The ??= keeps an open segment's start, so pressing play again while already playing
             // does not drop the time counted so far.
