@@ -257,7 +257,7 @@ public sealed partial class EditionView : UserControl, IEditionView
                 ? engaged && !_store.IsLaunchPending && !_store.IsHandingOver
                       && !_store.IsSectionLaunching
                 : _store.IsLaunching(song);
-            var playing = !song.IsNoteRow
+            var playing = isCurrent && !song.IsNoteRow
                 && (_store.IsPlaying || _store.PluginCountIn)
                 && !_store.IsLaunchPending && !_store.IsHandingOver
                 && !_store.IsSectionLaunching;

@@ -280,7 +280,7 @@ public sealed partial class EditionView : UserControl, IEditionView
             bool launching = current
                 ? playing && !_store.IsLaunchPending && !_store.IsHandingOver && !_store.IsSectionLaunching
                 : _store.IsLaunching(song);
-            bool playingMark = !song.IsNoteRow && (_store.IsPlaying || _store.PluginCountIn)
+            bool playingMark = current && !song.IsNoteRow && (_store.IsPlaying || _store.PluginCountIn)
                 && !_store.IsLaunchPending && !_store.IsHandingOver && !_store.IsSectionLaunching;
             var row = _rowPool[i];
             row.Visibility = Visibility.Visible;
