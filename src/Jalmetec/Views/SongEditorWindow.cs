@@ -493,10 +493,11 @@ public sealed partial class SongEditorWindow : Window
         {
             /* From nothing, the first click lands where the box's ghost already reads, the Start
                Locator, so ▲ then starts at start + 1, not at the number after it. */
+            bool hadEnd = _draft.LengthEndMarker is not null;
             int from = _draft.LengthMarker ?? (_draft.Marker + 1);
             _draft.LengthMarker = Math.Clamp(from + delta, _draft.Marker + 1, SongStore.LocatorMaximum);   /* after the start, or there is no length */
             _endBox.Text = _draft.LengthMarker.ToString() ?? "";
-            TickStopOnFirstEnd(hadEnd: false);
+            TickStopOnFirstEnd(hadEnd);
             RefreshDurationBox();
         };
 
