@@ -113,10 +113,14 @@ public sealed class MidiControl : Observable, IDisposable
             // name check below catches an index that now points at a different device.
             for (int i = 0; i < count; i++) latest[i] = DeviceName(i);
 
-            // Drop any open input whose device vanished or whose name changed.
+            // Drop any open input whose device vanished or whose name changed. When fewer inputs
+            // of a name are listed than are open, which of them left is unknown, so all of that
+            // name are released and reopened below.
+            var openBefore = _open.Values.Select(x => x.Name).ToList();
             foreach (var (index, input) in _open.ToList())
             {
-                if (!latest.TryGetValue(index, out var name) || name != input.Name)
+                if (!latest.TryGetValue(index, out var name) || name != input.Name
+                    || openBefore.Count(n => n == input.Name) > latest.Values.Count(n => n == input.Name))
                 {
                     try { midiInStop(input.Handle); midiInClose(input.Handle); }
                     catch {}
