@@ -45,7 +45,7 @@ public static class BackgroundChoiceExtensions
         : Color.FromRgb(255, 107, 94);
 
     public static Color LampInk(this BackgroundChoice c) => c == BackgroundChoice.Light
-        ? Color.FromRgb(0, 61, 178)
+        ? Color.FromRgb(178, 135, 54)
         : Color.FromRgb(255, 194, 77);
 
     /// <summary>

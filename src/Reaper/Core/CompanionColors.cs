@@ -48,7 +48,7 @@ public static class BackgroundChoiceExtensions
     /// dark-background shade.
     /// </summary>
     public static Color LampInk(this BackgroundChoice c) =>
-        c == BackgroundChoice.Light ? Color.FromRgb(0x00, 0x3D, 0xB2) : Color.FromRgb(0xFF, 0xC2, 0x4D);
+        c == BackgroundChoice.Light ? Color.FromRgb(0xB2, 0x87, 0x36) : Color.FromRgb(0xFF, 0xC2, 0x4D);
 
     // How strongly the lit cell on a playing row may tilt toward its own song
     // colour.
