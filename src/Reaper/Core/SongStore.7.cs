@@ -438,7 +438,7 @@ namespace VelteVo.Reaper.Core
         SetSectionLaunch((section.Id, jumpSeconds, false));
 
         var actions = ReleaseKeys();
-        actions.Add(ReaperAction.Nudge(jumpSeconds));
+        actions.Add(ReaperAction.Seek(jumpSeconds));
         SendLoop(actions);
         return;
       }
