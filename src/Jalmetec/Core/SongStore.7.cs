@@ -281,7 +281,8 @@ public sealed partial class SongStore : Observable
             // Set returns false when the value is unchanged, so queueing the same section again
             // leaves a queued song alone.
             if (!Set(ref _queuedSection, value)) return;
-            if (value is null) { IsSectionQueuedAfterLoop = false; return; }
+            IsSectionQueuedAfterLoop = false;
+            if (value is null) return;
             // A song and a section queue the same thing — the next one replaces
             // the other.
             if (QueuedSongId is not null) { QueuedSongId = null; SendQueueState(); }

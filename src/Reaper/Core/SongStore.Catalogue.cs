@@ -472,8 +472,7 @@ public sealed partial class SongStore : Observable
                 QueuedSongId = null;
                 SendQueueState();
             }
-            if (value is null)
-                IsSectionQueuedAfterLoop = false;
+            IsSectionQueuedAfterLoop = false;
             // Item1 of the let-go loop is the Id of the Song whose loop was let go.
             if (value is { } queued && _releasedLoop is { } released
                 && released.Item1 == queued.Song)
