@@ -143,8 +143,10 @@ public sealed class PairDividerHandle : System.Windows.Controls.Control
         var dx = (e.GetPosition(anchor ?? (System.Windows.IInputElement)this).X - origin.X) / unitSpan;
         // Neither side crosses zero: past that point one of them would be collapsed rather than
         // narrowed.
-        var limit = Math.Min(leftStart, rightStart) * 0.95;
-        // With fractions 0.2 and 0.3 the limit is 0.19, so dx stays within ±0.19.
+        var narrow = Math.Min(leftStart, rightStart);
+        // The narrower side also stops at the 0.02 floor, so neither side is lifted by it.
+        var limit = Math.Max(0, Math.Min(narrow * 0.95, narrow - 0.02));
+        // With fractions 0.2 and 0.3 the limit is 0.18, so dx stays within ±0.18.
         dx = Math.Clamp(dx, -limit, limit);
         // Left gains exactly what Right loses, each from its starting value rather than from the
         // last move.
