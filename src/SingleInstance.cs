@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 
@@ -15,6 +16,8 @@ static class SingleInstance
     /// </summary>
     const string MutexName = @"Local\VelteVo.SingleInstance";
     const string PipeName = "VelteVo.OpenShow";
+    // Pipe names are machine-wide, so the session id keeps each session's pipe apart like its mutex.
+    static readonly string SessionPipeName = PipeName + "." + Process.GetCurrentProcess().SessionId;
 
     /*
      * What a second opening sends, in place of a file path, to ask the
@@ -91,7 +94,7 @@ static class SingleInstance
             try
             {
                 using var client = new NamedPipeClientStream(
-                    ".", PipeName, PipeDirection.Out);
+                    ".", SessionPipeName, PipeDirection.Out);
                 // Each try waits at most 500 ms and then sleeps 150 ms. The 4 s window therefore
                 // allows about six tries.
                 client.Connect(500);
@@ -149,7 +152,7 @@ static class SingleInstance
                 // One server instance serves one client and allows only one instance at a time. A
                 // copy that comes while another is connected times out and tries again.
                 using var server = new NamedPipeServerStream(
-                    PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte,
+                    SessionPipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte,
                     PipeOptions.Asynchronous);
 
                 await server.WaitForConnectionAsync(token).ConfigureAwait(false);
