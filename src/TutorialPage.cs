@@ -184,7 +184,7 @@ public sealed class TutorialPage : Grid
         var y = chapter.TransformToAncestor((Visual)_scroller.Content)
             .Transform(new Point(0, 0)).Y;
         // ScrollViewer clamps a negative offset, so early chapters simply scroll to the top.
-        _scroller.ScrollToVerticalOffset(y - PageTop - JumpLead);
+        _scroller.ScrollToVerticalOffset(y + PageTop - JumpLead);
     }
 
     void Room(StackPanel page)
