@@ -30,7 +30,7 @@ public partial class App : System.Windows.Application
         {
             // With no Show named, a fixed token is handed over instead, so the running window
             // still hears of the second launch.
-            SingleInstance.HandOver(argument ?? "::bring-forward");
+            SingleInstance.HandOver(argument ?? SingleInstance.BringForward);
             // Return straight after Shutdown so a second launch never loads defaults, opens MIDI
             // or makes a window.
             Shutdown();

@@ -42,7 +42,7 @@ public sealed partial class LyricsBar : Grid
     /// <summary>
     /// The text size at the default width: what a pinch scale of one means.
     /// </summary>
-    public static readonly double PinchBase = TextSize(280);
+    public static readonly double PinchBase = TextSize(DefaultWidth);
     private const double FitAll = 400;
     /// <summary>
     /// This is the upper bound of the pinch scale, in multiples of PinchBase. The lower bound is

@@ -158,7 +158,7 @@ public partial class MainWindow : Window
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 // This marker only brings the window forward; no show is opened.
-                if (path != "::bring-forward")
+                if (path != SingleInstance.BringForward)
                 {
                     _host.Open(path);
                 }
