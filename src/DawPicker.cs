@@ -60,7 +60,7 @@ public sealed class DawPicker : Grid
 
         var stack = new StackPanel();
 
-        var sheet = new Border
+        _sheet = new Border
         {
             Width = SheetWidth,
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
@@ -74,7 +74,6 @@ public sealed class DawPicker : Grid
                 BlurRadius = 24, ShadowDepth = 4, Direction = 270, Opacity = RestOpacity,
             },
         };
-        _sheet = sheet;
         Children.Add(_sheet);
 
         var editions = Editions.All;

@@ -276,10 +276,10 @@ public sealed class MetronomePlugin
                 case "hello" when parts.Length >= 6 && double.TryParse(
                     parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var helloPpq):
                 {
-                    var started = helloPpq; // anchors chosen-ness (the earliest start wins; see ChosenLocked)
+                    // The start anchors chosen-ness (the earliest start wins; see ChosenLocked).
                     _copies[parts[1]] = new Copy
                     {
-                        From = from, Daw = parts[2], Started = started, Active = parts[4] == "1",
+                        From = from, Daw = parts[2], Started = helloPpq, Active = parts[4] == "1",
                         On = parts[5] == "1", Seen = NowMs(),
                     };
                     // A copy not heard from in 5 s is gone.

@@ -413,9 +413,7 @@ public sealed class Pairing : Observable
         if (_broadcasts != null && changed == _broadcastsAt
             && (DateTime.UtcNow - _broadcastsRead).TotalSeconds < 30)
             return _broadcasts;
-        var addresses = new List<IPAddress>();
-        addresses.AddRange(ReadBroadcastAddresses());
-        _broadcasts = addresses.ToArray();
+        _broadcasts = ReadBroadcastAddresses().ToArray();
         _broadcastsAt = changed;
         _broadcastsRead = DateTime.UtcNow;
         return _broadcasts;

@@ -186,10 +186,8 @@ static class ShowLog
     /// <summary>What every run opens with, so a file reads per run.</summary>
     internal static void StartBanner(Edition edition, params string[] extra)
     {
-        var version = AboutText.Version;
-
         Line(
-            $"── VelteVo {version} for {Editions.DawName(edition)} started " +
+            $"── VelteVo {AboutText.Version} for {Editions.DawName(edition)} started " +
             $"{DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssK", CultureInfo.InvariantCulture)}");
         Line($"   {RuntimeInformation.OSDescription} ({RuntimeInformation.OSArchitecture})");
         foreach (var line in extra)

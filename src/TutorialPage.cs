@@ -93,9 +93,8 @@ public sealed class TutorialPage : Grid
                 CornerRadius = new CornerRadius(6), Margin = new Thickness(0, 0, 0, 2),
                 Cursor = Cursors.Hand, Background = Brushes.Transparent, Child = label
             };
-            var target = chapter;
             // Jumps only when press and release both land on this entry.
-            PressRelease.OnClick(box, (_, e) => { Jump(target); e.Handled = true; });
+            PressRelease.OnClick(box, (_, e) => { Jump(chapter); e.Handled = true; });
             list.Children.Add(box);
             _chapters.Add((label, box, chapter));
             chapterCount++;
