@@ -27,7 +27,7 @@ public sealed class TourOverlay : Grid
 
     readonly IReadOnlyList<TourStep> _steps;
     readonly Func<TourStop, IEnumerable<FrameworkElement>> _targets;
-    readonly TourColors _c;
+    readonly TourColors _colors;
     readonly Action _openTutorial;
     readonly Action _closed;
     readonly Canvas _canvas = new(), _layer = new();
@@ -48,7 +48,7 @@ public sealed class TourOverlay : Grid
     {
         _steps = steps;
         _targets = targets;
-        _c = colors;
+        _colors = colors;
         _openTutorial = openTutorial;
         _closed = closed;
         Background = Brushes.Transparent;
@@ -58,12 +58,12 @@ public sealed class TourOverlay : Grid
         Children.Add(_canvas);
         _canvas.Children.Add(_shade);
 
-        var inky = new SolidColorBrush(_c.Ink);
-        var frame = new SolidColorBrush(WithAlpha(_c.Ink, _c.Light ? 0.18 : 0.24));
-        _pointerFill.Fill = new SolidColorBrush(_c.Ground);
+        var inkBrush = new SolidColorBrush(_colors.Ink);
+        var frame = new SolidColorBrush(WithAlpha(_colors.Ink, _colors.Light ? 0.18 : 0.24));
+        _pointerFill.Fill = new SolidColorBrush(_colors.Ground);
         _pointerLine.Stroke = frame;
 
-        _count = new TextBlock { FontSize = 11, FontWeight = FontWeights.Medium, Foreground = new SolidColorBrush(AppTheme.Solid(WithAlpha(_c.Ink, 0.6), _c.Ground)), VerticalAlignment = VerticalAlignment.Center };
+        _count = new TextBlock { FontSize = 11, FontWeight = FontWeights.Medium, Foreground = new SolidColorBrush(AppTheme.Solid(WithAlpha(_colors.Ink, 0.6), _colors.Ground)), VerticalAlignment = VerticalAlignment.Center };
         var head = new DockPanel { LastChildFill = false };
         DockPanel.SetDock(_dots, Dock.Right);
         head.Children.Add(_dots);
@@ -72,7 +72,7 @@ public sealed class TourOverlay : Grid
         _text = new RichTextBox
         {
             IsReadOnly = true, IsReadOnlyCaretVisible = false, IsTabStop = false, BorderThickness = new Thickness(0),
-            Background = Brushes.Transparent, Foreground = inky, Padding = new Thickness(0),
+            Background = Brushes.Transparent, Foreground = inkBrush, Padding = new Thickness(0),
             Margin = new Thickness(-2, 8, -2, 0), FocusVisualStyle = null,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             VerticalScrollBarVisibility = ScrollBarVisibility.Disabled
@@ -95,7 +95,7 @@ public sealed class TourOverlay : Grid
         stack.Children.Add(foot);
         _bubble = new Border
         {
-            Width = BubbleWidth, Background = new SolidColorBrush(_c.Ground),
+            Width = BubbleWidth, Background = new SolidColorBrush(_colors.Ground),
             BorderBrush = frame, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(Arrow),
             Padding = new Thickness(Gap), Child = stack
         };
@@ -198,7 +198,7 @@ public sealed class TourOverlay : Grid
         var step = Step;
         _count.Text = $"{_index + 1} of {_steps.Count}";
         for (int i = 0; i < _dots.Children.Count; i++)
-            ((System.Windows.Shapes.Ellipse)_dots.Children[i]).Fill = new SolidColorBrush(i == _index ? _c.Accent : WithAlpha(_c.Ink, 0.25));
+            ((System.Windows.Shapes.Ellipse)_dots.Children[i]).Fill = new SolidColorBrush(i == _index ? _colors.Accent : WithAlpha(_colors.Ink, 0.25));
         var document = new FlowDocument { PagePadding = new Thickness(0), FontFamily = _font, TextAlignment = TextAlignment.Left };
         document.Blocks.Add(new Paragraph(new Run(step.Title)) { FontSize = 16, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 6) });
         var body = new Paragraph { FontSize = Gap, Margin = new Thickness(0), LineHeight = 20 };
@@ -210,7 +210,7 @@ public sealed class TourOverlay : Grid
         {
             if (pieces[i].Length == 0) continue;
             var run = new Run(pieces[i]);
-            if (i % 2 == 1) { run.FontWeight = FontWeights.Bold; run.Foreground = new SolidColorBrush(_c.Emphasis); }
+            if (i % 2 == 1) { run.FontWeight = FontWeights.Bold; run.Foreground = new SolidColorBrush(_colors.Emphasis); }
             body.Inlines.Add(run);
         }
         document.Blocks.Add(body);
@@ -285,7 +285,7 @@ public sealed class TourOverlay : Grid
         // One ring per lit area, grown (never recreated) as the tour needs them.
         while (_rings.Count < rings.Count)
         {
-            var ring = new Rectangle { Stroke = new SolidColorBrush(_c.Accent), StrokeThickness = 2, RadiusX = 8, RadiusY = 8, IsHitTestVisible = false };
+            var ring = new Rectangle { Stroke = new SolidColorBrush(_colors.Accent), StrokeThickness = 2, RadiusX = 8, RadiusY = 8, IsHitTestVisible = false };
             _rings.Add(ring);
             // Index 1 keeps rings above the shade at index 0 and below the bubble layer.
             _canvas.Children.Insert(1, ring);
@@ -364,15 +364,15 @@ public sealed class TourOverlay : Grid
         var text = new TextBlock
         {
             FontSize = 13, FontWeight = FontWeights.SemiBold,
-            Foreground = primary ? Brushes.White : new SolidColorBrush(_c.Ink),
+            Foreground = primary ? Brushes.White : new SolidColorBrush(_colors.Ink),
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
         };
         text.Loaded += (_, _) => CapCentre.CentreCaps(text);
         var plate = new Border
         {
             Child = text,
-            Background = primary ? new SolidColorBrush(WithAlpha(_c.Accent, 0.85)) : Brushes.Transparent,
-            BorderBrush = primary ? Brushes.Transparent : new SolidColorBrush(WithAlpha(_c.Ink, _c.Light ? 0.18 : 0.24)),
+            Background = primary ? new SolidColorBrush(WithAlpha(_colors.Accent, 0.85)) : Brushes.Transparent,
+            BorderBrush = primary ? Brushes.Transparent : new SolidColorBrush(WithAlpha(_colors.Ink, _colors.Light ? 0.18 : 0.24)),
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(6),
             Padding = new Thickness(11, 5, 11, 5), MinHeight = 26, Margin = new Thickness(6, 0, 0, 0),

@@ -14,7 +14,7 @@ public sealed class TutorialPage : Grid
     const double ListWidth = 180, Body = 13, LineHeight = 17.55;
     const double ChapterGap = 36, PageTop = 18, JumpLead = 18;
 
-    readonly List<(TextBlock Dot, Border Box, FrameworkElement Chapter)> _chapters = new();
+    readonly List<(TextBlock Label, Border Box, FrameworkElement Chapter)> _chapters = new();
     readonly ScrollViewer _scroller = new()
     {
         VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
@@ -61,7 +61,7 @@ public sealed class TutorialPage : Grid
                     row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                     // Shares the prose line height and stacking, so the dot sits on the first text
                     // line.
-                    var note = new TextBlock
+                    var dot = new TextBlock
                     {
                         Text = "•", FontFamily = font, FontSize = Body,
                         LineHeight = LineHeight, LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
@@ -69,7 +69,7 @@ public sealed class TutorialPage : Grid
                     };
                     var bullet = Prose(line[2..], font);
                     Grid.SetColumn(bullet, 1);
-                    row.Children.Add(note);
+                    row.Children.Add(dot);
                     row.Children.Add(bullet);
                     chapter.Children.Add(row);
                 }
@@ -191,10 +191,10 @@ public sealed class TutorialPage : Grid
         // Empty text leaves no chapters, so there is nothing to pad.
         if (_chapters.Count == 0) return;
         var last = _chapters[^1].Chapter;
-        var bottom = last.ActualHeight;
+        var lastHeight = last.ActualHeight;
         // Pads the bottom so the last chapter can scroll up to the top. Viewport 600 and last
         // chapter 250 give 600 - 250 - 18 = 332. It never goes below the usual 32.
-        var needed = Math.Max(32, _scroller.ViewportHeight - bottom - PageTop);
+        var needed = Math.Max(32, _scroller.ViewportHeight - lastHeight - PageTop);
         page.Margin = new Thickness(24, PageTop, 24, needed);
     }
 
@@ -227,8 +227,8 @@ public sealed class TutorialPage : Grid
             var current = i == index;
             // The current entry gets semibold, full ink and a 10% ink plate. The others get 65%
             // ink and no plate.
-            _chapters[i].Dot.FontWeight = current ? FontWeights.SemiBold : FontWeights.Normal;
-            _chapters[i].Dot.Foreground = new SolidColorBrush(
+            _chapters[i].Label.FontWeight = current ? FontWeights.SemiBold : FontWeights.Normal;
+            _chapters[i].Label.Foreground = new SolidColorBrush(
                 AppTheme.Solid(AppTheme.WithOpacity(_ink, current ? 1 : 0.65), _ground));
             _chapters[i].Box.Background = current
                 ? new SolidColorBrush(AppTheme.WithOpacity(_ink, 0.10))

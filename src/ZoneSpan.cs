@@ -18,10 +18,10 @@ public sealed class ZoneSpan : Decorator
     {
         if (Child == null) return default;
         // With unbounded width there is nothing to widen. A negative extra counts as zero.
-        var bonus = double.IsInfinity(constraint.Width)
+        var widened = double.IsInfinity(constraint.Width)
             ? constraint.Width
             : constraint.Width + Math.Max(0, _extra());
-        Child.Measure(new Size(bonus, constraint.Height));
+        Child.Measure(new Size(widened, constraint.Height));
         return new Size(
             double.IsInfinity(constraint.Width) ? Child.DesiredSize.Width : constraint.Width,
             Child.DesiredSize.Height);
