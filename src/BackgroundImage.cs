@@ -229,8 +229,8 @@ public sealed class BackgroundImage
             if (image is null)
             {
                 // Looked up without creating, so removing never creates the folder.
-                var path0 = StorePath();
-                if (path0 is not null && File.Exists(path0)) File.Delete(path0);
+                var storedPath = StorePath();
+                if (storedPath is not null && File.Exists(storedPath)) File.Delete(storedPath);
                 return;
             }
             var path = StorePath(creating: true);

@@ -117,13 +117,13 @@ public sealed class HotkeySet
             s.Hotkeys["toggleStrip"] = Letter("toggleStrip", Key.B, "B");
         // Record this before the move below, which would overwrite the value that shows Scan
         // Markers sat on plain M.
-        var sMWasScan = s.Hotkeys.TryGetValue("scanMarkers", out var scanPrevM) && MakeBareLetterMatch("M")(scanPrevM);
+        var scanWasOnM = s.Hotkeys.TryGetValue("scanMarkers", out var scanPrevM) && MakeBareLetterMatch("M")(scanPrevM);
         if (s.Hotkeys.TryGetValue("scanMarkers", out var scanPrev)
             && (MakeBareLetterMatch("L")(scanPrev) || MakeBareLetterMatch("M")(scanPrev)) && !Taken("S", "scanMarkers"))
             s.Hotkeys["scanMarkers"] = Letter("scanMarkers", Key.S, "S");
         // The metronome is switched back on only if Scan Markers really left M, the metronome
         // itself is on plain M and is switched off, and nothing else holds M.
-        if (sMWasScan)
+        if (scanWasOnM)
         {
             if (!s.Hotkeys.TryGetValue("scanMarkers", out var scanNow) || !MakeBareLetterMatch("M")(scanNow))
             {

@@ -676,19 +676,19 @@ public static class LyricsRtf
         // `\colortbl` is in 0-255 units and `\expandedcolortbl` in hundred
         // thousandths of a unit. Both rows are written so a reader that only
         // understands one of them still gets a colour.
-        var out_ = new StringBuilder();
-        out_.Append("{\\rtf1\\ansi\\ansicpg1252\\uc0\\deff0{\\fonttbl\\f0\\fnil\\fcharset0 HelveticaNeue;}").Append('\n');
-        out_.Append("{\\colortbl;");
+        var rtf = new StringBuilder();
+        rtf.Append("{\\rtf1\\ansi\\ansicpg1252\\uc0\\deff0{\\fonttbl\\f0\\fnil\\fcharset0 HelveticaNeue;}").Append('\n');
+        rtf.Append("{\\colortbl;");
         foreach (var c in table)
-            out_.Append(CultureInfo.InvariantCulture, $"\\red{c.R}\\green{c.G}\\blue{c.B};");
-        out_.Append("}\n");
-        out_.Append("{\\*\\expandedcolortbl;");
+            rtf.Append(CultureInfo.InvariantCulture, $"\\red{c.R}\\green{c.G}\\blue{c.B};");
+        rtf.Append("}\n");
+        rtf.Append("{\\*\\expandedcolortbl;");
         foreach (var c in table)
-            out_.Append(CultureInfo.InvariantCulture, $"\\cssrgb\\c{Hundred(c.R)}\\c{Hundred(c.G)}\\c{Hundred(c.B)};");
-        out_.Append("}\n");
+            rtf.Append(CultureInfo.InvariantCulture, $"\\cssrgb\\c{Hundred(c.R)}\\c{Hundred(c.G)}\\c{Hundred(c.B)};");
+        rtf.Append("}\n");
 
         // Any align other than left or right, null included, centres the text.
-        out_.Append(@"\pard").Append(align switch { "left" => @"\ql", "right" => @"\qr", _ => @"\qc" })
+        rtf.Append(@"\pard").Append(align switch { "left" => @"\ql", "right" => @"\qr", _ => @"\qc" })
             .Append(@"\f0\fs40 \cf1 ");
 
         // These start at what the preamble already states (\cf1, no bold, italic or script), so
@@ -720,7 +720,7 @@ public static class LyricsRtf
                 currentColor = index;
             }
             if (styleOut.Length > 0)
-                out_.Append(styleOut).Append(' ');
+                rtf.Append(styleOut).Append(' ');
 
             foreach (var ch in run.Text)
             {
@@ -730,37 +730,37 @@ public static class LyricsRtf
                     case '\r':
                         break; // the run's own breaks are already \n
                     case '\\':
-                        out_.Append(@"\\");
+                        rtf.Append(@"\\");
                         break;
                     case '{':
-                        out_.Append(@"\{");
+                        rtf.Append(@"\{");
                         break;
                     case '}':
-                        out_.Append(@"\}");
+                        rtf.Append(@"\}");
                         break;
                     case '\n':
-                        out_.Append(@"\par").Append('\n');
+                        rtf.Append(@"\par").Append('\n');
                         break;
                     case '\t':
-                        out_.Append(@"\tab ");
+                        rtf.Append(@"\tab ");
                         break;
                     default:
                         if (ch < 128)
                         {
-                            out_.Append(ch);
+                            rtf.Append(ch);
                         }
                         else
                         {
                             // `\u` takes the UTF-16 code unit, and `\uc0`
                             // says no ASCII fallback follows it.
-                            out_.Append(CultureInfo.InvariantCulture, $"\\u{(int)ch} ");
+                            rtf.Append(CultureInfo.InvariantCulture, $"\\u{(int)ch} ");
                         }
                         break;
                 }
             }
         }
-        out_.Append('}');
+        rtf.Append('}');
         // Every character from 128 up was escaped, so ASCII encoding loses nothing.
-        return Encoding.ASCII.GetBytes(out_.ToString());
+        return Encoding.ASCII.GetBytes(rtf.ToString());
     }
 }

@@ -292,14 +292,14 @@ public sealed class MetronomePlugin
                 case "start" when parts.Length >= 4 && _countIn is { } pending && pending.To.Equals(from) &&
                                   !pending.Started:
                 {
-                    if (!TryNumber(parts[1], out var atMs) || !TryNumber(parts[2], out var tempo) ||
+                    if (!TryNumber(parts[1], out var atMs) || !TryNumber(parts[2], out var beatMs) ||
                         !TryNumber(parts[3], out var beats))
                         break;
                     // The wait is the count-in's beats times the ms per beat, from the plugin's
                     // timestamp. For example, at 1000 with 4 beats of 500 ms, beat 1 plays at
                     // 3000. The range check compares this against NowMs, so it treats both as the
                     // same clock.
-                    var playMs = atMs + beats * tempo;
+                    var playMs = atMs + beats * beatMs;
                     if (!double.IsFinite(playMs) || Math.Abs(playMs - NowMs()) >= 60_000)
                     {
                         // A wait that cannot be right: drop the count-in and report the failure.
@@ -319,7 +319,7 @@ public sealed class MetronomePlugin
                     pending.LeadUsed = lead;
                     // The press goes out early by the learned lead. With beat 1 at 3000 and a lead
                     // of 17, it goes at 2983.
-                    var pressAt = atMs + beats * tempo - lead;
+                    var pressAt = atMs + beats * beatMs - lead;
                     var fire = pending.Fire;
                     var press = pending.Press;
                     var id = pending.Id;
@@ -341,7 +341,7 @@ public sealed class MetronomePlugin
                     }) { IsBackground = true, Priority = ThreadPriority.Highest,
                          Name = "veltevo.metronome.timing" }.Start();
                     ShowLog.Line(string.Create(CultureInfo.InvariantCulture,
-                        $"·  Metronome plugin counts in {beats:F0} beats of {tempo:F0} ms; " +
+                        $"·  Metronome plugin counts in {beats:F0} beats of {beatMs:F0} ms; " +
                         $"start in {Math.Max(0, pressAt - NowMs()):F0} ms ({lead:F1} ms early, buffer {pending.Block})"));
                     break;
                 }
@@ -389,10 +389,10 @@ public sealed class MetronomePlugin
         var within = Math.Abs(late) <= 80;
         if (within)
         {
-            var d = (Defaults.StringArray(Key(daw, block)) ?? Array.Empty<string>()).ToList();
-            d.Add(Math.Clamp(leadUsed + late - blockMs / 2, 0, 150).ToString("F2", CultureInfo.InvariantCulture));
+            var samples = (Defaults.StringArray(Key(daw, block)) ?? Array.Empty<string>()).ToList();
+            samples.Add(Math.Clamp(leadUsed + late - blockMs / 2, 0, 150).ToString("F2", CultureInfo.InvariantCulture));
             // Only the newest 7 samples are kept, so the lead follows recent behaviour.
-            Defaults.Set(Key(daw, block), d.Skip(Math.Max(0, d.Count - 7)));
+            Defaults.Set(Key(daw, block), samples.Skip(Math.Max(0, samples.Count - 7)));
         }
         ShowLog.Line(string.Create(CultureInfo.InvariantCulture,
             $"·  Metronome plugin: the DAW's beat 1 came {late:+0.0;-0.0} ms from the count-in's") +

@@ -105,7 +105,7 @@ public sealed class Pairing : Observable
     public bool IsListening => !IsMain;
 
     string? _lastPairedName;
-    string? _lastPaired
+    string? LastPaired
     {
         get => _lastPairedName;
         set
@@ -164,7 +164,7 @@ public sealed class Pairing : Observable
         PairingGate.Set(false);
         _hooks?.Follow(false, false);
         if (changed) ShowLog.Line("·  Pairing: this VelteVo is the main");
-        if (PairedName != null && _lastPaired != null) RememberedMain = true;
+        if (PairedName != null && LastPaired != null) RememberedMain = true;
         if (announce && changed && _link is { Ready: true } link)
             link.Send(new() { ["a"] = "role", ["main"] = true, ["playing"] = _hooks?.State().Playing ?? false });
     }
@@ -177,7 +177,7 @@ public sealed class Pairing : Observable
         _hooks?.Follow(true, mainPlaying);
         PairingGate.Set(true);
         if (changed) ShowLog.Line("·  Pairing: this VelteVo is listening; its DAW follows the other one's");
-        if (PairedName != null && _lastPaired != null) RememberedMain = false;
+        if (PairedName != null && LastPaired != null) RememberedMain = false;
     }
 
     void Received(Link link, JsonElement message)
@@ -609,7 +609,7 @@ public sealed class Pairing : Observable
         })));
     }
 
-    void SetLastPaired(string? name) => _lastPaired = name;
+    void SetLastPaired(string? name) => LastPaired = name;
 
     void StartNetwork()
     {
@@ -737,7 +737,7 @@ public sealed class Pairing : Observable
         if (i >= 0) _peers[i] = peer;
         else { ShowLog.Line($"·  Pairing: found {name} at {host}"); _peers.Add(peer); }
         PeersChanged?.Invoke();
-        if (name != _lastPaired) return;
+        if (name != LastPaired) return;
         // The remembered partner is back.
         if (_link != null) {
             _redialWaitSince = null;
