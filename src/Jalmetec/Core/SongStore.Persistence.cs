@@ -16,10 +16,10 @@ public sealed partial class SongStore : Observable
         // back the same.
         var file = new ShowFile
         {
-            Daw = "jalmetec",
-            Format = "veltevo.show",
-            FormatVersion = 12,
-            MinimumReader = 1,
+            Daw = ShowFile.DawIdentifier,
+            Format = ShowFile.FormatMarker,
+            FormatVersion = ShowFile.CurrentVersion,
+            MinimumReader = ShowFile.CurrentMinimumReader,
             Songs = [.. _songs],
             Appearance = appearance,
             MarkerPositions = new Dictionary<int, int>(_markerPositions),

@@ -328,10 +328,10 @@ namespace VelteVo.Reaper.Core
         // Assembles the file record for the current Set.
         private ShowFile MakeShowFile(AppearanceSnapshot appearance) => new()
         {
-            Daw = "reaper",
-            Format = "veltevo.show",
-            FormatVersion = 12,
-            MinimumReader = 1,
+            Daw = ShowFile.DawIdentifier,
+            Format = ShowFile.FormatMarker,
+            FormatVersion = ShowFile.CurrentVersion,
+            MinimumReader = ShowFile.CurrentMinimumReader,
             Songs = new List<Song>(_songs),
             Appearance = appearance,
             // Copies, so a later edit can't rewrite what this record says.
