@@ -343,7 +343,7 @@ public sealed class BackgroundPictureWindow : Window
         bool light = _settings.IsLightBackground;
         Color fill = AppTheme.WithOpacity(_settings.Background.PanelColor(), rowFill);
         // The selection colour the band uses.
-        Color secondary = _settings.SelectionColor.Wash(light);
+        Color selectionWash = _settings.SelectionColor.Wash(light);
         Color primary = AppTheme.WithOpacity(_settings.TextColor, 0.55);
         Color secondaryLine = AppTheme.WithOpacity(_settings.TextColor, 0.33);
         // At 296 pixels of inner height, rows are 24.7 pixels and 12 are drawn. At 100 pixels, the
@@ -356,7 +356,7 @@ public sealed class BackgroundPictureWindow : Window
             Grid row = new();
             row.Children.Add(new Border { Background = new SolidColorBrush(fill) });
             if (i == 2)
-                row.Children.Add(new Border { Background = new SolidColorBrush(secondary) });
+                row.Children.Add(new Border { Background = new SolidColorBrush(selectionWash) });
             StackPanel content = new()
             {
                 Orientation = Orientation.Horizontal,

@@ -228,11 +228,11 @@ public sealed partial class EditionView
   var reach = Math.Min(ContentHost.ActualWidth, ContentHost.ActualHeight);
   // The host has no size before layout, so nothing is sized then.
   if (reach <= 0) return;
-  // At 1000×600 the reach is 600 and the light is 108, giving sides of 48 and a top of 88. At 300
-  // the light is 54, giving sides of 48 and a top of 54.
-  var light = reach * 0.18;
-  var thin = Math.Min(48.0, light);
-  var thick = Math.Min(88.0, light);
+  // At 1000×600 the reach is 600 and the depth is 108, giving sides of 48 and a top of 88. At 300
+  // the depth is 54, giving sides of 48 and a top of 54.
+  var depth = reach * 0.18;
+  var thin = Math.Min(48.0, depth);
+  var thick = Math.Min(88.0, depth);
   var ink = AppTheme.Red(background.IsLight());
   var strength = background.ShowLightStrength();
   LightTop.Height = thick;

@@ -59,7 +59,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 		var recovery = ShowRecovery.TakeAtLaunch();
 		// Taken now, with the recovery, because the recovery offer depends on it; a Show carried
 		// across an update is passed to the offer as false.
-		bool wentCarried = UpdateCheck.TakeCarriedShow();
+		bool showCarried = UpdateCheck.TakeCarriedShow();
 
 		switch (start)
 		{
@@ -75,8 +75,8 @@ public sealed partial class EditionView : UserControl, IEditionView
 
 		// The last project opens after the start file, and its settings are applied last, so they
 		// win over the opened file's.
-		var fromMain = _store.OpenLastProject();
-		if (fromMain != null) _settings.Apply(fromMain);
+		var lastProjectAppearance = _store.OpenLastProject();
+		if (lastProjectAppearance != null) _settings.Apply(lastProjectAppearance);
 		_store.StartRecoveryAutosave();
 		UpdateScriptOnDiskIfOlder();
 
@@ -86,7 +86,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 			// BeginInvoke so it opens once the window is up (the modal parent needs a shown
 			// window).
 			Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle,
-				() => this.OfferRecovery(env, !wentCarried));
+				() => this.OfferRecovery(env, !showCarried));
 		}
 
 		var frame = _store.PendingWindowFrame;

@@ -161,7 +161,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         else
             AddSetlistItems(_store.SetlistFreeStarts(song, starts), starts, l =>
             {
-                SongActions.MoveBeats(_store, song.Id, l.Beats);
+                SongActions.MoveStart(_store, song.Id, l.Beats);
             });
 
         // Only the start menu can be empty here. The end menu always has its two checked items and
@@ -177,9 +177,9 @@ public sealed partial class EditionView : UserControl, IEditionView
             switch (ke.Key)
             {
                 case Key.Tab:
-                    // BackshiftHeld reads the captured key event only when the posted action runs,
+                    // ShiftHeld reads the captured key event only when the posted action runs,
                     // not at the moment Tab was pressed.
-                    DispatcherText.Post(menu, () => TabSetlist(BackshiftHeld(ke)));
+                    DispatcherText.Post(menu, () => TabSetlist(ShiftHeld(ke)));
                     break;
                 // Only plain S, E or M drop the focus. Handled is not set, so the key still goes
                 // on after the focus is dropped.
@@ -219,7 +219,7 @@ public sealed partial class EditionView : UserControl, IEditionView
     }
 
     /// <summary>True when Shift is down, so Tab walks the Setlist backwards.</summary>
-    private static bool BackshiftHeld(KeyEventArgs e) => (e.KeyboardDevice.Modifiers & ModifierKeys.Shift) != 0;
+    private static bool ShiftHeld(KeyEventArgs e) => (e.KeyboardDevice.Modifiers & ModifierKeys.Shift) != 0;
 
     /// <summary>
     /// Moves the Setlist focus to the next or previous start or end point,

@@ -568,9 +568,9 @@ public sealed partial class EditionView : UserControl, IEditionView
 
         // A null id means the row goes after the last song, which happens when Drop equals
         // Songs.Count.
-        Guid? before_id = drag.Drop < _store.Songs.Count ? _store.Songs[drag.Drop].Id : null;
+        Guid? beforeId = drag.Drop < _store.Songs.Count ? _store.Songs[drag.Drop].Id : null;
         _store.RecordUndo(false);
-        _store.MoveSong(drag.Id, before_id);
+        _store.MoveSong(drag.Id, beforeId);
         Apply();
         SettleRows(before);
     }

@@ -232,9 +232,9 @@ public sealed partial class EditionView : UserControl, IEditionView
 
         var trailingGutter = RowMetrics.ListGutter;
 
-        var backgroundSettings = _settings.BackgroundImage;
-        var rowFill = backgroundSettings is not null
-            ? AppTheme.WithOpacity(_settings.Background.PanelColor(), backgroundSettings.Settings.RowFill)
+        var backgroundImage = _settings.BackgroundImage;
+        var rowFill = backgroundImage is not null
+            ? AppTheme.WithOpacity(_settings.Background.PanelColor(), backgroundImage.Settings.RowFill)
             : _settings.Background.PanelColor();
         var opaqueFill = _settings.Background.PanelColor();
 
@@ -338,20 +338,20 @@ public sealed partial class EditionView : UserControl, IEditionView
         var offset = ListScroller.VerticalOffset;
         var viewport = ListScroller.ViewportHeight;
         // Margin band is 1.3 row heights and never under 44 DIPs. A 60-DIP row gives 78.
-        var f = Math.Max(target.ActualHeight * 1.3, 44);
+        var band = Math.Max(target.ActualHeight * 1.3, 44);
         // True when the row's bottom reaches the bottom margin band or goes past it.
-        var aboveBand = rowTop + target.ActualHeight > offset + viewport - f;
+        var inBottomBand = rowTop + target.ActualHeight > offset + viewport - band;
         // True when the row's top reaches the top margin band or goes above it.
-        var belowBand = rowTop < offset + f;
+        var inTopBand = rowTop < offset + band;
         // Recorded before the band check, so a row already in view is not scrolled to later for
         // the same focus. The early returns above record nothing, so a row that is missing or not
         // yet measured is retried on the next refresh.
         _scrolledTo = id;
-        if (!aboveBand && !belowBand) return;
+        if (!inBottomBand && !inTopBand) return;
         // Near the top only, the row's top is placed 70% down the viewport. Otherwise it goes 30%
         // down. With a 600-DIP viewport, 0.3 puts it 180 DIPs below the top. The offset never goes
         // below 0.
-        var fraction = belowBand && !aboveBand ? 0.7 : 0.3;
+        var fraction = inTopBand && !inBottomBand ? 0.7 : 0.3;
         GlideTo(Math.Max(0, rowTop - viewport * fraction));
     }
 

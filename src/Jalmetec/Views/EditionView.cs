@@ -173,12 +173,12 @@ public sealed partial class EditionView : UserControl, IEditionView
     {
         // 644 is the least width the window keeps while the lyrics column shows. With the column
         // off there is no floor.
-        var drawersFloor = _settings.LyricsBar ? Math.Ceiling(644.0) : 0.0;
+        var lyricsFloor = _settings.LyricsBar ? Math.Ceiling(644.0) : 0.0;
         if (_store.CurrentMode != SongStore.Mode.Check)
         {
             // Outside Check mode only the lyrics floor applies. It is set even before load, and
             // only when it moves by a pixel or more.
-            if (Math.Abs(MinWidth - drawersFloor) >= 1) MinWidth = drawersFloor;
+            if (Math.Abs(MinWidth - lyricsFloor) >= 1) MinWidth = lyricsFloor;
             return;
         }
         // DesiredSize means nothing before the first layout.
@@ -193,7 +193,7 @@ public sealed partial class EditionView : UserControl, IEditionView
             + StatusLightsHost.Margin.Left + StatusLightsHost.Margin.Right + _lights.LeastWidth;
         // This rounds up to a whole pixel and never goes below the lyrics floor. For example,
         // 611.3 with lyrics shown gives max(612, 644) = 644.
-        own = Math.Max(Math.Ceiling(own), drawersFloor);
+        own = Math.Max(Math.Ceiling(own), lyricsFloor);
         // A minimum is a property, where the reads above are layout: only a change reaches it.
         if (own > 0 && Math.Abs(own - MinWidth) >= 1) MinWidth = own;
     }
@@ -284,10 +284,10 @@ public sealed partial class EditionView : UserControl, IEditionView
                 if (panel.Visibility != Visibility.Collapsed) panel.Visibility = Visibility.Collapsed;
             }
         // With the column off, both panels are now hidden.
-        if (shown is not { } panel_) return;
-        StylePanel(panel_, _lyricsFrame, background);
-        if (!ReferenceEquals(panel_.Child, _lyricsContent)) panel_.Child = _lyricsContent;
-        if (panel_.Visibility != Visibility.Visible) panel_.Visibility = Visibility.Visible;
+        if (shown is not { } shownPanel) return;
+        StylePanel(shownPanel, _lyricsFrame, background);
+        if (!ReferenceEquals(shownPanel.Child, _lyricsContent)) shownPanel.Child = _lyricsContent;
+        if (shownPanel.Visibility != Visibility.Visible) shownPanel.Visibility = Visibility.Visible;
         LayoutLyricsWidth();
         _lyricsBar.Refresh();
     }
@@ -372,7 +372,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         // The plate is the toolbar's brush laid over the panel colour.
         var plate = System.Windows.Application.Current.TryFindResource("ToolbarPlate") as Brush ?? Brushes.Transparent;
         // A plate that is not a solid brush cannot be blended, so the panel colour is used alone.
-        var base_ = plate is SolidColorBrush solid
+        var ground = plate is SolidColorBrush solid
             ? AppTheme.Over(solid.Color, _settings.Background.PanelColor()) : _settings.Background.PanelColor();
         var key = (song.Id, end);
         // Boxes are cached by song id and side, so the Pressed handler is wired once per box and
@@ -387,8 +387,8 @@ public sealed partial class EditionView : UserControl, IEditionView
         var ink = light ? System.Windows.Media.Colors.Black : System.Windows.Media.Colors.White;
         box.Update(
             label,
-            RowMetrics.Solid(AppTheme.WithOpacity(ink, 0.847), base_), RowMetrics.SecondaryInk(light, base_),
-            plate, RowMetrics.Solid(AppTheme.WithOpacity(ink, 0.10164), base_),
+            RowMetrics.Solid(AppTheme.WithOpacity(ink, 0.847), ground), RowMetrics.SecondaryInk(light, ground),
+            plate, RowMetrics.Solid(AppTheme.WithOpacity(ink, 0.10164), ground),
             focused: _setlistFocus is { } f && f == key, enabled: !SongStore.ListenerLocked);
         // Marks this box as used in the current pass. PruneSetlistBoxes drops every unmarked box,
         // so it must run only after every SetlistBoxFor call of a rebuild.

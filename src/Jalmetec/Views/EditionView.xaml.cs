@@ -150,12 +150,12 @@ public sealed partial class EditionView : UserControl, IEditionView
     private void RefreshMenuBar()
     {
         // The menu hides only in Show mode, and only until Alt reveals it.
-        bool showPlayer = _store.CurrentMode == SongStore.Mode.Show && !_menuRevealed;
+        bool hideMenu = _store.CurrentMode == SongStore.Mode.Show && !_menuRevealed;
         bool chrome = !_layout.IsFullScreen;
         // NaN lets the bar size itself when full screen. Hidden keeps the 30-pixel row reserved in
         // a window, while Collapsed gives the row back when full screen.
         MainMenu.Height = chrome ? 30 : double.NaN;
-        MainMenu.Visibility = !showPlayer ? Visibility.Visible
+        MainMenu.Visibility = !hideMenu ? Visibility.Visible
             : chrome ? Visibility.Hidden : Visibility.Collapsed;
     }
 

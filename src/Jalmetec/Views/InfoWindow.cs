@@ -114,15 +114,15 @@ namespace VelteVo.Jalmetec.Views
             PreviewKeyDown += (_, e) => { if (e.Key == Key.Space
                 && Keyboard.FocusedElement is not (ButtonBase or TextBoxBase)) { Close(); e.Handled = true; } };
 
-            var title_text = SheetChrome.Heading(heading);
-            title_text.Margin = new Thickness(0, 0, 12, 0);
-            title_text.VerticalAlignment = VerticalAlignment.Center;
+            var headingText = SheetChrome.Heading(heading);
+            headingText.Margin = new Thickness(0, 0, 12, 0);
+            headingText.VerticalAlignment = VerticalAlignment.Center;
             var head = new DockPanel { Margin = new Thickness(Pad) };
             // A DockPanel gives its last child the space that is left. Close is docked right and
             // added first, so the heading fills whatever Close leaves.
             DockPanel.SetDock(close, Dock.Right);
             head.Children.Add(close);
-            head.Children.Add(title_text);
+            head.Children.Add(headingText);
 
             // Other pages get padding and a vertical ScrollViewer. Horizontal scrolling is
             // disabled so their text wraps to the window width. A TutorialPage is placed as it is,

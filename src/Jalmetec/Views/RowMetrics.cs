@@ -334,12 +334,12 @@ public sealed class SegueBracket : FrameworkElement
         // don't blur across two rows of pixels.
         double mid = Math.Round(h / 2);
         var links = Links;
-        if (links.From is { } from0)
+        if (links.From is { } fromAbove)
         {
             // The square cap at the top carries the line half its thickness past the row's edge,
             // so it meets the bracket in the row above without a gap. The flat cap at mid stops
             // exactly where the lower half starts.
-            Line(from0, new Point(x, 0), new Point(x, mid),
+            Line(fromAbove, new Point(x, 0), new Point(x, mid),
                 PenLineCap.Square, PenLineCap.Flat);
         }
         if (links.Into is { } into)

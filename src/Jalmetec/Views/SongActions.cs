@@ -28,7 +28,7 @@ public static class SongActions
     }
 
     /// <summary>Starts the Song at the Locator standing at the given position.</summary>
-    public static void MoveBeats(SongStore store, Guid id, double beats)
+    public static void MoveStart(SongStore store, Guid id, double beats)
     {
         if (Find(store, id, beats) is { } found)
             store.SetSetlistStart(found.Song, found.Locator);

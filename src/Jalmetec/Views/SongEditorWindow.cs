@@ -53,7 +53,7 @@ public sealed partial class SongEditorWindow : Window
     private const double LoopRowHeight = 34;
     private const double LoopGap = 6;       /* above each Loop warning */
     private const double LoopRowGap = 3;    /* between two Loop rows, so the two rows' boxes are never touching */
-    private const double LoopFieldGap = 8;  /* between the two note fields */
+    private const double NoteFieldGap = 8;  /* between the two note fields */
     private const double SheetPadding = 20; /* the margin around everything the sheet holds */
     private const double LocatorFieldWidth = 58;  /* a bare Locator box, the Start locator and a Loop bound */
     private const double LocatorCellWidth = 100;  /* the Start and End locator cells, the same width both */
@@ -405,12 +405,12 @@ public sealed partial class SongEditorWindow : Window
 
         _cue = new NoteEditorField("Cue", _draft.Note1, _settings, Ground, false)
         {
-            Margin = new Thickness(0, 0, LoopFieldGap, 0),
+            Margin = new Thickness(0, 0, NoteFieldGap, 0),
             CommitRequested = Finish,
         };
         _note = new NoteEditorField("Note", _draft.Note2, _settings, Ground, false)
         {
-            Margin = new Thickness(LoopFieldGap, 0, 0, 0),
+            Margin = new Thickness(NoteFieldGap, 0, 0, 0),
             CommitRequested = Finish,
         };
         Grid.SetColumn(_cue, 0);
@@ -799,15 +799,15 @@ public sealed partial class SongEditorWindow : Window
 
         if (stray.Count > 0)
         {
-            FrameworkElement stayWarning = MacKit.Note(
+            FrameworkElement strayWarning = MacKit.Note(
                 stray.Count == 1
                     ? $"Loop {stray[0]} is outside the Song and won’t be played."
                     : "Loops " + string.Join(", ", stray) + " are outside the Song and won’t be played.",
                 _settings,
                 new SolidColorBrush(AppTheme.Red(_settings.IsLightBackground)).Color);
-            stayWarning.Tag = StrayNoteTag;
-            stayWarning.Margin = new Thickness(0, LoopGap, 0, 0);
-            warnings.Children.Add(stayWarning);
+            strayWarning.Tag = StrayNoteTag;
+            strayWarning.Margin = new Thickness(0, LoopGap, 0, 0);
+            warnings.Children.Add(strayWarning);
         }
 
         /* Loops need the current Control Script in Live; an outdated one is flagged here. */
@@ -1025,15 +1025,15 @@ public sealed partial class SongEditorWindow : Window
         }
         if (stray.Count == 0) return;
 
-        FrameworkElement staleWarning = MacKit.Note(
+        FrameworkElement strayWarning = MacKit.Note(
             stray.Count == 1
                 ? $"Loop {stray[0]} is outside the Song and won’t be played."
                 : "Loops " + string.Join(", ", stray) + " are outside the Song and won’t be played.",
             _settings,
             new SolidColorBrush(AppTheme.Red(_settings.IsLightBackground)).Color);
-        staleWarning.Tag = StrayNoteTag;
-        staleWarning.Margin = new Thickness(0, LoopGap, 0, 0);
-        _loopWarnings.Children.Insert(0, staleWarning);
+        strayWarning.Tag = StrayNoteTag;
+        strayWarning.Margin = new Thickness(0, LoopGap, 0, 0);
+        _loopWarnings.Children.Insert(0, strayWarning);
     }
 
     private TextBlock Inline(string text)
@@ -1190,13 +1190,13 @@ public sealed partial class SongEditorWindow : Window
         // The preview starts from the renumbered saved Song and copies over only the name, tag,
         // notes and row size. Locators, Loops and the toggles stay as saved until Done commits
         // them.
-        Song empty = _store.RenumberedNow(_original);
-        empty.Name = _draft.Name;
-        empty.Tag = _draft.Tag;
-        empty.Note1 = _draft.Note1;
-        empty.Note2 = _draft.Note2;
-        empty.NoteRowScale = _draft.NoteRowScale;   /* a note row's height is a Song field its note commits with */
-        _store.PreviewSong(_songId, empty);
+        Song preview = _store.RenumberedNow(_original);
+        preview.Name = _draft.Name;
+        preview.Tag = _draft.Tag;
+        preview.Note1 = _draft.Note1;
+        preview.Note2 = _draft.Note2;
+        preview.NoteRowScale = _draft.NoteRowScale;   /* a note row's height is a Song field its note commits with */
+        _store.PreviewSong(_songId, preview);
     }
 
     /// <summary>Stops any pending preview and reverts to the saved version.</summary>

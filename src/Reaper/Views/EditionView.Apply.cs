@@ -596,7 +596,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 		// Taken before anything below opens a Show; offered once the window is up.
 		var recovery = ShowRecovery.TakeAtLaunch();
 		// A Show carried across an update comes back without asking.
-		bool wentCarried = UpdateCheck.TakeCarriedShow();
+		bool showCarried = UpdateCheck.TakeCarriedShow();
 
 		switch (start)
 		{
@@ -615,7 +615,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 		if (recovery is not null)
 		{
 			// Queued, so the modal offer has a shown window as its parent.
-			Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, () => OfferRecovery(recovery, !wentCarried));
+			Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, () => OfferRecovery(recovery, !showCarried));
 		}
 
 		// Cleared before it is applied, so a saved frame is used once per launch.

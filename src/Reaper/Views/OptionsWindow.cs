@@ -358,33 +358,33 @@ public sealed class OptionsWindow : Window
         if (_scroller is not null)
             groups.SetBinding(FrameworkElement.MinHeightProperty, new System.Windows.Data.Binding("ViewportHeight") { Source = _scroller });
 
-        var left = new StackPanel(); DockPanel.SetDock(left, Dock.Top);
-        var right = new StackPanel(); DockPanel.SetDock(right, Dock.Bottom);
-        groups.Children.Add(left); groups.Children.Add(right);
+        var top = new StackPanel(); DockPanel.SetDock(top, Dock.Top);
+        var bottom = new StackPanel(); DockPanel.SetDock(bottom, Dock.Bottom);
+        groups.Children.Add(top); groups.Children.Add(bottom);
         _body.Children.Add(groups);
 
-        left.Children.Add(Link("Connect to REAPER", null,
+        top.Children.Add(Link("Connect to REAPER", null,
             () => Handoff(w => w.OpenLiveSetup()), glyph: Icons.Connect()));
         // Kept open for a Listener. Customize Hotkeys, added next, is not, so Freeze disables it.
-        KeepOpen(left);
-        left.Children.Add(Link("Customize Hotkeys", null,
+        KeepOpen(top);
+        top.Children.Add(Link("Customize Hotkeys", null,
             () => Handoff(w => w.OpenHotkeys()), glyph: Icons.Keyboard()));
-        left.Children.Add(Link("Redundant Playback", null,
+        top.Children.Add(Link("Redundant Playback", null,
             () => Handoff(w => w.OpenRedundantPlayback()), glyph: Icons.Pair()));
-        KeepOpen(left);
+        KeepOpen(top);
 
-        left.Children.Add(Rule());
-        left.Children.Add(Link("Tutorial", null,
+        top.Children.Add(Rule());
+        top.Children.Add(Link("Tutorial", null,
             () => Handoff(w => w.OpenTutorial()), glyph: Icons.Question()));
-        KeepOpen(left);
-        left.Children.Add(Link("License", null,
+        KeepOpen(top);
+        top.Children.Add(Link("License", null,
             () => Handoff(w => w.OpenLicence()), glyph: Icons.Key()));
-        KeepOpen(left);
-        left.Children.Add(Link("About VelteVo", null,
+        KeepOpen(top);
+        top.Children.Add(Link("About VelteVo", null,
             () => Handoff(w => w.OpenAbout()), glyph: Icons.Info()));
-        KeepOpen(left);
+        KeepOpen(top);
         // Explorer opens the folder already showing the log.
-        left.Children.Add(Link("Show Log in Explorer", null, () =>
+        top.Children.Add(Link("Show Log in Explorer", null, () =>
         {
             // Flushed first, so the file Explorer selects already holds the latest entries.
             ShowLog.Flush();
@@ -402,9 +402,9 @@ public sealed class OptionsWindow : Window
             }
             catch { }
         }, glyph: Icons.DocumentSearch()));
-        KeepOpen(left);
+        KeepOpen(top);
 
-        left.Children.Add(Rule());
+        top.Children.Add(Rule());
 
         var positions = _store.MarkerPositions.Count;
         var regionPositions = _store.RegionPositions.Count;
@@ -414,21 +414,21 @@ public sealed class OptionsWindow : Window
             ? "Run Scan to read Marker and Region positions."
             : $"{positions} Marker and {regionPositions} Region positions stored.", _settings);
         storedNote.Margin = new Thickness(0, 2, 0, RowGap);
-        left.Children.Add(storedNote);
+        top.Children.Add(storedNote);
 
 
         // Bound to the store rather than _settings, so the shortcut and this box change the same
         // value.
-        left.Children.Add(Check(WithKey("Enable Queuing", AppAction.ToggleQueuing), _store.Queuing,
+        top.Children.Add(Check(WithKey("Enable Queuing", AppAction.ToggleQueuing), _store.Queuing,
             "While a Song is playing, an arrow key or a click picks the next Song. Play / Stop then starts it under REAPER’s own smooth seek setting instead of stopping.",
             on => { _store.Queuing = on; Changed(); }));
 
-        right.Children.Add(Rule());
+        bottom.Children.Add(Rule());
         var revert = Link("Reset All to Defaults", null,
             () => Handoff(w => w.ConfirmFactoryReset()), glyph: Icons.ResetAll());
         // No bottom margin, so the reset link sits flush with the foot of the list.
         revert.Margin = new Thickness(0);
-        right.Children.Add(revert);
+        bottom.Children.Add(revert);
     }
 
     // Closes this window and returns control to the main window, the parent of every sheet
