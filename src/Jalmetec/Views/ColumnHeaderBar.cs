@@ -23,8 +23,8 @@ public sealed class ColumnHeaderBar : Border
     private readonly Border _controlsSpacer = new();
     private readonly Border _numberSpacer = new()
     {
-        Width = 24,
-        Margin = new Thickness(0, 0, 8, 0),
+        Width = RowMetrics.NumberColumnWidth,
+        Margin = new Thickness(0, 0, RowMetrics.NumberColumnTrailing, 0),
     };
     private readonly Border _rule = new();
 
@@ -38,7 +38,7 @@ public sealed class ColumnHeaderBar : Border
     {
         _settings = settings;
         _store = store;
-        Height = 24;
+        Height = RowMetrics.HeaderHeight;
 
         _strip.Rearranged += (column, before) => ColumnMoved?.Invoke(this, (column, before));
 
@@ -50,8 +50,8 @@ public sealed class ColumnHeaderBar : Border
         _row.Children.Add(_strip);
         // These insets, with the two spacers, decide where each label falls; changing any of them
         // shifts every label against its column.
-        _row.Margin = new Thickness(16 + RowMetrics.ListGutter, 0, 26 + RowMetrics.ListGutter, 0);
-        _rule.Height = 2;
+        _row.Margin = new Thickness(RowMetrics.RowPadding + RowMetrics.ListGutter, 0, RowMetrics.RowTrailingPadding + RowMetrics.ListGutter, 0);
+        _rule.Height = RowMetrics.DividerThickness;
         _rule.VerticalAlignment = VerticalAlignment.Bottom;
         // The rule is drawn over the bottom of the row, so it must not catch the pointer meant for
         // labels and dividers.
@@ -80,7 +80,7 @@ public sealed class ColumnHeaderBar : Border
             shown.Add(SongColumn.Length);
         }
         // The controls spacer is narrower in Show mode (50) than in edit mode (79).
-        _controlsSpacer.Width = showMode ? 50 : 79;
+        _controlsSpacer.Width = showMode ? RowMetrics.LockedTrailingWidth : RowMetrics.TrailingWidth;
         _strip.Columns = shown;
         var locked = SongStore.ListenerLocked;
         _strip.Rearrangeable = !showMode && !locked && !SetlistView;
@@ -102,7 +102,7 @@ public sealed class ColumnHeaderBar : Border
             if (last >= 0)
             {
                 // In Show mode the last flexible column takes the extra width the rows reclaim.
-                reserve[last] = 29;
+                reserve[last] = RowMetrics.ShowZoneBonus;
             }
         }
         _strip.Bonuses = reserve;
@@ -150,7 +150,7 @@ public sealed class ColumnHeaderBar : Border
             }
             : column.ShortLabel();
         var text = RowMetrics.Spaced(
-            name.ToUpperInvariant(), 9.5, 1.1,
+            name.ToUpperInvariant(), RowMetrics.HeadingSize, RowMetrics.HeadingSpacing,
             RowMetrics.HeadingWeight, RowMetrics.HeadingInk(light, ground));
         text.VerticalAlignment = VerticalAlignment.Center;
         text.HorizontalAlignment = column == SongColumn.Length ? HorizontalAlignment.Right : HorizontalAlignment.Left;

@@ -154,7 +154,7 @@ public sealed partial class EditionView
    StylePanel(ListPanel, ListFrame, background);
    FadeListEdges();
    ApplyShowLight(background);
-   RoundedClip(ListPanel, 10);
+   RoundedClip(ListPanel, RowMetrics.PanelRadius);
    // Before the first layout the panel has no width, so the backdrop keeps its previous area. Its
    // height is at least the panel area minus the panel's bottom margin of 10.
    if (ListPanel.ActualWidth > 0)
@@ -230,9 +230,9 @@ public sealed partial class EditionView
   if (reach <= 0) return;
   // At 1000×600 the reach is 600 and the depth is 108, giving sides of 48 and a top of 88. At 300
   // the depth is 54, giving sides of 48 and a top of 54.
-  var depth = reach * 0.18;
-  var thin = Math.Min(48.0, depth);
-  var thick = Math.Min(88.0, depth);
+  var depth = reach * RowMetrics.ShowLightMaxShare;
+  var thin = Math.Min(RowMetrics.ShowLightReach, depth);
+  var thick = Math.Min(RowMetrics.ShowLightTopReach, depth);
   var ink = AppTheme.Red(background.IsLight());
   var strength = background.ShowLightStrength();
   LightTop.Height = thick;
@@ -287,11 +287,11 @@ public sealed partial class EditionView
  {
   panel.Background = new SolidColorBrush(background.PanelColor());
   panel.BorderThickness = new(0);
-  panel.CornerRadius = new(10);
+  panel.CornerRadius = new(RowMetrics.PanelRadius);
   panel.Margin = new(10, 0, 10, 10);
   frame.BorderBrush = new SolidColorBrush(RowMetrics.DividerColor(background.IsLight()));
-  frame.BorderThickness = new(2);
-  frame.CornerRadius = new(10);
+  frame.BorderThickness = new(RowMetrics.DividerThickness);
+  frame.CornerRadius = new(RowMetrics.PanelRadius);
   frame.IsHitTestVisible = false;
  }
  /// <summary>

@@ -59,8 +59,8 @@ public sealed partial class EditionView : UserControl, IEditionView
             LoopInk = background.LampInk(),
             Fill = background.PanelColor(),
             Outline = RowMetrics.DividerColor(light),
-            OutlineWidth = 2,
-            PanelRadius = 10,
+            OutlineWidth = RowMetrics.DividerThickness,
+            PanelRadius = RowMetrics.PanelRadius,
             Palette = NamedColor.All.Where(c => c != NamedColor.Gray)
                                 .Select(c => new ArrangementColorChoice(c.Raw(), c.Label(), c.Resolve(light)))
                                 .ToList(),
@@ -227,7 +227,7 @@ public sealed partial class EditionView : UserControl, IEditionView
             var last = columns.FindLastIndex(c => !RowMetrics.IsFixedZone(c));
             // Every row gets the same bonuses array; if all columns are fixed, no column gets
             // extra room.
-            if (last >= 0) bonuses[last] = 29;
+            if (last >= 0) bonuses[last] = RowMetrics.ShowZoneBonus;
         }
 
         var trailingGutter = RowMetrics.ListGutter;

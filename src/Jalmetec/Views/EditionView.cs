@@ -241,7 +241,7 @@ public sealed partial class EditionView : UserControl, IEditionView
             OnLeft = _settings.LyricsBarOnLeft,
             Ink = _settings.DefaultInk,
             Rule = RowMetrics.DividerColor(light),
-            RuleWidth = 2,
+            RuleWidth = RowMetrics.DividerThickness,
             Palette = new ColorChoiceList<(string Label, Color? Fill)>(NamedColor.All.Where(c => c.Kind != NamedColorKind.Gray)
                 .Select(c => (c.Label(), (Color?)c.Resolve(light))).ToList())
         };
@@ -387,7 +387,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         var ink = light ? System.Windows.Media.Colors.Black : System.Windows.Media.Colors.White;
         box.Update(
             label,
-            RowMetrics.Solid(AppTheme.WithOpacity(ink, 0.847), ground), RowMetrics.SecondaryInk(light, ground),
+            RowMetrics.Solid(AppTheme.WithOpacity(ink, RowMetrics.MacInk), ground), RowMetrics.SecondaryInk(light, ground),
             plate, RowMetrics.Solid(AppTheme.WithOpacity(ink, 0.10164), ground),
             focused: _setlistFocus is { } f && f == key, enabled: !SongStore.ListenerLocked);
         // Marks this box as used in the current pass. PruneSetlistBoxes drops every unmarked box,

@@ -180,9 +180,9 @@ public sealed class SongRowControl : Control
         _markerCell.Children.Add(_markerLabel);
         _lampCell.VerticalAlignment = VerticalAlignment.Center;
         _lampCell.HorizontalAlignment = HorizontalAlignment.Right;
-        _lampCell.Margin = new Thickness(12, 0, 0, 0);
+        _lampCell.Margin = new Thickness(RowMetrics.ClusterGap, 0, 0, 0);
         _lampCell.Width = 38;
-        _autoplayLamp.Margin = new Thickness(0, 0, 4, 0);
+        _autoplayLamp.Margin = new Thickness(0, 0, RowMetrics.LampGap, 0);
         _lampCell.Children.Add(_autoplayLamp);
         _lampCell.Children.Add(_stopAtEndLamp);
         _rowControls.VerticalAlignment = VerticalAlignment.Center;
@@ -221,8 +221,8 @@ public sealed class SongRowControl : Control
         var content = new DockPanel { LastChildFill = true };
         var numberCell = new Border
         {
-            Width = 24,
-            Margin = new Thickness(0, 0, 8, 0),
+            Width = RowMetrics.NumberColumnWidth,
+            Margin = new Thickness(0, 0, RowMetrics.NumberColumnTrailing, 0),
             Child = _number
         };
         DockPanel.SetDock(numberCell, Dock.Left);
@@ -230,7 +230,7 @@ public sealed class SongRowControl : Control
         content.Children.Add(numberCell);
         content.Children.Add(_controls);
         content.Children.Add(_strip);
-        content.Margin = new Thickness(16, 5, 26, 5);
+        content.Margin = new Thickness(RowMetrics.RowPadding, RowMetrics.RowVerticalPadding, RowMetrics.RowTrailingPadding, RowMetrics.RowVerticalPadding);
         _root.Children.Add(content);
         _contentPanel = content;
         _warningMark.FontFamily = RowMetrics.UiFont;
@@ -287,10 +287,10 @@ public sealed class SongRowControl : Control
         if (_contentPanel is not null)
         {
             _contentPanel.Margin = new Thickness(
-                16 + RowMetrics.ListGutter,
-                5,
-                26 + c.TrailingGutter,
-                5);
+                RowMetrics.RowPadding + RowMetrics.ListGutter,
+                RowMetrics.RowVerticalPadding,
+                RowMetrics.RowTrailingPadding + c.TrailingGutter,
+                RowMetrics.RowVerticalPadding);
             _contentPanel.Opacity = c.RowOpacity;
         }
         // Note rows show no position number and no marker.
@@ -301,11 +301,11 @@ public sealed class SongRowControl : Control
 
         // 12 marker + 17 switch + 12 lamp margin + 38 lamp cell = 79. Locked zeroes the marker and
         // switch, leaving 12 + 38 = 50.
-        _controls.Width = c.Locked ? 50 : 79;
-        _markerCell.Width = c.Locked ? 0 : 12;
+        _controls.Width = c.Locked ? RowMetrics.LockedTrailingWidth : RowMetrics.TrailingWidth;
+        _markerCell.Width = c.Locked ? 0 : RowMetrics.MarkerCellWidth;
         _markerCell.Opacity = c.Locked ? 0 : 1;
         _markerCell.IsHitTestVisible = !c.Locked && !c.Frozen;
-        _rowControls.Width = c.Locked ? 0 : 17;
+        _rowControls.Width = c.Locked ? 0 : RowMetrics.SwitchWidth;
         _rowControls.Opacity = c.Locked ? 0 : 1;
         _rowControls.IsHitTestVisible = !c.Locked && !c.Frozen;
         _markerLabel.Text = c.Song.IsNoteRow ? string.Empty : c.Song.Marker.ToString();
@@ -644,7 +644,7 @@ public sealed class SongRowControl : Control
             Child = text,
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Center,
-            Margin = new Thickness(6, 0, 6, 0)
+            Margin = new Thickness(RowMetrics.LengthInset, 0, RowMetrics.LengthInset, 0)
         };
     }
     protected override void OnRenderSizeChanged(SizeChangedInfo info)
