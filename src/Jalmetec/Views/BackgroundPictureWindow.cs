@@ -319,7 +319,7 @@ public sealed class BackgroundPictureWindow : Window
     {
         if (picture == null)
             return "PNG, JPEG, HEIC, TIFF and GIF. " +
-                   $"{1280} × {800} pixels " +
+                   $"{BackgroundImage.MinimumWidth} × {BackgroundImage.MinimumHeight} pixels " +
                    "or larger recommended.";
         (int width, int height) = picture.PixelSize();
         // From 1 MiB up, sizes show in MB with one decimal: 1,572,864 bytes reads "1.5 MB".
@@ -478,8 +478,7 @@ public sealed class BackgroundPictureWindow : Window
     {
         Microsoft.Win32.OpenFileDialog dialog = new()
         {
-            Filter = "Images|*.png;*.jpg;*.jpeg;*.jpe;*.jfif;*.bmp;*.gif;*.tif;*.tiff;*.ico;*.heic;*.webp;*.dng;*.cr2;*.nef;*.arw|"
-                   + "All files|*.*",
+            Filter = BackgroundImage.FileFilter,
             Title = "Choose an image to place behind the Setlist."
         };
         if (dialog.ShowDialog(this) != true) return;

@@ -539,7 +539,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         // Each column gets its own stored fraction under its raw name.
         foreach (var column in Enum.GetValues<SongColumn>())
             Defaults.Set("colFrac." + column.Raw(), column.DefaultFraction());
-        Defaults.Set("showTimerHeight", 66.0);
+        Defaults.Set(AppSettings.ShowTimerHeightKey, AppSettings.DefaultShowTimerHeight);
         _store.ResetAllNotesFormatting(false);
         _settings.BumpLayout();
         Apply();

@@ -353,7 +353,7 @@ public sealed partial class SongEditorWindow : Window
         stepper.Stepped += delta =>
         {
             // Stepping keeps the Start Locator within 1 to 999.
-            _draft.Marker = Math.Clamp(_draft.Marker + delta, 1, 999);
+            _draft.Marker = Math.Clamp(_draft.Marker + delta, 1, SongStore.LocatorMaximum);
             Rebuild();   /* the box's own TextChanged can't fire: Marker is the same value */
         };
 
