@@ -82,11 +82,10 @@ public sealed partial class EditionView : UserControl, IEditionView
 
 		if (recovery != null)
 		{
-			var env = recovery;
 			// BeginInvoke so it opens once the window is up (the modal parent needs a shown
 			// window).
 			Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle,
-				() => this.OfferRecovery(env, !showCarried));
+				() => this.OfferRecovery(recovery, !showCarried));
 		}
 
 		var frame = _store.PendingWindowFrame;

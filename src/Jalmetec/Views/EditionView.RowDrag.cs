@@ -244,13 +244,13 @@ public sealed partial class EditionView : UserControl, IEditionView
             // The press and capture are dropped before the modal dialog opens, so no drag or click
             // is left pending behind it.
             _pressRow = null;
-            (row as UIElement).ReleaseMouseCapture();
+            row.ReleaseMouseCapture();
             ShowAddSongDialog(song);
         });
         AddMenuItem("Add Note Row…", () =>
         {
             _pressRow = null;
-            (row as UIElement).ReleaseMouseCapture();
+            row.ReleaseMouseCapture();
             ShowAddNoteRowDialog(song);
         });
 

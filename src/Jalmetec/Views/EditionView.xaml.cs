@@ -454,9 +454,8 @@ public sealed partial class EditionView : UserControl, IEditionView
         // A null count means nothing is pending, which also covers the notification sent when the
         // count is cleared.
         if (_store.PendingImportCount is null) return;
-        bool yes = Sheets.Confirm(_host, _settings, "Found New Locators",
-            _store.PendingImportMessage, "Yes", "No");
-        if (yes) _store.AcceptPendingImport(); else _store.DeclinePendingImport();
+        if (Sheets.Confirm(_host, _settings, "Found New Locators",
+            _store.PendingImportMessage, "Yes", "No")) _store.AcceptPendingImport(); else _store.DeclinePendingImport();
         Apply();
     }
 

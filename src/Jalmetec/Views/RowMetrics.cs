@@ -28,8 +28,7 @@ public static class RowMetrics
     /// <summary>A line between two zones or between one row and the next.</summary>
     public static Color RowSeparatorColor(bool light)
     {
-        double opacity = 0.10164;
-        return AppTheme.WithOpacity(light ? Colors.Black : Colors.White, opacity);
+        return AppTheme.WithOpacity(light ? Colors.Black : Colors.White, 0.10164);
     }
     /// <summary>The lane a vertical scrollbar takes out of a row's trailing inset.</summary>
     public static double ListGutter => System.Windows.SystemParameters.VerticalScrollBarWidth;

@@ -89,9 +89,8 @@ public sealed partial class SongEditorWindow : Window
         _settings = settings;
         _songId = songId;
         _created = created;
-        int? atAll = store.IndexOf(songId);
         // An id the store no longer holds falls back to a blank Song.
-        _original = atAll is int index ? store.Songs[index] : new Song();
+        _original = store.IndexOf(songId) is int index ? store.Songs[index] : new Song();
         // A record's `with` copies the Loops reference, not the list. Without a fresh list,
         // editing the draft's Loops would also change _original.
         _draft = _original with { Loops = new List<SongLoop>(_original.Loops) };
@@ -804,7 +803,7 @@ public sealed partial class SongEditorWindow : Window
                     ? $"Loop {stray[0]} is outside the Song and won’t be played."
                     : "Loops " + string.Join(", ", stray) + " are outside the Song and won’t be played.",
                 _settings,
-                new SolidColorBrush(AppTheme.Red(_settings.IsLightBackground)).Color);
+                AppTheme.Red(_settings.IsLightBackground));
             strayWarning.Tag = StrayNoteTag;
             strayWarning.Margin = new Thickness(0, LoopGap, 0, 0);
             warnings.Children.Add(strayWarning);
@@ -818,7 +817,7 @@ public sealed partial class SongEditorWindow : Window
                     ? "The Control Script is out of date. Reinstall in Options ▸ Setup ▸ Connect to Jalmetec Live, then restart Live."
                     : "Jalmetec Live is responding with an older Control Script. Check that VelteVo is the Control Surface selected in Live’s Settings ▸ Link, Tempo & MIDI, then restart Live.",
                 _settings,
-                new SolidColorBrush(AppTheme.Red(_settings.IsLightBackground)).Color);
+                AppTheme.Red(_settings.IsLightBackground));
             scriptNote.Margin = new Thickness(0, LoopGap, 0, 0);
             warnings.Children.Add(scriptNote);
         }
@@ -1030,7 +1029,7 @@ public sealed partial class SongEditorWindow : Window
                 ? $"Loop {stray[0]} is outside the Song and won’t be played."
                 : "Loops " + string.Join(", ", stray) + " are outside the Song and won’t be played.",
             _settings,
-            new SolidColorBrush(AppTheme.Red(_settings.IsLightBackground)).Color);
+            AppTheme.Red(_settings.IsLightBackground));
         strayWarning.Tag = StrayNoteTag;
         strayWarning.Margin = new Thickness(0, LoopGap, 0, 0);
         _loopWarnings.Children.Insert(0, strayWarning);

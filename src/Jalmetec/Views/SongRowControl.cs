@@ -315,8 +315,7 @@ public sealed class SongRowControl : Control
 
         // The switch shows the model's state on each Apply, not only its own last toggle.
         _enabledSwitch.IsChecked = c.Song.Enabled;
-        var ls = AppTheme.WithOpacity(c.Settings.Background.LampInk(), c.Song.Enabled ? 0.7d : 0.22d);
-        _enabledSwitch.BorderBrush = new SolidColorBrush(ls);
+        _enabledSwitch.BorderBrush = new SolidColorBrush(AppTheme.WithOpacity(c.Settings.Background.LampInk(), c.Song.Enabled ? 0.7d : 0.22d));
         // The ⏻ ink is 100% lit / 34% off.
         _powerMark.Stroke = new SolidColorBrush(AppTheme.WithOpacity(c.Settings.Background.LampInk(), c.Song.Enabled ? 1d : 0.34d));
         _enabledSwitch.Background = c.Song.Enabled
