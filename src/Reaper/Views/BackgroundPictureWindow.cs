@@ -273,9 +273,9 @@ public sealed class BackgroundPictureWindow : Window
         {
             // Only file drops are accepted; anything else shows no drop effect and leaves the
             // border unlit.
-            var dragging = e.Data.GetDataPresent(DataFormats.FileDrop);
-            e.Effects = dragging ? DragDropEffects.Copy : DragDropEffects.None;
-            LightDropTarget(dragging);
+            var hasFile = e.Data.GetDataPresent(DataFormats.FileDrop);
+            e.Effects = hasFile ? DragDropEffects.Copy : DragDropEffects.None;
+            LightDropTarget(hasFile);
             e.Handled = true;
         };
         _previewFrame.DragLeave += (_, _) => LightDropTarget(false);

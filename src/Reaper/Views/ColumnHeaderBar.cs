@@ -88,8 +88,8 @@ public sealed class ColumnHeaderBar : Border
         if (showing)
         {
             // Show mode gives the last stretching column extra width.
-            var timeIndex = columns.FindLastIndex(c => !RowMetrics.IsFixedZone(c));
-            if (timeIndex >= 0) extras[timeIndex] = 29;
+            var lastFlexible = columns.FindLastIndex(c => !RowMetrics.IsFixedZone(c));
+            if (lastFlexible >= 0) extras[lastFlexible] = 29;
         }
         _strip.Bonuses = extras;
         // The strip is rebuilt on every refresh, so handlers from earlier cells never pile up.

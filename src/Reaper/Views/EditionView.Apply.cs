@@ -233,7 +233,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 			ScanButton.IsEnabled = !_store.EditingLocked && !_store.Scanning;
 			_icons[SetlistButton].Opacity = _setlistView ? 1.0 : 0.45;
 			SetlistButton.IsEnabled = !SongStore.ListenerLocked;
-			SetlistButton.ToolTip = Tooltip(AppAction.ToggleSetlist, station: _setlistView ? "Show Notes" : "Show Markers & Regions");
+			SetlistButton.ToolTip = Tooltip(AppAction.ToggleSetlist, title: _setlistView ? "Show Notes" : "Show Markers & Regions");
 			// Stays enabled while armed even when editing is locked, so recording can still be
 			// disarmed.
 			RecordButton.IsEnabled = !_store.EditingLocked || _store.RecordArmed;
@@ -242,7 +242,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 			MetronomeButton.IsEnabled = !SongStore.ListenerLocked;
 			MetronomeButton.ToolTip = Tooltip(AppAction.ToggleMetronome, inShow ? null : "Turns the metronome in REAPER on or off.");
 			ApplyCountInKey();
-			FullScreenButton.ToolTip = Tooltip(AppAction.ToggleFullScreen, station: _layout.IsFullScreen ? "Exit Full Screen" : null);
+			FullScreenButton.ToolTip = Tooltip(AppAction.ToggleFullScreen, title: _layout.IsFullScreen ? "Exit Full Screen" : null);
 			StripButton.ToolTip = Tooltip(AppAction.ToggleStrip,
 				_layout.IsStrip ? null : "Shrinks the window to a strip along the bottom of the screen.",
 				_layout.IsStrip ? "Restore Window" : null);
@@ -265,7 +265,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 			// Hidden rather than Collapsed keeps its space in Show mode, so the toolbar does not
 			// shift when it is hidden.
 			ExitShowButton.Visibility = inShow ? ((_store.PlannedStart is null && !SongStore.ListenerLocked) ? Visibility.Visible : Visibility.Hidden) : Visibility.Collapsed;
-			ExitShowButton.ToolTip = Tooltip(AppAction.ToggleMode, station: "Exit SHOW Mode");
+			ExitShowButton.ToolTip = Tooltip(AppAction.ToggleMode, title: "Exit SHOW Mode");
 			// Stops any pending hide before the cross is set from the current hover state.
 			_exitCrossHide.Stop();
 			ShowExitCross(inShow && Toolbar.IsMouseOver);

@@ -334,7 +334,7 @@ namespace VelteVo.Reaper.Views
             internal void ClearSetlistEnd(Song s) =>
                 Owner._store.SetSetlistEnd(s, SongStore.SetlistEndKind.None, 0);
 
-            internal void OnMenuLoaded(object sender, RoutedEventArgs e)
+            internal void OnMenuOpened(object sender, RoutedEventArgs e)
             {
                 // Focus is taken so arrow and Escape keys reach OnMenuKeyDown. The checked item is
                 // scrolled into view.
@@ -368,7 +368,7 @@ namespace VelteVo.Reaper.Views
                 Owner.TabSetlist(back);
             }
 
-            internal void OnMenuLoadedDeferred(object sender, RoutedEventArgs e)
+            internal void OnMenuClosed(object sender, RoutedEventArgs e)
             {
                 // Queued at Background priority, so input handlers already waiting run first and
                 // can set settled.

@@ -84,9 +84,9 @@ public sealed partial class EditionView : UserControl, IEditionView
         // When both groups are empty, no menu opens at all.
         if (builder.menu.Items.Count == 0) return;
         // The handlers are attached before IsOpen is set so they receive this opening.
-        builder.menu.Opened += builder.OnMenuLoaded;
+        builder.menu.Opened += builder.OnMenuOpened;
         builder.menu.PreviewKeyDown += builder.OnMenuKeyDown;
-        builder.menu.Closed += builder.OnMenuLoadedDeferred;
+        builder.menu.Closed += builder.OnMenuClosed;
         builder.menu.IsOpen = true;
     }
 
@@ -327,7 +327,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         menu.IsOpen = true;
     }
 
-    public void OpenLiveSetup()
+    public void OpenReaperSetup()
     {
         Show(new ReaperSetupWindow(_store, _settings, _sync));
     }
@@ -429,28 +429,28 @@ public sealed partial class EditionView : UserControl, IEditionView
         // Before the view is shown there is no presentation source; the panel then keeps its
         // default startup position.
         if (presentation?.CompositionTarget is not { } transform) return;
-        var leftLensVisible = LyricsPanelLeft.Visibility == Visibility.Visible && LyricsPanelLeft.ActualWidth > 0;
-        var rightLensVisible = LyricsPanelRight.Visibility == Visibility.Visible && LyricsPanelRight.ActualWidth > 0;
-        var lens = leftLensVisible ? LyricsPanelLeft
-                 : rightLensVisible ? LyricsPanelRight
-                 : null;
-        var panelSurface = lens ?? ListPanel;
+        var leftLyricsVisible = LyricsPanelLeft.Visibility == Visibility.Visible && LyricsPanelLeft.ActualWidth > 0;
+        var rightLyricsVisible = LyricsPanelRight.Visibility == Visibility.Visible && LyricsPanelRight.ActualWidth > 0;
+        var lyricsPanel = leftLyricsVisible ? LyricsPanelLeft
+                        : rightLyricsVisible ? LyricsPanelRight
+                        : null;
+        var anchor = lyricsPanel ?? ListPanel;
         // A surface that has not been laid out yet has no width to anchor to.
-        if (panelSurface.ActualWidth <= 0) return;
-        var leftLens = ReferenceEquals(lens, LyricsPanelLeft);
+        if (anchor.ActualWidth <= 0) return;
+        var onLeft = ReferenceEquals(lyricsPanel, LyricsPanelLeft);
         // PointToScreen returns device pixels while Window.Left and Top are in device-independent
         // units, so the corner is converted back before any arithmetic.
         var inverse = transform.TransformFromDevice;
         // The anchor is the top-left corner of a left lyrics panel, otherwise the top-right corner
         // of the surface.
-        var rightCorner = inverse.Transform(panelSurface.PointToScreen(new Point(leftLens ? 0 : panelSurface.ActualWidth, 0)));
+        var corner = inverse.Transform(anchor.PointToScreen(new Point(onLeft ? 0 : anchor.ActualWidth, 0)));
         var area = WindowLayout.WorkArea(_host!);
         // With a left lyrics panel the Options panel sits 10 to the right of its left edge;
         // otherwise its right edge sits 10 inside the surface's right edge. For example, corner X
         // 900 and width 400 give a left of 490.
-        var panelLeft = leftLens ? rightCorner.X + 10
-                                 : rightCorner.X - panel.Width - 10;
-        var panelTop = rightCorner.Y + 10;
+        var panelLeft = onLeft ? corner.X + 10
+                               : corner.X - panel.Width - 10;
+        var panelTop = corner.Y + 10;
         panel.WindowStartupLocation = WindowStartupLocation.Manual;
         // Math.Clamp throws when its minimum exceeds its maximum, so the upper bound is raised to
         // at least the work-area edge; a panel wider or taller than the work area is pinned to its

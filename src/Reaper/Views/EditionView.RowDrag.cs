@@ -58,9 +58,9 @@ namespace VelteVo.Reaper.Views
                 return before is { } prevRow && after is { } nextRow && Link(prevRow, nextRow) is { } both
                     ? new SegueLinks(both, both)
                     : null;
-            var into = before is { } prevSong ? Link(prevSong, song) : null;
-            var from = after is { } nextSong ? Link(song, nextSong) : null;
-            var links = new SegueLinks(into, from);
+            var fromPrevious = before is { } prevSong ? Link(prevSong, song) : null;
+            var intoNext = after is { } nextSong ? Link(song, nextSong) : null;
+            var links = new SegueLinks(fromPrevious, intoNext);
             return links.From is not null || links.Into is not null ? links : null;
         }
 
@@ -89,7 +89,7 @@ namespace VelteVo.Reaper.Views
                 }
                 return Model.Song.FormatLength(_store.PlaybackElapsedSeconds ?? 0);
             }
-            return _store.SongLengthSeconds(song) is { } length2 ? Model.Song.FormatLength(length2) : null;
+            return _store.SongLengthSeconds(song) is { } seconds ? Model.Song.FormatLength(seconds) : null;
         }
 
         private void EnsureRowCount(int count)

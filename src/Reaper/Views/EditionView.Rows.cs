@@ -135,10 +135,10 @@ public sealed partial class EditionView : UserControl, IEditionView
         MenuRecent.IsEnabled = MenuRecent.Items.Count > 0 && !SongStore.ListenerLocked;
     }
 
-    private string Tooltip(AppAction action, string? detail = null, string? station = null)
+    private string Tooltip(AppAction action, string? detail = null, string? title = null)
     {
         var combo = _settings.Hotkey(action);
-        var head = combo is { } h ? $"{station ?? action.Label()} ({h.Display})" : (station ?? action.Label());
+        var head = combo is { } h ? $"{title ?? action.Label()} ({h.Display})" : (title ?? action.Label());
         return detail is null ? head : $"{head} — {detail}";
     }
 
@@ -241,10 +241,10 @@ public sealed partial class EditionView : UserControl, IEditionView
     private void RefreshRows()
     {
         var songs = _store.VisibleSongs;
-        var routing = SetlistOn ? _store.SetlistLocators : null;
+        var locators = SetlistOn ? _store.SetlistLocators : null;
         // A stale preview must not survive into a host where it cannot apply.
-        if (routing is null) _setlistFocus = null;
-        var columns = routing != null
+        if (locators is null) _setlistFocus = null;
+        var columns = locators != null
             ? SetlistColumns()
             : _settings.ColumnOrder.Where(Shown).ToList();
         double rowScale = Defaults.Double("rowScale", 1.43);
@@ -258,8 +258,8 @@ public sealed partial class EditionView : UserControl, IEditionView
         var bonuses = new double[columns.Count];
         // In Show mode only the last flexible column gets the extra 29 units; fixed-width columns
         // keep their width.
-        int cardIndex = columns.FindLastIndex(c => !RowMetrics.IsFixedZone(c));
-        if (locked && cardIndex >= 0) bonuses[cardIndex] = 29;
+        int lastFlexible = columns.FindLastIndex(c => !RowMetrics.IsFixedZone(c));
+        if (locked && lastFlexible >= 0) bonuses[lastFlexible] = 29;
         double listGutter = RowMetrics.ListGutter;
         // Computed once per refresh, not per row.
         var bg = _settings.BackgroundImage;
@@ -312,11 +312,11 @@ public sealed partial class EditionView : UserControl, IEditionView
                 Queuing = current && (_store.IsLaunchPending || _store.IsHandingOver
                     || _store.IsSectionLaunching),
                 QueuedAfterLoop = _store.IsQueuedAfterLoop && !_store.IsSectionLaunching,
-                SetlistView = routing != null,
-                SetlistStart = routing != null && !song.IsNoteRow ? SetlistBoxFor(song, false, routing) : null,
-                SetlistEnd = routing != null && !song.IsNoteRow && song.Kind != SongKind.Region
-                    ? SetlistBoxFor(song, true, routing) : null,
-                SetlistSpan = routing != null && !song.IsNoteRow && song.Kind == SongKind.Region,
+                SetlistView = locators != null,
+                SetlistStart = locators != null && !song.IsNoteRow ? SetlistBoxFor(song, false, locators) : null,
+                SetlistEnd = locators != null && !song.IsNoteRow && song.Kind != SongKind.Region
+                    ? SetlistBoxFor(song, true, locators) : null,
+                SetlistSpan = locators != null && !song.IsNoteRow && song.Kind == SongKind.Region,
             });
         }
         PruneSetlistBoxes();

@@ -115,11 +115,11 @@ public sealed partial class EditionView : UserControl, IEditionView
     }
 
     // the key's action: Alt steps the bar count instead, 1 <-> 2
-    private void ToggleCountIn(bool bars = false)
+    private void ToggleCountIn(bool stepBars = false)
     {
         if (_store.CurrentMode != VelteVo.Reaper.Core.SongStore.Mode.Check || VelteVo.Reaper.Core.SongStore.ListenerLocked) return;
         // Any count other than 1 steps to 1.
-        if (bars) _settings.CountInBars = _settings.CountInBars == 1 ? 2 : 1;
+        if (stepBars) _settings.CountInBars = _settings.CountInBars == 1 ? 2 : 1;
         else _settings.CountIn = !_settings.CountIn;
     }
 
@@ -169,12 +169,12 @@ public sealed partial class EditionView : UserControl, IEditionView
         // For example, padding 8+8, chip 60, lamp margins 6+6 and least width 40, keys 320, key
         // margins 4+4, lights margins 6+6 and least width 150 sum to 618; with the lyrics bar on
         // the floor of 644 wins.
-        double islandless = ToolbarHost.Padding.Left + ToolbarHost.Padding.Right
+        double toolbarWidth = ToolbarHost.Padding.Left + ToolbarHost.Padding.Right
             + (ModeChipHost.Visibility == Visibility.Collapsed ? 0 : ModeChipHost.DesiredSize.Width)
             + PairLampHost.Margin.Left + PairLampHost.Margin.Right + _pairLamp.LeastWidth
             + keys + UtilityKeys.Margin.Left + UtilityKeys.Margin.Right
             + StatusLightsHost.Margin.Left + StatusLightsHost.Margin.Right + _lights.LeastWidth;
-        double width = System.Math.Max(System.Math.Ceiling(islandless), floor);
+        double width = System.Math.Max(System.Math.Ceiling(toolbarWidth), floor);
         // A zero width leaves MinWidth as it was.
         if (width > 0 && System.Math.Abs(width - MinWidth) >= 1) MinWidth = width;
     }

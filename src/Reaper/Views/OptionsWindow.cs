@@ -364,7 +364,7 @@ public sealed class OptionsWindow : Window
         _body.Children.Add(groups);
 
         left.Children.Add(Link("Connect to REAPER", null,
-            () => Handoff(w => w.OpenLiveSetup()), glyph: Icons.Connect()));
+            () => Handoff(w => w.OpenReaperSetup()), glyph: Icons.Connect()));
         // Kept open for a Listener. Customize Hotkeys, added next, is not, so Freeze disables it.
         KeepOpen(left);
         left.Children.Add(Link("Customize Hotkeys", null,
@@ -406,13 +406,13 @@ public sealed class OptionsWindow : Window
 
         left.Children.Add(Rule());
 
-        var positions = _store.MarkerPositions.Count;
+        var markerPositions = _store.MarkerPositions.Count;
         var regionPositions = _store.RegionPositions.Count;
         // The scan hint shows only when both counts are zero. Otherwise both counts are shown,
         // even when one of them is zero.
-        var storedNote = MacKit.Note(positions == 0 && regionPositions == 0
+        var storedNote = MacKit.Note(markerPositions == 0 && regionPositions == 0
             ? "Run Scan to read Marker and Region positions."
-            : $"{positions} Marker and {regionPositions} Region positions stored.", _settings);
+            : $"{markerPositions} Marker and {regionPositions} Region positions stored.", _settings);
         storedNote.Margin = new Thickness(0, 2, 0, RowGap);
         left.Children.Add(storedNote);
 

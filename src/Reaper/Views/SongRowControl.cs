@@ -322,10 +322,10 @@ public sealed class SongRowControl : Control
         var onLamp = c.Settings.Background.LampInk();
         // Note rows never light either lamp; for other rows the store decides whether each is
         // available.
-        var lampOn = !c.Song.IsNoteRow && c.Store.CanAutoplay(c.Song);
+        var canAutoplay = !c.Song.IsNoteRow && c.Store.CanAutoplay(c.Song);
         var stopAtEndOn = !c.Song.IsNoteRow && c.Store.CanStopAtEnd(c.Song);
         _autoplayLamp.Update(
-            c.Song.Autoplay, lampOn, c.Locked, onLamp, c.OpaqueFill, RowGround(c, true));
+            c.Song.Autoplay, canAutoplay, c.Locked, onLamp, c.OpaqueFill, RowGround(c, true));
         _stopAtEndLamp.Update(
             c.Song.StopAtEnd, stopAtEndOn, c.Locked, onLamp, c.OpaqueFill, RowGround(c, true));
         if (c.Frozen)
@@ -333,10 +333,10 @@ public sealed class SongRowControl : Control
             _autoplayLamp.IsHitTestVisible = false;
             _stopAtEndLamp.IsHitTestVisible = false;
         }
-        var hideLamps = c.Song.IsNoteRow ? Visibility.Collapsed : Visibility.Visible;
-        _autoplayLamp.Visibility = hideLamps;
-        _stopAtEndLamp.Visibility = hideLamps;
-        _autoplayLamp.ToolTip = AutoplayHelp(lampOn);
+        var lampVisibility = c.Song.IsNoteRow ? Visibility.Collapsed : Visibility.Visible;
+        _autoplayLamp.Visibility = lampVisibility;
+        _stopAtEndLamp.Visibility = lampVisibility;
+        _autoplayLamp.ToolTip = AutoplayHelp(canAutoplay);
         _stopAtEndLamp.ToolTip = StopAtEndHelp(stopAtEndOn);
 
         // Locked rows never show a warning.
@@ -491,15 +491,15 @@ public sealed class SongRowControl : Control
         line.Children.Add(title);
         if (c.Song.Tag.Length > 0)
         {
-            var heightCap = RowMetrics.TagHeight(c.TitleSize);
+            var tagHeight = RowMetrics.TagHeight(c.TitleSize);
             var ink = Lit(c) ? c.Settings.TagColor.Ink(c.Settings.Background) : c.Settings.TextColor;
             // Padding and corner radius scale with the tag height: a height of 20 gives 7.6 of
             // side padding and a radius of 5.6.
-            var pad = new Thickness(heightCap * 0.38, 0, heightCap * 0.38, 0);
+            var pad = new Thickness(tagHeight * 0.38, 0, tagHeight * 0.38, 0);
             var tag = new Border
             {
-                CornerRadius = new CornerRadius(heightCap * 0.28),
-                Height = heightCap,
+                CornerRadius = new CornerRadius(tagHeight * 0.28),
+                Height = tagHeight,
                 Margin = new Thickness(8, 0, 0, 0),
                 VerticalAlignment = VerticalAlignment.Center,
                 Background = new SolidColorBrush(c.OpaqueFill),
@@ -511,7 +511,7 @@ public sealed class SongRowControl : Control
                         {
                             // The ink is laid at 15% over the opaque fill behind it.
                             Background = new SolidColorBrush(AppTheme.WithOpacity(ink, 0.15)),
-                            CornerRadius = new CornerRadius(heightCap * 0.28),
+                            CornerRadius = new CornerRadius(tagHeight * 0.28),
                         },
                         TaggedText(c, ink, pad),
                     },
@@ -589,9 +589,9 @@ public sealed class SongRowControl : Control
         // With no stored setting the base scale is 1.0. The > 0 check avoids dividing by zero.
         var baseScale = Defaults.Double("selectedScale", 1.0);
         // On the current row, RowScale is divided by the base scale: a RowScale of 1.5 with a
-        // selectedScale of 1.5 gives a power of 1.0.
-        var power = c.IsCurrent && baseScale > 0 ? c.RowScale / baseScale : c.RowScale;
-        return NoteBlock(c, 0, power * c.Song.NoteRowScale, inset: 0, lines: null, centreCaps: true);
+        // selectedScale of 1.5 gives a scale of 1.0.
+        var scale = c.IsCurrent && baseScale > 0 ? c.RowScale / baseScale : c.RowScale;
+        return NoteBlock(c, 0, scale * c.Song.NoteRowScale, inset: 0, lines: null, centreCaps: true);
     }
 
     static TextBlock NoteBlock(RowContext c, int index, double scale,

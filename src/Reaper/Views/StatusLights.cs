@@ -52,9 +52,9 @@ namespace VelteVo.Reaper.Views
             // width is kept to test whether they fit again.
             if (_named)
                 _namesWidth = NamesWidth();   // the names as they measure while showing
-            var sentry = Pair;
+            var switchLamp = Pair;
             // A collapsed pair counts as absent.
-            var main = sentry is { Visibility: Visibility.Visible } ? sentry : null;
+            var visiblePair = switchLamp is { Visibility: Visibility.Visible } ? switchLamp : null;
             // Each change in the space offered relayouts the bar once the pass is done.
             if (available.Width != _lastAvailable)
             {
@@ -66,10 +66,10 @@ namespace VelteVo.Reaper.Views
             }
             // The names stay while everything fits. The pair's name counts as room while it is
             // showing.
-            double room = available.Width + (main != null && main.Named ? main.NameWidth : 0);
+            double room = available.Width + (visiblePair != null && visiblePair.Named ? visiblePair.NameWidth : 0);
             // While the names are hidden, their width is added back to test whether they would fit
             // again.
-            var named = desired.Width + (_named ? 0 : _namesWidth) + (main?.NameWidth ?? 0)
+            var named = desired.Width + (_named ? 0 : _namesWidth) + (visiblePair?.NameWidth ?? 0)
                 <= room;
             if (named != _named)
             {
@@ -78,9 +78,9 @@ namespace VelteVo.Reaper.Views
                 desired = base.MeasureOverride(available);
             }
             // The pair's name follows ours. A change relayouts the bar.
-            if (sentry != null && sentry.Named != named)
+            if (switchLamp != null && switchLamp.Named != named)
             {
-                sentry.Named = named;
+                switchLamp.Named = named;
                 Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded,
                     (Action)RelayoutBar);
             }

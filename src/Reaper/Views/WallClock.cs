@@ -14,19 +14,19 @@ internal static class WallClock
         CultureInfo culture = CultureInfo.CurrentCulture;
         DateTimeFormatInfo format = culture.DateTimeFormat;
         // Seconds pick the long pattern. Only the pattern with its designator removed is used.
-        var (hours, _, _) = Split(seconds ? format.LongTimePattern : format.ShortTimePattern);
-        return Format(now, hours, culture);
+        var (pattern, _, _) = Split(seconds ? format.LongTimePattern : format.ShortTimePattern);
+        return Format(now, pattern, culture);
     }
 
     /// <summary>
     /// Separates the pattern's AM/PM designator from the rest of it. A quoted or escaped run is the
     /// system's own literal and stays with the rest.
     /// </summary>
-    private static (string Hours, string Markers, bool Twelve) Split(string pattern)
+    private static (string Time, string Designator, bool DesignatorLeads) Split(string pattern)
     {
         StringBuilder hours = new(), markers = new();
         char quote = '\0';
-        bool twelve = false, twentyfour = true;
+        bool sawHour = false, designatorLeads = true;
         for (int i = 0; i < pattern.Length; i++)
         {
             char c = pattern[i];
@@ -55,14 +55,14 @@ internal static class WallClock
             if (c == 't')
             {
                 markers.Append(c);
-                if (twelve) twentyfour = false;
+                if (sawHour) designatorLeads = false;
                 continue;
             }
-            if (c is 'H' or 'h') twelve = true;
+            if (c is 'H' or 'h') sawHour = true;
             hours.Append(c);
         }
         // Trim removes the space the designator leaves behind: "h:mm tt" becomes "h:mm".
-        return (hours.ToString().Trim(), markers.ToString(), twentyfour);
+        return (hours.ToString().Trim(), markers.ToString(), designatorLeads);
     }
 
     private static string Format(DateTime now, string pattern, CultureInfo culture)
