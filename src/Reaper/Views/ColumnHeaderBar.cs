@@ -12,7 +12,7 @@ public sealed class ColumnHeaderBar : Border
     private readonly ZoneStrip _strip = new ZoneStrip();
     // Reserves the row-number column's slot so the headings line up with
     // the song cells beneath them.
-    private readonly Border _numberSpacer = new Border { Width = 24, Margin = new Thickness(0, 0, 8, 0) };
+    private readonly Border _numberSpacer = new Border { Width = RowMetrics.NumberColumnWidth, Margin = new Thickness(0, 0, RowMetrics.NumberColumnTrailing, 0) };
     private readonly Border _controlsSpacer = new Border();
     private readonly Border _rule = new Border();
     private readonly AppSettings _settings;
@@ -34,7 +34,7 @@ public sealed class ColumnHeaderBar : Border
     {
         _settings = settings;
         _store = store;
-        Height = 24;
+        Height = RowMetrics.HeaderHeight;
         _strip.Rearranged += (column, before) => ColumnMoved?.Invoke(this, (column, before));
         _numberSpacer.SetValue(DockPanel.DockProperty, Dock.Left);
         // Spacers are added before the strip because LastChildFill lets only the last child take
@@ -43,7 +43,7 @@ public sealed class ColumnHeaderBar : Border
         _row.Children.Add(_numberSpacer);
         _row.Children.Add(_controlsSpacer);
         _row.Children.Add(_strip);
-        _row.Margin = new Thickness(16 + RowMetrics.ListGutter, 0, 26 + RowMetrics.ListGutter, 0);
+        _row.Margin = new Thickness(RowMetrics.RowPadding + RowMetrics.ListGutter, 0, RowMetrics.RowTrailingPadding + RowMetrics.ListGutter, 0);
         _rule.Height = 2;
         _rule.VerticalAlignment = VerticalAlignment.Bottom;
         // The rule sits above the row in the same Grid cell, so it must not take the mouse input
@@ -71,7 +71,7 @@ public sealed class ColumnHeaderBar : Border
             columns.Add(SongColumn.Length);
 
         // Room for the row controls: 50 in Show mode, 79 otherwise.
-        _controlsSpacer.Width = showing ? 50 : 79;
+        _controlsSpacer.Width = showing ? RowMetrics.LockedTrailingWidth : RowMetrics.TrailingWidth;
         _strip.Columns = columns;
         var locked = SongStore.ListenerLocked;
         // Headings can be dragged only outside Show mode, outside a listener lock and outside the
@@ -89,7 +89,7 @@ public sealed class ColumnHeaderBar : Border
         {
             // Show mode gives the last stretching column extra width.
             var lastFlexible = columns.FindLastIndex(c => !RowMetrics.IsFixedZone(c));
-            if (lastFlexible >= 0) extras[lastFlexible] = 29;
+            if (lastFlexible >= 0) extras[lastFlexible] = RowMetrics.ShowZoneBonus;
         }
         _strip.Bonuses = extras;
         // The strip is rebuilt on every refresh, so handlers from earlier cells never pile up.
@@ -130,7 +130,7 @@ public sealed class ColumnHeaderBar : Border
         var label = SetlistView
             ? (column == SongColumn.Note1 ? "Start" : column == SongColumn.Note2 ? "End" : column.ShortLabel())
             : column.ShortLabel();
-        var text = RowMetrics.Spaced(label.ToUpperInvariant(), 9.5, 1.1, RowMetrics.HeadingWeight,
+        var text = RowMetrics.Spaced(label.ToUpperInvariant(), RowMetrics.HeadingSize, RowMetrics.HeadingSpacing, RowMetrics.HeadingWeight,
             RowMetrics.HeadingInk(light, ground));
         text.VerticalAlignment = VerticalAlignment.Center;
         // The time heading sits at the right edge; the others at the left.

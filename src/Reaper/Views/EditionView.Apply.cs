@@ -320,7 +320,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 			StylePanel(ListPanel, ListFrame, background);
 			FadeListEdges();
 			ApplyShowLight(background);
-			RoundedClip(ListPanel, 10);
+			RoundedClip(ListPanel, RowMetrics.PanelRadius);
 			// Before the first layout the width is 0, and the previous backdrop area is kept.
 			if (ListPanel.ActualWidth > 0)
 			{
@@ -412,9 +412,9 @@ public sealed partial class EditionView : UserControl, IEditionView
 		}
 		// Span 400 gives depth 72, so the sides are 48 and the top is 72. Span 600 gives depth
 		// 108, so the sides are 48 and the top is 88. The bottom uses the side width.
-		var depth = span * 0.18;
-		var sideWidth = Math.Min(48, depth);
-		var barHeight = Math.Min(88, depth);
+		var depth = span * RowMetrics.ShowLightMaxShare;
+		var sideWidth = Math.Min(RowMetrics.ShowLightReach, depth);
+		var barHeight = Math.Min(RowMetrics.ShowLightTopReach, depth);
 		var ink = AppTheme.Red(background.IsLight());
 		var strength = background.ShowLightStrength();
 		LightTop.Height = barHeight;
@@ -484,11 +484,11 @@ public sealed partial class EditionView : UserControl, IEditionView
 	{
 		panel.Background = new SolidColorBrush(background.PanelColor());
 		panel.BorderThickness = new Thickness(0);
-		panel.CornerRadius = new CornerRadius(10);
+		panel.CornerRadius = new CornerRadius(RowMetrics.PanelRadius);
 		panel.Margin = new Thickness(10, 0, 10, 10);
 		frame.BorderBrush = new SolidColorBrush(RowMetrics.DividerColor(background.IsLight()));
-		frame.BorderThickness = new Thickness(2);
-		frame.CornerRadius = new CornerRadius(10);
+		frame.BorderThickness = new Thickness(RowMetrics.DividerThickness);
+		frame.CornerRadius = new CornerRadius(RowMetrics.PanelRadius);
 		frame.IsHitTestVisible = false;
 	}
 

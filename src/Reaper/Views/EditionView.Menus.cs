@@ -367,7 +367,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         // Every SongColumn gets its own width fraction, stored under "colFrac." plus its raw name.
         foreach (var column in Enum.GetValues(typeof(SongColumn)).Cast<SongColumn>())
             Defaults.Set("colFrac." + column.Raw(), column.DefaultFraction());
-        Defaults.Set("showTimerHeight", 66.0);
+        Defaults.Set(AppSettings.ShowTimerHeightKey, AppSettings.DefaultShowTimerHeight);
         _store.ResetAllNotesFormatting(false);
         _settings.BumpLayout();
         Apply();

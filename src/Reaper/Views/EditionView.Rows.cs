@@ -45,11 +45,11 @@ public sealed partial class EditionView : UserControl, IEditionView
             _store.RecordUndo(false);
             _settings.ArrangementBarAtTop = up;
         };
-        _arrangementBar.HeightNow = () => Defaults.Double("arrangementBarHeight", 46);
+        _arrangementBar.HeightNow = () => Defaults.Double(AppSettings.ArrangementBarHeightKey, AppSettings.DefaultArrangementBarHeight);
         _arrangementBar.HeightChanged = height =>
         {
             _store.RecordUndo(true);
-            Defaults.Set("arrangementBarHeight", height);
+            Defaults.Set(AppSettings.ArrangementBarHeightKey, height);
             // Resizes the live host at once, without waiting for a full layout pass.
             if (_arrangementContent.Parent is Border host)
                 host.Height = height;
@@ -79,7 +79,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         live.Margin = _settings.ArrangementBarAtTop
             ? new Thickness(10, 0, 10, 8)
             : new Thickness(10, -2, 10, 10);
-        live.Height = Defaults.Double("arrangementBarHeight", 46);
+        live.Height = Defaults.Double(AppSettings.ArrangementBarHeightKey, AppSettings.DefaultArrangementBarHeight);
         if (!ReferenceEquals(live.Child, _arrangementContent)) live.Child = _arrangementContent;
         if (live.Visibility != Visibility.Visible) live.Visibility = Visibility.Visible;
         var light = background.IsLight();
@@ -98,8 +98,8 @@ public sealed partial class EditionView : UserControl, IEditionView
             Light = light,
             Fill = background.PanelColor(),
             Outline = RowMetrics.DividerColor(light),
-            OutlineWidth = 2,
-            PanelRadius = 10,
+            OutlineWidth = RowMetrics.DividerThickness,
+            PanelRadius = RowMetrics.PanelRadius,
             Palette = [.. NamedColor.All
                 .Where(c => c != NamedColor.Gray)
                 .Select(c => new ArrangementColorChoice(
@@ -259,7 +259,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         // In Show mode only the last flexible column gets the extra 29 units; fixed-width columns
         // keep their width.
         int lastFlexible = columns.FindLastIndex(c => !RowMetrics.IsFixedZone(c));
-        if (locked && lastFlexible >= 0) bonuses[lastFlexible] = 29;
+        if (locked && lastFlexible >= 0) bonuses[lastFlexible] = RowMetrics.ShowZoneBonus;
         double listGutter = RowMetrics.ListGutter;
         // Computed once per refresh, not per row.
         var bg = _settings.BackgroundImage;

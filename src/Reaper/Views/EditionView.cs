@@ -210,11 +210,11 @@ public sealed partial class EditionView : UserControl, IEditionView
             _settings.LyricsBarOnLeft = left;
         };
         // the width read through the same default the page's layout pass uses, so the grip's own clamp matches what's on screen
-        _lyricsBar.WidthNow = () => Defaults.Double("lyricsBarWidth", 280);
+        _lyricsBar.WidthNow = () => Defaults.Double(AppSettings.LyricsBarWidthKey, AppSettings.DefaultLyricsBarWidth);
         _lyricsBar.WidthChanged = width =>
         {
             _store.RecordUndo(true);
-            Defaults.Set("lyricsBarWidth", width);
+            Defaults.Set(AppSettings.LyricsBarWidthKey, width);
             // The panel resizes live during the drag; the full page layout waits for ResizeEnded.
             LayoutLyricsWidth();
         };
@@ -237,7 +237,7 @@ public sealed partial class EditionView : UserControl, IEditionView
             Edit = !_store.EditingLocked,
             LastAlign = _settings.LyricsAlign, Scale = _settings.LyricsScale, Fit = _settings.LyricsFit, OnLeft = _settings.LyricsBarOnLeft,
             Ink = _settings.DefaultInk,
-            Rule = RowMetrics.DividerColor(light), RuleWidth = 2,
+            Rule = RowMetrics.DividerColor(light), RuleWidth = RowMetrics.DividerThickness,
             // every named colour but the greys, resolved for the current light
             Palette = new ColorChoiceList<(string, Color?)>(NamedColor.All.Where(c => c.Kind != NamedColorKind.Gray).Select(c => (c.Label(), c.Resolve(light))).ToList()),
         };
@@ -295,7 +295,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         // With PanelArea 1000 wide, 980 is available; a wanted 280 that fits gives a list margin
         // of 10 + 280 + 8 = 298 on the bar's side.
         double available = PanelArea.ActualWidth - 2 * gap;
-        double wanted = Defaults.Double("lyricsBarWidth", 280);
+        double wanted = Defaults.Double(AppSettings.LyricsBarWidthKey, AppSettings.DefaultLyricsBarWidth);
         double width = LyricsBar.WidthIn(available, wanted, 8);
         // A NaN Width is WPF's Auto, so the first pass always sets it; after that, only changes
         // over half a pixel are applied.
@@ -398,7 +398,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         }
         var ink = light ? Colors.Black : Colors.White;
         box.Update(
-            text, RowMetrics.Solid(AppTheme.WithOpacity(ink, 0.847), ground), RowMetrics.SecondaryInk(light, ground), plate,
+            text, RowMetrics.Solid(AppTheme.WithOpacity(ink, RowMetrics.MacInk), ground), RowMetrics.SecondaryInk(light, ground), plate,
             RowMetrics.Solid(AppTheme.WithOpacity(ink, 0.10164), ground),
             _setlistFocus == slot, !VelteVo.Reaper.Core.SongStore.ListenerLocked);
         _setlistBoxesShown.Add(slot);

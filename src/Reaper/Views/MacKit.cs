@@ -37,7 +37,7 @@ public static class MacKit
         FontSize = CaptionSize,
         FontFamily = RowMetrics.UiFont,
         Foreground = new SolidColorBrush(RowMetrics.Solid(settings.TextColor.WithOpacity(0.6), ground ?? SheetChrome.Ground(settings))),
-        Margin = new Thickness(0, 0, 0, 6)
+        Margin = new Thickness(0, 0, 0, CaptionGap)
     };
 
     /// <summary>Tertiary copy, for metadata.</summary>
@@ -165,7 +165,7 @@ public static class MacKit
         TextBox box = new()
         {
             FontFamily = RowMetrics.UiFont,
-            FontSize = 14,
+            FontSize = FieldSize,
             Padding = new Thickness(5, 2, 5, 2)
         };
         if (width is { } w) box.Width = w;

@@ -450,7 +450,7 @@ public sealed class OptionsWindow : Window
         var row = new DockPanel { Margin = new Thickness(0, 0, 0, RowGap) };
         var label = new TextBlock
         {
-            Text = title, Width = 122, Margin = new Thickness(0, 0, 8, 0),
+            Text = title, Width = MacKit.LabelColumn, Margin = new Thickness(0, 0, MacKit.LabelGap, 0),
             FontFamily = RowMetrics.UiFont, FontSize = 11, VerticalAlignment = System.Windows.VerticalAlignment.Center,
             Foreground = new SolidColorBrush(RowMetrics.Solid(_settings.TextColor.WithOpacity(0.6), SheetChrome.Ground(_settings)))
         };
@@ -516,7 +516,7 @@ public sealed class OptionsWindow : Window
         var row = new DockPanel { Margin = new Thickness(0, 0, 0, RowGap) };
         var label = new TextBlock
         {
-            Text = title, MinWidth = 122, Margin = new Thickness(0, 0, 8, 0), FontFamily = RowMetrics.UiFont,
+            Text = title, MinWidth = MacKit.LabelColumn, Margin = new Thickness(0, 0, MacKit.LabelGap, 0), FontFamily = RowMetrics.UiFont,
             FontSize = PickerSize, VerticalAlignment = System.Windows.VerticalAlignment.Center, Foreground = new SolidColorBrush(_settings.TextColor)
         };
         DockPanel.SetDock(label, Dock.Left);

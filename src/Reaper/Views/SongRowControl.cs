@@ -147,8 +147,8 @@ public sealed class SongRowControl : Control
         var line = new DockPanel { LastChildFill = true };
         var numberCell = new Border
         {
-            Width = 24,
-            Margin = new Thickness(0, 0, 8, 0),
+            Width = RowMetrics.NumberColumnWidth,
+            Margin = new Thickness(0, 0, RowMetrics.NumberColumnTrailing, 0),
             Child = _number,
         };
         DockPanel.SetDock(numberCell, Dock.Left);
@@ -157,7 +157,7 @@ public sealed class SongRowControl : Control
         line.Children.Add(_controls);
         line.Children.Add(_strip);
         // Apply overwrites this margin with the gutters added.
-        line.Margin = new Thickness(16, 5, 26, 5);
+        line.Margin = new Thickness(RowMetrics.RowPadding, RowMetrics.RowVerticalPadding, RowMetrics.RowTrailingPadding, RowMetrics.RowVerticalPadding);
         _root.Children.Add(line);
         _contentPanel = line;
         _warningMark.FontFamily = RowMetrics.UiFont;
@@ -292,11 +292,11 @@ public sealed class SongRowControl : Control
             c.Settings.IsLightBackground, RowGround(c, false)));
         // Locked rows hide the marker cell and the switch by giving them zero width and zero
         // opacity, which shrinks the block from 79 to 50.
-        _controls.Width = c.Locked ? 50 : 57 + 22;
-        _markerCell.Width = c.Locked ? 0 : 12;
+        _controls.Width = c.Locked ? RowMetrics.LockedTrailingWidth : RowMetrics.TrailingWidth;
+        _markerCell.Width = c.Locked ? 0 : RowMetrics.MarkerCellWidth;
         _markerCell.Opacity = c.Locked ? 0 : 1;
         _markerCell.IsHitTestVisible = !c.Locked && !c.Frozen;
-        _rowControls.Width = c.Locked ? 0 : 17;
+        _rowControls.Width = c.Locked ? 0 : RowMetrics.SwitchWidth;
         _rowControls.Opacity = c.Locked ? 0 : 1;
         _rowControls.IsHitTestVisible = !c.Locked && !c.Frozen;
         _markerLabel.Text = c.Song.IsNoteRow
@@ -582,7 +582,7 @@ public sealed class SongRowControl : Control
     }
 
     static FrameworkElement NoteZone(RowContext c, int index) =>
-        NoteBlock(c, index, c.NoteScale, inset: 6, lines: 3);
+        NoteBlock(c, index, c.NoteScale, inset: RowMetrics.ZoneInset, lines: 3);
 
     static FrameworkElement NoteRowZone(RowContext c)
     {
@@ -663,7 +663,7 @@ public sealed class SongRowControl : Control
             Child = length,
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Center,
-            Margin = new Thickness(6, 0, 6, 0),
+            Margin = new Thickness(RowMetrics.LengthInset, 0, RowMetrics.LengthInset, 0),
         };
     }
 
