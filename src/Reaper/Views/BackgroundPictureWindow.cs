@@ -228,12 +228,11 @@ public sealed class BackgroundPictureWindow : Window
         // 510 × 300. At ratio 3 it is about 237 high and 710 wide.
         double previewHeight = Math.Min(710 / ratio, PreviewMaxHeight);
         double previewWidth = previewHeight * ratio;
-        const double previewGap = previewBorder;
         // Inner area is the frame less its border on each side, floored at zero; BuildPreviewRows
         // draws nothing when either side is zero.
         _previewInner = new Size(
-            Math.Max(0, previewWidth - 2 * previewGap),
-            Math.Max(0, previewHeight - 2 * previewGap));
+            Math.Max(0, previewWidth - 2 * previewBorder),
+            Math.Max(0, previewHeight - 2 * previewBorder));
         _previewFill.Background = new SolidColorBrush(_settings.Background.PanelColor());
         _empty.HorizontalAlignment = HorizontalAlignment.Center;
         _empty.VerticalAlignment = VerticalAlignment.Center;

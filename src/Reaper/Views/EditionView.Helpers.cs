@@ -31,10 +31,9 @@ namespace VelteVo.Reaper.Views
         }
         private string HotkeyHint(AppAction action)
         {
-            Hotkey? k = _settings.Hotkey(action);
             // Returns an empty string when no hotkey is bound. Otherwise it gives " (key)" with a
             // leading space, ready to append to a label.
-            return k is { } h ? $" ({h.Display})" : "";
+            return _settings.Hotkey(action) is { } h ? $" ({h.Display})" : "";
         }
         private void UpdateProgressSheet(ref ProgressSheet? sheet, bool running, string caption,
             double width, Action cancel)

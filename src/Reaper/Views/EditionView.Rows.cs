@@ -137,8 +137,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 
     private string Tooltip(AppAction action, string? detail = null, string? title = null)
     {
-        var combo = _settings.Hotkey(action);
-        var head = combo is { } h ? $"{title ?? action.Label()} ({h.Display})" : (title ?? action.Label());
+        var head = _settings.Hotkey(action) is { } h ? $"{title ?? action.Label()} ({h.Display})" : (title ?? action.Label());
         return detail is null ? head : $"{head} — {detail}";
     }
 

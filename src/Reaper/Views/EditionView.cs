@@ -72,7 +72,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         System.Windows.Documents.Typography.SetNumeralAlignment(_countInBars, System.Windows.FontNumeralAlignment.Tabular);
         RowMetrics.CentreCaps(_countInBars);
         var bars = Icons.CountIn();
-        ((System.Windows.FrameworkElement)bars).Margin = new System.Windows.Thickness(5.5, 0, 5.5, 0);
+        bars.Margin = new System.Windows.Thickness(5.5, 0, 5.5, 0);
         var panel = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         panel.VerticalAlignment = System.Windows.VerticalAlignment.Center;
         panel.Children.Add(bars);
@@ -230,7 +230,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         var light = VelteVo.Reaper.Core.BackgroundChoiceExtensions.IsLight(_settings.Background);
         // With no current song, the key and entry are both null.
         var key = _store.CurrentSong is { } current ? _store.LyricsKey(current) : null;
-        var state = new LyricsBarState
+        return new LyricsBarState
         {
             Key = key,
             Entry = key is null ? null : _store.LyricsEntry(key),
@@ -241,7 +241,6 @@ public sealed partial class EditionView : UserControl, IEditionView
             // every named colour but the greys, resolved for the current light
             Palette = new ColorChoiceList<(string, Color?)>(NamedColor.All.Where(c => c.Kind != NamedColorKind.Gray).Select(c => (c.Label(), c.Resolve(light))).ToList()),
         };
-        return state;
     }
 
     private void ToggleLyrics()

@@ -140,7 +140,7 @@ public sealed class PairDividerHandle : System.Windows.Controls.Control
         {
             return;
         }
-        var dx = (e.GetPosition(anchor ?? (System.Windows.IInputElement)this).X - origin.X) / unitSpan;
+        var dx = (e.GetPosition(anchor ?? this).X - origin.X) / unitSpan;
         // Neither side crosses zero: past that point one of them would be collapsed rather than
         // narrowed.
         var narrow = Math.Min(leftStart, rightStart);

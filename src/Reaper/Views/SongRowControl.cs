@@ -524,8 +524,7 @@ public sealed class SongRowControl : Control
 
     static Color RowGround(RowContext c, bool trailing)
     {
-        var tintColor = c.SelectionTint ?? (Color?)null;
-        if (tintColor is not { } t)
+        if (c.SelectionTint is not { } t)
             return c.OpaqueFill;
         // The ground colour is the tint composited onto the opaque fill. Trailing cells use the
         // reduced trailing strength, so ink contrast is judged against the colour actually shown
