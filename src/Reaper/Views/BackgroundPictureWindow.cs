@@ -228,12 +228,11 @@ public sealed class BackgroundPictureWindow : Window
         // 510 × 300. At ratio 3 it is about 237 high and 710 wide.
         double previewHeight = Math.Min(710 / ratio, PreviewMaxHeight);
         double previewWidth = previewHeight * ratio;
-        const double previewGap = previewBorder;
         // Inner area is the frame less its border on each side, floored at zero; BuildPreviewRows
         // draws nothing when either side is zero.
         _previewInner = new Size(
-            Math.Max(0, previewWidth - 2 * previewGap),
-            Math.Max(0, previewHeight - 2 * previewGap));
+            Math.Max(0, previewWidth - 2 * previewBorder),
+            Math.Max(0, previewHeight - 2 * previewBorder));
         _previewFill.Background = new SolidColorBrush(_settings.Background.PanelColor());
         _empty.HorizontalAlignment = HorizontalAlignment.Center;
         _empty.VerticalAlignment = VerticalAlignment.Center;
@@ -273,9 +272,9 @@ public sealed class BackgroundPictureWindow : Window
         {
             // Only file drops are accepted; anything else shows no drop effect and leaves the
             // border unlit.
-            var dragging = e.Data.GetDataPresent(DataFormats.FileDrop);
-            e.Effects = dragging ? DragDropEffects.Copy : DragDropEffects.None;
-            LightDropTarget(dragging);
+            var hasFile = e.Data.GetDataPresent(DataFormats.FileDrop);
+            e.Effects = hasFile ? DragDropEffects.Copy : DragDropEffects.None;
+            LightDropTarget(hasFile);
             e.Handled = true;
         };
         _previewFrame.DragLeave += (_, _) => LightDropTarget(false);

@@ -233,7 +233,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 			ScanButton.IsEnabled = !_store.EditingLocked && !_store.Scanning;
 			_icons[SetlistButton].Opacity = _setlistView ? 1.0 : 0.45;
 			SetlistButton.IsEnabled = !SongStore.ListenerLocked;
-			SetlistButton.ToolTip = Tooltip(AppAction.ToggleSetlist, station: _setlistView ? "Show Notes" : "Show Markers & Regions");
+			SetlistButton.ToolTip = Tooltip(AppAction.ToggleSetlist, title: _setlistView ? "Show Notes" : "Show Markers & Regions");
 			// Stays enabled while armed even when editing is locked, so recording can still be
 			// disarmed.
 			RecordButton.IsEnabled = !_store.EditingLocked || _store.RecordArmed;
@@ -242,7 +242,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 			MetronomeButton.IsEnabled = !SongStore.ListenerLocked;
 			MetronomeButton.ToolTip = Tooltip(AppAction.ToggleMetronome, inShow ? null : "Turns the metronome in REAPER on or off.");
 			ApplyCountInKey();
-			FullScreenButton.ToolTip = Tooltip(AppAction.ToggleFullScreen, station: _layout.IsFullScreen ? "Exit Full Screen" : null);
+			FullScreenButton.ToolTip = Tooltip(AppAction.ToggleFullScreen, title: _layout.IsFullScreen ? "Exit Full Screen" : null);
 			StripButton.ToolTip = Tooltip(AppAction.ToggleStrip,
 				_layout.IsStrip ? null : "Shrinks the window to a strip along the bottom of the screen.",
 				_layout.IsStrip ? "Restore Window" : null);
@@ -265,7 +265,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 			// Hidden rather than Collapsed keeps its space in Show mode, so the toolbar does not
 			// shift when it is hidden.
 			ExitShowButton.Visibility = inShow ? ((_store.PlannedStart is null && !SongStore.ListenerLocked) ? Visibility.Visible : Visibility.Hidden) : Visibility.Collapsed;
-			ExitShowButton.ToolTip = Tooltip(AppAction.ToggleMode, station: "Exit SHOW Mode");
+			ExitShowButton.ToolTip = Tooltip(AppAction.ToggleMode, title: "Exit SHOW Mode");
 			// Stops any pending hide before the cross is set from the current hover state.
 			_exitCrossHide.Stop();
 			ShowExitCross(inShow && Toolbar.IsMouseOver);
@@ -320,7 +320,7 @@ public sealed partial class EditionView : UserControl, IEditionView
 			StylePanel(ListPanel, ListFrame, background);
 			FadeListEdges();
 			ApplyShowLight(background);
-			RoundedClip(ListPanel, 10);
+			RoundedClip(ListPanel, RowMetrics.PanelRadius);
 			// Before the first layout the width is 0, and the previous backdrop area is kept.
 			if (ListPanel.ActualWidth > 0)
 			{
@@ -412,9 +412,9 @@ public sealed partial class EditionView : UserControl, IEditionView
 		}
 		// Span 400 gives depth 72, so the sides are 48 and the top is 72. Span 600 gives depth
 		// 108, so the sides are 48 and the top is 88. The bottom uses the side width.
-		var depth = span * 0.18;
-		var sideWidth = Math.Min(48, depth);
-		var barHeight = Math.Min(88, depth);
+		var depth = span * RowMetrics.ShowLightMaxShare;
+		var sideWidth = Math.Min(RowMetrics.ShowLightReach, depth);
+		var barHeight = Math.Min(RowMetrics.ShowLightTopReach, depth);
 		var ink = AppTheme.Red(background.IsLight());
 		var strength = background.ShowLightStrength();
 		LightTop.Height = barHeight;
@@ -484,11 +484,11 @@ public sealed partial class EditionView : UserControl, IEditionView
 	{
 		panel.Background = new SolidColorBrush(background.PanelColor());
 		panel.BorderThickness = new Thickness(0);
-		panel.CornerRadius = new CornerRadius(10);
+		panel.CornerRadius = new CornerRadius(RowMetrics.PanelRadius);
 		panel.Margin = new Thickness(10, 0, 10, 10);
 		frame.BorderBrush = new SolidColorBrush(RowMetrics.DividerColor(background.IsLight()));
-		frame.BorderThickness = new Thickness(2);
-		frame.CornerRadius = new CornerRadius(10);
+		frame.BorderThickness = new Thickness(RowMetrics.DividerThickness);
+		frame.CornerRadius = new CornerRadius(RowMetrics.PanelRadius);
 		frame.IsHitTestVisible = false;
 	}
 

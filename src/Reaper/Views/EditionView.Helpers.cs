@@ -31,10 +31,9 @@ namespace VelteVo.Reaper.Views
         }
         private string HotkeyHint(AppAction action)
         {
-            Hotkey? k = _settings.Hotkey(action);
             // Returns an empty string when no hotkey is bound. Otherwise it gives " (key)" with a
             // leading space, ready to append to a label.
-            return k is { } h ? $" ({h.Display})" : "";
+            return _settings.Hotkey(action) is { } h ? $" ({h.Display})" : "";
         }
         private void UpdateProgressSheet(ref ProgressSheet? sheet, bool running, string caption,
             double width, Action cancel)
@@ -334,7 +333,7 @@ namespace VelteVo.Reaper.Views
             internal void ClearSetlistEnd(Song s) =>
                 Owner._store.SetSetlistEnd(s, SongStore.SetlistEndKind.None, 0);
 
-            internal void OnMenuLoaded(object sender, RoutedEventArgs e)
+            internal void OnMenuOpened(object sender, RoutedEventArgs e)
             {
                 // Focus is taken so arrow and Escape keys reach OnMenuKeyDown. The checked item is
                 // scrolled into view.
@@ -368,7 +367,7 @@ namespace VelteVo.Reaper.Views
                 Owner.TabSetlist(back);
             }
 
-            internal void OnMenuLoadedDeferred(object sender, RoutedEventArgs e)
+            internal void OnMenuClosed(object sender, RoutedEventArgs e)
             {
                 // Queued at Background priority, so input handlers already waiting run first and
                 // can set settled.

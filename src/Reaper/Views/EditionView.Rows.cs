@@ -45,11 +45,11 @@ public sealed partial class EditionView : UserControl, IEditionView
             _store.RecordUndo(false);
             _settings.ArrangementBarAtTop = up;
         };
-        _arrangementBar.HeightNow = () => Defaults.Double("arrangementBarHeight", 46);
+        _arrangementBar.HeightNow = () => Defaults.Double(AppSettings.ArrangementBarHeightKey, AppSettings.DefaultArrangementBarHeight);
         _arrangementBar.HeightChanged = height =>
         {
             _store.RecordUndo(true);
-            Defaults.Set("arrangementBarHeight", height);
+            Defaults.Set(AppSettings.ArrangementBarHeightKey, height);
             // Resizes the live host at once, without waiting for a full layout pass.
             if (_arrangementContent.Parent is Border host)
                 host.Height = height;
@@ -79,7 +79,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         live.Margin = _settings.ArrangementBarAtTop
             ? new Thickness(10, 0, 10, 8)
             : new Thickness(10, -2, 10, 10);
-        live.Height = Defaults.Double("arrangementBarHeight", 46);
+        live.Height = Defaults.Double(AppSettings.ArrangementBarHeightKey, AppSettings.DefaultArrangementBarHeight);
         if (!ReferenceEquals(live.Child, _arrangementContent)) live.Child = _arrangementContent;
         if (live.Visibility != Visibility.Visible) live.Visibility = Visibility.Visible;
         var light = background.IsLight();
@@ -98,8 +98,8 @@ public sealed partial class EditionView : UserControl, IEditionView
             Light = light,
             Fill = background.PanelColor(),
             Outline = RowMetrics.DividerColor(light),
-            OutlineWidth = 2,
-            PanelRadius = 10,
+            OutlineWidth = RowMetrics.DividerThickness,
+            PanelRadius = RowMetrics.PanelRadius,
             Palette = [.. NamedColor.All
                 .Where(c => c != NamedColor.Gray)
                 .Select(c => new ArrangementColorChoice(
@@ -135,10 +135,9 @@ public sealed partial class EditionView : UserControl, IEditionView
         MenuRecent.IsEnabled = MenuRecent.Items.Count > 0 && !SongStore.ListenerLocked;
     }
 
-    private string Tooltip(AppAction action, string? detail = null, string? station = null)
+    private string Tooltip(AppAction action, string? detail = null, string? title = null)
     {
-        var combo = _settings.Hotkey(action);
-        var head = combo is { } h ? $"{station ?? action.Label()} ({h.Display})" : (station ?? action.Label());
+        var head = _settings.Hotkey(action) is { } h ? $"{title ?? action.Label()} ({h.Display})" : (title ?? action.Label());
         return detail is null ? head : $"{head} — {detail}";
     }
 
@@ -241,10 +240,10 @@ public sealed partial class EditionView : UserControl, IEditionView
     private void RefreshRows()
     {
         var songs = _store.VisibleSongs;
-        var routing = SetlistOn ? _store.SetlistLocators : null;
+        var locators = SetlistOn ? _store.SetlistLocators : null;
         // A stale preview must not survive into a host where it cannot apply.
-        if (routing is null) _setlistFocus = null;
-        var columns = routing != null
+        if (locators is null) _setlistFocus = null;
+        var columns = locators != null
             ? SetlistColumns()
             : _settings.ColumnOrder.Where(Shown).ToList();
         double rowScale = Defaults.Double("rowScale", 1.43);
@@ -258,8 +257,8 @@ public sealed partial class EditionView : UserControl, IEditionView
         var bonuses = new double[columns.Count];
         // In Show mode only the last flexible column gets the extra 29 units; fixed-width columns
         // keep their width.
-        int cardIndex = columns.FindLastIndex(c => !RowMetrics.IsFixedZone(c));
-        if (locked && cardIndex >= 0) bonuses[cardIndex] = 29;
+        int lastFlexible = columns.FindLastIndex(c => !RowMetrics.IsFixedZone(c));
+        if (locked && lastFlexible >= 0) bonuses[lastFlexible] = RowMetrics.ShowZoneBonus;
         double listGutter = RowMetrics.ListGutter;
         // Computed once per refresh, not per row.
         var bg = _settings.BackgroundImage;
@@ -312,11 +311,11 @@ public sealed partial class EditionView : UserControl, IEditionView
                 Queuing = current && (_store.IsLaunchPending || _store.IsHandingOver
                     || _store.IsSectionLaunching),
                 QueuedAfterLoop = _store.IsQueuedAfterLoop && !_store.IsSectionLaunching,
-                SetlistView = routing != null,
-                SetlistStart = routing != null && !song.IsNoteRow ? SetlistBoxFor(song, false, routing) : null,
-                SetlistEnd = routing != null && !song.IsNoteRow && song.Kind != SongKind.Region
-                    ? SetlistBoxFor(song, true, routing) : null,
-                SetlistSpan = routing != null && !song.IsNoteRow && song.Kind == SongKind.Region,
+                SetlistView = locators != null,
+                SetlistStart = locators != null && !song.IsNoteRow ? SetlistBoxFor(song, false, locators) : null,
+                SetlistEnd = locators != null && !song.IsNoteRow && song.Kind != SongKind.Region
+                    ? SetlistBoxFor(song, true, locators) : null,
+                SetlistSpan = locators != null && !song.IsNoteRow && song.Kind == SongKind.Region,
             });
         }
         PruneSetlistBoxes();

@@ -72,7 +72,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         System.Windows.Documents.Typography.SetNumeralAlignment(_countInBars, System.Windows.FontNumeralAlignment.Tabular);
         RowMetrics.CentreCaps(_countInBars);
         var bars = Icons.CountIn();
-        ((System.Windows.FrameworkElement)bars).Margin = new System.Windows.Thickness(5.5, 0, 5.5, 0);
+        bars.Margin = new System.Windows.Thickness(5.5, 0, 5.5, 0);
         var panel = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         panel.VerticalAlignment = System.Windows.VerticalAlignment.Center;
         panel.Children.Add(bars);
@@ -115,11 +115,11 @@ public sealed partial class EditionView : UserControl, IEditionView
     }
 
     // the key's action: Alt steps the bar count instead, 1 <-> 2
-    private void ToggleCountIn(bool bars = false)
+    private void ToggleCountIn(bool stepBars = false)
     {
         if (_store.CurrentMode != VelteVo.Reaper.Core.SongStore.Mode.Check || VelteVo.Reaper.Core.SongStore.ListenerLocked) return;
         // Any count other than 1 steps to 1.
-        if (bars) _settings.CountInBars = _settings.CountInBars == 1 ? 2 : 1;
+        if (stepBars) _settings.CountInBars = _settings.CountInBars == 1 ? 2 : 1;
         else _settings.CountIn = !_settings.CountIn;
     }
 
@@ -169,12 +169,12 @@ public sealed partial class EditionView : UserControl, IEditionView
         // For example, padding 8+8, chip 60, lamp margins 6+6 and least width 40, keys 320, key
         // margins 4+4, lights margins 6+6 and least width 150 sum to 618; with the lyrics bar on
         // the floor of 644 wins.
-        double islandless = ToolbarHost.Padding.Left + ToolbarHost.Padding.Right
+        double toolbarWidth = ToolbarHost.Padding.Left + ToolbarHost.Padding.Right
             + (ModeChipHost.Visibility == Visibility.Collapsed ? 0 : ModeChipHost.DesiredSize.Width)
             + PairLampHost.Margin.Left + PairLampHost.Margin.Right + _pairLamp.LeastWidth
             + keys + UtilityKeys.Margin.Left + UtilityKeys.Margin.Right
             + StatusLightsHost.Margin.Left + StatusLightsHost.Margin.Right + _lights.LeastWidth;
-        double width = System.Math.Max(System.Math.Ceiling(islandless), floor);
+        double width = System.Math.Max(System.Math.Ceiling(toolbarWidth), floor);
         // A zero width leaves MinWidth as it was.
         if (width > 0 && System.Math.Abs(width - MinWidth) >= 1) MinWidth = width;
     }
@@ -210,11 +210,11 @@ public sealed partial class EditionView : UserControl, IEditionView
             _settings.LyricsBarOnLeft = left;
         };
         // the width read through the same default the page's layout pass uses, so the grip's own clamp matches what's on screen
-        _lyricsBar.WidthNow = () => Defaults.Double("lyricsBarWidth", 280);
+        _lyricsBar.WidthNow = () => Defaults.Double(AppSettings.LyricsBarWidthKey, AppSettings.DefaultLyricsBarWidth);
         _lyricsBar.WidthChanged = width =>
         {
             _store.RecordUndo(true);
-            Defaults.Set("lyricsBarWidth", width);
+            Defaults.Set(AppSettings.LyricsBarWidthKey, width);
             // The panel resizes live during the drag; the full page layout waits for ResizeEnded.
             LayoutLyricsWidth();
         };
@@ -230,18 +230,17 @@ public sealed partial class EditionView : UserControl, IEditionView
         var light = VelteVo.Reaper.Core.BackgroundChoiceExtensions.IsLight(_settings.Background);
         // With no current song, the key and entry are both null.
         var key = _store.CurrentSong is { } current ? _store.LyricsKey(current) : null;
-        var state = new LyricsBarState
+        return new LyricsBarState
         {
             Key = key,
             Entry = key is null ? null : _store.LyricsEntry(key),
             Edit = !_store.EditingLocked,
             LastAlign = _settings.LyricsAlign, Scale = _settings.LyricsScale, Fit = _settings.LyricsFit, OnLeft = _settings.LyricsBarOnLeft,
             Ink = _settings.DefaultInk,
-            Rule = RowMetrics.DividerColor(light), RuleWidth = 2,
+            Rule = RowMetrics.DividerColor(light), RuleWidth = RowMetrics.DividerThickness,
             // every named colour but the greys, resolved for the current light
             Palette = new ColorChoiceList<(string, Color?)>(NamedColor.All.Where(c => c.Kind != NamedColorKind.Gray).Select(c => (c.Label(), c.Resolve(light))).ToList()),
         };
-        return state;
     }
 
     private void ToggleLyrics()
@@ -295,7 +294,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         // With PanelArea 1000 wide, 980 is available; a wanted 280 that fits gives a list margin
         // of 10 + 280 + 8 = 298 on the bar's side.
         double available = PanelArea.ActualWidth - 2 * gap;
-        double wanted = Defaults.Double("lyricsBarWidth", 280);
+        double wanted = Defaults.Double(AppSettings.LyricsBarWidthKey, AppSettings.DefaultLyricsBarWidth);
         double width = LyricsBar.WidthIn(available, wanted, 8);
         // A NaN Width is WPF's Auto, so the first pass always sets it; after that, only changes
         // over half a pixel are applied.
@@ -398,7 +397,7 @@ public sealed partial class EditionView : UserControl, IEditionView
         }
         var ink = light ? Colors.Black : Colors.White;
         box.Update(
-            text, RowMetrics.Solid(AppTheme.WithOpacity(ink, 0.847), ground), RowMetrics.SecondaryInk(light, ground), plate,
+            text, RowMetrics.Solid(AppTheme.WithOpacity(ink, RowMetrics.MacInk), ground), RowMetrics.SecondaryInk(light, ground), plate,
             RowMetrics.Solid(AppTheme.WithOpacity(ink, 0.10164), ground),
             _setlistFocus == slot, !VelteVo.Reaper.Core.SongStore.ListenerLocked);
         _setlistBoxesShown.Add(slot);

@@ -364,7 +364,7 @@ public sealed class OptionsWindow : Window
         _body.Children.Add(groups);
 
         top.Children.Add(Link("Connect to REAPER", null,
-            () => Handoff(w => w.OpenLiveSetup()), glyph: Icons.Connect()));
+            () => Handoff(w => w.OpenReaperSetup()), glyph: Icons.Connect()));
         // Kept open for a Listener. Customize Hotkeys, added next, is not, so Freeze disables it.
         KeepOpen(top);
         top.Children.Add(Link("Customize Hotkeys", null,
@@ -406,13 +406,13 @@ public sealed class OptionsWindow : Window
 
         top.Children.Add(Rule());
 
-        var positions = _store.MarkerPositions.Count;
+        var markerPositions = _store.MarkerPositions.Count;
         var regionPositions = _store.RegionPositions.Count;
         // The scan hint shows only when both counts are zero. Otherwise both counts are shown,
         // even when one of them is zero.
-        var storedNote = MacKit.Note(positions == 0 && regionPositions == 0
+        var storedNote = MacKit.Note(markerPositions == 0 && regionPositions == 0
             ? "Run Scan to read Marker and Region positions."
-            : $"{positions} Marker and {regionPositions} Region positions stored.", _settings);
+            : $"{markerPositions} Marker and {regionPositions} Region positions stored.", _settings);
         storedNote.Margin = new Thickness(0, 2, 0, RowGap);
         top.Children.Add(storedNote);
 
@@ -450,7 +450,7 @@ public sealed class OptionsWindow : Window
         var row = new DockPanel { Margin = new Thickness(0, 0, 0, RowGap) };
         var label = new TextBlock
         {
-            Text = title, Width = 122, Margin = new Thickness(0, 0, 8, 0),
+            Text = title, Width = MacKit.LabelColumn, Margin = new Thickness(0, 0, MacKit.LabelGap, 0),
             FontFamily = RowMetrics.UiFont, FontSize = 11, VerticalAlignment = System.Windows.VerticalAlignment.Center,
             Foreground = new SolidColorBrush(RowMetrics.Solid(_settings.TextColor.WithOpacity(0.6), SheetChrome.Ground(_settings)))
         };
@@ -516,7 +516,7 @@ public sealed class OptionsWindow : Window
         var row = new DockPanel { Margin = new Thickness(0, 0, 0, RowGap) };
         var label = new TextBlock
         {
-            Text = title, MinWidth = 122, Margin = new Thickness(0, 0, 8, 0), FontFamily = RowMetrics.UiFont,
+            Text = title, MinWidth = MacKit.LabelColumn, Margin = new Thickness(0, 0, MacKit.LabelGap, 0), FontFamily = RowMetrics.UiFont,
             FontSize = PickerSize, VerticalAlignment = System.Windows.VerticalAlignment.Center, Foreground = new SolidColorBrush(_settings.TextColor)
         };
         DockPanel.SetDock(label, Dock.Left);

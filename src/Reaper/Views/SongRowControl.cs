@@ -147,8 +147,8 @@ public sealed class SongRowControl : Control
         var line = new DockPanel { LastChildFill = true };
         var numberCell = new Border
         {
-            Width = 24,
-            Margin = new Thickness(0, 0, 8, 0),
+            Width = RowMetrics.NumberColumnWidth,
+            Margin = new Thickness(0, 0, RowMetrics.NumberColumnTrailing, 0),
             Child = _number,
         };
         DockPanel.SetDock(numberCell, Dock.Left);
@@ -157,7 +157,7 @@ public sealed class SongRowControl : Control
         line.Children.Add(_controls);
         line.Children.Add(_strip);
         // Apply overwrites this margin with the gutters added.
-        line.Margin = new Thickness(16, 5, 26, 5);
+        line.Margin = new Thickness(RowMetrics.RowPadding, RowMetrics.RowVerticalPadding, RowMetrics.RowTrailingPadding, RowMetrics.RowVerticalPadding);
         _root.Children.Add(line);
         _contentPanel = line;
         _warningMark.FontFamily = RowMetrics.UiFont;
@@ -292,11 +292,11 @@ public sealed class SongRowControl : Control
             c.Settings.IsLightBackground, RowGround(c, false)));
         // Locked rows hide the marker cell and the switch by giving them zero width and zero
         // opacity, which shrinks the block from 79 to 50.
-        _controls.Width = c.Locked ? 50 : 57 + 22;
-        _markerCell.Width = c.Locked ? 0 : 12;
+        _controls.Width = c.Locked ? RowMetrics.LockedTrailingWidth : RowMetrics.TrailingWidth;
+        _markerCell.Width = c.Locked ? 0 : RowMetrics.MarkerCellWidth;
         _markerCell.Opacity = c.Locked ? 0 : 1;
         _markerCell.IsHitTestVisible = !c.Locked && !c.Frozen;
-        _rowControls.Width = c.Locked ? 0 : 17;
+        _rowControls.Width = c.Locked ? 0 : RowMetrics.SwitchWidth;
         _rowControls.Opacity = c.Locked ? 0 : 1;
         _rowControls.IsHitTestVisible = !c.Locked && !c.Frozen;
         _markerLabel.Text = c.Song.IsNoteRow
@@ -322,10 +322,10 @@ public sealed class SongRowControl : Control
         var onLamp = c.Settings.Background.LampInk();
         // Note rows never light either lamp; for other rows the store decides whether each is
         // available.
-        var lampOn = !c.Song.IsNoteRow && c.Store.CanAutoplay(c.Song);
+        var canAutoplay = !c.Song.IsNoteRow && c.Store.CanAutoplay(c.Song);
         var stopAtEndOn = !c.Song.IsNoteRow && c.Store.CanStopAtEnd(c.Song);
         _autoplayLamp.Update(
-            c.Song.Autoplay, lampOn, c.Locked, onLamp, c.OpaqueFill, RowGround(c, true));
+            c.Song.Autoplay, canAutoplay, c.Locked, onLamp, c.OpaqueFill, RowGround(c, true));
         _stopAtEndLamp.Update(
             c.Song.StopAtEnd, stopAtEndOn, c.Locked, onLamp, c.OpaqueFill, RowGround(c, true));
         if (c.Frozen)
@@ -333,10 +333,10 @@ public sealed class SongRowControl : Control
             _autoplayLamp.IsHitTestVisible = false;
             _stopAtEndLamp.IsHitTestVisible = false;
         }
-        var hideLamps = c.Song.IsNoteRow ? Visibility.Collapsed : Visibility.Visible;
-        _autoplayLamp.Visibility = hideLamps;
-        _stopAtEndLamp.Visibility = hideLamps;
-        _autoplayLamp.ToolTip = AutoplayHelp(lampOn);
+        var lampVisibility = c.Song.IsNoteRow ? Visibility.Collapsed : Visibility.Visible;
+        _autoplayLamp.Visibility = lampVisibility;
+        _stopAtEndLamp.Visibility = lampVisibility;
+        _autoplayLamp.ToolTip = AutoplayHelp(canAutoplay);
         _stopAtEndLamp.ToolTip = StopAtEndHelp(stopAtEndOn);
 
         // Locked rows never show a warning.
@@ -491,15 +491,15 @@ public sealed class SongRowControl : Control
         line.Children.Add(title);
         if (c.Song.Tag.Length > 0)
         {
-            var heightCap = RowMetrics.TagHeight(c.TitleSize);
+            var tagHeight = RowMetrics.TagHeight(c.TitleSize);
             var ink = Lit(c) ? c.Settings.TagColor.Ink(c.Settings.Background) : c.Settings.TextColor;
             // Padding and corner radius scale with the tag height: a height of 20 gives 7.6 of
             // side padding and a radius of 5.6.
-            var pad = new Thickness(heightCap * 0.38, 0, heightCap * 0.38, 0);
+            var pad = new Thickness(tagHeight * 0.38, 0, tagHeight * 0.38, 0);
             var tag = new Border
             {
-                CornerRadius = new CornerRadius(heightCap * 0.28),
-                Height = heightCap,
+                CornerRadius = new CornerRadius(tagHeight * 0.28),
+                Height = tagHeight,
                 Margin = new Thickness(8, 0, 0, 0),
                 VerticalAlignment = VerticalAlignment.Center,
                 Background = new SolidColorBrush(c.OpaqueFill),
@@ -511,7 +511,7 @@ public sealed class SongRowControl : Control
                         {
                             // The ink is laid at 15% over the opaque fill behind it.
                             Background = new SolidColorBrush(AppTheme.WithOpacity(ink, 0.15)),
-                            CornerRadius = new CornerRadius(heightCap * 0.28),
+                            CornerRadius = new CornerRadius(tagHeight * 0.28),
                         },
                         TaggedText(c, ink, pad),
                     },
@@ -524,8 +524,7 @@ public sealed class SongRowControl : Control
 
     static Color RowGround(RowContext c, bool trailing)
     {
-        var tintColor = c.SelectionTint ?? (Color?)null;
-        if (tintColor is not { } t)
+        if (c.SelectionTint is not { } t)
             return c.OpaqueFill;
         // The ground colour is the tint composited onto the opaque fill. Trailing cells use the
         // reduced trailing strength, so ink contrast is judged against the colour actually shown
@@ -582,16 +581,16 @@ public sealed class SongRowControl : Control
     }
 
     static FrameworkElement NoteZone(RowContext c, int index) =>
-        NoteBlock(c, index, c.NoteScale, inset: 6, lines: 3);
+        NoteBlock(c, index, c.NoteScale, inset: RowMetrics.ZoneInset, lines: 3);
 
     static FrameworkElement NoteRowZone(RowContext c)
     {
         // With no stored setting the base scale is 1.0. The > 0 check avoids dividing by zero.
         var baseScale = Defaults.Double("selectedScale", 1.0);
         // On the current row, RowScale is divided by the base scale: a RowScale of 1.5 with a
-        // selectedScale of 1.5 gives a power of 1.0.
-        var power = c.IsCurrent && baseScale > 0 ? c.RowScale / baseScale : c.RowScale;
-        return NoteBlock(c, 0, power * c.Song.NoteRowScale, inset: 0, lines: null, centreCaps: true);
+        // selectedScale of 1.5 gives a scale of 1.0.
+        var scale = c.IsCurrent && baseScale > 0 ? c.RowScale / baseScale : c.RowScale;
+        return NoteBlock(c, 0, scale * c.Song.NoteRowScale, inset: 0, lines: null, centreCaps: true);
     }
 
     static TextBlock NoteBlock(RowContext c, int index, double scale,
@@ -663,7 +662,7 @@ public sealed class SongRowControl : Control
             Child = length,
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Center,
-            Margin = new Thickness(6, 0, 6, 0),
+            Margin = new Thickness(RowMetrics.LengthInset, 0, RowMetrics.LengthInset, 0),
         };
     }
 
