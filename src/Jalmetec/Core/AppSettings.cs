@@ -330,16 +330,16 @@ public sealed class AppSettings : Observable
 
     public static Dictionary<ShowTimerField, NamedColor> ParseShowTimerColors(string? raw)
     {
-        var out_ = new Dictionary<ShowTimerField, NamedColor>();
+        var colors = new Dictionary<ShowTimerField, NamedColor>();
         foreach (var part in (raw ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries))
         {
             var kv = part.Split(':');
             // A part without exactly one colon, or with an unknown field, is skipped.
             if (kv.Length != 2 || ShowTimerFieldExtensions.TryParse(kv[0]) is not {} field) continue;
             var color = NamedColorExtensions.Parse(kv[1]);
-            if (color != NamedColor.Automatic) out_[field] = color;
+            if (color != NamedColor.Automatic) colors[field] = color;
         }
-        return out_;
+        return colors;
     }
 
     private bool _showTimerClockSeconds;
@@ -545,9 +545,9 @@ public sealed class AppSettings : Observable
 
     public HotkeySet DefaultHotkeySet()
     {
-        var key = (StoredHotkeyDefaults ?? new()).WithFactoryKeys(AllActions, FactoryKey);
-        key.KeyDefaults = 4;
-        return key;
+        var factory = (StoredHotkeyDefaults ?? new()).WithFactoryKeys(AllActions, FactoryKey);
+        factory.KeyDefaults = 4;
+        return factory;
     }
 
     public HotkeySet CurrentHotkeySet() => new()

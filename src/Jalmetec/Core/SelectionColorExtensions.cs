@@ -78,8 +78,8 @@ public static class SelectionColorExtensions
         if (c.IsCustom)
             return $"#{c.R:X2}{c.G:X2}{c.B:X2}";
 
-        var c0 = c.Kind.ToString();
-        return char.ToLowerInvariant(c0[0]) + c0[1..];
+        var name = c.Kind.ToString();
+        return char.ToLowerInvariant(name[0]) + name[1..];
     }
 
     /// <summary>

@@ -308,8 +308,8 @@ public sealed partial class SongStore : Observable
         RecordUndo();
         // Duplicate offsets collapse, and offsets outside the list are never matched.
         var toRemove = offsets.ToHashSet();
-        int? firstShifted = CurrentIndex is { } c && c >= 0 && c < _songs.Count ? c : null;
-        Guid? playingId = firstShifted is { } f ? _songs[f].Id : null;
+        int? currentIndex = CurrentIndex is { } c && c >= 0 && c < _songs.Count ? c : null;
+        Guid? playingId = currentIndex is { } f ? _songs[f].Id : null;
         var remaining = new List<Song>(_songs.Count);
         for (var i = 0; i < _songs.Count; i++)
         {
@@ -324,7 +324,7 @@ public sealed partial class SongStore : Observable
         {
             CurrentIndex = kept;
         }
-        else if (firstShifted is { } shifted)
+        else if (currentIndex is { } shifted)
         {
             // If the current song was deleted, land on the row that took its place. With current 4
             // and {1, 4} deleted, that is 3, clamped to the last row. An emptied list gives null.

@@ -321,8 +321,8 @@ public sealed partial class SongStore : Observable
         }
         // Playback goes on to the next song only in `Mode.Show`, and only to a song marked
         // autoplay.
-        if (CurrentMode == Mode.Show && CurrentIndex is { } bank
-            && NextPlayableIndex(bank) is { } next && Songs[next].Autoplay)
+        if (CurrentMode == Mode.Show && CurrentIndex is { } current
+            && NextPlayableIndex(current) is { } next && Songs[next].Autoplay)
         {
             SuppressMirroring(0.5);
             SyncMarkerIfLive();

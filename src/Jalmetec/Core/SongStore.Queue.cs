@@ -69,14 +69,14 @@ public sealed partial class SongStore : Observable {
         if (!pending.Sent && (!IsPlaying || QueuedSongId == null)) { _queueAfterLoop = null; return; }
         if (Scanning) return;
         if (Midi is not { } liveTransport || !liveTransport.ReceivedRecently()) return;
-        if (liveTransport.PositionBeats is not { } transport) return;
+        if (liveTransport.PositionBeats is not { } position) return;
         if (_pendingNavigations != 0 || (!fromPress && DateTime.UtcNow < _followSuppressedUntil)) return;
 
         if (!pending.Sent) {
             // The queued launch is sent only inside the last half bar before the loop's end. With
             // EndBeats 64 and 4 beats a bar, it is sent for a position from 62 up to, but not
             // including, 64.
-            if (transport < pending.EndBeats - pending.BarBeats / 2 || transport >= pending.EndBeats) return;
+            if (position < pending.EndBeats - pending.BarBeats / 2 || position >= pending.EndBeats) return;
             if (QueuedSongId is not Guid queued || IndexOf(queued) is not int queueTarget) {
                 _queueAfterLoop = null; return;
             }
@@ -120,7 +120,7 @@ public sealed partial class SongStore : Observable {
 
         // Once sent, quantize is turned off when the playhead reaches the end or falls more than a
         // bar before it. With end 64 and a 4-beat bar, that happens at 64 or later, or below 60.
-        if (transport >= pending.EndBeats || transport < pending.EndBeats - pending.BarBeats) {
+        if (position >= pending.EndBeats || position < pending.EndBeats - pending.BarBeats) {
             _queueAfterLoop = null;
             SendLoop(QuantizeOffKeys());
         }
@@ -198,7 +198,7 @@ public sealed partial class SongStore : Observable {
         if (IndexOf(queued) is not int index) { QueuedSongId = null; return false; }
         var song = Songs[index];
         if (song.IsNoteRow || song.NoPlayback) return false;
-        if (LocatorBeats(song.Marker) is not { } endBeats) return false;
+        if (LocatorBeats(song.Marker) is not { } startBeats) return false;
         _pendingLaunch = new PendingLaunch { Index = index, Marker = song.Marker };
         SongLaunchTakesOver();
         // Keys are released and the armed end is cancelled before the launch, in this order, so
@@ -281,11 +281,11 @@ public sealed partial class SongStore : Observable {
             if (_queueEndWatch != timer) { timer.Stop(); return; }
             // Gives up after 5 s, about 50 ticks.
             if (DateTime.UtcNow - started >= TimeSpan.FromSeconds(5)) { timer.Stop(); return; }
-            var now = QueueEndHold(end);
-            if (now != null) {
+            var reason = QueueEndHold(end);
+            if (reason != null) {
                 // Each reason is logged once, when it changes.
-                if (now != said) ShowLog.Line($"·  the stop isn't taken (beat {end:F2}): {now}");
-                said = now;
+                if (reason != said) ShowLog.Line($"·  the stop isn't taken (beat {end:F2}): {reason}");
+                said = reason;
                 return;
             }
             timer.Stop();
@@ -315,7 +315,7 @@ public sealed partial class SongStore : Observable {
         if (_playbackTimer is not { IsEnabled: true }) return Why("the playback tick isn't running");
         if (Scanning) return Why("scanning");
         if (Midi is not { } reading || !reading.ReceivedRecently()) return Why("no reading from Live in 2 s");
-        if (reading.PositionBeats is not { } transport) return Why("no position");
+        if (reading.PositionBeats is not { } position) return Why("no position");
         if (_pendingNavigations != 0) return Why($"{_pendingNavigations} send(s) to Live pending");
         if (DateTime.UtcNow < _followSuppressedUntil) return Why("follow paused");
         // A handover for the Song on the floor does not hold the end back.
@@ -338,7 +338,7 @@ public sealed partial class SongStore : Observable {
         var barBeats = reading.BeatsPerBar;
         // Before the last half bar, nothing holds the end. With end 64 in 4/4, the bar-line checks
         // only start at beat 62.
-        var early = transport < end - barBeats / 2;
+        var early = position < end - barBeats / 2;
         if (early) return null;
         var queuedSong = Songs[target];
         if (queuedSong.IsNoteRow || queuedSong.NoPlayback) return Why("the queued Song can't play");

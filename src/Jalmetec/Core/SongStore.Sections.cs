@@ -105,9 +105,9 @@ public sealed partial class SongStore : Observable
             foreach (var cue in cues.OrderBy(c => c.Number))
             {
                 if (_scanCancelled) break;
-                if (await CaptureMarkerPositionAsync(cue.Number, midi) is int seconds)
+                if (await CaptureMarkerPositionAsync(cue.Number, midi) is int position)
                 {
-                    positions[cue.Number] = seconds;
+                    positions[cue.Number] = position;
                     beats[cue.Number] = cue.Beats;
                     names[cue.Number] = cue.Name;
                 }
@@ -143,9 +143,9 @@ public sealed partial class SongStore : Observable
     private async System.Threading.Tasks.Task<int?> CaptureMarkerPositionAsync(int marker, LiveSync midi)
     {
         await SendNavigationAsync(marker);
-        int? seconds = await midi.RequestPositionAsync();
+        int? position = await midi.RequestPositionAsync();
         _playheadPast = false;               // nothing sounding
-        return seconds;
+        return position;
     }
 
     /// <summary>
@@ -305,11 +305,11 @@ public sealed partial class SongStore : Observable
     /// </summary>
     private void NoteLoopLetGo()
     {
-        if (CurrentLoop is LoopRun r && Midi is { } live && CurrentSong is Song player)
+        if (CurrentLoop is LoopRun r && Midi is { } live && CurrentSong is Song current)
             // The tempo travels with the loop's end: the cut is a count of the
             // loop's own old bars, and a sync that lands between here and the
             // cut must not count them against the wrong bar.
-            _releasedLoop = (player.Id, new QueuedLoopLaunch
+            _releasedLoop = (current.Id, new QueuedLoopLaunch
                 { EndBeats = r.EndBeats, BarBeats = live.BeatsPerBar });
         if (QueuedSection is SectionMark s && CurrentSong is Song song && s.Song == song.Id)
             IsSectionQueuedAfterLoop = true;

@@ -149,25 +149,25 @@ namespace VelteVo.Jalmetec.Core
             // The first locator is a song's start: a blank entry there is kept as
             // an empty name instead of being removed. Every other blank entry
             // removes the name.
-            bool onlyLocator = Songs.Any(song =>
+            bool opens = Songs.Any(song =>
             {
                 var sections = ArrangementSections(song);
                 return sections != null && sections.Count > 0 && sections[0].Id == locator;
             });
             
-            var new_ = trimmed.Length == 0 && !onlyLocator ? null : trimmed;
+            var value = trimmed.Length == 0 && !opens ? null : trimmed;
             
             string existing;
             var current = _sectionNames.TryGetValue(locator, out existing) ? existing : null;
             // Typing "START" on an unnamed first locator stores nothing, since that label is
             // already shown by default.
-            if (onlyLocator && current == null && trimmed == "START") return;
-            if (new_ == current) return;
+            if (opens && current == null && trimmed == "START") return;
+            if (value == current) return;
             // Undo is recorded before the change, and a copy is edited, so ReplaceSectionNames can
             // compare against the old map.
             RecordUndo(false);
             var names = new Dictionary<int, string>(_sectionNames);
-            if (new_ == null) names.Remove(locator); else names[locator] = new_;
+            if (value == null) names.Remove(locator); else names[locator] = value;
             ReplaceSectionNames(names);
             HasUnsavedChanges = true;
         }
@@ -177,13 +177,13 @@ namespace VelteVo.Jalmetec.Core
             if (ListenerLocked) return;
             // "automatic" clears the stored colour. Unlike names, colours are not checked against
             // existing sections.
-            var new_ = raw == "automatic" ? null : raw;
+            var value = raw == "automatic" ? null : raw;
             string existing;
             var current = _sectionColors.TryGetValue(locator, out existing) ? existing : null;
-            if (new_ == current) return;
+            if (value == current) return;
             RecordUndo(false);
             var colors = new Dictionary<int, string>(_sectionColors);
-            if (new_ == null) colors.Remove(locator); else colors[locator] = new_;
+            if (value == null) colors.Remove(locator); else colors[locator] = value;
             ReplaceSectionColors(colors);
             HasUnsavedChanges = true;
         }

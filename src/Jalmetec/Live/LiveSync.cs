@@ -282,8 +282,8 @@ public sealed class LiveSync : Observable {
     }
     Mark();
 
-    var log = line.Split(' ', 2)[0];
-    if (log == "pos") {
+    var verb = line.Split(' ', 2)[0];
+    if (verb == "pos") {
       if (System.DateTime.UtcNow - _lastLoggedPosition >= System.TimeSpan.FromSeconds(1.0)
           && (!_lastLoggedStatus.TryGetValue("pos", out var previousPosition) || previousPosition != line)) {
         _lastLoggedPosition = System.DateTime.UtcNow;
@@ -291,11 +291,11 @@ public sealed class LiveSync : Observable {
         ShowLog.Line("← " + line);
       }
     }
-    else if (StatusVerbs.Contains(log)) {
+    else if (StatusVerbs.Contains(verb)) {
       var parts = line.Split(' ', 3);
       // Each cue index is deduplicated on its own, so "cue 3 …" is keyed "cue 3" and does not hide
       // "cue 4 …".
-      var key = log == "cue" && parts.Length > 1 ? $"cue {parts[1]}" : log;
+      var key = verb == "cue" && parts.Length > 1 ? $"cue {parts[1]}" : verb;
       if (!_lastLoggedStatus.TryGetValue(key, out var previous) || previous != line) {
         _lastLoggedStatus[key] = line;
         ShowLog.Line("← " + line);
@@ -307,22 +307,22 @@ public sealed class LiveSync : Observable {
 
     // Four parts at most, so a cue name keeps its spaces: "cue 2 32.5 Big Chorus" gives the name
     // "Big Chorus".
-    var parts2 = line.Split(' ', 4);
-    if (parts2.Length == 0) {
+    var fields = line.Split(' ', 4);
+    if (fields.Length == 0) {
       return;
     }
     var inv = System.Globalization.CultureInfo.InvariantCulture;
-    switch (parts2[0]) {
+    switch (fields[0]) {
       case "playing":
 
         // Any change of Live's transport, whoever caused it.
-        SetTransport(parts2.Length > 1 && parts2[1] == "1");
+        SetTransport(fields.Length > 1 && fields[1] == "1");
         break;
       case "pos":
-        if (parts2.Length > 1 && int.TryParse(parts2[1], System.Globalization.NumberStyles.Integer, inv, out var clock)) {
+        if (fields.Length > 1 && int.TryParse(fields[1], System.Globalization.NumberStyles.Integer, inv, out var clock)) {
           PositionClocks = clock;
 
-          if (parts2.Length > 2 && double.TryParse(parts2[2], System.Globalization.NumberStyles.Float, inv, out var beats)) {
+          if (fields.Length > 2 && double.TryParse(fields[2], System.Globalization.NumberStyles.Float, inv, out var beats)) {
 
             // Only while the transport runs, and not when the reading jumps
             // back by more than a beat.
@@ -339,9 +339,9 @@ public sealed class LiveSync : Observable {
         }
         break;
       case "sig": {
-        if (parts2.Length > 2
-            && double.TryParse(parts2[1], System.Globalization.NumberStyles.Float, inv, out var num)
-            && double.TryParse(parts2[2], System.Globalization.NumberStyles.Float, inv, out var den)
+        if (fields.Length > 2
+            && double.TryParse(fields[1], System.Globalization.NumberStyles.Float, inv, out var num)
+            && double.TryParse(fields[2], System.Globalization.NumberStyles.Float, inv, out var den)
             && num > 0.0 && den > 0.0) {
           // Worked example: 6/8 gives 6 × 4 / 8 = 3.0 beats, and 7/4 gives 7.0. A zero or negative
           // part is rejected, which keeps the division away from zero.
@@ -352,7 +352,7 @@ public sealed class LiveSync : Observable {
       }
       case "cues":
         // The count; the cue points follow one per message.
-        _expectedCues = parts2.Length > 1 && int.TryParse(parts2[1], System.Globalization.NumberStyles.Integer, inv, out var expected) ? expected : 0;
+        _expectedCues = fields.Length > 1 && int.TryParse(fields[1], System.Globalization.NumberStyles.Integer, inv, out var expected) ? expected : 0;
         // A new count discards any partial list still being collected.
         _incomingCues.Clear();
         if (_expectedCues == 0) {
@@ -363,10 +363,10 @@ public sealed class LiveSync : Observable {
         }
         break;
       case "cue":
-        if (_expectedCues != NoCuesExpected && parts2.Length >= 3
-            && int.TryParse(parts2[1], System.Globalization.NumberStyles.Integer, inv, out var cueIndex)
-            && double.TryParse(parts2[2], System.Globalization.NumberStyles.Float, inv, out var cueBeats)) {
-          var cueName = parts2.Length > 3 ? parts2[3] : string.Empty;
+        if (_expectedCues != NoCuesExpected && fields.Length >= 3
+            && int.TryParse(fields[1], System.Globalization.NumberStyles.Integer, inv, out var cueIndex)
+            && double.TryParse(fields[2], System.Globalization.NumberStyles.Float, inv, out var cueBeats)) {
+          var cueName = fields.Length > 3 ? fields[3] : string.Empty;
 
           // A repeated index means the list was interrupted; the partial list
           // is given up on.
@@ -391,14 +391,14 @@ public sealed class LiveSync : Observable {
         }
         break;
       case "tempo": {
-        if (parts2.Length > 1 && double.TryParse(parts2[1], System.Globalization.NumberStyles.Float, inv, out var tempo)) {
+        if (fields.Length > 1 && double.TryParse(fields[1], System.Globalization.NumberStyles.Float, inv, out var tempo)) {
           Tempo = tempo;
         }
         break;
       }
       case "metronome":
         // Anything but "1", including a missing value, counts as off.
-        MetronomeOn = parts2.Length > 1 && parts2[1] == "1";
+        MetronomeOn = fields.Length > 1 && fields[1] == "1";
         break;
       case "bye":
 

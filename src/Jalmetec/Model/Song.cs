@@ -243,11 +243,11 @@ internal sealed class SongConverter : JsonConverter<Song>
 
         // Starts from the constructor defaults, so any field the JSON omits keeps them.
         Song s = new Song();
-        string? nt = null;
+        string? legacyNotes = null;
         LengthMode? lengthMode = null;
         // ReadGuid already replaces an unreadable id; this flag covers the id being absent
         // altogether.
-        bool id = false;
+        bool hasId = false;
         while (reader.Read() && reader.TokenType is not JsonTokenType.EndObject)
         {
             if (reader.TokenType is not JsonTokenType.PropertyName)
@@ -266,7 +266,7 @@ internal sealed class SongConverter : JsonConverter<Song>
             {
                 case "id":
                     s.Id = ReadGuid(ref reader);
-                    id = true;
+                    hasId = true;
                     break;
                 case "name":
                     s.Name = reader.GetString() ?? string.Empty;
@@ -292,7 +292,7 @@ internal sealed class SongConverter : JsonConverter<Song>
                 // Kept until the end because "note1" may come after it in the file; the upgrade
                 // applies only when note1 is still empty.
                 case "notes":  // old format, upgraded below
-                    nt = reader.GetString();
+                    legacyNotes = reader.GetString();
                     break;
                 case "tag":
                     s.Tag = reader.GetString() ?? string.Empty;
@@ -331,7 +331,7 @@ internal sealed class SongConverter : JsonConverter<Song>
             }
         }
 
-        if (!id)
+        if (!hasId)
         {
             s.Id = Guid.NewGuid();  // legacy entries that never had one
         }
@@ -349,9 +349,9 @@ internal sealed class SongConverter : JsonConverter<Song>
         }
 
         // Runs after the loop, so property order in the file does not matter.
-        if (s.Note1.Length == 0 && !string.IsNullOrEmpty(nt))
+        if (s.Note1.Length == 0 && !string.IsNullOrEmpty(legacyNotes))
         {
-            s.Note1 = NoteRtf.FromPlainText(nt);
+            s.Note1 = NoteRtf.FromPlainText(legacyNotes);
         }
 
         return s;
