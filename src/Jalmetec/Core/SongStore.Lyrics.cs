@@ -176,7 +176,7 @@ namespace VelteVo.Jalmetec.Core
                 if (_lastPositionalFrames is int prev && curr < prev)
                 {
                     _repeatedFrames += prev - curr;
-                    ShowTimer.AddLooped((prev - curr) / 30.0);
+                    ShowTimer.AddLooped((prev - curr) / (double)FramesPerSecond);
                 }
             }
             finally
@@ -216,7 +216,7 @@ namespace VelteVo.Jalmetec.Core
                 return null;
             // Clamped at zero for a play instant that lies in the future. The cast truncates
             // toward zero.
-            return Math.Max(0, (int)((DateTime.UtcNow - start).TotalSeconds * 30.0));
+            return Math.Max(0, (int)((DateTime.UtcNow - start).TotalSeconds * FramesPerSecond));
         }
 
         // ----- Per-section lyrics -----
@@ -538,7 +538,7 @@ namespace VelteVo.Jalmetec.Core
             double beats = position.Value;
             // A delivery past either edge is the player's own jump: release, and
             // the next play is normal.
-            if (beats > loop.EndBeats + 1.0 || (loop.Engaged && beats < loop.StartBeats - 1.0))
+            if (beats > loop.EndBeats + LoopEdge || (loop.Engaged && beats < loop.StartBeats - LoopEdge))
             {
                 ReleaseLoop();
                 return;
@@ -603,7 +603,7 @@ namespace VelteVo.Jalmetec.Core
             if (!frames.HasValue)
                 return null;
             // For example, 45 frames give 1.5, which rounds to 2.
-            return (int)Math.Round(frames.Value / 30.0, MidpointRounding.AwayFromZero);
+            return (int)Math.Round(frames.Value / (double)FramesPerSecond, MidpointRounding.AwayFromZero);
         }
 
         /// Stop at End needs a song that plays and has a duration to stop at.
@@ -669,7 +669,7 @@ namespace VelteVo.Jalmetec.Core
                 double gap = fraction - shown;
                 // The threshold is half a second of travel. At perSecond 0.01, a gap of 0.006 is
                 // more than 0.005, so the line restarts at the delivered fraction.
-                if (Math.Abs(gap) > 0.5 * perSecond)
+                if (Math.Abs(gap) > ProgressSnapSeconds * perSecond)
                 {
                     PlaybackProgress = ProgressMotion.From(song, fraction, now, perSecond, perSecond);
                 }
@@ -708,7 +708,7 @@ namespace VelteVo.Jalmetec.Core
             LiveSync midi = Midi;
             if (midi == null || !midi.ReceivedRecently(2) || midi.PositionClocks is not int clocks || clocks < start)
                 return;
-            NoteProgress(song.Id, (double)(clocks - start) / frames, 30.0 / frames);
+            NoteProgress(song.Id, (double)(clocks - start) / frames, (double)FramesPerSecond / frames);
             if (midi.TransportRunning && PlaybackProgress is ProgressMotion motion && motion.Song == song.Id)
                 RunProgressLineOn(motion);
         }

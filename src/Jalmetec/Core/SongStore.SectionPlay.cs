@@ -171,7 +171,7 @@ public sealed partial class SongStore : Observable
         _startingIn = null;
         if (sync.PositionClocks is { } clocks && MarkerPositions.TryGetValue(song.Marker, out var songStart)
             && clocks >= songStart && SongLengthFrames(song) is { } frames && frames > 0)
-            NoteProgress(song.Id, (double)(clocks - songStart) / frames, 30.0 / frames);
+            NoteProgress(song.Id, (double)(clocks - songStart) / frames, (double)FramesPerSecond / frames);
         SetSectionLaunch(null);
         if (jumped) return;
         var actions = ReleaseKeys();

@@ -411,7 +411,7 @@ public sealed partial class SongStore : Observable
         if (SongLengthFrames(song) is not int frames || Midi is not { } live || live.Tempo <= 0) return null;
         // Worked example: 5400 frames is 180 s; at 120 BPM that is 360 beats; starting at beat 64,
         // the end is 424.
-        return at + frames / 30.0 * live.Tempo / 60.0;
+        return at + frames / (double)FramesPerSecond * live.Tempo / 60.0;
     }
 
     /// <summary>What the session line shows for a song: the one being counted
