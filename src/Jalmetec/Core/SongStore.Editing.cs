@@ -410,7 +410,6 @@ public sealed partial class SongStore : Observable
             reasons.Add($"Overlaps Songs {string.Join(", ", others.Take(others.Count - 1))} and {others[^1]}.");
         }
 
-        var index = at;
         if (HandoverBlockedByBarLine(song) && song.StopAtEnd)
         {
             reasons.Add("End Locator isn’t on a bar line — no smooth transition.");
@@ -418,11 +417,11 @@ public sealed partial class SongStore : Observable
 
         // This row also gets a warning when an earlier song that stops at its end hands over to
         // this row and that handover is blocked by the locator. It is reported once at most.
-        for (var i = 0; i < index; i++)
+        for (var i = 0; i < at; i++)
         {
             var prior = _songs[i];
             if (prior.IsNoteRow ||
-                HandoverPair(prior) != index ||
+                HandoverPair(prior) != at ||
                 !prior.StopAtEnd ||
                 !HandoverBlockedByNextLocator(prior))
             {

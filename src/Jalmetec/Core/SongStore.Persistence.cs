@@ -14,7 +14,7 @@ public sealed partial class SongStore : Observable
     {
         // Empty optional maps are stored as null. Loading treats a null map as empty, so both read
         // back the same.
-        var file = new ShowFile
+        return new ShowFile
         {
             Daw = ShowFile.DawIdentifier,
             Format = ShowFile.FormatMarker,
@@ -35,7 +35,6 @@ public sealed partial class SongStore : Observable
             WindowFrame = WindowFrameProvider?.Invoke(),
             Queuing = Queuing,
         };
-        return file;
     }
 
     /// <summary>Write-to-temp then replace, so the Show on disk is never left half-written.</summary>
@@ -47,8 +46,7 @@ public sealed partial class SongStore : Observable
         var temp = path + ".tmp";
         try
         {
-            var bytes = ShowJson.Write(file);
-            File.WriteAllBytes(temp, bytes);
+            File.WriteAllBytes(temp, ShowJson.Write(file));
             File.Move(temp, path, overwrite: true);
         }
         catch (Exception ex)

@@ -338,8 +338,7 @@ public sealed partial class SongStore : Observable {
         var barBeats = reading.BeatsPerBar;
         // Before the last half bar, nothing holds the end. With end 64 in 4/4, the bar-line checks
         // only start at beat 62.
-        var early = position < end - barBeats / 2;
-        if (early) return null;
+        if (position < end - barBeats / 2) return null;
         var queuedSong = Songs[target];
         if (queuedSong.IsNoteRow || queuedSong.NoPlayback) return Why("the queued Song can't play");
         if (LocatorBeats(queuedSong.Marker) is not double queuedBeats) return Why("the queued Song has no Locator");

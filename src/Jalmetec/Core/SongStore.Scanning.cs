@@ -364,8 +364,7 @@ public sealed partial class SongStore : Observable
             }
 
             // The song gets a fresh list, so the list it held before is never written to.
-            var loops = new List<SongLoop>(song.Loops);
-            song.Loops = loops;
+            song.Loops = new List<SongLoop>(song.Loops);
             for (int i = 0; i < song.Loops.Count; i++)
             {
                 var loop = song.Loops[i];
