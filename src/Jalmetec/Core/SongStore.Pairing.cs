@@ -377,7 +377,7 @@ namespace VelteVo.Jalmetec.Core
             catch { file = null; }
             // A payload that fails to deserialise, is legacy, or is for another DAW or edition is
             // dropped. Nothing is held back for it.
-            if (file == null || file.IsLegacy || file.Daw != "jalmetec"
+            if (file == null || file.IsLegacy || file.Daw != ShowFile.DawIdentifier
                 || file.Reads != ShowFile.Readability.Fine)
             {
                 ShowLog.Line("·  Pairing: an update arrived that this build can’t read; ignored");

@@ -152,7 +152,7 @@ public sealed partial class SongStore : Observable
 
     /// <summary>A Show another DAW wrote: it opens as a draft, never under its own name.</summary>
     private bool ConfirmForeignShow(ShowFile file) =>
-        file.Daw == "jalmetec" ? true : (AskOpenForeignShow?.Invoke(file.Daw) ?? false);
+        file.Daw == ShowFile.DawIdentifier ? true : (AskOpenForeignShow?.Invoke(file.Daw) ?? false);
 
     /// <summary>The one prompt shown when unsaved changes would be replaced. Set by the shell.</summary>
     public Func<DiscardAnswer>? AskDiscard { get; set; }
@@ -204,7 +204,7 @@ public sealed partial class SongStore : Observable
                 break;
         }
 
-        var foreign = file.Daw != "jalmetec";
+        var foreign = file.Daw != ShowFile.DawIdentifier;
         // The foreign-DAW prompt comes after the readability check and before any state changes,
         // so cancelling leaves the current document untouched.
         if (!ConfirmForeignShow(file)) return null;
