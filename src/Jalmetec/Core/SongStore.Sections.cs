@@ -257,7 +257,7 @@ public sealed partial class SongStore : Observable
     }
 
     // =====================================================================
-    // Jalmetec Live queueing (spec: The performer view)
+    // Jalmetec Live queueing
     // =====================================================================
 
     /// <summary>
@@ -332,7 +332,7 @@ public sealed partial class SongStore : Observable
 
     public int? CountInBars { get; set; }
 
-    /// <summary>The target while Live is counting it in (spec Count-ins).</summary>
+    /// <summary>The target while Live is counting it in.</summary>
     public SectionMark? CountingIn
     {
         get => _countingIn;

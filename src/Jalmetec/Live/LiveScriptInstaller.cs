@@ -36,7 +36,7 @@ public static class LiveScriptInstaller
     /// </summary>
     public const string LegacyFolderName = "JalmetecLiveController";
 
-    // MARK: - The folder Live actually reads (SPEC §14.5)
+    // MARK: - The folder Live actually reads
 
     /// <summary>
     /// The key under which the user's chosen User Library is stored.
@@ -62,8 +62,8 @@ public static class LiveScriptInstaller
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Jalmetec", UserLibraryFolderName);
 
     /// <summary>
-    /// The User Library VelteVo writes to, overriding every detection
-    /// <em>(Brief §4.5.4)</em>. <see cref="RememberChoice"/> sets it only when
+    /// The User Library VelteVo writes to, overriding every detection.
+    /// <see cref="RememberChoice"/> sets it only when
     /// it differs from the detected value.
     /// </summary>
     public static string? ChosenUserLibrary
@@ -91,8 +91,7 @@ public static class LiveScriptInstaller
 
     /// <summary>
     /// Every User Library recorded in a Live preference folder that has one,
-    /// newest Live first, each existing folder once
-    /// <em>(Brief §4.5.2 / SPEC §14.5)</em>.
+    /// newest Live first, each existing folder once.
     /// </summary>
     public static IReadOnlyList<string> DetectedUserLibraries()
     {
@@ -147,8 +146,8 @@ public static class LiveScriptInstaller
 
     /// <summary>
     /// Reads the recorded User Library out of one <c>Library.cfg</c> -
-    /// <c>ProjectPath</c> joined to <c>ProjectName</c>
-    /// <em>(Brief §4.5.2 / SPEC §14.5)</em>. Read-only.
+    /// <c>ProjectPath</c> joined to <c>ProjectName</c>.
+    /// Read-only.
     /// </summary>
     private static string? UserLibraryIn(string cfg)
     {
@@ -202,18 +201,16 @@ public static class LiveScriptInstaller
         DetectedUserLibraries().FirstOrDefault() ?? DefaultUserLibrary;
 
     /// <summary>The User Library VelteVo writes to and offers to reveal: the
-    /// user's stored folder when set, otherwise the detected one
-    /// <em>(Brief §4.5.4)</em>.</summary>
+    /// user's stored folder when set, otherwise the detected one.</summary>
     public static string LibraryLocation => ChosenUserLibrary ?? DetectedUserLibrary;
 
     /// <summary>The User Library, or <c>null</c> when the folder does not
-    /// exist <em>(Brief §4.5.4)</em>.</summary>
+    /// exist.</summary>
     public static string? UserLibrary =>
         Directory.Exists(LibraryLocation) ? LibraryLocation : null;
 
     /// <summary>
-    /// The <c>Remote Scripts</c> folder of the User Library in use
-    /// <em>(Brief §4.5.12)</em>.
+    /// The <c>Remote Scripts</c> folder of the User Library in use.
     /// </summary>
     public static string ScriptsFolder => ScriptsFolderIn(LibraryLocation);
 
@@ -270,8 +267,7 @@ public static class LiveScriptInstaller
     }
 
     /// <summary>The folder VelteVo writes into - inside the library's own <c>Remote
-    /// Scripts</c> folder, which <c>ScriptsFolder</c> finds whatever level was picked.
-    /// <em>(Brief §4.5.12)</em></summary>
+    /// Scripts</c> folder, which <c>ScriptsFolder</c> finds whatever level was picked.</summary>
     public static string DestinationFolder => Path.Combine(ScriptsFolder, ScriptName);
 
     /// <summary><see cref="DestinationFolder"/>'s <c>__init__.py</c>.</summary>
@@ -295,8 +291,7 @@ public static class LiveScriptInstaller
     }
 
     /// <summary>The Control Script's bytes, embedded at build time, or
-    /// <c>null</c> when the resource is missing
-    /// <em>(Brief §4.5.2 / SPEC §14.5)</em>.</summary>
+    /// <c>null</c> when the resource is missing.</summary>
     public static byte[]? BundledScript()
     {
         try
@@ -317,8 +312,7 @@ public static class LiveScriptInstaller
     // MARK: - The user's choice
 
     /// <summary>Accepts the User Library, its <c>Remote Scripts</c> child,
-    /// or a folder holding a <c>User Library</c>
-    /// <em>(Brief §4.5.12)</em>.</summary>
+    /// or a folder holding a <c>User Library</c>.</summary>
     public static string Resolved(string picked)
     {
         string trimmed = picked.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
@@ -337,8 +331,7 @@ public static class LiveScriptInstaller
 
     /// <summary>Remembers a chosen folder - but only a real difference from
     /// detection: the same folder, written through a different spelling, must
-    /// read as detection rather than an override
-    /// <em>(Brief §4.5.4 / §4.5.10)</em>.</summary>
+    /// read as detection rather than an override.</summary>
     public static void RememberChoice(string resolved)
     {
         // Compares full paths without a trailing separator, so "C:\Lib\" and "C:\Lib\..\Lib" both
@@ -355,7 +348,7 @@ public static class LiveScriptInstaller
     }
 
     /// <summary>Whether this application version reads only its own bundle, and
-    /// so needs the bundle copy <em>(Brief §4.5.2 / SPEC §14.5)</em>. A name
+    /// so needs the bundle copy. A name
     /// without a readable version counts as reading only its bundle.</summary>
     public static bool ReadsOnlyItsBundle(string liveName)
     {
@@ -369,7 +362,7 @@ public static class LiveScriptInstaller
     }
 
     /// <summary>Finds the bundled scripts folders of Live versions that read
-    /// only their bundle <em>(Brief §4.5.2 / SPEC §14.5)</em>, sorted by path.
+    /// only their bundle, sorted by path.
     /// A root that can't be listed is skipped.</summary>
     public static IReadOnlyList<string> ApplicationScriptFolders()
     {
@@ -398,7 +391,7 @@ public static class LiveScriptInstaller
     }
 
     /// <summary>True when the target is Live's application folder - which is
-    /// not a user library <em>(Brief §4.5.2)</em>.</summary>
+    /// not a user library.</summary>
     public static bool UsingApplicationFolder =>
         string.Equals(Path.GetFileName(ScriptsFolder), AppScriptsFolderName, StringComparison.OrdinalIgnoreCase);
 
@@ -414,12 +407,11 @@ public static class LiveScriptInstaller
     // MARK: - Install state
 
     /// <summary>True when any destination holds a file - being present is not
-    /// being current <em>(Brief §4.5.8)</em>.</summary>
+    /// being current.</summary>
     public static bool IsInstalled =>
         DestinationFolders().Any(folder => File.Exists(Path.Combine(folder, "__init__.py")));
 
-    /// <summary>How many destinations hold byte-identical copies
-    /// <em>(Brief §4.5.8 / §4.5.13)</em>.</summary>
+    /// <summary>How many destinations hold byte-identical copies.</summary>
     public static int CurrentCopies
     {
         get
@@ -441,8 +433,8 @@ public static class LiveScriptInstaller
     }
 
     /// <summary>True when at least one destination is present and every
-    /// destination present is byte-identical to the bundled script
-    /// <em>(Brief §4.5.8)</em>. One stale copy makes this false.</summary>
+    /// destination present is byte-identical to the bundled script.
+    /// One stale copy makes this false.</summary>
     public static bool IsUpToDate
     {
         get
@@ -476,8 +468,8 @@ public static class LiveScriptInstaller
         NeedsRestart,
     }
 
-    /// <summary>How far Live's copy of the scripts is behind the bundled one
-    /// <em>(Brief §4.5.7)</em>. <see cref="Staleness.NeedsInstall"/> takes
+    /// <summary>How far Live's copy of the scripts is behind the bundled one.
+    /// <see cref="Staleness.NeedsInstall"/> takes
     /// precedence: an installed-but-stale copy needs the script installed.
     /// <paramref name="runningIsCurrent"/> is <c>null</c> when this build
     /// cannot tell.</summary>
@@ -488,8 +480,7 @@ public static class LiveScriptInstaller
         return runningIsCurrent == false ? Staleness.NeedsRestart : Staleness.Fine;
     }
 
-    /// <summary>Why no folder was found
-    /// <em>(Brief §4.5.11 / §4.5.17)</em>.</summary>
+    /// <summary>Why no folder was found.</summary>
     public static string MissingLibraryMessage()
     {
         if (ChosenUserLibrary is null)
@@ -501,8 +492,7 @@ public static class LiveScriptInstaller
 
     // MARK: - The install
 
-    /// <summary>Thrown when the Control Script can't be installed
-    /// <em>(Brief §4.5.11)</em>.</summary>
+    /// <summary>Thrown when the Control Script can't be installed.</summary>
     public sealed class InstallException : Exception
     {
         public InstallException(string message) : base(message) { }
@@ -510,8 +500,7 @@ public static class LiveScriptInstaller
 
     /// <summary>Writes the bundled script into the User Library and every
     /// application bundle Live reads, and removes a previous release's
-    /// <c>JalmetecLiveController</c> once the write succeeded
-    /// <em>(Brief §4.5.5 / §4.5.17).</em></summary>
+    /// <c>JalmetecLiveController</c> once the write succeeded.</summary>
     /// <returns><c>true</c> when a previous release's folder was removed.</returns>
     public static bool Install()
     {
@@ -572,14 +561,12 @@ public static class LiveScriptInstaller
         if (File.Exists(pyc)) { try { File.Delete(pyc); } catch { } }
     }
 
-    /// <summary>The destination that is present, if any
-    /// <em>(Brief §4.5.11).</em></summary>
+    /// <summary>The destination that is present, if any.</summary>
     public static string? InstalledFile =>
         DestinationFolders().Select(f => Path.Combine(f, "__init__.py")).FirstOrDefault(File.Exists);
 
     /// <summary>Opens Explorer with the installed script selected - or, when
-    /// there is none, the folder the install would create
-    /// <em>(Brief §4.5.11).</em></summary>
+    /// there is none, the folder the install would create.</summary>
     public static void RevealInExplorer()
     {
         try
