@@ -308,8 +308,8 @@ public sealed partial class SongStore : Observable
         RecordUndo();
         // Duplicate offsets collapse, and offsets outside the list are never matched.
         var toRemove = offsets.ToHashSet();
-        int? firstShifted = CurrentIndex is { } c && c >= 0 && c < _songs.Count ? c : null;
-        Guid? playingId = firstShifted is { } f ? _songs[f].Id : null;
+        int? currentIndex = CurrentIndex is { } c && c >= 0 && c < _songs.Count ? c : null;
+        Guid? playingId = currentIndex is { } f ? _songs[f].Id : null;
         var remaining = new List<Song>(_songs.Count);
         for (var i = 0; i < _songs.Count; i++)
         {
@@ -324,7 +324,7 @@ public sealed partial class SongStore : Observable
         {
             CurrentIndex = kept;
         }
-        else if (firstShifted is { } shifted)
+        else if (currentIndex is { } shifted)
         {
             // If the current song was deleted, land on the row that took its place. With current 4
             // and {1, 4} deleted, that is 3, clamped to the last row. An emptied list gives null.
@@ -410,7 +410,6 @@ public sealed partial class SongStore : Observable
             reasons.Add($"Overlaps Songs {string.Join(", ", others.Take(others.Count - 1))} and {others[^1]}.");
         }
 
-        var index = at;
         if (HandoverBlockedByBarLine(song) && song.StopAtEnd)
         {
             reasons.Add("End Locator isn’t on a bar line — no smooth transition.");
@@ -418,11 +417,11 @@ public sealed partial class SongStore : Observable
 
         // This row also gets a warning when an earlier song that stops at its end hands over to
         // this row and that handover is blocked by the locator. It is reported once at most.
-        for (var i = 0; i < index; i++)
+        for (var i = 0; i < at; i++)
         {
             var prior = _songs[i];
             if (prior.IsNoteRow ||
-                HandoverPair(prior) != index ||
+                HandoverPair(prior) != at ||
                 !prior.StopAtEnd ||
                 !HandoverBlockedByNextLocator(prior))
             {

@@ -14,7 +14,7 @@ public sealed partial class SongStore : Observable
     {
         // Empty optional maps are stored as null. Loading treats a null map as empty, so both read
         // back the same.
-        var file = new ShowFile
+        return new ShowFile
         {
             Daw = ShowFile.DawIdentifier,
             Format = ShowFile.FormatMarker,
@@ -35,7 +35,6 @@ public sealed partial class SongStore : Observable
             WindowFrame = WindowFrameProvider?.Invoke(),
             Queuing = Queuing,
         };
-        return file;
     }
 
     /// <summary>Write-to-temp then replace, so the Show on disk is never left half-written.</summary>
@@ -47,8 +46,7 @@ public sealed partial class SongStore : Observable
         var temp = path + ".tmp";
         try
         {
-            var bytes = ShowJson.Write(file);
-            File.WriteAllBytes(temp, bytes);
+            File.WriteAllBytes(temp, ShowJson.Write(file));
             File.Move(temp, path, overwrite: true);
         }
         catch (Exception ex)
@@ -154,7 +152,7 @@ public sealed partial class SongStore : Observable
 
     /// <summary>A Show another DAW wrote: it opens as a draft, never under its own name.</summary>
     private bool ConfirmForeignShow(ShowFile file) =>
-        file.Daw == "jalmetec" ? true : (AskOpenForeignShow?.Invoke(file.Daw) ?? false);
+        file.Daw == ShowFile.DawIdentifier ? true : (AskOpenForeignShow?.Invoke(file.Daw) ?? false);
 
     /// <summary>The one prompt shown when unsaved changes would be replaced. Set by the shell.</summary>
     public Func<DiscardAnswer>? AskDiscard { get; set; }
@@ -206,7 +204,7 @@ public sealed partial class SongStore : Observable
                 break;
         }
 
-        var foreign = file.Daw != "jalmetec";
+        var foreign = file.Daw != ShowFile.DawIdentifier;
         // The foreign-DAW prompt comes after the readability check and before any state changes,
         // so cancelling leaves the current document untouched.
         if (!ConfirmForeignShow(file)) return null;
