@@ -10,7 +10,7 @@ public sealed partial class SongStore : Observable
     // The set list's references, matched onto the project's cues, and the set
     // list rebuilt to line up with them.
     (ScanResult Report,
-        List<(int New, Song Song)> Additions) ReconcileSetList(
+        List<(int Position, Song Song)> Additions) ReconcileSetList(
         IReadOnlyList<MarkerReconciler.Cue> cues)
     {
         var refs = Songs.Select(s => new MarkerReconciler.SongRef(
@@ -147,10 +147,10 @@ public sealed partial class SongStore : Observable
         }
         // New Markers go through NotInSpans against the areas above before Songs are built from
         // them.
-        var right = chosen.Where(NotInSpans).ToList();
+        var freeMarks = chosen.Where(NotInSpans).ToList();
         // This counts the new Markers whose names don't match the section-name pattern.
-        _newMarkerCount = right.Count(c => !SongSectionName.Matches(c.Mark.Name));
-        additions.AddRange(SongBuilder.Additions(right, b => new Song(
+        _newMarkerCount = freeMarks.Count(c => !SongSectionName.Matches(c.Mark.Name));
+        additions.AddRange(SongBuilder.Additions(freeMarks, b => new Song(
             SongBuilder.Name(b, $"Song {b.Start.Number}"),
             b.Start.Number, SongKind.Marker)
         {
@@ -250,11 +250,11 @@ public sealed partial class SongStore : Observable
                 regionNames[cue.Number] = cue.Name;
             }
         }
-        var cuedSong = new List<Song>(_songs);
-        var summaryDirty = false;
-        for (int i = 0; i < cuedSong.Count && !ListenerLocked; i++)
+        var songs = new List<Song>(_songs);
+        var renamedAny = false;
+        for (int i = 0; i < songs.Count && !ListenerLocked; i++)
         {
-            var song = cuedSong[i];
+            var song = songs[i];
             if (song.IsNoteRow) continue;
             var region = song.Kind == SongKind.Region;
             if (!(region ? regionNames : names)
@@ -276,13 +276,13 @@ public sealed partial class SongStore : Observable
             var name = SongBuilder.AutomaticName(cueName, automatic);
             if (name == song.Name) continue;
             song.Name = name;
-            cuedSong[i] = song;
-            summaryDirty = true;
+            songs[i] = song;
+            renamedAny = true;
         }
-        if (summaryDirty)
+        if (renamedAny)
         {
             ShowLog.Line("·  Song names follow their renamed markers or regions");
-            SetSongs(cuedSong);
+            SetSongs(songs);
         }
         bool changed = false;
         if (!SameMap(positions, _markerPositions))

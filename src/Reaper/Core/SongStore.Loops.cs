@@ -99,7 +99,7 @@ public sealed partial class SongStore : Observable {
         }
         // Once a region jump is out, a Song queued in the last half bar can still take its place,
         // but only if it is another region.
-        if (run.ViaRegion && QueuedSongId is { } queued2 && IndexOf(queued2) is { } atSlot
+        if (run.ViaRegion && QueuedSongId is { } lateQueuedId && IndexOf(lateQueuedId) is { } atSlot
             && position >= run.EndSeconds - run.BarSeconds / 2 && position < run.EndSeconds) {
             if (atSlot == run.TargetIndex) {
                 QueuedSongId = null;

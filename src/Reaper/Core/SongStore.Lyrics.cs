@@ -659,22 +659,22 @@ public sealed partial class SongStore
         {
             return;
         }
-        SectionLyrics face = new(rtf, align,
+        SectionLyrics entry = new(rtf, align,
             _lyrics.GetValueOrDefault(key)?.Scale);
-        if (SectionLyrics.Same(face, _lyrics.GetValueOrDefault(key)))
+        if (SectionLyrics.Same(entry, _lyrics.GetValueOrDefault(key)))
         {
             return;
         }
         // Only a new key or a different kind of edit opens a new undo step. Continued typing in
         // one section merges into the open one.
-        if (_lyricsUndoSession is not ({ } lastKey, var lastAction)
+        if (_lyricsUndoSession is not ({ } lastKey, var lastSession)
             || lastKey != key
-            || lastAction != LyricsKeys.TypingSession)
+            || lastSession != LyricsKeys.TypingSession)
         {
             RecordUndo(false);
         }
         _lyricsUndoSession = (key, LyricsKeys.TypingSession);
-        StoreLyrics(key, face);
+        StoreLyrics(key, entry);
     }
 
     public void SetLyricsAlign(string key, string align)
@@ -684,13 +684,13 @@ public sealed partial class SongStore
             return;
         }
         SectionLyrics? current = _lyrics.GetValueOrDefault(key);
-        SectionLyrics face = new(current?.Rtf ?? [], align, current?.Scale);
-        if (SectionLyrics.Same(face, current))
+        SectionLyrics entry = new(current?.Rtf ?? [], align, current?.Scale);
+        if (SectionLyrics.Same(entry, current))
         {
             return;
         }
         RecordUndo(false);
-        StoreLyrics(key, face);
+        StoreLyrics(key, entry);
     }
 
     public void SetLyricsScale(string key, double scale, string align)
@@ -701,13 +701,13 @@ public sealed partial class SongStore
         }
         SectionLyrics? current = _lyrics.GetValueOrDefault(key);
         // An existing alignment wins over the one passed in.
-        SectionLyrics face = new(current?.Rtf ?? [], current?.Align ?? align, scale);
-        if (SectionLyrics.Same(face, current))
+        SectionLyrics entry = new(current?.Rtf ?? [], current?.Align ?? align, scale);
+        if (SectionLyrics.Same(entry, current))
         {
             return;
         }
         RecordUndo(false);
-        StoreLyrics(key, face);
+        StoreLyrics(key, entry);
     }
 
     public void ClearLyricsScale(string key)

@@ -366,10 +366,10 @@ namespace VelteVo.Reaper.Core
 
 		void StopInPlace()
 		{
-			var undo = ReleaseKeys();
+			var keys = ReleaseKeys();
 			// Stop is added only while playing and when REAPER has not already stopped by itself.
-			if (IsPlaying && !_dawStoppedItself) undo.Add(ReaperAction.Stop());
-			SendDriving(undo);
+			if (IsPlaying && !_dawStoppedItself) keys.Add(ReaperAction.Stop());
+			SendDriving(keys);
 			IsPlaying = false;
 			_playheadPast = true;
 		}
@@ -425,7 +425,7 @@ namespace VelteVo.Reaper.Core
 			return LinkVerdict.NoScript;
 		}
 
-		void Go(int index, bool playVisual = true)
+		void Go(int index, bool sending = true)
 		{
 			if ((uint) index >= (uint) Songs.Count) return;
 			if (HasLivePosition) SyncMarkerFromPosition();
@@ -452,7 +452,7 @@ namespace VelteVo.Reaper.Core
 
 			actions.AddRange(NavigationKeys(Songs[index]));
 			// With sending false, only the local state is moved and nothing goes to REAPER.
-			if (playVisual) SendDriving(actions);
+			if (sending) SendDriving(actions);
 
 			CurrentIndex = index;
 			_currentMarker = marker;

@@ -331,12 +331,12 @@ namespace VelteVo.Reaper.Core
             // unknown), its last Play word is over 1 s old, no restart guard or navigation is
             // pending, and this transport runs with a known position. The value is this DAW's own
             // position; NaN means the check is off.
-            double mainBeat = gating && _mainPlayingHeard == false
+            double ownPosition = gating && _mainPlayingHeard == false
                 && (DateTime.UtcNow - _mainPlayWordAt).TotalSeconds > 1.0
                 && DateTime.UtcNow >= _restartGuardUntil
                 && _pendingNavigations == 0
                 && Midi is { TransportRunning: true, PositionSeconds: double b } ? b : double.NaN;
-            if (double.IsNaN(mainBeat))
+            if (double.IsNaN(ownPosition))
             {
                 // The check's conditions are void at the moment (the main started,
                 // the transport stopped, or no position is tracked): past samples
@@ -345,15 +345,15 @@ namespace VelteVo.Reaper.Core
                 return;
             }
             var now = DateTime.UtcNow;
-            _runawaySamples.Add((now, mainBeat));
+            _runawaySamples.Add((now, ownPosition));
             // Only the last 0.6 s is kept, so a sample taken before a pause cannot stretch the
             // span.
             _runawaySamples.RemoveAll(s => (now - s.Item1).TotalSeconds > 600 / 1000.0);
-            var (first, firstBeat) = _runawaySamples[0];
+            var (first, firstPosition) = _runawaySamples[0];
             double span = (now - first).TotalSeconds;
             // At 250 ms ticks this needs about three samples before any verdict.
             if (span < 450 / 1000.0) return; // Too short a span
-            double delta = mainBeat - firstBeat;
+            double delta = ownPosition - firstPosition;
             // Movement must match real time within 0.5–1.5×. For example, over a 0.5 s span the
             // position must have moved forward between 0.25 s and 0.75 s; a jump from a seek or a
             // frozen playhead does not count.
@@ -479,30 +479,30 @@ namespace VelteVo.Reaper.Core
                     }
                 }
                 // A row is followed only while both sides stand, never under a running transport.
-                if (!IsPlaying && !transport && mainIndex is int j2
-                    && j2 >= 0 && j2 < Songs.Count && CurrentIndex != j2)
-                    Select(Songs[j2]);
+                if (!IsPlaying && !transport && mainIndex is int mainRow
+                    && mainRow >= 0 && mainRow < Songs.Count && CurrentIndex != mainRow)
+                    Select(Songs[mainRow]);
                 // Safety net: a Stop that never reached this client while the main's
                 // transport is stopped.
                 if (transport && _pendingNavigations == 0 && ReaperLink.Shared.IsLinked(3))
                 {
-                    var now3 = DateTime.UtcNow;
+                    var now = DateTime.UtcNow;
                     // Observations are at least 0.8 s apart. The first one after a reset only
                     // records a baseline position (strikes go to 0), so a safety stop comes at the
                     // third observation, roughly 1.6 s after the running transport was first seen.
-                    if ((now3 - _safetyStrikeAt).TotalSeconds >= 0.8)
+                    if ((now - _safetyStrikeAt).TotalSeconds >= 0.8)
                     {
-                        if (Midi?.PositionSeconds is double frozenBeat)
+                        if (Midi?.PositionSeconds is double position)
                         {
-                            if (_safetyStrikePosition is double lastBeat
-                                && frozenBeat - lastBeat is var advance
-                                && advance >= 0.5 * (now3 - _safetyStrikeAt).TotalSeconds
-                                && advance <= 1.5 * (now3 - _safetyStrikeAt).TotalSeconds)
+                            if (_safetyStrikePosition is double lastPosition
+                                && position - lastPosition is var advance
+                                && advance >= 0.5 * (now - _safetyStrikeAt).TotalSeconds
+                                && advance <= 1.5 * (now - _safetyStrikeAt).TotalSeconds)
                                 _safetyStrikes += 1;
                             else _safetyStrikes = 0;
                         }
                         else _safetyStrikes = (Midi?.OscSilent ?? false) ? _safetyStrikes + 1 : 0;
-                        _safetyStrikeAt = now3;
+                        _safetyStrikeAt = now;
                         _safetyStrikePosition = Midi?.PositionSeconds;
                     }
                     // The first strike does not prove a stop: a Stop's own notification may

@@ -148,11 +148,11 @@ namespace VelteVo.Reaper.Core
     /// <summary>
     /// Where each section of a song starts and ends, in seconds.
     /// </summary>
-    private List<(int Def, double Start, double End)> SectionSpans(Song song)
+    private List<(int Marker, double Start, double End)> SectionSpans(Song song)
     {
       var sections = ArrangementSections(song);
       var end = EndSeconds(song);
-      var spans = new List<(int Def, double Start, double End)>(sections.Count);
+      var spans = new List<(int Marker, double Start, double End)>(sections.Count);
       for (var i = 0; i < sections.Count; i++)
       {
         // A section whose start cannot be resolved is left out. The last span ends at the song's
@@ -190,7 +190,7 @@ namespace VelteVo.Reaper.Core
 
       // With no position yet, the first section counts as playing.
       if (Midi?.PositionSeconds is not { } position)
-        return spans[0].Def;
+        return spans[0].Marker;
 
       /// <summary>
       /// Reaper keeps the last section while it wraps its loop back to the start.
@@ -201,7 +201,7 @@ namespace VelteVo.Reaper.Core
       // A 5 ms tolerance lets a playhead reported just before a section's start count as inside
       // that section. Starting at 32.000 s, 31.996 s already belongs to it.
       var at = spans.FindLastIndex(s => position >= s.Start - 0.005d);
-      return at < 0 ? spans[0].Def : spans[at].Def;
+      return at < 0 ? spans[0].Marker : spans[at].Marker;
     }
 
     /// <summary>
@@ -245,7 +245,7 @@ namespace VelteVo.Reaper.Core
       /// <summary>
       /// On the last line of its section.
       /// </summary>
-      var marker = sections[at].Def;
+      var marker = sections[at].Marker;
       // 1e-06 is taken off the section's end so the limit stays just inside the section.
       return ArrangementSections(song).FirstOrDefault(s => s.Id == marker) is { } section
         ? section.To - 1e-06d : null;
@@ -565,7 +565,7 @@ namespace VelteVo.Reaper.Core
       var end = spans[index].End;
       // When the queued section is next in line anyway, no jump is sent. The queue just clears
       // once the song reaches its start.
-      if (index + 1 < spans.Count && spans[index + 1].Def == queuedMarker)
+      if (index + 1 < spans.Count && spans[index + 1].Marker == queuedMarker)
       {
         /// <summary>
         /// The queued section comes next anyway: the queue clears once the song reaches it.
@@ -578,7 +578,7 @@ namespace VelteVo.Reaper.Core
       /// <summary>
       /// Already in the queued section: nothing to launch.
       /// </summary>
-      if (spans[index].Def == queuedMarker)
+      if (spans[index].Marker == queuedMarker)
       {
         QueuedSection = null;
         return;
@@ -586,12 +586,12 @@ namespace VelteVo.Reaper.Core
 
       // The boundary being left is the next section's start, or the song's end after the last
       // section.
-      var next = index + 1 < spans.Count
-        ? SectionOnBarLine(spans[index + 1].Def, song) : EndsOnBarLine(song);
+      var boundaryOnBarLine = index + 1 < spans.Count
+        ? SectionOnBarLine(spans[index + 1].Marker, song) : EndsOnBarLine(song);
       // When the current section ends on a bar line and the queued section starts on one, the seek
       // goes out in the last half bar. With 2 s bars and an end at 64 s, it fires for 63 <= at <
       // 64.
-      if (next && SectionOnBarLine(queued.Marker, song))
+      if (boundaryOnBarLine && SectionOnBarLine(queued.Marker, song))
       {
         /// <summary>
         /// Both ends on a bar line: the jump goes out in the last half bar before the end.
@@ -626,9 +626,9 @@ namespace VelteVo.Reaper.Core
       /// section does as the song's start.
       /// </summary>
       var back = ArrangementSections(song).FirstOrDefault()?.Id == queuedMarker;
-      var actions_ = ReleaseKeys();
-      actions_.Add(ReaperAction.Stop());
-      SendDriving(actions_);
+      var stopKeys = ReleaseKeys();
+      stopKeys.Add(ReaperAction.Stop());
+      SendDriving(stopKeys);
 
       // IsPlaying is cleared before StartPlayback so playback starts fresh from the cue.
       IsPlaying = false;

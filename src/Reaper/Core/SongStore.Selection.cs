@@ -69,11 +69,11 @@ public sealed partial class SongStore : Observable
     private void CountInTick()
     {
         if (_countingIn is null || _countInUntil is not { } target) return;
-        var position = Midi;
+        var sync = Midi;
         // A 5 ms tolerance counts a clock at 29.996 s as having reached a 30 s cue. While a
         // navigation is pending, or the reading is over 2 s old, the clock can't be trusted.
-        if (_pendingNavigations == 0 && position is not null && position.ReceivedRecently(2)
-            && position.PositionSeconds is { } clock && clock >= target - 0.005
+        if (_pendingNavigations == 0 && sync is not null && sync.ReceivedRecently(2)
+            && sync.PositionSeconds is { } clock && clock >= target - 0.005
             // Not the reading that stood when the count-in started — that one says nothing
             // about where playback has got to since.
             && clock != _countInStaleReading)

@@ -37,7 +37,7 @@ namespace VelteVo.Reaper.Core {
             if (!_endArmedForQueue && IsPlaying && !PairingGate.IsGating && !Scanning
                 && _loopRun is null && _queueAfterLoop is null && _handover is null && _stopAtEndArmed is false
                 && CurrentSong is { StopAtEnd: false } current && EndSeconds(current) is { } end && SongStartSeconds(current) is { } start
-                && Midi?.PositionSeconds is { } preRunEnd && preRunEnd < end) {
+                && Midi?.PositionSeconds is { } position && position < end) {
                 // If the queued Song is the next playable one and the current Song runs into it,
                 // playback reaches it on its own and no stop is needed.
                 if (QueuedSongId is { } queuedRun && IndexOf(queuedRun) is { } runIndex && CurrentIndex is { } playingIndex && NextPlayableIndex(playingIndex) == runIndex
@@ -349,16 +349,16 @@ namespace VelteVo.Reaper.Core {
                 }
                 if (_scanCancelled)
                     return;
-                var markers = CatalogueCues(midi);
-                if (markers.Count == 0) {
+                var cues = CatalogueCues(midi);
+                if (cues.Count == 0) {
                     LastError = "No Markers or Regions found. Add them in REAPER’s project, then run Scan again.";
                     return;
                 }
                 // Undo is recorded before the catalogue is applied, so the Scan's changes can be
                 // undone.
                 RecordUndo();
-                var (result, additions) = ReconcileSetList(markers);
-                ApplyCatalogue(markers, true);
+                var (result, additions) = ReconcileSetList(cues);
+                ApplyCatalogue(cues, true);
                 if (additions.Count == 0) {
                     LastError = ScanReport(result);
                     return;

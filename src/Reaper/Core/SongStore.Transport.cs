@@ -144,7 +144,7 @@ public sealed partial class SongStore : Observable
         }
         SuppressMirroring(0.4);
         SyncMarkerIfLive();
-        Go(index, playVisual: true);
+        Go(index, sending: true);
         SendPositionAfterRowChange();
     }
 
@@ -186,7 +186,7 @@ public sealed partial class SongStore : Observable
             // one, else the first.
             var next = (CurrentIndex is int from ? NextNavIndex(from) : null) ?? FirstNavIndex();
             if (next == null) return;
-            Go(next.Value, playVisual: true);
+            Go(next.Value, sending: true);
         }
 
         if (CurrentSong?.NoPlayback == true)
@@ -233,7 +233,7 @@ public sealed partial class SongStore : Observable
             ShowTimer.ShowFinished();
             return;
         }
-        Go(next.Value, playVisual: true);
+        Go(next.Value, sending: true);
         if (CurrentMode == Mode.Show && Songs[next.Value].Autoplay)
         {
             StartPlayback();
@@ -251,7 +251,7 @@ public sealed partial class SongStore : Observable
         if (!Pairing.Shared.Send(new PairAction(PairActionKind.PlaySong, index))) return;
         SyncMarkerIfLive();
         // The selection moves visually only if already playing or the song has no playback.
-        Go(index, playVisual: IsPlaying || song.NoPlayback);
+        Go(index, sending: IsPlaying || song.NoPlayback);
         if (song.NoPlayback) return;
         StartPlayback();
     }
@@ -264,19 +264,19 @@ public sealed partial class SongStore : Observable
             + (seekTo is { } at ? FormattableString.Invariant($" at {at:F2}") : string.Empty));
         SuppressMirroring(0.4);
         var song = CurrentSong is { IsNoteRow: false } s ? s : (Song?)null;
-        int? riseMarker = song is { } cued ? CuedMarker(cued) : null;
+        int? cuedMarker = song is { } cued ? CuedMarker(cued) : null;
 
         // _startingIn is set only for a plain start from a cued marker whose time is known; a seek
         // or a count-in leaves it null.
         _startingIn = (seekTo == null && countIn == null && song is { } timed
-                       && riseMarker is int startMarker
+                       && cuedMarker is int startMarker
                        && MarkerSeconds(startMarker) is { } start)
             ? (timed.Id, startMarker, start) : null;
 
         // The order of the keys matters: loop and stop-at-end release, then navigation, seek,
         // count-in, then Play or Record, and only then loop and song-end arming.
         var keys = ClearLiveLoopKeys();
-        if (riseMarker is int marker)
+        if (cuedMarker is int marker)
         {
             keys.Add(ReaperAction.GoToMarker(marker));
         }
@@ -290,7 +290,7 @@ public sealed partial class SongStore : Observable
 
         if (song is { } armed)
             keys.AddRange(ArmLoopKeys(
-                armed, (riseMarker is int rise ? MarkerSeconds(rise) : null) ?? SongStartSeconds(armed)));
+                armed, (cuedMarker is int rise ? MarkerSeconds(rise) : null) ?? SongStartSeconds(armed)));
 
         if (song is { } ended)
             keys.AddRange(ArmSongEndKeys(ended));
@@ -376,7 +376,7 @@ public sealed partial class SongStore : Observable
         {
             if (FirstPlayableIndex() is int first)
             {
-                Go(first, playVisual: true);
+                Go(first, sending: true);
                 return;
             }
             StopAndRecue();
@@ -394,7 +394,7 @@ public sealed partial class SongStore : Observable
             }
             else _pendingLaunch = null;
 
-            Go(next, playVisual: true);
+            Go(next, sending: true);
             if (Songs[next].Autoplay)
             {
                 StartPlayback();
@@ -524,7 +524,7 @@ public sealed partial class SongStore : Observable
         {
             if (FirstPlayableIndex() is int first)
             {
-                Go(first, playVisual: true);
+                Go(first, sending: true);
                 return;
             }
         }
@@ -666,12 +666,12 @@ public sealed partial class SongStore : Observable
         if (IsPlaying
             && CurrentSong is var maybeCurrentSong
             && maybeCurrentSong is { } currentSong
-            && Midi is { PositionSeconds: { } isPlaying }
+            && Midi is { PositionSeconds: { } position }
             && SongStartSeconds(currentSong) is { } start
             && EndSeconds(currentSong) is { } ending)
         {
             // Half-open range: a position equal to the end is outside the song.
-            return isPlaying >= start && isPlaying < ending;
+            return position >= start && position < ending;
         }
 
         return false;

@@ -286,10 +286,10 @@ public sealed class ReaperSync : Observable
             double heartAge = (DateTime.UtcNow - ReaperLink.Shared.LastHeartbeat).TotalSeconds;
             // A heartbeat more than a day old, such as one never received, is reported as none
             // yet.
-            string heartTut = heartAge > 86400 ? "none yet" : $"last {heartAge:F0} s ago";
+            string heartbeatAgeText = heartAge > 86400 ? "none yet" : $"last {heartAge:F0} s ago";
             if (linked) ShowLog.Line($"·  REAPER: the Publisher Script answers");
             if (linked) OnLinkUp?.Invoke();
-            else ShowLog.Line($"·  REAPER: no heartbeat from the Publisher Script ({heartTut})");
+            else ShowLog.Line($"·  REAPER: no heartbeat from the Publisher Script ({heartbeatAgeText})");
             // The probe time is stamped so the five-second retry below counts from this probe. The
             // probe runs without being awaited.
             if (linked) { _lastProbeAt = DateTime.UtcNow; _ = ProbeOscAsync(); } // confirm feedback OSC actually lands
