@@ -276,7 +276,7 @@ public sealed partial class SongStore : Observable {
             foreach (var marker in midi.Markers)
                 if (marker.Number == number) return marker.Seconds;
         // Stored positions are in 30-frame units: 900 frames give 30 s.
-        return MarkerPositions.TryGetValue(number, out var p) ? p / 30d : null;
+        return MarkerPositions.TryGetValue(number, out var p) ? p / (double)FramesPerSecond : null;
     }
 
     public (double Start, double End)? RegionSpanSeconds(int number) {
@@ -285,7 +285,7 @@ public sealed partial class SongStore : Observable {
                 if (region.Number == number && region.End is { } e) return (region.Seconds, e);
         // The same 30-frame units apply here. A live region without an end falls back to the
         // stored span.
-        return RegionPositions.TryGetValue(number, out var s) ? (s.Start / 30d, s.End / 30d) : null;
+        return RegionPositions.TryGetValue(number, out var s) ? (s.Start / (double)FramesPerSecond, s.End / (double)FramesPerSecond) : null;
     }
 
     // Where the Song starts: a region's beginning, a marker-only Song's own marker

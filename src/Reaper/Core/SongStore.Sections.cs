@@ -515,7 +515,7 @@ namespace VelteVo.Reaper.Core
       _startingIn = null;
       if (midi.PositionClocks is { } position && SongStartFrames(song) is { } from)
         if (position >= from && SongLengthFrames(song) is { } length && length > 0)
-          NoteProgress(song.Id, (double)(position - from) / length, 30d / length);
+          NoteProgress(song.Id, (double)(position - from) / length, FramesPerSecond / (double)length);
 
       // The launch is cleared before the loop and song end are armed from where Reaper actually
       // plays.
