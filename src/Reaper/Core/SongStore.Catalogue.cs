@@ -118,8 +118,7 @@ public sealed partial class SongStore : Observable
         var spans = new List<(int Start, int End)>();
         foreach (var song in Songs.Where(s => !s.IsNoteRow))
         {
-            var row = FindCue(song.Kind, song.Marker);
-            if (row is not { } mine) continue;
+            if (FindCue(song.Kind, song.Marker) is not { } mine) continue;
             if (song.Kind == SongKind.Region)
             {
                 if (mine.EndFrames is { } myEnd)
@@ -393,7 +392,7 @@ public sealed partial class SongStore : Observable
         var fromRegions = takenRegions.Select(r => (
             Position: r.Seconds,
             Song: new Song(r.Name.Length == 0 ? $"Region {r.Number}" : r.Name,
-                (int)r.Number, r.Kind) { StopAtEnd = r.Kind == SongKind.Region }));
+                r.Number, r.Kind) { StopAtEnd = r.Kind == SongKind.Region }));
         var merged = new List<Song>();
         // OrderBy is stable, so at equal positions Marker Songs stay ahead of Region Songs.
         merged.AddRange(fromMarkers.Concat(fromRegions)

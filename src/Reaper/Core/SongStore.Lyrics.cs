@@ -63,8 +63,7 @@ public sealed partial class SongStore
         // Engages slightly early, LoopEnter seconds before the loop start.
         if (!loop.Engaged && position >= loop.StartSeconds - LoopEnter)
         {
-            LoopRun engaged = loop with { Engaged = true };
-            CurrentLoop = engaged;
+            CurrentLoop = loop with { Engaged = true };
             _loopedThisRun = true;
         }
     }

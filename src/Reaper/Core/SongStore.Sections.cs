@@ -89,11 +89,10 @@ namespace VelteVo.Reaper.Core
     /// </summary>
     public int? CuedMarker(Song song)
     {
-      var cued = _cuedSection;
       // Returns null when there is no cue, the cue is for another song, or the marker is not
       // positive. It is also null for the song's own marker on a non-region song, because that is
       // simply the song's start.
-      if (cued is not { } mark || mark.Song != song.Id || mark.Marker <= 0
+      if (_cuedSection is not { } mark || mark.Song != song.Id || mark.Marker <= 0
         || (mark.Marker == song.Marker && song.Kind != SongKind.Region))
         return null;
 

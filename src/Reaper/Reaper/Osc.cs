@@ -72,18 +72,16 @@ public static class Osc
     private static (string, IReadOnlyList<OscArgument>)? DecodeMessage(byte[] b)
     {
         int p = 0;
-        var addr = ReadString(b, p);
         // Without a terminated address there is no message, and the packet yields nothing.
-        if (addr is not { } a0) return null;
-        string address = a0.s;
-        p = a0.next;
+        if (ReadString(b, p) is not { } addr) return null;
+        string address = addr.s;
+        p = addr.next;
         var args = new List<OscArgument>();
         if (p >= b.Length || b[p] != (byte)',') return (address, args); // no type tags: no arguments
-        var types = ReadString(b, p);
-        if (types is not { } a1) return (address, args);
-        p = a1.next;
+        if (ReadString(b, p) is not { } types) return (address, args);
+        p = types.next;
         // Skip(1) passes over the leading comma.
-        foreach (char t in a1.s.Skip(1))
+        foreach (char t in types.s.Skip(1))
         {
             switch (t)
             {
@@ -96,9 +94,8 @@ public static class Osc
                     if (p + 4 > b.Length) return (address, args);
                     args.Add(OscArgument.OfFloat(BitConverter.UInt32BitsToSingle(ReadUInt32(b, p)))); p += 4; break;
                 case 's':
-                    var s = ReadString(b, p);
-                    if (s is not { } s0) return (address, args);
-                    args.Add(OscArgument.OfString(s0.s)); p = s0.next; break;
+                    if (ReadString(b, p) is not { } s) return (address, args);
+                    args.Add(OscArgument.OfString(s.s)); p = s.next; break;
                 case 'T': args.Add(new OscArgument(OscArgument.Kinds.True, 0, 0f, null)); break;
                 case 'F': args.Add(new OscArgument(OscArgument.Kinds.False, 0, 0f, null)); break;
                 case 'N': args.Add(new OscArgument(OscArgument.Kinds.Null, 0, 0f, null)); break;
