@@ -528,7 +528,7 @@ public sealed partial class SongStore
         try { file = ShowJson.Read<ShowFile>(bytes); } catch { file = null; }
         // Legacy files, files for another DAW and files with nonzero Reads are dropped without
         // touching anything.
-        if (file is null || file.IsLegacy || file.Daw != "reaper" || file.Reads != 0)
+        if (file is null || file.IsLegacy || file.Daw != ShowFile.DawIdentifier || file.Reads != ShowFile.Readability.Fine)
         { ShowLog.Line("·  Pairing: an update arrived that this build can’t read; ignored"); return; }
         if (IsPlaying || _pendingNavigations != 0)
         {

@@ -431,7 +431,7 @@ namespace VelteVo.Reaper.Core
         // A file saved for another DAW: the engineer is asked before it's opened.
         private bool ConfirmForeignShow(ShowFile file)
         {
-            if (file.Daw == "reaper") return true;
+            if (file.Daw == ShowFile.DawIdentifier) return true;
             // With no question delegate, a foreign file is never opened.
             return AskOpenForeignShow?.Invoke(file.Daw) == true;
         }
@@ -465,7 +465,7 @@ namespace VelteVo.Reaper.Core
                 case ShowFile.Readability.Incomplete when !(AskOpenNewerShow?.Invoke() ?? false):
                     return null;
             }
-            var foreignDaw = file.Daw != "reaper";
+            var foreignDaw = file.Daw != ShowFile.DawIdentifier;
             // foreignDaw is taken before this check. A refusal here leaves the current Set
             // untouched.
             if (!ConfirmForeignShow(file)) return null;

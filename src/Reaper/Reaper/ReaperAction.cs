@@ -339,7 +339,7 @@ public static class ReaperController
                 $"REAPER running: {ReaperPresence.IsReaperRunning}",
                 $"Script alive: {link.IsLinked(3)}  last heartbeat {link.LastHeartbeat:O}",
                 $"OSC last heard: {link.LastOsc:O}",
-                $"Script version: {link.ScriptVersion ?? "—"}  expected 1.17",
+                $"Script version: {link.ScriptVersion ?? "—"}  expected {ReaperLink.ExpectedScriptVersion}",
                 $"REAPER version: {link.ReaperVersion ?? "—"}",
                 $"Script installed: {ReaperInstaller.IsInstalled}  up to date: {ReaperInstaller.IsUpToDate}",
                 $"Startup hook: {ReaperInstaller.IsHooked}",
