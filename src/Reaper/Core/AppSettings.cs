@@ -204,7 +204,7 @@ public sealed class AppSettings : Observable
         set { if (Set(ref _playbackTime, value)) Defaults.Set(Keys.PlaybackTime, value.Raw()); }
     }
 
-    /// Column display order (default + drag reorder) (#11).
+    /// Column display order (default + drag reorder).
     public IReadOnlyList<SongColumn> ColumnOrder => _columnOrder;
 
     private void SetColumnOrder(List<SongColumn> order)
@@ -216,7 +216,7 @@ public sealed class AppSettings : Observable
         Raise(nameof(ColumnOrder));
     }
 
-    /// Move `column` to `target`'s position (nil → end) — the drag-reorder drop (#11).
+    /// Move `column` to `target`'s position (nil → end) — the drag-reorder drop.
     public void MoveColumn(SongColumn column, SongColumn? target)
     {
         // Dropping a column on itself does nothing.
@@ -232,7 +232,7 @@ public sealed class AppSettings : Observable
     }
 
     /// Persisted column order. The stored order wins for the columns it lists; known columns missing from it
-    /// (new in an update, or never saved in this order) are appended in definition order (#11).
+    /// (new in an update, or never saved in this order) are appended in definition order.
     public static List<SongColumn> ParseColumnOrder(string? raw)
     {
         // Unknown names are dropped and each known column missing from the list is appended in
@@ -259,7 +259,7 @@ public sealed class AppSettings : Observable
     /// Per-song timers the user has hidden.
     public IReadOnlySet<ShowTimerField> ShowTimerHidden => _showTimerHidden;
 
-    /// Hide one timer for the active song until the show is reset (#18).
+    /// Hide one timer for the active song until the show is reset.
     public void HideShowTimerField(ShowTimerField field)
     {
         // A field can be hidden only when it isn't hidden yet, fewer than all but one fields are
@@ -282,7 +282,7 @@ public sealed class AppSettings : Observable
     public bool CanToggleShowTimerField(ShowTimerField field) =>
         !_showTimerFields.Contains(field) || LeavesOneOn(field);
 
-    /// Show a timer the user hid for the active song (#18).
+    /// Show a timer the user hid for the active song.
     public void UnhideShowTimerField(ShowTimerField field)
     {
         // Unhiding a field that wasn't hidden writes nothing and raises nothing.
@@ -520,7 +520,7 @@ public sealed class AppSettings : Observable
         return set;
     }
 
-    /// The performance-mode background image — at most one, with its own presentation settings (#24).
+    /// The performance-mode background image — at most one, with its own presentation settings.
     public BackgroundImage? BackgroundImage => _backgroundImage;
 
     /// The decoded image for the window backdrop; nil when there is no image.
@@ -718,11 +718,11 @@ public sealed class AppSettings : Observable
     public bool KeyboardMatches(AppAction action, Key key, ModifierKeys modifiers) =>
         IsHotkeyEnabled(action) && (DisplayHotkey(action).Matches(key, modifiers) || (_hotkeys2.TryGetValue(action, out var k) && k.Matches(key, modifiers)));
 
-    /// Whether an action's hotkey fires while VelteVo is unfocused — a background hotkey action (#26).
+    /// Whether an action's hotkey fires while VelteVo is unfocused — a background hotkey action.
     public bool BackgroundMatches(AppAction action, Key key, ModifierKeys modifiers) =>
         IsHotkeyEnabled(action) && _hotkeys2.TryGetValue(action, out var k) && k.Matches(key, modifiers);
 
-    /// Whether any enabled background hotkey (#26) exists.
+    /// Whether any enabled background hotkey exists.
     public bool HasBackgroundHotkeys => _hotkeys2.Keys.Any(IsHotkeyEnabled);
 
     /// <summary>
@@ -764,7 +764,7 @@ public sealed class AppSettings : Observable
         }
     }
 
-    // ---- MIDI (CC/note) triggers (#26) ----
+    // ---- MIDI (CC/note) triggers ----
 
     /// An action's optional MIDI trigger.
     public MidiTrigger? MidiTriggerFor(AppAction action) => _midiTriggers.TryGetValue(action, out var t) ? t : null;
@@ -859,7 +859,7 @@ public sealed class AppSettings : Observable
 
     // MARK: Show snapshot (sent to the Live display)
 
-    /// The appearance part of the snapshot sent to the live display (#44).
+    /// The appearance part of the snapshot sent to the live display.
     public AppearanceSnapshot Snapshot() => new()
     {
         GlobalColor = NamedColor.Automatic.Raw(), CueColor = CueColor.Raw(), TitleColor = SongTitleColor.Raw(),
@@ -884,12 +884,12 @@ public sealed class AppSettings : Observable
         LyricsAlign = LyricsAlign, LyricsScale = LyricsScale, LyricsFit = LyricsFit,
         // Hotkeys are not sent.
         Hotkeys = null,
-        // The performance window's last size/position rides along only while saving it is on (#25).
+        // The performance window's last size/position rides along only while saving it is on.
         CustomWindow = CustomWindowFrameForShow(),
         BackgroundImage = _backgroundImage?.Copy(),
     };
 
-    // MARK: Applying a received snapshot (the Live display's side of #44)
+    // MARK: Applying a received snapshot (the Live display's side)
 
     /// True while a received appearance snapshot is being applied in bulk — the host suppresses its per-change
     /// push on that value-change burst.
@@ -970,7 +970,7 @@ public sealed class AppSettings : Observable
     }
 
     /// The song-list layout revision — bumped on layout changes so the list re-fits to its viewport and the
-    /// row-snap re-initializes (#40).
+    /// row-snap re-initializes.
     public int LayoutRevision { get; private set; }
 
     public void BumpLayout()

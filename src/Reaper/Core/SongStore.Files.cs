@@ -61,7 +61,7 @@ namespace VelteVo.Reaper.Core
             CurrentIndex = position;
         }
 
-        // Make a Song Again (spec §10.1): a twin right after it with a brand-new id.
+        // Make a Song Again: a twin right after it with a brand-new id.
         public void DuplicateSong(Song song)
         {
             if (IndexOf(song.Id) is not int index) return;
@@ -256,7 +256,7 @@ namespace VelteVo.Reaper.Core
             // Undo after a new Show restores only what AppState holds: songs, appearance, section
             // names, colours and Lyrics. Markers, regions, subtitle and the file path stay as the
             // new Show left them.
-            RecordUndo(); // undoable (spec §11.8)
+            RecordUndo(); // undoable
             _didLoadShow = true;
             OpenedExistingShow = false;
             CurrentFilePath = null;
@@ -275,7 +275,7 @@ namespace VelteVo.Reaper.Core
             ClearShowAppearance();
             // Cleared only after every reset above, so the empty Set starts clean.
             HasUnsavedChanges = false;
-            PendingImportPrompt = offeringImport;   // offers to bring in the DAW's regions/cues/names (spec §7.5a)
+            PendingImportPrompt = offeringImport;   // offers to bring in the DAW's regions/cues/names
             return true;
         }
 
@@ -453,7 +453,7 @@ namespace VelteVo.Reaper.Core
             // A parse failure leaves file null, so it gets the same message as a file that isn't a
             // Show.
             ShowFile file = null; try { file = ShowJson.Read<ShowFile>(data); } catch { }
-            // A file is a Show only if it says so (spec §5.7).
+            // A file is a Show only if it says so.
             if (file == null || !HasSongsKey(data) || file.IsLegacy || file.Daw == null) { LastError = "The file isn’t a Show VelteVo can open."; return null; }
             switch (file.Reads)
             {
@@ -500,7 +500,7 @@ namespace VelteVo.Reaper.Core
             return file.Appearance;
         }
 
-        // The top-level JSON object of a Show file carries a "songs" key (spec §5.7).
+        // The top-level JSON object of a Show file carries a "songs" key.
         private static bool HasSongsKey(byte[] data)
         {
             try
