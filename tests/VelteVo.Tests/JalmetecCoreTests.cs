@@ -17,7 +17,7 @@ public class JalmetecShowFileTests
         var note = new Song("Talk to the crowd", 1) { IsNoteRow = true, NoteRowScale = 1.5 };
         return new ShowFile
         {
-            Daw = ShowFile.DawIdentifier, Format = ShowFile.FormatMarker, FormatVersion = ShowFile.CurrentVersion, MinimumReader = ShowFile.CurrentMinimumReader,
+            Daw = "jalmetec", Format = "veltevo.show", FormatVersion = 12, MinimumReader = 1,
             Songs = [song, note, new Song("Closer", 4) { Autoplay = true, LengthSeconds = 200 }],
             Appearance = new AppearanceSnapshot { RowScale = 1.6, Background = "light", NotesColor = "teal" },
             MarkerPositions = new() { [1] = 0, [3] = 900 },
@@ -166,7 +166,7 @@ public class JalmetecRecoveryTests
     public void TheRecoveryCopyIsTakenBackOnceAtLaunch()
     {
         _ = Scratch.Support;
-        var show = new ShowFile { Daw = ShowFile.DawIdentifier, Format = ShowFile.FormatMarker, Songs = [new Song("Unsaved", 7)] };
+        var show = new ShowFile { Daw = "jalmetec", Format = "veltevo.show", Songs = [new Song("Unsaved", 7)] };
         ShowRecovery.WriteNow(new ShowRecovery.Envelope { Origin = null, SavedAt = DateTime.UtcNow, Show = show });
 
         var taken = ShowRecovery.TakeAtLaunch();
