@@ -104,8 +104,8 @@ public sealed class MetronomePlugin
     {
         lock (_gate)
         {
-            _daw = null;
             CancelLocked(tellPlugin: true);
+            _daw = null;
         }
     }
 

@@ -841,7 +841,7 @@ public sealed class AppSettings : Observable
         Defaults.Set("lengthFrac", s.LengthFrac ?? 0.62);
         foreach (var c in Enum.GetValues<SongColumn>())
             Defaults.Set($"colFrac.{c.Raw()}", s.ColFracs is not null && s.ColFracs.TryGetValue(c.Raw(), out var d) ? d : c.DefaultFraction());
-        Raise(nameof(LayoutRevision)); LayoutRevision++;
+        LayoutRevision++; Raise(nameof(LayoutRevision));
     }
 
     /// <summary>Bumped when stored layout values change outside the property setters, so layouts re-run.</summary>

@@ -965,8 +965,8 @@ public sealed class AppSettings : Observable
         Defaults.Set("lengthFrac", s.LengthFrac ?? 0.62);
         // A missing map, or a column missing from it, writes that column's default fraction.
         foreach (var c in System.Enum.GetValues<SongColumn>()) Defaults.Set("colFrac." + c.Raw(), s.ColFracs?.TryGetValue(c.Raw(), out var f) == true ? f : c.DefaultFraction());
-        Raise(nameof(LayoutRevision));
         LayoutRevision++;
+        Raise(nameof(LayoutRevision));
     }
 
     /// The song-list layout revision — bumped on layout changes so the list re-fits to its viewport and the
